@@ -1,0 +1,12 @@
+namespace Lorveza.Com.THS.Enums
+{
+    /// <summary>
+    /// Disconnected is 0, so an unset state reads as no connection.
+    /// </summary>
+    public enum NetworkState : int
+    {
+        Disconnected = 0,
+        ConnectedWifi = 1,
+        ConnectedData = 2
+    }
+}

@@ -1,0 +1,18 @@
+using Microsoft.AspNetCore.WebUtilities;
+using Lorveza.Com.THS.IServices;
+using Lorveza.Com.THS.ServiceModels;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Lorveza.Com.THS.Views
+{
+    /// <summary>
+    /// Plain holder for a test's name and result; both properties may be null.
+    /// </summary>
+    public class TestItem
+    {
+        public string TestName { get; set; }
+        public string TestResult { get; set; }
+    }
+}

@@ -1,0 +1,676 @@
+using Lorveza.Com.THS.Constants;
+using Lorveza.Com.THS.Custom;
+using Lorveza.Com.THS.Data;
+using Lorveza.Com.THS.Enums;
+using Lorveza.Com.THS.Interface;
+using Lorveza.Com.THS.Models;
+using Lorveza.Com.THS.Settings;
+using Lorveza.Com.THS.Strings;
+using Lorveza.Com.THS.Tips;
+using Lorveza.Com.THS.Utilities;
+using System;
+using System.Threading.Tasks;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Lorveza.Com.THS.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class HomePage : ContentPage
+    {
+        bool failedJustNow;
+        static HomePage homePage;
+        bool isPageLoaded;
+        bool isLanguageSelected;
+
+        public HomePage()
+        {
+            InitializeComponent();
+            homePage = this;
+            AppShell.Instance.NavigationEventHandler += Instance_NavigationEventHandler;
+
+            // A blank profile is set when no one is registered, so code that reads
+            // App.ActiveProfile later does not meet null. When HostMemberId is above 0,
+            // OnAppearing loads the stored profile instead.
+            if ((App.ActiveProfile == null) && (AppSettings.HostMemberId == 0))
+            {
+                App.ActiveProfile = new AddedMember();
+            }
+        }
+
+        private async void Instance_NavigationEventHandler(object sender, string e)
+        {
+            Profile.ShowInHeader(ProfileToolBarItem, false);
+
+            await ShowDailyReportUI();
+        }
+
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+
+            // The stored host profile is loaded before any later step reads App.ActiveProfile,
+            // including the HostMemberId check during startup.
+            if (( App.ActiveProfile == null) && (AppSettings.HostMemberId > 0))
+            {
+                App.ActiveProfile = await DbLocalAddedMembers.Instance.GetItemByIdAsync(AppSettings.HostMemberId);
+            }
+
+            MessagingCenter.Subscribe<object, System.Collections.Generic.Dictionary<string, string>>(this, CONSTANT.MessagingCenterKey, OnMessageReceived);
+
+            if (string.IsNullOrEmpty(AppSettings.InstallGeoLocation))
+                await GetRequiredPermissions();
+
+            if (Device.RuntimePlatform != "UWP")
+            {
+                string number = DependencyService.Get<ITelephoneInfo>()?.GetNumber();
+                if (!string.IsNullOrEmpty(number))
+                {
+                    if (string.IsNullOrEmpty(AppSettings.OwnerTelNumber))
+                    {
+                        AppSettings.OwnerTelNumber = number;
+                    }
+                }
+            }
+
+            // Could be pulled off if it is available from elsewhere
+            if (App.IsAppStartUp || App.IsInstallingApp)
+            {
+                // A stored location must be two decimal numbers with at least four decimal places,
+                // separated by a semicolon. Any other value, empty included, is refreshed.
+                if (!System.Text.RegularExpressions.Regex.IsMatch(AppSettings.InstallGeoLocation, @"^\d+\.\d{4,};\d+\.\d{4,}$"))
+                {
+                    await Utils.UpdateMyLocation(false);
+                }
+            }
+
+            // The tick handler is added on every appearance and removed in OnDisappearing, so the
+            // subscription is never held twice.
+            AppShell.OnSecondTick += OnAppTimerSecondTick;
+
+            // For the first time only
+            if (App.IsInstallingApp)
+            {
+                if (AppSettings.IsDemoModeEnabled)
+                {
+                    // Clearing this flag first means the demo countdown runs only once.
+                    App.IsInstallingApp = false;
+
+                    App.CountDownForDemo = 10;
+                    DemoCountDownPanel.IsVisible = true;
+                    LanguagePanel.IsVisible = false;
+
+                    // The loop waits until something else counts CountDownForDemo below -1,
+                    // checking every 100 ms.
+                    while (App.CountDownForDemo >= -1)
+                    {
+                        await Task.Delay(100);
+                    }
+
+                    DemoCountDownPanel.IsVisible = false;
+                    LanguagePanel.IsVisible = true;
+                }
+            }
+
+            // Check if profile reg goes wrong and come back empty
+
+            if (App.IsAddProfileUnsuccessful)
+            {
+                App.IsAddProfileUnsuccessful = false;
+
+                if (AppSettings.HostMemberId > 0)
+                {
+                    // Restoring the owner ends this appearance, so none of the steps below run
+                    // after a failed add when an owner exists.
+                    await Profile.RestoreOwnerProfile();
+
+                    return;
+                }
+                else
+                {
+                    // A failure on the very first run, when AppRunTimesCount is 0, is reported
+                    // right away. Otherwise the fix-it prompt is shown only from the second run
+                    // onwards, when AppRunTimesCount is above 1.
+                    failedJustNow = AppSettings.AppRunTimesCount == 0;
+                }
+            }
+
+            // IsFixingFailedInstallation stops this prompt from appearing again each time the page
+            // reappears during the repair.
+            if ((AppSettings.HostMemberId == 0) && ((failedJustNow || (AppSettings.AppRunTimesCount > 1)) && !App.IsFixingFailedInstallation))
+            {
+                var tryAgain = await DisplayAlert(
+                    AppStrings.RegistrationLetsFixIt,
+                    AppStrings.RegistrationLetsFixItInfo,
+                    AppStrings.TryNow, AppStrings.TryLater);
+
+                if (tryAgain)
+                {
+                    await TipMessage.Restore();      // Restore Tip of Usage once application error is cleared up
+
+                    App.IsFixingFailedInstallation = true;
+
+                    Profile.InitProfileCreation(true);
+
+                    // The repair reuses the language chosen before. Only the om, am and en choices
+                    // are re-checked in the UI.
+                    App.BuildProfile.PreferredLanguage = AppSettings.PreferredLanguage;
+
+                    switch (AppSettings.PreferredLanguage)
+                    {
+                        case "om":
+                            omLanguage.IsChecked = true;
+                            break;
+                        case "am":
+                            amLanguage.IsChecked = true;
+                            break;
+                        case "en":
+                            enLanguage.IsChecked = true;
+                            break;
+                    }
+
+                    // This allows the language button to go on even when the stored flag is false.
+                    isLanguageSelected = !string.IsNullOrEmpty(AppSettings.PreferredLanguage);
+                }
+                else
+                {
+                    await DisplayAlert(
+                        AppStrings.RegistrationToFixLater,
+                        AppStrings.RegistrationToFixLaterInfo,
+                        AppStrings.OK);
+
+                    // If the user declines the repair, the app exits, because nothing works
+                    // without a registered host member.
+                    DependencyService.Get<IExitApplication>().ExitApp();
+
+                    return;
+                }
+            }
+            else if ((AppSettings.HostMemberId == 0) && failedJustNow)
+            {
+                await DisplayAlert(
+                        AppStrings.RegistrationFailed,
+                        AppStrings.RegistrationFailedInfo,
+                        AppStrings.OK);
+
+                return;
+            }
+
+            if (!string.IsNullOrEmpty(App.IsToNavigateToAddProfilePage))
+            {
+                if (Device.RuntimePlatform == "UWP")
+                {
+                    await Navigation.PushAsync(new AddProfilePage(true));
+                }
+                else
+                {
+                    await Shell.Current.GoToAsync("//AddProfilePage?param=EnrolPage");
+                }
+
+                // The page stops here while the add-profile flow takes over, and the flag stays
+                // set.
+                return;
+            }
+
+            if (App.IsAddMemberCancelled && !App.IsAppStartUp)
+            {
+                App.IsToNavigateToAddProfilePage = string.Empty;
+
+                if (AppSettings.HostMemberId > 0)
+                {
+                    await Profile.RestoreOwnerProfile();
+                }
+            }
+
+            if (App.IsAppStartUp)
+            {
+                // The labels are set only at startup. Failures are ignored so the rest of startup
+                // still runs.
+                try
+                {
+                    omLanguage.Content = AppStrings.ChooseAfanOromo;
+                    amLanguage.Content = AppStrings.ChooseAmharic;
+                    enLanguage.Content = AppStrings.ChooseEnglish;
+                    soLanguage.Content = AppStrings.ChooseSomali;
+                    tiLanguage.Content = AppStrings.ChooseTigrinya;
+                }
+                catch (Exception)
+                {
+                }
+
+                if (App.ActiveProfile.HostMemberId > 0)
+                {
+                    await Profile.RestoreOwnerProfile();
+                }
+
+                // The flag is cleared after the one-time startup work, so later appearances skip
+                // it.
+                App.IsAppStartUp = false;
+            }
+
+            Profile.ShowInHeader(ProfileToolBarItem, false);
+
+            LanguagePanel.IsVisible = false;
+
+            SinceLastDailyReportPanel.IsVisible = false;
+            MotoTextFrame.IsVisible = AppSettings.HostMemberId == 0;
+
+            if (App.IsReRunnigEnrol)
+            {
+                await ProceedToEnrolment();
+            }
+            else if (App.IsInstallingApp || !AppSettings.IsProfileSetupCompleted)
+            {
+                await CheckStartup();
+            }
+            else if (AppSettings.HostMemberId == 0)
+            {
+                MotoTextFrame.IsVisible = false;
+                SinceLastDailyReportPanel.IsVisible = false;
+                DailyReportPanel.IsVisible = false;
+
+                await AppShell.DisplayPromptAsync(AppStrings.RegistrationFailed, AppStrings.RegistrationFailedInfo, 600, AlertMessageType.Error);
+            }
+            else
+            {
+                await ShowDailyReportUI();
+            }
+
+            isPageLoaded = true;
+            // Navigation is re-enabled only after the page has decided what to show.
+            AppShell.IsNavigationDisabledTillReady = false;
+        }
+
+        private async Task GetRequiredPermissions()
+        {
+            var locationStatus = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
+            // Phone permission is treated as granted on UWP, so it is never requested there.
+            var phoneStatus = Device.RuntimePlatform == "UWP"
+                                                        ? PermissionStatus.Granted
+                                                        : await Permissions.CheckStatusAsync<Permissions.Phone>();
+
+            // One explanation is shown before either system request, so the user sees it only
+            // once.
+            if ((locationStatus != PermissionStatus.Granted) || (phoneStatus != PermissionStatus.Granted))
+            {
+                // Notify user if either of these two permissions has not been granted
+                await DisplayAlert(
+                    AppStrings.LocationAndPhonePermission,
+                    AppStrings.LocationAndPhonePermissionMore,
+                    AppStrings.OK);
+            }
+
+            if (locationStatus != PermissionStatus.Granted)
+            {
+                locationStatus = await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+            }
+            if (phoneStatus != PermissionStatus.Granted)
+            {
+                phoneStatus = await Permissions.RequestAsync<Permissions.Phone>();
+            }
+
+        }
+
+        protected override async void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            AppShell.OnSecondTick -= OnAppTimerSecondTick;
+        }
+
+        private async Task CheckStartup()
+        {
+            if (!AppSettings.IsLanguageSelected)
+            {
+                LanguagePanel.IsVisible = true;
+                return;
+            }
+
+            if (!AppSettings.IsProfileSetupCompleted)
+            {
+                Title = AppStrings.Hello;
+                await ProceedToEnrolment();
+
+                return;
+            }
+
+            await ShowDailyReportUI();
+        }
+
+        private async void ProceedToEnrolButton_Clicked(object sender, EventArgs e)
+        {
+            await ProceedToEnrolment();
+        }
+
+        private async Task ProceedToEnrolment()
+        {
+            if (AppSettings.HostMemberId > 0)
+            {
+                if (Device.RuntimePlatform == "UWP")
+                {
+                    await Shell.Current.GoToAsync("//AddProfilePage?param=EnrolPage");
+                }
+                else
+                {
+                    await Shell.Current.GoToAsync("//AddProfilePage?param=EnrolPage");
+                }
+
+                return;
+            }
+
+            // Registration is now down in login page
+            if (Device.RuntimePlatform == "UWP")
+            {
+                // Upload Health Centers once
+                if (!AppSettings.IsHealthCentersUploaded)
+                {
+                    await AppShell.DisplayPromptAsync("Uploading Health Centers & Initialising Clinical Symptoms Data", "Clinical database initialisation by uploading registered Health Centers and uploading Clinical Symptoms data will be carried out.\n\n Please wait...", 180, AlertMessageType.TipOfUsage);
+                    AppSettings.IsHealthCentersUploaded = await Utils.UploadHealthCenters();
+                    AppShell.HidePromptAsync();
+                }
+
+                // Upload Clinical Symptoms once
+                if (!AppSettings.IsSymptomsDataUploaded)
+                {
+                    // This short pause gives the previous prompt time to close before the next one
+                    // opens.
+                    await Task.Delay(100);
+
+                    await AppShell.DisplayPromptAsync("Uploading Clinical Symptoms", "Initializing database with clinical symptoms for patients checklist.\n\n Please wait...", 180, AlertMessageType.TipOfUsage);
+                    AppSettings.IsSymptomsDataUploaded = await ClinicalSymptoms.Init();
+                    AppShell.HidePromptAsync();
+                }
+
+                await Shell.Current.GoToAsync("EnrolPage");
+            }
+            else
+            {
+                await Shell.Current.GoToAsync("EnrolPage");
+            }
+        }
+
+        private async void ChooseLanguageButton_Clicked(object sender, EventArgs e)
+        {
+            // The local flag covers the repair path, where the language was restored without the
+            // stored flag being set.
+            if (!AppSettings.IsLanguageSelected && !isLanguageSelected)
+            {
+                // App restarts after language selection and reverts language selected to the last choice; hence, the else below
+                await DisplayAlert(
+                    AppStrings.PleaseChooseLanguageTitle,
+                    AppStrings.PleaseChooseLanguageMore,
+                    AppStrings.OK);
+            }
+            else
+            {
+                AppSettings.IsLanguageSelected = true;
+
+                App.Instance.RestartHomeNavigation();
+            }
+
+        }
+
+        private void OnLangUiRadioButtonChanged(object sender, CheckedChangedEventArgs e)
+        {
+            // Radio changes caused while the page is loading, including the repair pre-check, are
+            // ignored.
+            if (!isPageLoaded)
+            {
+                return;
+            }
+
+            var radioButton = sender as RadioButton;
+            if (radioButton == null)
+            {
+                return;
+            }
+
+            if (!e.Value)
+            {
+                return;
+            }
+
+            var radioButtonTag = radioButton.GetValue(CustomTag.TagProperty)?.ToString();
+
+            if (string.IsNullOrEmpty(radioButtonTag))
+            {
+                return;
+            }
+
+            // The first two characters of the tag are taken as the language code. This throws if a
+            // tag is shorter than two characters.
+            App.BuildProfile.PreferredLanguage = App.UserInterfaceLanguage = radioButtonTag.Substring(0, 2);
+
+            AppSettings.IsLanguageSelected = true;
+        }
+
+        private async void OnDailyReportButton_Clicked(object sender, EventArgs e)
+        {
+            if (!(sender is Button button))
+            {
+                return;
+            }
+
+            AppSettings.SymptomRanking = Convert.ToInt32(button.CommandParameter);
+
+            await SendReport();
+        }
+
+        private async void EmergencyReport_Tapped(object sender, EventArgs e)
+        {
+            // Ranking 9 marks an emergency report, as opposed to the daily rankings passed through
+            // each button's CommandParameter.
+            AppSettings.SymptomRanking = 9;
+
+            await SendReport();
+        }
+
+        private async Task SendReport()
+        {
+            if (Device.RuntimePlatform == "UWP" && AppSettings.IsOrganizationEntity)
+            {
+                var shallSendReport = await DisplayAlert(
+                    AppStrings.AppName,
+                    "This App is configured as a standalone for an organization and no " +
+                    "symptom reports are enabled as for the smartphone App.\n\n" +
+                    "However, you can send Test Symptom Reports for testing your system. Such Test Sysmptom Reports " +
+                    "will be routinely deleted within 24 hours." +
+                    "\n\nProceed with sending a Test Symprom Report?",
+                    AppStrings.OK, AppStrings.Cancel);
+
+                if (!shallSendReport)
+                {
+                    return;
+                }
+            }
+
+            if (Device.RuntimePlatform == "UWP")
+            {
+                await Navigation.PushAsync(new SymptomReportPage());
+            }
+            else
+            {
+                await Shell.Current.GoToAsync("SymptomReportPage");
+            }
+        }
+
+        private async Task ShowDailyReportUI()
+        {
+            SinceLastDailyReportPanel.IsVisible = true;
+            DailyReportPanel.IsVisible = false;
+
+            // App.ActiveProfile and its FirstName must be non-null before this method is called.
+            Title = App.ActiveProfile.FirstName.Length > 0 ? string.Format(AppStrings.HelloByName, App.ActiveProfile.FirstName) : AppStrings.Hello;
+
+            DateTime lastReportedAt;
+
+            // This throws if AppSettings.TimeZoneName is not a time zone id known on the device.
+            TimeSpan offsetHours = System.TimeZoneInfo.FindSystemTimeZoneById(AppSettings.TimeZoneName).GetUtcOffset(DateTime.Now);
+
+            _ = offsetHours.TotalMinutes;
+
+            if (App.ActiveProfile.LastSymptomReportAt == null)
+            {
+                // One day is added to DateTime.MinValue so that later arithmetic with offsets
+                // cannot run below the smallest DateTime and throw.
+                App.ActiveProfile.LastSymptomReportAt = DateTime.MinValue.AddDays(1);
+            }
+
+            lastReportedAt = new DateTime(App.ActiveProfile.LastSymptomReportAt.Value.Ticks);
+
+            TimeSpan difference = DateTime.Now.Subtract(lastReportedAt);
+            _ = difference.TotalHours;
+
+            // DateTime.MinValue plus one day marks a profile that has never reported. The
+            // comparison must use that same value, or the "none so far" text would never be shown.
+            if (App.ActiveProfile.LastSymptomReportAt == DateTime.MinValue.AddDays(1))
+            {
+                SinceLastDailyReportLabel.Text = AppStrings.DailyReportNoneSoFar;
+
+                NextDailyReportLabel.IsVisible = false;
+            }
+            else
+            {
+                NextDailyReportLabel.IsVisible = true;
+                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.Ticks, App.ActiveProfile.LastSymptomReportCode);
+            }
+
+            difference = DateTime.Now.Subtract(lastReportedAt);
+            // Hours are rounded to whole numbers, so 17.6 hours counts as 18 and the report shows
+            // as due now.
+            var hoursSincelastReport = Math.Round(difference.TotalHours, 0);
+
+            difference = DateTime.Now.Subtract(lastReportedAt);
+            // The daily report is due 24 hours after the last one, or, when the last one was on an
+            // earlier calendar day, once 18 hours have passed. For example, a report at 22:00
+            // makes the next one due at 16:00 the following day.
+            if (difference.TotalHours > 24)
+            {
+                // Show daily report
+
+                DailyReportPanel.IsVisible = true;
+                NextDailyReportLabel.Text = AppStrings.DailyReportIsOverDue;
+            }
+            else
+            {
+                // Only the day of the month is compared. Because the difference is at most 24
+                // hours here, a matching day means the last report was earlier today.
+                if (DateTime.Now.Day == lastReportedAt.Day)
+                {
+                    // On the same day the countdown runs to 20 hours. For example, a report 5
+                    // hours ago shows 15 hours remaining.
+                    NextDailyReportLabel.Text = string.Format(AppStrings.DailyReportDueInHours, 20 - hoursSincelastReport);    // (18 + 2) 2 is the added offset
+                }
+                else if (DateTime.Now.Day != lastReportedAt.Day)
+                {
+                    if (hoursSincelastReport >= 18)   // (10 + 8)
+                    {
+                        // Show daily report
+
+                        DailyReportPanel.IsVisible = true;
+                        NextDailyReportLabel.Text = AppStrings.DailyReportIsDueNow;
+                    }
+                    else
+                    {
+                        // On a later calendar day the countdown runs to 18 hours. For example, a
+                        // report 12 hours ago shows 6 hours remaining.
+                        NextDailyReportLabel.Text = string.Format(AppStrings.DailyReportDueInHours, 18 - hoursSincelastReport);    // (10 + 8)
+                    }
+                }
+                else
+                {
+                    await DisplayAlert("Unaccounted for condition.", "", AppStrings.OK);
+                }
+            }
+
+        }
+
+        private async void Profile_Clicked(object sender, EventArgs e)
+        {
+            if (AppSettings.HasStartedAddingProfile)
+            {
+                return;
+            }
+
+            await Profile.TestAndSwitchPerson();
+        }
+
+        public async void OnMessageReceived(object sender, System.Collections.Generic.Dictionary<string, string> payload)
+        {
+            // The "MessageType" key is read before it is checked for. A payload without it throws
+            // here, before the check further down.
+            if (payload["MessageType"] == "SyncMessageDebug")
+            {
+                _ = payload["params"];
+
+                Device.BeginInvokeOnMainThread(async () =>
+                    {
+                    });
+
+                return;
+            }
+
+            if (payload["MessageType"] == "SyncMessageSilent")
+            {
+                Device.BeginInvokeOnMainThread(async () =>
+                    {
+                    });
+
+                return;
+            }
+
+            if (!payload.ContainsKey("MessageType") || !payload.ContainsKey("MessageBody0"))
+            {
+                return;
+            }
+
+            if (payload["MessageType"].Contains("Error"))
+            {
+                if (payload["MessageType"].StartsWith("OTP"))
+                {
+                    await DisplayAlert(
+                        AppStrings.AppName,
+                            payload["MessageBody0"],
+                            AppStrings.OK);
+                }
+                else
+                {
+                    // Non-OTP errors are shown at most once an hour. The timestamp is kept in UTC
+                    // so the limit does not depend on the time zone.
+                    if (AppSettings.PnsRegFailedLastErrorTime.AddMinutes(60) < DateTime.UtcNow)
+                    {
+                        await DisplayAlert(
+                            AppStrings.AppName,
+                            payload["MessageBody0"],
+                            AppStrings.OK);
+
+                        AppSettings.PnsRegFailedLastErrorTime = DateTime.UtcNow;
+                    }
+                }
+            }
+            else
+            {
+                var from = payload["MessageBody0"];
+
+                if (payload["MessageType"].StartsWith("OTP"))
+                {
+                    await DisplayAlert(
+                            AppStrings.AppName,
+                            from,
+                            AppStrings.OK);
+                }
+                else
+                {
+                    // This reads ServiceCenterAddress0, which was not checked for above, so it
+                    // throws if that key is missing.
+                    await DisplayAlert(
+                            AppStrings.AppName,
+                            "Message received from: " + from + "\n\n message: " + payload["MessageBody0"] + "\n\nService center: " + payload["ServiceCenterAddress0"],
+                            AppStrings.OK);
+                }
+            }
+
+        }
+    }
+}
