@@ -116,7 +116,10 @@ namespace Lorveza.Com.THS
         public static bool IsAndroidLogEnabled { get; set; } = false;
 
 
-        public App()
+        /// <summary>
+        /// The platform's start-up (MainActivity, or the host that stands in for it) hands itself in.
+        /// </summary>
+        public App(object platformHost)
         {
             InitializeComponent();
 

@@ -1,6 +1,5 @@
 using Lorveza.Com.THS.Interface;
 using Lorveza.Com.THS.Extensions;
-using Lorveza.Com.THS.Resources;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Views;
 using Lorveza.Com.THS.Strings;

@@ -238,7 +238,7 @@ namespace Lorveza.Com.THS
             {
                 try
                 {
-                    HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create("https://ping.backend.example/api/ping");
+                    HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(CONSTANT.PingUrl);
                     myRequest.KeepAlive = false;
                     myRequest.Timeout = 5000;
                     using (var response = (HttpWebResponse)myRequest.GetResponse())
@@ -262,7 +262,7 @@ namespace Lorveza.Com.THS
         {
             try
             {
-                HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create("https://ping.backend.example/api/ping");
+                HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(CONSTANT.PingUrl);
                 myRequest.KeepAlive = false;
                 myRequest.Timeout = timeoutMs;
                 using (var response = (HttpWebResponse)myRequest.GetResponse())
@@ -310,7 +310,7 @@ namespace Lorveza.Com.THS
         /// </summary>
         public string GetIPv4AddressAsync()
         {
-            HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create("https://ping.backend.example/api/ping");
+            HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(CONSTANT.PingUrl);
             myRequest.KeepAlive = false;
             myRequest.Timeout = 5000;
 

@@ -87,13 +87,15 @@ namespace Lorveza.Com.THS.Droid
             // returned to Android and the rest runs as a continuation.
             _ = await Password.Validity(this);
 
-            // Register network status monitoring
-            RegisterNetworkStatusMonitor();
-
             Forms.Init(this, savedInstanceState);
             // Maps initialisation relies on Forms.Init having run first.
             Xamarin.FormsMaps.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
 
+            // Register network status monitoring
+            RegisterNetworkStatusMonitor();
+
+            AppShell.EmulateBackPressed = base.OnBackPressed;
             LoadApplication(new App(this));
 
             Utils.BannerPushMessage = "Welcome to THS!";

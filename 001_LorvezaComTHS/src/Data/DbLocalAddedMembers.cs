@@ -83,7 +83,7 @@ namespace Lorveza.Com.THS.Data
         }
 
         // Delete based on MemberId
-        public async Task<int> DeleteItemByMemberIdAsync(int memberId, bool includeHostedMembers)
+        public async Task<int> DeleteItemByMemberIdAsync(int memberId, bool includeHostedMembers = false)
         {
             // More than one row can carry the same MemberId, so all of them are removed and
             // counted.

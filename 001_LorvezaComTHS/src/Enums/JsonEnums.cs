@@ -27,6 +27,8 @@ namespace Lorveza.Com.THS.Enums
         CanRequestClinicalAccess = 0x0800,
         IsMedicalStudent = 0x1000,
         IsNurseAndRelated = 0x2000,
+        IsStudent = IsMedicalStudent,
+        IsNurse = IsNurseAndRelated,
         IsClinician = 0x4000,
         IsClinicianPlus = 0x8000,
         IsClinicalAdmin = 0x20000000,

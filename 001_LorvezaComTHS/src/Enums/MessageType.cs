@@ -53,15 +53,18 @@ namespace Lorveza.Com.THS.Enums
 
         // checks if duplicate exists in field
         CheckIfDuplicateExists = 34,
+        CheckIfAddedMemberIsDuplicate = CheckIfDuplicateExists,
 
         // checks if username exists [used by b.i.n,,, password reset]
         CheckIfUserNameExists = 35,
 
         // program mgm support and others messages are watiing reply
         CheckForPendingSupportRequests = 36,
+        CheckForMessagesToReSend = CheckForPendingSupportRequests,
 
         // checks for internet access
         CheckForInternetAccess = 37,
+        CheckInternetConnectivity = CheckForInternetAccess,
 
         // task to purge broadcast messages
         PurgeBroadcastMessages = 46,

@@ -6,6 +6,7 @@ namespace Lorveza.Com.THS.Enums
     public enum NetworkState : int
     {
         Disconnected = 0,
+        None = Disconnected,
         ConnectedWifi = 1,
         ConnectedData = 2
     }

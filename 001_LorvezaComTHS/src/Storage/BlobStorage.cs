@@ -55,7 +55,7 @@ namespace Lorveza.Com.THS.Storage
 					{
 						// Container access lets anyone read and list the blobs without
 						// credentials.
-						var container = await AzureBlobServiceClient.CreateBlobContainerAsync(DmaContainerName, PublicAccessType.Container);
+						var container = await AzureBlobServiceClient.CreateBlobContainerAsync(DmaContainerName, PublicAccessType.BlobContainer);
 						BlobContainerClient containerClient = container;
 						var containerExists = await containerClient.ExistsAsync();
 						if (containerExists)
@@ -434,7 +434,7 @@ namespace Lorveza.Com.THS.Storage
 			}
 			else
 			{
-				var containerClient2 = await AzureBlobServiceClient.CreateBlobContainerAsync(containerName, PublicAccessType.Container);
+				var containerClient2 = await AzureBlobServiceClient.CreateBlobContainerAsync(containerName, PublicAccessType.BlobContainer);
 				containerClient = containerClient2;
 				var containerExists3 = await containerClient.ExistsAsync();
 				if (containerExists3)

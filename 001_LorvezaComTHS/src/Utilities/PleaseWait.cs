@@ -6,16 +6,12 @@ using Xamarin.Essentials;
 
 using Newtonsoft.Json;
 using Lorveza.Com.THS.Strings;
-using Lorveza.Com.THS.Services.REST;
-using Lorveza.Com.THS.Services.Abstractions;
 using Lorveza.Com.THS.Models;
 using Lorveza.Com.THS.Extensions;
 using Lorveza.Com.THS.Settings;
-using Lorveza.Com.THS.Services.Blob;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Custom;
 using Lorveza.Com.THS.Views;
-using Lorveza.Com.THS.Models.SharedModels;
 
 
 namespace Lorveza.Com.THS.Utilities

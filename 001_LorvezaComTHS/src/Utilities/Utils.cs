@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Models;
-using Lorveza.Com.THS.Pages;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
 using Xamarin.Essentials;
@@ -57,6 +56,9 @@ namespace Lorveza.Com.THS.Utilities
                 }
             }
         };
+
+        // Banner text handed over by the platform project at start-up.
+        public static string BannerPushMessage { get; set; }
 
         /// <summary>
         /// Adds four demo messages with fresh GUIDs. Nothing checks for existing demo rows, so each

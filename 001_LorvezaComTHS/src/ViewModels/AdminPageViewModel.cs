@@ -1,9 +1,4 @@
 using Lorveza.Com.THS.Models;
-using Lorveza.Com.THS.Services.Constants;
-using Lorveza.Com.THS.Services.Repositories;
-using Lorveza.Com.THS.Services.Repositories.THS;
-using Lorveza.Com.THS.Views.AdminTabbedPages;
-using Lorveza.Com.THS.Views.MemberTabbedPages;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -52,7 +47,7 @@ namespace Lorveza.Com.THS.ViewModels
             // the busy state stays on.
             IsBusy = true;
         }
-        public class MembersViewModel
+        public class MembersViewModel : ListViewCheckBox
         {
             public Member MemberObject { get; set; }
             public string EnrolledDateTime { get; set; }
@@ -72,7 +67,7 @@ namespace Lorveza.Com.THS.ViewModels
                 return "Member";
             }
         }
-        public class SupportRequestViewModel
+        public class SupportRequestViewModel : ListViewCheckBox
         {
             public Message MessageObject { get; set; }
             public DateTimeOffset? DateTimeRequestPosted { get; set; }
@@ -128,6 +123,14 @@ namespace Lorveza.Com.THS.ViewModels
             {
                 count = 0;
                 isUncheckingHeaderCheckBox = false;
+            }
+            else
+            {
+                // The header was set by the user ("select all"): every row follows it.
+                foreach (var item in DataItems)
+                {
+                    item.IsSelected = isChecked;
+                }
             }
         }
 
@@ -230,9 +233,9 @@ namespace Lorveza.Com.THS.ViewModels
             get { return isselected; }
             set
             {
-                // Unlike the page view model, this does not raise ItemSelectionImage, so a bound
-                // icon keeps its first value.
                 SetProperty(ref isselected, value);
+                // ItemSelectionImage is computed, so a bound row icon follows only with this notice.
+                OnPropertyChanged(nameof(ItemSelectionImage));
             }
         }
     }

@@ -3,10 +3,9 @@ using Newtonsoft.Json;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Extensions;
 using Lorveza.Com.THS.Models;
-using Lorveza.Com.THS.Pages;
-using Lorveza.Com.THS.Services;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
+using Lorveza.Com.THS.Views;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -143,7 +142,7 @@ namespace Lorveza.Com.THS.ViewModels
             set { SetProperty(ref _isMessageNotesEditorReadOnly, value); }
         }
 
-        private int _selectedIndexHealthCenter;
+        private int _selectedIndexHealthCenter = -1;
 
         public int SelectedIndexHealthCenter
         {
@@ -524,6 +523,7 @@ namespace Lorveza.Com.THS.ViewModels
             }
             else if (symptomItems.Count == 0)
             {
+                SymptomsItems.Clear();
                 HeaderTitleLabel = "There are no entries in Reported Symptoms list.";
                 await Application.Current.MainPage.DisplayAlert(AppStrings.AppName,
                     "There are no entries in Reported Symptoms list.",
@@ -1030,8 +1030,7 @@ namespace Lorveza.Com.THS.ViewModels
 
         private async void OnRiskFactorSelectedIndexChanged()
         {
-            // The picker value is copied after a 200 ms wait, and the note is saved with
-            // riskFactorIndex, not with the picker property.
+            // The picker value is copied after a 200 ms wait; a save copies it again.
             await Task.Delay(200);
             riskFactorIndex = SelectedIndexRiskFactorPicker;
         }
@@ -1138,6 +1137,7 @@ namespace Lorveza.Com.THS.ViewModels
                     "Please select the Risk-Factor Profile Index from drop-down list.", AppStrings.OK);
                 return;
             }
+            riskFactorIndex = SelectedIndexRiskFactorPicker;
 
             var dateTimeNow = DateTime.Now;
             var patientName = selectedSymptomReport.FirstName + " "
@@ -1548,7 +1548,7 @@ namespace Lorveza.Com.THS.ViewModels
 
             if (healthCenterShortNames == null)
             {
-                healthCenterShortNames = await Data.DbHealthCenters.Instance.GetHealthCentersKeyedByCenterIdShortNameAsync();
+                healthCenterShortNames = await DbHealthCenters.Instance.GetHealthCentersKeyedByCenterIdShortNameAsync();
             }
 
             // The centre list and the index of the user's own centre are loaded only once. On
@@ -1572,6 +1572,7 @@ namespace Lorveza.Com.THS.ViewModels
 
             IsAssessedSymptomsHiddenSwitchToggled = AppSettings.IsAssessedSymptomsHidden;
             IsNormalSymptomsHiddenSwitchToggled = AppSettings.IsNormalSymptomsHidden;
+            IsDemoymptomsHiddenSwitchToggled = AppSettings.IsDemoSymptomsHidden;
             IsOrphanedSymptomsIgnoredSwitchToggled = AppSettings.IsOrphanedSymptomsIgnored;
 
             IsOrphanedSymptomsIgnoredSwitchVisible = AppSettings.IsAdminModeEnabled;

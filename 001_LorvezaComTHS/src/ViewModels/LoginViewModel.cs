@@ -408,7 +408,7 @@ namespace Lorveza.Com.THS.ViewModels
 
                 var senderName = LoginName;
                 IsBusy = true;
-                BusyMessage = PleaseWait;
+                BusyMessage = Strings.AppStrings.PleaseWait;
                 if (dbMember == null)
                 {
                     (dbMember, _) = await DbMembers.Instance.GetMemberByEmailAsync(LoginName);

@@ -1,6 +1,5 @@
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Models;
-using Lorveza.Com.THS.Services;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
 using Lorveza.Com.THS.Utilities;

@@ -1,6 +1,5 @@
 using Lorveza.Com.THS.Enums;
 using Lorveza.Com.THS.Models;
-using Lorveza.Com.THS.Services;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
 using Lorveza.Com.THS.Utilities;
@@ -11,10 +10,7 @@ using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
 using System.Linq;
-using Lorveza.Com.THS.Helpers.Menu;
-using Lorveza.Com.THS.Styles;
 using Lorveza.Com.THS.Data;
-using Lorveza.Com.THS.Resources;
 
 namespace Lorveza.Com.THS.ViewModels
 {
@@ -182,7 +178,7 @@ namespace Lorveza.Com.THS.ViewModels
                 {
                     if (ProfileItems[i].IsProfileSelected)
                     {
-                        bool isSuccess = await Profile.RemoveAddedAccount(ProfileItems[i].AddedUserObject);
+                        bool isSuccess = await Profile.RemoveAddedAccount(ProfileItems[i].AddedUserObject, true);
 
                         if (isSuccess)
                         {

@@ -57,6 +57,7 @@ namespace Lorveza.Com.THS.ViewModels
                     }
                 }
             }
+            App.IsTapHoldEvent = false;
         }
 
         /// <summary>

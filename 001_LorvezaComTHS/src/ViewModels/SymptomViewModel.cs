@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using Lorveza.Com.THS.Services;
 using Lorveza.Com.THS.Settings;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;

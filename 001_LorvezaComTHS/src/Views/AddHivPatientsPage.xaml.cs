@@ -1,6 +1,4 @@
 using Microsoft.AspNetCore.WebUtilities;
-using Lorveza.Com.THS.IServices;
-using Lorveza.Com.THS.ServiceModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -8,6 +8,19 @@ namespace Lorveza.Com.THS.Views
 {
     public partial class HomePage : ContentPage
     {
+        ContentPage ThisPage;
+        ToolbarItem ProfileToolBarItem;
+        Frame MotoTextFrame;
+        StackLayout LanguagePanel;
+        RadioButton omLanguage, amLanguage, enLanguage, soLanguage, tiLanguage;
+        Button ChooseLanguageButton;
+        StackLayout DailyReportPanel;
+        Frame SinceLastDailyReportPanel;
+        Label SinceLastDailyReportLabel, NextDailyReportLabel;
+        StackLayout DemoCountDownPanel;
+        Label DemoCountDownLabel;
+        Label LocalDateTime1, LocalDateTime2;
+
         /// <summary>
         /// Every panel starts hidden, and the body scroll view and the demo countdown panel share
         /// grid row 2, so the page relies on toggling their visibility.
@@ -243,7 +256,7 @@ namespace Lorveza.Com.THS.Views
             DailyReportPanel.Children.Add(howDoYouFeelLabel);
             DailyReportPanel.Children.Add(CreateDailyReportButton(Color.SeaGreen, "1", "DailyReportFeelingAlright"));
             DailyReportPanel.Children.Add(CreateDailyReportButton(Color.DarkOrange, "2", "DailyReportFeelingUnWell"));
-            DailyReportPanel.Children.Add(CreateDailyReportButton(Color.Tomato, "2", "DailyReportFeelingUnWellAndNeedHelp"));
+            DailyReportPanel.Children.Add(CreateDailyReportButton(Color.Tomato, "3", "DailyReportFeelingUnWellAndNeedHelp"));
             bodyLayout.Children.Add(DailyReportPanel);
 
             bodyScrollView.Content = bodyLayout;

@@ -10,6 +10,8 @@ namespace Lorveza.Com.THS.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MapPage : ContentPage
     {
+        private bool arePinsAdded;
+
         public MapPage()
         {
             InitializeComponent();
@@ -18,6 +20,10 @@ namespace Lorveza.Com.THS.Views
         protected override async void OnAppearing()
         {
             base.OnAppearing();
+            // The pins are added on the first appearance only, so they are not repeated.
+            if (arePinsAdded)
+                return;
+            arePinsAdded = true;
             await AddMapPins();
         }
 

@@ -1,4 +1,3 @@
-using Lorveza.Com.THS.Languages;
 using Lorveza.Com.THS.Strings;
 using Lorveza.Com.THS.Utilities;
 using Lorveza.Com.THS.ViewModels;

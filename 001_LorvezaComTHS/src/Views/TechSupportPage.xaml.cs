@@ -1,6 +1,5 @@
 using Lorveza.Com.THS.Custom;
 using Lorveza.Com.THS.Interface;
-using Lorveza.Com.THS.Services;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
 using Lorveza.Com.THS.Utilities;

@@ -1,0 +1,28 @@
+using System;
+
+namespace Lorveza.Com.THS.Constants
+{
+    /// <summary>
+    /// Addresses and keys of the app. The REST base address comes from the THS_API_BASE setting
+    /// and the blob storage connection string from THS_BLOB_CONNECTION.
+    /// </summary>
+    public static class CONSTANT
+    {
+        private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("THS_API_BASE") ?? "http://127.0.0.1:5080/api";
+
+        // {0} = resource name
+        public static readonly string RestUrl = ApiBaseUrl + "/{0}";
+        // {0} = resource name, {1} = id
+        public static readonly string RestUrl1 = ApiBaseUrl + "/{0}/{1}";
+        // {0} = resource name, {1} = category, {2} = id
+        public static readonly string RestUrl2 = ApiBaseUrl + "/{0}/{1}/{2}";
+        public static readonly string PingUrl = ApiBaseUrl + "/ping";
+
+        public static readonly string BlobStorageConnString = Environment.GetEnvironmentVariable("THS_BLOB_CONNECTION") ?? "UseDevelopmentStorage=true";
+
+        public const string APP_MORE_INFO_URL = "https://www.example.org";
+        public const string MessagingCenterKey = "PushNotificationMessage";
+
+        public static string GooglePlayServicesVersion { get; set; }
+    }
+}

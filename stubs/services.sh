@@ -1,0 +1,60 @@
+#!/usr/bin/env bash
+# Starts and stops the local stand-ins of the app's outside services, on loopback only:
+#   Azurite (Azure Blob storage, blob service only)  http://127.0.0.1:10000
+#   the REST backend stand-in (stubs/Server)         http://127.0.0.1:5080/api
+# Usage: stubs/services.sh start|stop
+# THS_SERVICES_DIR: folder for pids, logs and Azurite's data (default: $TMPDIR or /tmp, /ths-services).
+# THS_DATA_FILE, THS_LATEST_APP_VERSION: passed on to the server stand-in (see stubs/Server/Program.cs).
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+run="${THS_SERVICES_DIR:-${TMPDIR:-/tmp}/ths-services}"
+mkdir -p "$run/azurite"
+
+alive() { [ -f "$run/$1.pid" ] && kill -0 "$(cat "$run/$1.pid")" 2>/dev/null; }
+
+wait_for() {
+    for _ in $(seq 1 120); do
+        if curl -s -o /dev/null "$2"; then return 0; fi
+        if ! alive "$1"; then break; fi
+        sleep 0.5
+    done
+    echo "$1 does not answer at $2; see $run/$1.log" >&2
+    return 1
+}
+
+start() {
+    if ! alive azurite; then
+        [ -x "$here/node_modules/.bin/azurite-blob" ] || (cd "$here" && npm ci --no-audit --no-fund)
+        "$here/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 \
+            --location "$run/azurite" --skipApiVersionCheck --silent > "$run/azurite.log" 2>&1 &
+        echo $! > "$run/azurite.pid"
+    fi
+    if ! alive server; then
+        dotnet build "$here/Server/Server.csproj" -c Release -nologo -v q > "$run/server-build.log" 2>&1 \
+            || { cat "$run/server-build.log" >&2; return 1; }
+        dotnet "$here/Server/bin/Release/net10.0/Lorveza.Com.THS.Server.dll" --urls http://127.0.0.1:5080 \
+            > "$run/server.log" 2>&1 &
+        echo $! > "$run/server.pid"
+    fi
+    wait_for azurite http://127.0.0.1:10000/
+    wait_for server http://127.0.0.1:5080/api/ping
+    echo "services started (pids in $run)"
+}
+
+stop() {
+    for name in server azurite; do
+        if alive "$name"; then
+            pid="$(cat "$run/$name.pid")"
+            kill "$pid"
+            for _ in $(seq 1 40); do kill -0 "$pid" 2>/dev/null || break; sleep 0.25; done
+        fi
+        rm -f "$run/$name.pid"
+    done
+    echo "services stopped"
+}
+
+case "${1:-}" in
+    start) start ;;
+    stop) stop ;;
+    *) echo "usage: $0 start|stop" >&2; exit 2 ;;
+esac
