@@ -3,11 +3,14 @@
 #   Azurite (Azure Blob storage, blob service only)  http://127.0.0.1:10000
 #   the REST backend stand-in (stubs/Server)         http://127.0.0.1:5080/api
 # Usage: stubs/services.sh start|stop
+# THS_SERVER_PORT, THS_BLOB_PORT: other ports (the app then needs THS_API_BASE and THS_BLOB_CONNECTION).
 # THS_SERVICES_DIR: folder for pids, logs and Azurite's data (default: $TMPDIR or /tmp, /ths-services).
 # THS_DATA_FILE, THS_LATEST_APP_VERSION: passed on to the server stand-in (see stubs/Server/Program.cs).
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 run="${THS_SERVICES_DIR:-${TMPDIR:-/tmp}/ths-services}"
+server_port="${THS_SERVER_PORT:-5080}"
+blob_port="${THS_BLOB_PORT:-10000}"
 mkdir -p "$run/azurite"
 
 alive() { [ -f "$run/$1.pid" ] && kill -0 "$(cat "$run/$1.pid")" 2>/dev/null; }
@@ -25,19 +28,19 @@ wait_for() {
 start() {
     if ! alive azurite; then
         [ -x "$here/node_modules/.bin/azurite-blob" ] || (cd "$here" && npm ci --no-audit --no-fund)
-        "$here/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 \
+        "$here/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort "$blob_port" \
             --location "$run/azurite" --skipApiVersionCheck --silent > "$run/azurite.log" 2>&1 &
         echo $! > "$run/azurite.pid"
     fi
     if ! alive server; then
         dotnet build "$here/Server/Server.csproj" -c Release -nologo -v q > "$run/server-build.log" 2>&1 \
             || { cat "$run/server-build.log" >&2; return 1; }
-        dotnet "$here/Server/bin/Release/net10.0/Lorveza.Com.THS.Server.dll" --urls http://127.0.0.1:5080 \
+        dotnet "$here/Server/bin/Release/net10.0/Lorveza.Com.THS.Server.dll" --urls "http://127.0.0.1:$server_port" \
             > "$run/server.log" 2>&1 &
         echo $! > "$run/server.pid"
     fi
-    wait_for azurite http://127.0.0.1:10000/
-    wait_for server http://127.0.0.1:5080/api/ping
+    wait_for azurite "http://127.0.0.1:$blob_port/"
+    wait_for server "http://127.0.0.1:$server_port/api/ping"
     echo "services started (pids in $run)"
 }
 

@@ -1,4 +1,3 @@
-using Lorveza.Com.THS.Custom;
 using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
@@ -13,14 +12,13 @@ namespace Lorveza.Com.THS.Tests
         [Fact]
         public void FirstRunShowsHomePageAndItsLanguageChoiceSetsTheInterfaceLanguage()
         {
-            Assert.NotNull(TestSetup.App);
+            TestSetup.FreshInstall();
             var home = TestSetup.WaitForPage<HomePage>();
             Assert.Equal(1, AppSettings.AppRunTimesCount);
             Assert.True(App.IsInstallingApp);
 
-            var amharic = home.Find<RadioButton>(r => (string)r.GetValue(CustomTag.TagProperty) == "amLanguage");
-            HeadlessHost.Invoke(() => amharic.IsChecked = true);
-            home.Find<Button>(b => b.Text == AppStrings.ProceedToEnrol).Click();
+            HeadlessHost.Invoke(() => home.Field<RadioButton>("amLanguage").IsChecked = true);
+            home.Field<Button>("ChooseLanguageButton").Click();
 
             Assert.True(HeadlessHost.WaitFor(() => App.UserInterfaceLanguage == "am"));
             Assert.Equal("am", AppStrings.AppLanguage);

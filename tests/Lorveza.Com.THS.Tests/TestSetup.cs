@@ -2,8 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
+using Lorveza.Com.THS.Models;
+using Lorveza.Com.THS.Settings;
+using Lorveza.Com.THS.Utilities;
+using Lorveza.Com.THS.Views;
 using Xamarin.Forms;
 using Xunit;
 
@@ -18,13 +24,89 @@ namespace Lorveza.Com.THS.Tests
         internal static void FreshAppData() =>
             Environment.SetEnvironmentVariable("THS_APP_DATA", Directory.CreateTempSubdirectory("ths-tests-").FullName);
 
-        /// <summary>The app as the host starts it; the first call is the first run after install.</summary>
+        /// <summary>The app as the host starts it.</summary>
         internal static App App => HeadlessHost.App ?? HeadlessHost.Start();
 
-        internal static T Find<T>(this Element root, string name) where T : Element =>
-            HeadlessHost.Invoke(() => root.FindByName<T>(name));
+        /// <summary>
+        /// A new install on a new phone: an empty app-data folder (settings, secure storage and the
+        /// local database), then the app's first start.
+        /// </summary>
+        internal static App FreshInstall()
+        {
+            HeadlessHost.Invoke(() =>
+            {
+                FreshAppData();
+                // The local stores hold the database connection of the old folder.
+                foreach (var store in new object[] { DbLocalAddedMembers.Instance, DbLocalMessages.Instance, DbLocalSettings.Instance })
+                {
+                    var type = store.GetType();
+                    type.BaseType.GetField("_conn", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                    type.GetProperty("Instance").SetValue(null, Activator.CreateInstance(type, true));
+                }
+                App.ActiveProfile = null;
+                App.BuildProfile = new AddedMember();
+            });
+            return HeadlessHost.Start();
+        }
 
-        /// <summary>The first view of type T in the page's tree (code-built pages have no names) that fits.</summary>
+        /// <summary>The owner of this install, enrolled once through HomePage and EnrolPage as a new user does.</summary>
+        internal static AddedMember Owner =>
+            AppSettings.HostMemberId > 0 ? HeadlessHost.Invoke(() => App.ActiveProfile) : EnrolOwner();
+
+        internal static AddedMember EnrolOwner(string firstName = "Abebe")
+        {
+            FreshInstall();
+            var home = WaitForPage<HomePage>();
+            // The server's health centres, put there as HomePage does on its first run on Windows.
+            Assert.True(HeadlessHost.Run(() => Utils.UploadHealthCenters()));
+            HeadlessHost.Invoke(() => home.Field<RadioButton>("enLanguage").IsChecked = true);
+            home.Field<Button>("ChooseLanguageButton").Click();
+
+            var enrol = WaitForPage<EnrolPage>();
+            // The consent steps come first.
+            for (int i = 0; i < 5 && !IsShown(enrol, "NameDetailsPanel"); i++)
+            {
+                enrol.Field<Button>("ButtonEnrolProceed").Click();
+                HeadlessHost.WaitFor(() => IsShown(enrol, "NameDetailsPanel"), 3);
+            }
+            Type(enrol, ("FirstName", firstName), ("SecondName", "Kebede"), ("LastName", "Tola"));
+            Proceed(enrol, "VitalStatPanel");
+            HeadlessHost.Invoke(() =>
+            {
+                enrol.Field<RadioButton>("CalWestern").IsChecked = true;
+                enrol.Field<RadioButton>("GenderMale").IsChecked = true;
+            });
+            Type(enrol, ("DoBDay", "28"), ("DoBMonth", "2"), ("DoBYear", "1980"), ("Weight", "70"), ("Height", "175"));
+            Proceed(enrol, "AddressDetailsPanel");
+            Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", "0911234567"));
+            Proceed(enrol, "HealthCenterSelectionPanel");
+            var centres = enrol.Field<Picker>("HealthCenter");
+            Assert.True(HeadlessHost.WaitFor(() => centres.ItemsSource?.Count > 1), "no health centres to pick");
+            HeadlessHost.Invoke(() => centres.SelectedIndex = 1);
+            Proceed(enrol, "ToHomePagePanel", 60);
+            Assert.True(AppSettings.HostMemberId > 0, "registration failed");
+            enrol.Field<StackLayout>("ToHomePagePanel").Find<Button>(b => true).Click();
+            WaitForPage<HomePage>();
+            return HeadlessHost.Invoke(() => App.ActiveProfile);
+        }
+
+        /// <summary>A named view of a page: x:Name fields of XAML pages and the fields of code-built ones.</summary>
+        internal static T Field<T>(this object page, string name) =>
+            (T)HeadlessHost.Invoke(() => page.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(page));
+
+        internal static bool IsShown(Page page, string name) => HeadlessHost.Invoke(() => page.Field<VisualElement>(name).IsVisible);
+
+        internal static void Type(Page page, params (string entry, string text)[] texts) =>
+            HeadlessHost.Invoke(() => { foreach (var (entry, text) in texts) page.Field<InputView>(entry).Text = text; });
+
+        /// <summary>EnrolPage's proceed button, then waits for the named panel of the next step.</summary>
+        internal static void Proceed(Page enrol, string nextPanel, int seconds = 20)
+        {
+            enrol.Field<Button>("ButtonEnrolProceed").Click();
+            Assert.True(HeadlessHost.WaitFor(() => enrol.Field<VisualElement>(nextPanel).IsVisible, seconds), $"{nextPanel} not shown");
+        }
+
+        /// <summary>The first view of type T in the tree below root that fits.</summary>
         internal static T Find<T>(this Element root, Func<T, bool> fits) where T : Element =>
             HeadlessHost.Invoke(() => Descendants(root).OfType<T>().FirstOrDefault(fits));
 
