@@ -1,3 +1,4 @@
+using System.Linq;
 using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
@@ -28,6 +29,33 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal(2, AppSettings.AppRunTimesCount);
             Assert.False(App.IsInstallingApp);
             TestSetup.WaitForPage<HomePage>();
+        }
+
+        [Theory]
+        [InlineData("//MoreMenuPage", typeof(MoreMenuPage))]
+        [InlineData("//SettingsPage", typeof(SettingsPage))]
+        [InlineData("//MessageListPage", typeof(MessageListPage))]
+        [InlineData("//AddProfilePage", typeof(AddProfilePage))]
+        [InlineData("ProfileSwitchPage", typeof(ProfileSwitchPage))]
+        [InlineData("SymptomReportPage", typeof(SymptomReportPage))]
+        [InlineData("MoreCmdsPage?cmd=about", typeof(MoreCmdsPage))]
+        [InlineData("MessageDetailPage", typeof(MessageDetailPage))]
+        [InlineData("TechSupportPage", typeof(TechSupportPage))]
+        // Without a signed-in clinician the dashboard sends the user to the More tab.
+        [InlineData("CliniciansDashBoardPage", typeof(MoreMenuPage))]
+        [InlineData("MapPage", typeof(MapPage))]
+        [InlineData("AdminPage", typeof(AdminPage))]
+        [InlineData("EnrolPage", typeof(EnrolPage))]
+        public void EveryTabAndRouteOpensWithoutAnException(string route, System.Type page)
+        {
+            Assert.NotNull(TestSetup.Owner);
+            HeadlessHost.Run(async () => { await Shell.Current.GoToAsync("//HomePage"); await Shell.Current.Navigation.PopToRootAsync(); });
+            int logged = HeadlessHost.Log.Count;
+            // A page with nothing to show may leave again by itself afterwards (the dashboard, the checklist).
+            var shown = HeadlessHost.Run(async () => { await Shell.Current.GoToAsync(route); return Shell.Current.CurrentPage; });
+            Assert.IsType(page, shown);
+            System.Threading.Thread.Sleep(1500);
+            Assert.DoesNotContain(HeadlessHost.Log.Skip(logged), line => line.StartsWith("[unhandled]"));
         }
     }
 }
