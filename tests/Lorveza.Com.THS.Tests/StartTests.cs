@@ -31,6 +31,18 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.WaitForPage<HomePage>();
         }
 
+        [Fact]
+        public void BackOnHomePageAsksAndClosesTheApp()
+        {
+            Assert.NotNull(TestSetup.App);
+            HeadlessHost.Run(async () => { await Shell.Current.GoToAsync("//HomePage"); await Shell.Current.Navigation.PopToRootAsync(); });
+            int logged = HeadlessHost.Log.Count;
+            HeadlessHost.Invoke(() => Shell.Current.SendBackButtonPressed());
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Skip(logged).Any(line => line.StartsWith("[exit]"))));
+            Assert.Contains(HeadlessHost.Log.Skip(logged), line => line.StartsWith("[alert]") && line.Contains(AppStrings.AreYouSureToExit));
+            HeadlessHost.ExitRequested = false;
+        }
+
         [Theory]
         [InlineData("//MoreMenuPage", typeof(MoreMenuPage))]
         [InlineData("//SettingsPage", typeof(SettingsPage))]
