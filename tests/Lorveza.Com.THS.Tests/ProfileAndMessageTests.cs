@@ -75,10 +75,13 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.WaitFor(() => Logged(AppStrings.AreYouSureToRemoveAccount, mark)));
             Assert.NotNull(Local(removed.MemberId));
 
+            var shell = HeadlessHost.Invoke(() => Application.Current.MainPage);
             Action(page, "delete");
             Assert.True(HeadlessHost.WaitFor(() => Local(removed.MemberId) == null), "the profile was not removed");
             Assert.NotNull(Local(kept.MemberId));
-            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.CurrentPage is HomePage && App.ActiveProfile.MemberId == AppSettings.HostMemberId));
+            // The owner's profile is restored with a new navigation.
+            Assert.True(HeadlessHost.WaitFor(() => Application.Current.MainPage != shell && HeadlessHost.CurrentPage is HomePage));
+            Assert.Equal(AppSettings.HostMemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
 
             var code = AppExtensions.MD5HashKey(removed.MemberId);
             var messages = HeadlessHost.Run(() => DbLocalMessages.Instance.GetItemByMemberIdAsync(AppSettings.HostMemberId));
