@@ -93,7 +93,7 @@ namespace Lorveza.Com.THS.Tests
         [Fact]
         public void MessagesAreListedOpenedAndDeleted()
         {
-            TestSetup.Owner.ToString();
+            _ = TestSetup.Owner;
             var own = AddMessage(AppSettings.HostMemberId, 0, "Your results");
             var broadcast = AddMessage(0, 11, "To everyone");
             var version = AddMessage(0, 31, "New version");
