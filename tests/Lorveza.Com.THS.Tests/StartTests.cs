@@ -35,7 +35,9 @@ namespace Lorveza.Com.THS.Tests
         public void BackOnHomePageAsksAndClosesTheApp()
         {
             Assert.NotNull(TestSetup.App);
-            HeadlessHost.Run(async () => { await Shell.Current.GoToAsync("//HomePage"); await Shell.Current.Navigation.PopToRootAsync(); });
+            HeadlessHost.Answers.Clear();
+            HeadlessHost.Invoke(() => App.Instance.RestartHomeNavigation());
+            TestSetup.WaitForPage<HomePage>();
             int logged = HeadlessHost.Log.Count;
             HeadlessHost.Invoke(() => Shell.Current.SendBackButtonPressed());
             Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Skip(logged).Any(line => line.StartsWith("[exit]"))));
@@ -61,7 +63,8 @@ namespace Lorveza.Com.THS.Tests
         public void EveryTabAndRouteOpensWithoutAnException(string route, System.Type page)
         {
             Assert.NotNull(TestSetup.Owner);
-            HeadlessHost.Run(async () => { await Shell.Current.GoToAsync("//HomePage"); await Shell.Current.Navigation.PopToRootAsync(); });
+            HeadlessHost.Invoke(() => App.Instance.RestartHomeNavigation());
+            TestSetup.WaitForPage<HomePage>();
             int logged = HeadlessHost.Log.Count;
             // A page with nothing to show may leave again by itself afterwards (the dashboard, the checklist).
             var shown = HeadlessHost.Run(async () => { await Shell.Current.GoToAsync(route); return Shell.Current.CurrentPage; });
