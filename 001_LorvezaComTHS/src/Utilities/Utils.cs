@@ -519,8 +519,8 @@ namespace Lorveza.Com.THS.Utilities
 
             (var dbMember, var isSuccess) = await DbMembers.Instance.GetMemberByEmailAsync(emailAddress);
 
-            // this email address is used
-            if (dbMember != null && dbMember.Email != emailAddress)
+            // this email address is used by another member
+            if (dbMember != null && dbMember.MemberId != memberId)
             {
                 await Application.Current.MainPage.DisplayAlert(AppStrings.AppName, String.Format(AppStrings.EmailAddressIsUse, emailAddress), AppStrings.OK);
                 return false;
