@@ -33,6 +33,8 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("+251 91 123 4567", Text(page, "TelNumber"));
             Assert.Equal(owner.MemberId.ToString(), Text(page, "RegNumber"));
             Assert.Equal(owner.SecondName, page.Field<Entry>("SecondName").Text);
+            Assert.Equal(owner.Title ?? "", page.Field<Entry>("TitleEntry").Text ?? "");
+            Assert.Equal(owner.Email ?? "", page.Field<Entry>("EmailEntry").Text ?? "");
             Assert.Contains("Locality Bole", Text(page, "Address"));
             Assert.Contains("Adama", Text(page, "Address"));
             var local = Local(owner.MemberId);
@@ -174,6 +176,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(AppSettings.IsClinicalAdmin);
             mark = Mark();
             Submit(page, owner.MemberId.ToString());
+            Submit(page, "999999998");
             HeadlessHost.Answers.Enqueue(true);
             HeadlessHost.Answers.Enqueue("Level 2: Clinical");
             Submit(page, other.MemberId.ToString());
@@ -186,6 +189,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains("already has 'Level 2 (Clinician)'"))));
             Assert.Equal((long)PermissionFlag.IsClinician, ServerMember(other.MemberId).PermissionFlags);
             Assert.Contains(Alerts(mark), a => a.Contains("grant permission to yourself"));
+            Assert.Contains(Alerts(mark), a => a.Contains("No user exists with User ID 999999998"));
             SetFlags(owner.MemberId, 0);
             App.IsClinician = false;
         }
