@@ -263,9 +263,13 @@ namespace Xamarin.Essentials
         public static Task OpenAsync(string uri) { Device.Opened.Add(uri); return Task.CompletedTask; }
     }
 
-    public class ShareTextRequest
+    public class ShareRequestBase
     {
         public string Title { get; set; }
+    }
+
+    public class ShareTextRequest : ShareRequestBase
+    {
         public string Text { get; set; }
         public string Uri { get; set; }
     }
