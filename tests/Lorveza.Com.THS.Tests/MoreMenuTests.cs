@@ -63,7 +63,7 @@ namespace Lorveza.Com.THS.Tests
             // The location goes to the member's record on the server, under the please-wait modal.
             var modals = new List<string>();
             HeadlessHost.Invoke(() => Application.Current.ModalPushed += (s, e) => modals.Add((e.Modal as PleaseWaitModalPage)?.MessageTitle));
-            Essentials.Device.Position = new Essentials.Location(8.5501, 39.2702);
+            Essentials.Device.Position = new Essentials.Location(8.5501, 39.2702, 1712) { Accuracy = 10 };
             Tap(menu, "location");
             Assert.True(HeadlessHost.WaitFor(() => Logged("Your location has been updated.")));
             Assert.Contains("Updating location", modals);
@@ -105,8 +105,11 @@ namespace Lorveza.Com.THS.Tests
             HeadlessHost.Run(async () => { await DbLocalAddedMembers.Instance.SaveItemAsync(hosted); await Profile.ChangeToUser(hosted); });
             menu = OpenMenu();
             Assert.Equal(new[] { "location", "close", "exit" }, Entries(menu).Skip(5));
+            var shell = HeadlessHost.Invoke(() => Application.Current.MainPage);
             Tap(menu, "close");
-            Assert.True(HeadlessHost.WaitFor(() => App.ActiveProfile.MemberId == owner.MemberId));
+            // The owner's profile comes back with a new shell on its home page.
+            Assert.True(HeadlessHost.WaitFor(() => Application.Current.MainPage != shell && HeadlessHost.CurrentPage is HomePage));
+            Assert.Equal(owner.MemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
             Assert.Null(HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(hosted.MemberId)));
             var messages = HeadlessHost.Run(() => DbLocalMessages.Instance.GetAllItemsAsync());
             Assert.Contains(messages, m => m.MemberIdTo == owner.MemberId && m.MessageBody.Contains("Lensa Abebe Tola's Account access was removed"));
@@ -245,7 +248,7 @@ namespace Lorveza.Com.THS.Tests
         public void MapShowsThePositionWithItsPinsOnce()
         {
             TestSetup.Owner.ToString();
-            Essentials.Device.Position = new Essentials.Location(8.6001, 39.3002);
+            Essentials.Device.Position = new Essentials.Location(8.6001, 39.3002, 1712) { Accuracy = 10 };
             var map = Open<MapPage>("MapPage");
             var pins = map.Field<Xamarin.Forms.Maps.Map>("MyMap").Pins;
             Assert.True(HeadlessHost.WaitFor(() => pins.Count == 3));
