@@ -153,6 +153,8 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("127.0.0.1", device.Field<Label>("IpAddress").Text);
 
             Open<MoreMenuPage>("//MoreMenuPage");
+            // A tip seen before (the menu's glossary entry may have shown it) is shown again.
+            HeadlessHost.Run(() => Tips.TipMessage.Restore(false));
             var glossary = Open<MoreCmdsPage>("MoreCmdsPage?cmd=glossary");
             var list = glossary.Field<CollectionView>("GlossaryCollectionView");
             List<WordPairs> Words() => HeadlessHost.Invoke(() => ((IEnumerable<WordPairs>)list.ItemsSource)?.ToList());
@@ -201,6 +203,9 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Type(page, ("AmendmentSummary", "short"));
             Submit(page);
             Assert.True(HeadlessHost.WaitFor(() => Logged("Amendment info is too short.")));
+            Choose(page, "WindowsLicensing");
+            Submit(page);
+            Assert.True(HeadlessHost.WaitFor(() => Logged("Please choose a Health Center for which a License is requested.")));
             Assert.Equal(before, Requests().Count);
 
             var kinds = new (string tag, int type, string subject, Action<TechSupportPage> fill)[]
@@ -227,13 +232,18 @@ namespace Lorveza.Com.THS.Tests
                 Assert.Equal(300000000, sent.MemberIdTo);
                 Assert.StartsWith($"{name} (member ID: {owner.MemberId}) requested for ", sent.MessageBody);
                 if (type == 100)
-                    Assert.Equal((DeviceServices.DeviceId, HeadlessHost.Invoke(() => page.Field<Picker>("HealthCenter").Items[0])), (sent.MessageCmdParamStr, sent.MessageCmdExtraStr));
+                {
+                    var centre = HeadlessHost.Invoke(() => page.Field<Picker>("HealthCenter").Items[0]);
+                    Assert.Equal((DeviceServices.DeviceId, centre), (sent.MessageCmdParamStr, sent.MessageCmdExtraStr));
+                    Assert.Contains($"[{sent.MessageCmdParamInt}]", centre);
+                }
                 else
                     Assert.Equal($"{owner.MemberId}-{type}", sent.MessageCmdParamStr);
             }
             var sentMessages = Requests();
             Assert.Equal(100200, sentMessages.Single(m => m.MessageType == 101).MessageCmdParamInt);
             Assert.Equal("second name is Kebede", sentMessages.Single(m => m.MessageType == 103).MessageCmdExtraStr);
+            Assert.Equal("the app is slow", sentMessages.Single(m => m.MessageType == 104).MessageCmdExtraStr);
 
             // A second request of a kind still pending is refused.
             page = OpenSupport(owner.MemberId);
