@@ -49,6 +49,8 @@ namespace Lorveza.Com.THS.Host
                 App.ScreenWidth = 360; App.ScreenHeight = 780; App.ScaleFactor = 3;
                 App.ScreenWidthInRawPixels = 1080; App.ScreenHeightInRawPixels = 2340; App.RawDpiX = App.RawDpiY = 400;
                 var app = new App(typeof(HeadlessHost));
+                // The page replaced as MainPage leaves the screen, and the new one comes up.
+                app.PropertyChanging += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) (app.MainPage as IPageController)?.SendDisappearing(); };
                 app.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) ShowMainPage(app); };
                 app.ModalPushed += (s, e) => Show(e.Modal);
                 ShowMainPage(app);
