@@ -445,13 +445,13 @@ namespace Lorveza.Com.THS.ViewModels
 
                 senderName = (dbMember.Title + " " + dbMember.FirstName + " " + dbMember.SecondName).Trim();
 
-                if ((App.ActiveProfile.PendingUpdateFlags & 2) == 0)
+                if ((dbMember.PendingUpdateFlags & 2) == 0)
                 {
-                    dbMember.PendingUpdateFlags = App.ActiveProfile.PendingUpdateFlags | 2;
+                    dbMember.PendingUpdateFlags = dbMember.PendingUpdateFlags | 2;
                     dbMember.HashedPassword = string.Empty;
                     await DbMembers.Instance.SaveMemberAsync(dbMember);
 
-                    if (!App.ActiveProfile.IsTemporaryProfile)
+                    if (!App.ActiveProfile.IsTemporaryProfile && App.ActiveProfile.MemberId == dbMember.MemberId)
                     {
                         App.ActiveProfile.PendingUpdateFlags = dbMember.PendingUpdateFlags;
                         App.ActiveProfile.HashedPassword = string.Empty;

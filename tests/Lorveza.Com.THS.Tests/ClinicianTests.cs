@@ -1,0 +1,152 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using Lorveza.Com.THS.Data;
+using Lorveza.Com.THS.Extensions;
+using Lorveza.Com.THS.Host;
+using Lorveza.Com.THS.Models;
+using Lorveza.Com.THS.Settings;
+using Lorveza.Com.THS.Strings;
+using Lorveza.Com.THS.Utilities;
+using Lorveza.Com.THS.ViewModels;
+using Lorveza.Com.THS.Views;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Lorveza.Com.THS.Tests
+{
+    public class ClinicianTests
+    {
+        const string Password = "First#Pass2024";
+        static readonly Random random = new Random();
+
+        /// <summary>A member put on the server as an administrator would: clinician (0x4000) or not, with a BCrypt hash of the password.</summary>
+        static Member NewMember(string firstName, long permissionFlags, int healthCenterId, double latitude = 0)
+        {
+            var id = random.Next(300000001, 999999999);
+            var member = new Member
+            {
+                MemberId = id, Email = $"m{id}@example.org", IsEmailVerified = true, PermissionFlags = permissionFlags,
+                HashedPassword = BCrypt.Net.BCrypt.HashPassword(Password), Title = permissionFlags > 0 ? "Dr" : "",
+                FirstName = firstName, SecondName = "Bekele", LastName = "Tola", Gender = 1, DateOfBirth = "01/02/1980",
+                TelNumber = "0911000000", HealthCenterId = healthCenterId, LocationLatitude = latitude, LocationLongitude = latitude
+            };
+            Assert.True(HeadlessHost.Run(() => DbMembers.Instance.SaveMemberAsync(member, true)));
+            return member;
+        }
+
+        static void Report(int memberId, int healthCenterId, int ranking, DateTime reportedOn, DateTimeOffset? assessedAt = null, bool isDemo = false) =>
+            Assert.True(HeadlessHost.Run(() => DbReportedSymptoms.Instance.SaveReportedSymptomAsync(new ReportedSymptom
+            {
+                AnonymizedId = memberId.MD5Hash(), HealthCenterId = healthCenterId, SymptomRanking = ranking, SymptomCheckList = "101000000",
+                ReportedOn = reportedOn.ToString("yy-MM-dd HH:mm:ss.fff"), CreatedAt = reportedOn, IsAssessed = assessedAt != null,
+                AssessedAt = assessedAt, IsDemo = isDemo
+            }, true)));
+
+        /// <summary>The owner's install with no clinician signed in, and the login page as "medic" in the More menu opens it.</summary>
+        static LoginPage OpenLoginPage()
+        {
+            var owner = TestSetup.Owner;
+            HeadlessHost.Run(async () =>
+            {
+                if (AppShell.Instance.IsClinicianLoggedIn || App.ActiveProfile.IsTemporaryProfile)
+                {
+                    AppShell.Instance.IsClinicianLoggedIn = false;
+                    await Profile.ChangeToOwner();
+                }
+                await Shell.Current.GoToAsync("//LoginPage");
+            });
+            var page = TestSetup.WaitForPage<LoginPage>();
+            Assert.True(HeadlessHost.WaitFor(() => page.Find<Button>(b => b.Text == "Login").IsVisible));
+            return page;
+        }
+
+        static void SignIn(LoginPage page, string email, string password)
+        {
+            HeadlessHost.Invoke(() =>
+            {
+                page.Find<Entry>(e => !e.IsPassword).Text = email;
+                page.Find<Entry>(e => e.IsPassword).Text = password;
+            });
+            page.Find<Button>(b => b.Text == "Login").Click();
+        }
+
+        static bool Alerted(string text) => HeadlessHost.WaitFor(() => { lock (HeadlessHost.Log) return HeadlessHost.Log.Any(l => l.StartsWith("[alert]") && l.Contains(text)); }, 10);
+
+        /// <summary>Signs the clinician in and waits for the dashboard's listing.</summary>
+        static (CliniciansDashBoardPage page, CliniciansDashboardViewModel vm) OpenDashboard(Member clinician)
+        {
+            SignIn(OpenLoginPage(), clinician.Email, Password);
+            var page = TestSetup.WaitForPage<CliniciansDashBoardPage>();
+            var vm = page.Field<CliniciansDashboardViewModel>("ViewModel");
+            Assert.True(HeadlessHost.WaitFor(() => vm.HealthCenters != null && !vm.IsBusy && vm.HeaderTitleLabel.StartsWith("List")));
+            return (page, vm);
+        }
+
+        static SymptomDataItem[] Rows(CliniciansDashboardViewModel vm, Member patient) =>
+            HeadlessHost.Invoke(() => vm.SymptomsItems.Where(r => r.MemberId == patient.MemberId).ToArray());
+
+        [Fact]
+        public void ClinicianSignsInAndChangesPassword()
+        {
+            var clinician = NewMember("Sara", 0x4000, 1001);
+            var login = OpenLoginPage();
+            SignIn(login, clinician.Email, Password);
+            TestSetup.WaitForPage<CliniciansDashBoardPage>();
+            Assert.True(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
+            Assert.Equal(clinician.MemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
+            Assert.True(HeadlessHost.Invoke(() => App.ActiveProfile.IsTemporaryProfile));
+
+            // Opened while signed in, the page changes the password: current, new (strength scored), confirm.
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//LoginPage"));
+            login = TestSetup.WaitForPage<LoginPage>();
+            var change = login.Find<Button>(b => b.Text == AppStrings.ButtonLabelChangePassword);
+            foreach (var typed in new[] { null, Password, "N3w!Secret#Pass", "N3w!Secret#Pass" })
+            {
+                if (typed != null)
+                    HeadlessHost.Invoke(() => login.Find<Entry>(e => e.IsPassword).Text = typed);
+                change.Click();
+                HeadlessHost.WaitFor(() => false, 1);
+            }
+            Assert.True(Alerted(AppStrings.PasswordSuccessfullyChanged));
+            var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
+            Assert.True(BCrypt.Net.BCrypt.Verify("N3w!Secret#Pass", onServer.HashedPassword));
+        }
+
+        [Fact]
+        public void SignInIsRefusedAndPasswordResetIsSent()
+        {
+            var clinician = NewMember("Sara", 0x4000, 1001);
+            var plain = NewMember("Lemma", 0, 1001);
+            var login = OpenLoginPage();
+
+            SignIn(login, "not-an-email", Password);
+            Assert.True(Alerted(string.Format(AppStrings.EmailAddressIsNotValid, "not-an-email")));
+            SignIn(login, "nobody" + clinician.Email, Password);
+            Assert.True(Alerted(string.Format(AppStrings.EmailAddressIsNotExist, "nobody" + clinician.Email)));
+            SignIn(login, clinician.Email, "Wrong#Pass2024");
+            var status = login.Find<Label>(l => l.Text == AppStrings.PwdUserNameIncorrect);
+            Assert.True(HeadlessHost.WaitFor(() => status.IsVisible));
+            Assert.False(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
+
+            // The wrong password offers a reset: the clinician's hash is cleared, the pending flag set and the mail sent.
+            var ownerFlags = HeadlessHost.Invoke(() => App.ActiveProfile.PendingUpdateFlags);
+            login.Find<Button>(b => b.Text == "reset password").Click();
+            Assert.True(Alerted(string.Format(AppStrings.PasswordResetSent, clinician.Email)));
+            var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
+            Assert.Equal(2, onServer.PendingUpdateFlags & 2);
+            Assert.True(string.IsNullOrEmpty(onServer.HashedPassword));
+            var mail = new HttpClient().GetStringAsync(string.Format(Constants.CONSTANT.RestUrl, "_mail")).Result;
+            Assert.Contains($"\"to\":\"{clinician.Email}\"", mail.Replace(" ", ""));
+            // The device's owner asked for nothing.
+            Assert.Equal(ownerFlags, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(AppSettings.HostMemberId)).PendingUpdateFlags);
+
+            // A member without clinical permission is offered the support request.
+            login = OpenLoginPage();
+            SignIn(login, plain.Email, Password);
+            Assert.True(Alerted("no access permission for the Clinicians Dashboard"));
+            TestSetup.WaitForPage<TechSupportPage>();
+            Assert.False(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
+        }
+    }
+}
