@@ -89,16 +89,14 @@ namespace Lorveza.Com.THS
                           
                             if (AppSettings.WindowsLicensedHealthCenterId == centers[i].CenterId)
                             {
-                                // This is the position in the sorted list, which counts any 9999
-                                // or 9998 entries before this center, not the position in
-                                // centerNames.
-                                licensedHealthCenterIndex = i;
+                                // The position in centerNames, which leaves out 9999 and 9998.
+                                licensedHealthCenterIndex = centerNames.Count - 1;
                             }
 
                         }
                         else if( licensedHealthCenterIndex == -1 && AppSettings.WindowsLicensedHealthCenterId ==0  && userHealthCenterId == centers[i].CenterId)
                         {
-                                licensedHealthCenterIndex = i;
+                                licensedHealthCenterIndex = centerNames.Count - 1;
 
                         }
 

@@ -114,6 +114,40 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
+        public void DashboardListsTheCentresReportsNewestFirst()
+        {
+            // Centre 9001 ("Z9001") sorts after the out-of-area and test centres.
+            var clinician = NewMember("Sara", 0x4000, 9001);
+            var patient = NewMember("Almaz", 0, 9001);
+            Report(patient.MemberId, 9001, 3, DateTime.Now.AddHours(-2));
+            Report(patient.MemberId, 9001, 1, DateTime.Now.AddHours(-1));
+            var (page, vm) = OpenDashboard(clinician);
+            var picker = page.Field<Picker>("HealthCenter");
+            Assert.EndsWith("[9001]", HeadlessHost.Invoke(() => (string)picker.SelectedItem));
+
+            var rows = Rows(vm, patient);
+            Assert.Equal(new[] { 1, 3 }, rows.Select(r => r.SymptomRanking));
+            Assert.Equal(new[] { "1;0", "3;0" }, rows.Select(r => r.ColorCodingInfo));
+            Assert.All(rows, r => Assert.Equal("Almaz", r.FirstName));
+
+            HeadlessHost.Invoke(() => page.Field<Switch>("NormalSymptomsHideToggle").IsToggled = true);
+            Assert.True(HeadlessHost.WaitFor(() => Rows(vm, patient).Length == 1));
+            HeadlessHost.Invoke(() => page.Field<Switch>("NormalSymptomsHideToggle").IsToggled = false);
+            Assert.True(HeadlessHost.WaitFor(() => Rows(vm, patient).Length == 2));
+
+            HeadlessHost.Invoke(() => page.Field<CheckBox>("HeaderCheckBox").IsChecked = true);
+            Assert.True(HeadlessHost.Invoke(() => vm.SymptomsItems.All(r => r.IsSelected)));
+
+            // Another centre, then refresh: its reports replace this one's.
+            HeadlessHost.Invoke(() => picker.SelectedIndex = picker.Items.IndexOf(picker.Items.First(i => i.EndsWith("[1002]"))));
+            page.Field<Button>("ButtonRefreshListing").Click();
+            Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && Rows(vm, patient).Length == 0));
+            HeadlessHost.Invoke(() => picker.SelectedIndex = picker.Items.IndexOf(picker.Items.First(i => i.EndsWith("[9001]"))));
+            page.Field<Button>("ButtonRefreshListing").Click();
+            Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && Rows(vm, patient).Length == 2));
+        }
+
+        [Fact]
         public void SignInIsRefusedAndPasswordResetIsSent()
         {
             var clinician = NewMember("Sara", 0x4000, 1001);
