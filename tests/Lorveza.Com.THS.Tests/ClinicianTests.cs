@@ -148,6 +148,55 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
+        public void ClinicianAssessesAReport()
+        {
+            var clinician = NewMember("Sara", 0x4000, 1002);
+            var patient = NewMember("Almaz", 0, 1002);
+            var demoPatient = NewMember("Demo", 0, 1002);
+            Report(patient.MemberId, 1002, 3, DateTime.Now.AddHours(-2));
+            Report(patient.MemberId, 1002, 5, DateTime.Now.AddHours(-1));
+            Report(demoPatient.MemberId, 1002, 3, DateTime.Now.AddHours(-1), isDemo: true);
+            var (page, vm) = OpenDashboard(clinician);
+
+            HeadlessHost.Invoke(() => vm.ListItemTapped.Execute(Rows(vm, patient)[0]));
+            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.SymptomsFlags.Count == 9));
+            Assert.True(HeadlessHost.WaitFor(() => page.Field<Label>("PatientHistorySummary").Text?.Contains("There are 2 symptom reports") == true));
+            var save = page.Field<Button>("SaveOrSendButton");
+            Assert.Equal("Save Note", HeadlessHost.Invoke(() => save.Text));
+
+            // Refused: no text, then no risk factor.
+            save.Click();
+            Assert.True(Alerted("There is no note text to save."));
+            HeadlessHost.Invoke(() =>
+            {
+                page.Field<Editor>("MessageNotesEditor").Text = "Call the patient tomorrow.";
+                page.Field<Picker>("RiskFactorPicker").SelectedIndex = -1;
+            });
+            save.Click();
+            Assert.True(Alerted("Please select the Risk-Factor Profile Index"));
+            Assert.Empty(HeadlessHost.Run(() => DbAssessmentNotes.Instance.GetAssessmentNotesByMemberIdAsync(patient.MemberId)));
+
+            HeadlessHost.Invoke(() => page.Field<Picker>("RiskFactorPicker").SelectedIndex = 2);
+            save.Click();
+            Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && !vm.IsTextEditorGridVisible, 30));
+            var note = Assert.Single(HeadlessHost.Run(() => DbAssessmentNotes.Instance.GetAssessmentNotesByMemberIdAsync(patient.MemberId)));
+            Assert.Equal("Call the patient tomorrow.", note.SummaryText);
+            Assert.Equal(2, note.AssessedRiskFactor);
+            var reports = HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(patient.MemberId));
+            Assert.All(reports, r => Assert.True(r.IsAssessed && r.AssessmentLinkGuid == note.AssessmentGuid && r.AssessedRiskFactor == 2));
+            Assert.Contains(HeadlessHost.Run(() => DbSystemLogs.Instance.GetSystemLogsAsync()), l => l.EntryName == "AssessmentNoteSaving" && l.SubjectId == patient.MemberId);
+            Assert.All(Rows(vm, patient), r => Assert.Equal("Yes", r.IsAssessedYesNo));
+
+            // A demo report, opened from its context menu, is not saved.
+            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand1.Execute(Rows(vm, demoPatient)[0]));
+            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.HeaderTitleLabel.Contains("Demo")));
+            HeadlessHost.Invoke(() => page.Field<Editor>("MessageNotesEditor").Text = "Demo note.");
+            save.Click();
+            Assert.True(Alerted("Assessment Note Won't Be Saved!"));
+            Assert.Empty(HeadlessHost.Run(() => DbAssessmentNotes.Instance.GetAssessmentNotesByMemberIdAsync(demoPatient.MemberId)));
+        }
+
+        [Fact]
         public void SignInIsRefusedAndPasswordResetIsSent()
         {
             var clinician = NewMember("Sara", 0x4000, 1001);
