@@ -43,19 +43,26 @@ namespace Lorveza.Com.THS.Tests
                 AssessedAt = assessedAt, IsDemo = isDemo
             }, true)));
 
-        /// <summary>The owner's install with no clinician signed in, and the login page as "medic" in the More menu opens it.</summary>
-        static LoginPage OpenLoginPage()
+        /// <summary>The owner of this install, with no clinician signed in.</summary>
+        static AddedMember Owner()
         {
-            var owner = TestSetup.Owner;
-            HeadlessHost.Run(async () =>
+            TestSetup.Owner.ToString();
+            return HeadlessHost.Run(async () =>
             {
                 if (AppShell.Instance.IsClinicianLoggedIn || App.ActiveProfile.IsTemporaryProfile)
                 {
                     AppShell.Instance.IsClinicianLoggedIn = false;
                     await Profile.ChangeToOwner();
                 }
-                await Shell.Current.GoToAsync("//LoginPage");
+                return App.ActiveProfile;
             });
+        }
+
+        /// <summary>The login page, as "medic" in the More menu opens it.</summary>
+        static LoginPage OpenLoginPage()
+        {
+            Owner();
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//LoginPage"));
             var page = TestSetup.WaitForPage<LoginPage>();
             Assert.True(HeadlessHost.WaitFor(() => page.Find<Button>(b => b.Text == "Login").IsVisible));
             return page;
@@ -69,6 +76,14 @@ namespace Lorveza.Com.THS.Tests
                 page.Find<Entry>(e => e.IsPassword).Text = password;
             });
             page.Find<Button>(b => b.Text == "Login").Click();
+        }
+
+        /// <summary>Polls the server or the local database from the test's thread until the condition holds.</summary>
+        static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                System.Threading.Thread.Sleep(200);
+            return condition();
         }
 
         static bool Alerted(string text) => HeadlessHost.WaitFor(() => { lock (HeadlessHost.Log) return HeadlessHost.Log.Any(l => l.StartsWith("[alert]") && l.Contains(text)); }, 10);
@@ -194,6 +209,79 @@ namespace Lorveza.Com.THS.Tests
             save.Click();
             Assert.True(Alerted("Assessment Note Won't Be Saved!"));
             Assert.Empty(HeadlessHost.Run(() => DbAssessmentNotes.Instance.GetAssessmentNotesByMemberIdAsync(demoPatient.MemberId)));
+        }
+
+        /// <summary>The profile button of HomePage, then ProfileSwitchPage's sign-out button.</summary>
+        static void SignOut()
+        {
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//HomePage"));
+            var home = TestSetup.WaitForPage<HomePage>();
+            HeadlessHost.Invoke(() => ((IMenuItemController)home.Field<ToolbarItem>("ProfileToolBarItem")).Activate());
+            var switchPage = TestSetup.WaitForPage<ProfileSwitchPage>();
+            var signOut = switchPage.Field<Button>("SignOutButton");
+            Assert.True(HeadlessHost.WaitFor(() => signOut.IsVisible));
+            signOut.Click();
+            Assert.True(HeadlessHost.WaitFor(() => !App.ActiveProfile.IsTemporaryProfile && HeadlessHost.CurrentPage is HomePage));
+        }
+
+        [Fact]
+        public void ClinicianMessagesThePatientAndCreatesAFollowUp()
+        {
+            var owner = Owner();
+            var centre = owner.HealthCenterId;
+            var clinician = NewMember("Sara", 0x4000, centre);
+            var other = NewMember("Kebede", 0, centre, latitude: 8.54);
+            Report(owner.MemberId, centre, 4, DateTime.Now.AddHours(-1));
+            Report(other.MemberId, centre, 3, DateTime.Now.AddHours(-3), assessedAt: DateTimeOffset.Now.AddHours(-2));
+            var (page, vm) = OpenDashboard(clinician);
+            var row = Rows(vm, owner)[0];
+
+            // A draft of subject and body survives leaving the editor.
+            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand4.Execute(row));
+            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.SaveOrSendButtonLabel == "Send Message"));
+            HeadlessHost.Invoke(() =>
+            {
+                page.Field<Entry>("MessageSubjectEntry").Text = "Your report";
+                page.Field<Editor>("MessageNotesEditor").Text = "Please call the health centre.";
+            });
+            page.Field<Button>("ShowListingButton").Click();
+            Assert.True(HeadlessHost.WaitFor(() => !vm.IsTextEditorGridVisible));
+            Assert.Equal("Your report", HeadlessHost.Run(() => DbLocalSettings.Instance.GetItemByKeyAsync($"{owner.MemberId}-{row.ReportedOn}-MessageSubject"))?.StringValue);
+            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand4.Execute(Rows(vm, owner)[0]));
+            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && page.Field<Editor>("MessageNotesEditor").Text == "Please call the health centre."));
+            Assert.Equal("Your report", HeadlessHost.Invoke(() => page.Field<Entry>("MessageSubjectEntry").Text));
+            page.Field<Button>("SaveOrSendButton").Click();
+            Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && !vm.IsTextEditorGridVisible, 30));
+            var message = Assert.Single(HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)), m => m.MessageSubject == "Your report");
+            Assert.Equal((int)MessageTypes.UnicastMessage, message.MessageType);
+
+            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand3.Execute(Rows(vm, other)[0]));
+            Assert.True(Alerted("This will be operational soon."));
+            Xamarin.Essentials.Device.Opened.Clear();
+            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand5.Execute(Rows(vm, other)[0]));
+            Assert.True(HeadlessHost.WaitFor(() => Xamarin.Essentials.Device.Opened.Any(o => o.StartsWith("map:8.54,8.54"))));
+
+            // An assessed report offers a follow-up: a new, unassessed report of the same member.
+            HeadlessHost.Invoke(() => vm.ListItemTapped.Execute(Rows(vm, other)[0]));
+            var followUp = page.Field<Button>("CreateFollowUpButton");
+            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && followUp.IsVisible));
+            followUp.Click();
+            Assert.True(Eventually(() => HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedUnAssessedSymptomsByMemberIdAsync(other.MemberId)).Any(r => r.SymptomRanking == 0 && r.HealthCenterId == centre)));
+
+            // Back on the patient's phone, HomePage's message check stores the message.
+            SignOut();
+            HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+            Assert.True(Eventually(() => HeadlessHost.Run(() => DbLocalMessages.Instance.GetItemByGuidAsync(message.MessageGuid)) != null));
+        }
+
+        [Fact]
+        public void SigningOutRestoresTheOwner()
+        {
+            var owner = Owner();
+            OpenDashboard(NewMember("Sara", 0x4000, owner.HealthCenterId));
+            SignOut();
+            Assert.False(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
+            Assert.Equal(owner.MemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
         }
 
         [Fact]
