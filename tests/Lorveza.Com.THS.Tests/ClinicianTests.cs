@@ -126,6 +126,8 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(Alerted(AppStrings.PasswordSuccessfullyChanged));
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
             Assert.True(BCrypt.Net.BCrypt.Verify("N3w!Secret#Pass", onServer.HashedPassword));
+            // The More menu the page returns to ends the temporary clinician session.
+            Assert.True(HeadlessHost.WaitFor(() => !App.ActiveProfile.IsTemporaryProfile && HeadlessHost.CurrentPage is HomePage));
         }
 
         [Fact]
