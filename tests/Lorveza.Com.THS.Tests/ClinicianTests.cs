@@ -46,7 +46,7 @@ namespace Lorveza.Com.THS.Tests
         /// <summary>The owner of this install, with no clinician signed in.</summary>
         static AddedMember Owner()
         {
-            TestSetup.Owner.ToString();
+            _ = TestSetup.Owner;
             return HeadlessHost.Run(async () =>
             {
                 if (AppShell.Instance.IsClinicianLoggedIn || App.ActiveProfile.IsTemporaryProfile)
