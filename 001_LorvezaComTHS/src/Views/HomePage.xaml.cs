@@ -519,7 +519,7 @@ namespace Lorveza.Com.THS.Views
                 App.ActiveProfile.LastSymptomReportAt = DateTime.MinValue.AddDays(1);
             }
 
-            lastReportedAt = new DateTime(App.ActiveProfile.LastSymptomReportAt.Value.Ticks);
+            lastReportedAt = new DateTime(App.ActiveProfile.LastSymptomReportAt.Value.LocalDateTime.Ticks);
 
             TimeSpan difference = DateTime.Now.Subtract(lastReportedAt);
             _ = difference.TotalHours;
@@ -535,7 +535,7 @@ namespace Lorveza.Com.THS.Views
             else
             {
                 NextDailyReportLabel.IsVisible = true;
-                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.Ticks, App.ActiveProfile.LastSymptomReportCode);
+                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.LocalDateTime.Ticks, App.ActiveProfile.LastSymptomReportCode);
             }
 
             difference = DateTime.Now.Subtract(lastReportedAt);
@@ -683,7 +683,7 @@ namespace Lorveza.Com.THS.Views
         {
             if (AppSettings.HostMemberId > 0 && !App.IsGlobalTimerStarted)
             {
-                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.Ticks, App.ActiveProfile.LastSymptomReportCode);
+                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.LocalDateTime.Ticks, App.ActiveProfile.LastSymptomReportCode);
             }
             if (App.CountDownForDemo > -1)
             {

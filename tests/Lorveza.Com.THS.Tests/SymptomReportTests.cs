@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Lorveza.Com.THS.Data;
+using Lorveza.Com.THS.Extensions;
+using Lorveza.Com.THS.Host;
+using Lorveza.Com.THS.Models;
+using Lorveza.Com.THS.Settings;
+using Lorveza.Com.THS.Strings;
+using Lorveza.Com.THS.Utilities;
+using Lorveza.Com.THS.Views;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Lorveza.Com.THS.Tests
+{
+    public class SymptomReportTests
+    {
+        /// <summary>
+        /// An enrolled owner on HomePage, with the symptom catalogue on the server as AdminPage's
+        /// "initialise clinical database" puts it there.
+        /// </summary>
+        static (AddedMember owner, HomePage home) Ready()
+        {
+            var owner = TestSetup.Owner;
+            Assert.True(HeadlessHost.Run(() => ClinicalSymptoms.Init()));
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//HomePage"));
+            return (owner, TestSetup.WaitForPage<HomePage>());
+        }
+
+        /// <summary>Opens SymptomReportPage with one of HomePage's daily buttons (ranking as text) or the emergency tap (null).</summary>
+        static SymptomReportPage Open(HomePage home, string ranking)
+        {
+            if (ranking == null)
+                HeadlessHost.Invoke(() =>
+                {
+                    var label = home.Find<Label>(l => l.FormattedText?.Spans.Any(s => s.GestureRecognizers.Count > 0) == true);
+                    var span = label.FormattedText.Spans.First(s => s.GestureRecognizers.Count > 0);
+                    ((TapGestureRecognizer)span.GestureRecognizers[0]).SendTapped(label);
+                });
+            else
+                home.Field<StackLayout>("DailyReportPanel").Find<Button>(b => (string)b.CommandParameter == ranking).Click();
+            var page = TestSetup.WaitForPage<SymptomReportPage>();
+            Assert.True(HeadlessHost.WaitFor(() => page.Field<Button>("SymptomReportButton").IsVisible), "report button not shown");
+            return page;
+        }
+
+        static void Back() => HeadlessHost.Run(() => Shell.Current.GoToAsync(".."));
+
+        /// <summary>The checklist's rows as the list view's renderer makes them: one check box a symptom.</summary>
+        static List<CheckBox> CheckBoxes(SymptomReportPage page) => HeadlessHost.Invoke(() =>
+        {
+            var list = page.Find<ListView>(l => true);
+            return Enumerable.Range(0, list.TemplatedItems.Count).Select(i => ((ViewCell)list.TemplatedItems[i]).View.Find<CheckBox>(c => true)).ToList();
+        });
+
+        static ReportedSymptom LastReport(AddedMember owner) =>
+            HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).OrderBy(r => r.Id).Last();
+
+        [Fact]
+        public void FeelingAlrightIsSentAndTheOtherButtonsOpenTheChecklistWithTheirRanking()
+        {
+            // A phone in East Africa Time (UTC+3).
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Africa/Addis_Ababa");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var (owner, home) = Ready();
+
+                var page = Open(home, "1");
+                Assert.True(TestSetup.IsShown(page, "NoCheckListFrame"));
+                Assert.False(TestSetup.IsShown(page, "CheckListViewFrame"));
+                page.Field<Button>("SymptomReportButton").Click();
+                TestSetup.WaitForPage<HomePage>();
+                var report = LastReport(owner);
+                Assert.Equal(1, report.SymptomRanking);
+                Assert.DoesNotContain("1", report.SymptomCheckList);
+                Assert.Equal(owner.MemberId.MD5Hash(), report.AnonymizedId);
+
+                // The "since last report" panel shows the report in its colour, also after the app's
+                // next start, when the profile comes from the local table.
+                HeadlessHost.Invoke(() => App.ActiveProfile = null);
+                HeadlessHost.Start();
+                home = TestSetup.WaitForPage<HomePage>();
+                Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(home, "SinceLastDailyReportPanel")
+                    && home.Field<Frame>("SinceLastDailyReportPanel").BackgroundColor == Color.SeaGreen));
+                var since = HeadlessHost.Invoke(() => home.Field<Label>("SinceLastDailyReportLabel").Text);
+                Assert.StartsWith(AppStrings.DailyReportSinceLastSeconds.Split('{')[0], since);
+                Assert.EndsWith(AppStrings.DailyReportSinceLastSeconds.Split('}')[1], since);
+
+                foreach (var (ranking, colour) in new[] { ("2", Color.FromHex("#e67e00")), ("3", Color.Tomato), (null, Color.Red) })
+                {
+                    page = Open(home, ranking);
+                    Assert.Equal(ranking ?? "9", AppSettings.SymptomRanking.ToString());
+                    Assert.True(TestSetup.IsShown(page, "CheckListViewFrame"));
+                    Assert.Equal(ranking == null, TestSetup.IsShown(page, "EmergencyMessageEntry"));
+                    Assert.Equal(colour, HeadlessHost.Invoke(() => page.Field<Button>("SymptomReportButton").BackgroundColor));
+                    Back();
+                    TestSetup.WaitForPage<HomePage>();
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
+        public void EmergencyReportWithTickedSymptomsIsStoredAndAnEmptyChecklistIsRefused()
+        {
+            var (owner, home) = Ready();
+            AppSettings.DownloadedAilmentSymptoms = string.Empty;
+
+            var page = Open(home, null);
+            // The checklist came from the server through ClinicalSymptoms.GetSymptoms, in sequence order.
+            Assert.Contains(AppSettings.SelectedAilmentCode.ToString(), AppSettings.DownloadedAilmentSymptoms);
+            var shown = HeadlessHost.Invoke(() => (List<ClinicalSymptom>)page.BindingContext);
+            var onServer = HeadlessHost.Run(() => DbClinicalSymptoms.Instance.GetSymptomsByAilmentCodeAndLanguageAsync(AppSettings.SelectedAilmentCode, owner.PreferredLanguage));
+            Assert.Equal(onServer.OrderBy(s => s.SequenceNumber).Select(s => s.SymptomDesc), shown.Select(s => s.SymptomDesc));
+            Assert.Equal(Enumerable.Range(1, shown.Count), shown.Select(s => s.SequenceNumber));
+
+            // Nothing ticked: refused with its message.
+            var count = HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).Count;
+            page.Field<Button>("SymptomReportButton").Click();
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Any(l => l.StartsWith($"[alert] {AppStrings.NoSymptomSelected} |"))));
+            Assert.Equal(count, HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).Count);
+
+            var boxes = CheckBoxes(page);
+            HeadlessHost.Invoke(() => { boxes[1].IsChecked = true; boxes[3].IsChecked = true; });
+            TestSetup.Type(page, ("EmergencyMessageEntry", "Cannot breathe"));
+
+            // A failed send says so.
+            var rest = typeof(DbReportedSymptoms).GetField("_restService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DbReportedSymptoms.Instance);
+            var client = rest.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance);
+            var online = client.GetValue(rest);
+            client.SetValue(rest, new HttpClient(new Offline()));
+            page.Field<Button>("SymptomReportButton").Click();
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Any(l => l.StartsWith($"[alert] {AppStrings.ReportSendFailed} |"))));
+            client.SetValue(rest, online);
+
+            page.Field<Button>("SymptomReportButton").Click();
+            TestSetup.WaitForPage<HomePage>();
+            var report = LastReport(owner);
+            Assert.Equal(9, report.SymptomRanking);
+            Assert.Equal("0" + "1" + "0" + "1" + new string('0', shown.Count - 4), report.SymptomCheckList);
+            Assert.Equal("Cannot breathe", report.ShortMessage);
+            Assert.Equal(owner.MemberId.MD5Hash(), report.AnonymizedId);
+            Assert.Equal(owner.HealthCenterId, report.HealthCenterId);
+            Assert.True(owner.HealthCenterId > 0);
+        }
+
+        [Fact]
+        public void TimerFetchesMessagesChecksTheVersionAndClearsAVerifiedEmailFlag()
+        {
+            var (owner, home) = Ready();
+
+            // A broadcast on the server reaches the local table once and the banner.
+            var guid = Guid.NewGuid().ToString();
+            Assert.True(HeadlessHost.Run(() => DbMessages.Instance.SaveMessageAsync(new Message
+            {
+                MessageGuid = guid, MessageType = EventType.BroadCastMessage, MessageSubject = "Vaccination day",
+                MessageBody = "Come to the health centre on Friday.", ExpiresAt = DateTimeOffset.Now.AddDays(2)
+            }, true)));
+            var first = HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)).First(m => m.MessageType == EventType.BroadCastMessage);
+            for (int i = 0; i < 2; i++)
+            {
+                HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+                var banner = Banner();
+                Assert.Equal(first.MessageSubject, HeadlessHost.Invoke(() => banner.MessageTitle));
+                Dismiss(banner);
+            }
+            Assert.Single(HeadlessHost.Run(() => DbLocalMessages.Instance.GetAllItemsAsync()), m => m.MessageGuid == guid);
+            // The next check is due after the app's interval.
+            Assert.InRange(App.CountDownToMessageCheck, 800, 900);
+
+            // The version notice: none while the server's latest version is this one, shown once it is newer.
+            SetLatestVersion(App.VersionString);
+            HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
+            Assert.True(HeadlessHost.WaitFor(() => App.CountDownToVersionCheck == -1));
+            Thread.Sleep(1500);
+            Assert.IsNotType<PleaseWaitModalPage>(HeadlessHost.CurrentPage);
+            var newer = new Version(App.VersionString);
+            SetLatestVersion($"{newer.Major}.{newer.Minor + 1}.0");
+            HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
+            var notice = Banner();
+            Assert.Contains($"{newer.Major}.{newer.Minor + 1}.0", HeadlessHost.Invoke(() => notice.ExtraMessage));
+            Dismiss(notice);
+
+            // An e-mail change waits for verification; once the member opens the mailed link, the timer clears the pending flag.
+            var email = $"{owner.MemberId}@example.org";
+            Assert.True(HeadlessHost.Run(() => Utils.TryToVerifyEmail(owner.MemberId, email)));
+            Assert.True((App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) > 0);
+            using (var http = new HttpClient())
+            {
+                var mail = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(Api("_mail")).Result).AsArray().Last(m => (string)m["to"] == email);
+                http.GetAsync((string)mail["link"]).Result.EnsureSuccessStatusCode();
+            }
+            HeadlessHost.Invoke(() => App.CountDownToUpdateCheck = 0);
+            Assert.True(HeadlessHost.WaitFor(() => (App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) == 0));
+            Assert.True(App.ActiveProfile.IsEmailVerified);
+            var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(owner.MemberId));
+            Assert.Equal(0, onServer.PendingUpdateFlags & PendingUpdate.Email);
+            Assert.Equal(0, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(owner.MemberId)).PendingUpdateFlags & PendingUpdate.Email);
+        }
+
+        [Fact]
+        public void UpdateMyLocationStoresThePositionOnThePhoneAndOnTheServer()
+        {
+            var (owner, _) = Ready();
+            Xamarin.Essentials.Device.Position = new Xamarin.Essentials.Location(9.0301, 38.7402, 2355) { Accuracy = 8 };
+            HeadlessHost.Run(() => Utils.UpdateMyLocation(true));
+            Assert.True(HeadlessHost.WaitFor(() => AppSettings.InstallGeoLocation.StartsWith("9.0301;38.7402;")));
+            Member onServer = null;
+            for (int i = 0; i < 40 && onServer?.LocationLatitude != 9.0301; i++, Thread.Sleep(250))
+                onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(owner.MemberId));
+            Assert.Equal(9.0301, onServer.LocationLatitude);
+            Assert.Equal(38.7402, onServer.LocationLongitude);
+        }
+
+        static string Api(string path) => (Environment.GetEnvironmentVariable("THS_API_BASE") ?? "http://127.0.0.1:5080/api") + "/" + path;
+
+        static void SetLatestVersion(string version)
+        {
+            using var http = new HttpClient();
+            http.PutAsync(Api("_settings"), new StringContent($"{{\"latestAppVersion\":\"{version}\"}}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        }
+
+        /// <summary>The modal banner PleaseWait shows.</summary>
+        static PleaseWaitModalPage Banner()
+        {
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.CurrentPage is PleaseWaitModalPage), "no banner shown");
+            return (PleaseWaitModalPage)HeadlessHost.CurrentPage;
+        }
+
+        static void Dismiss(PleaseWaitModalPage banner)
+        {
+            banner.Field<Button>("DismissButton").Click();
+            Assert.True(HeadlessHost.WaitFor(() => !(HeadlessHost.CurrentPage is PleaseWaitModalPage)));
+        }
+
+        /// <summary>A phone without network: every request fails.</summary>
+        class Offline : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                throw new HttpRequestException("no network");
+        }
+    }
+}
