@@ -160,37 +160,48 @@ namespace Lorveza.Com.THS.Tests
         {
             var (owner, home) = Ready();
 
-            // A broadcast on the server reaches the local table once and the banner.
             var guid = Guid.NewGuid().ToString();
-            Assert.True(HeadlessHost.Run(() => DbMessages.Instance.SaveMessageAsync(new Message
+            try
             {
-                MessageGuid = guid, MessageType = EventType.BroadCastMessage, MessageSubject = "Vaccination day",
-                MessageBody = "Come to the health centre on Friday.", ExpiresAt = DateTimeOffset.Now.AddDays(2)
-            }, true)));
-            var first = HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)).First(m => m.MessageType == EventType.BroadCastMessage);
-            for (int i = 0; i < 2; i++)
-            {
-                HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
-                var banner = Banner();
-                Assert.Equal(first.MessageSubject, HeadlessHost.Invoke(() => banner.MessageTitle));
-                Dismiss(banner);
-            }
-            Assert.Single(HeadlessHost.Run(() => DbLocalMessages.Instance.GetAllItemsAsync()), m => m.MessageGuid == guid);
-            // The next check is due after the app's interval.
-            Assert.InRange(App.CountDownToMessageCheck, 800, 900);
+                // A broadcast on the server reaches the local table once and the banner.
+                Assert.True(HeadlessHost.Run(() => DbMessages.Instance.SaveMessageAsync(new Message
+                {
+                    MessageGuid = guid, MessageType = EventType.BroadCastMessage, MessageSubject = "Vaccination day",
+                    MessageBody = "Come to the health centre on Friday.", ExpiresAt = DateTimeOffset.Now.AddDays(2)
+                }, true)));
+                var first = HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)).First(m => m.MessageType == EventType.BroadCastMessage);
+                for (int i = 0; i < 2; i++)
+                {
+                    HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+                    var banner = Banner();
+                    Assert.Equal(first.MessageSubject, HeadlessHost.Invoke(() => banner.MessageTitle));
+                    Dismiss(banner);
+                }
+                Assert.Single(HeadlessHost.Run(() => DbLocalMessages.Instance.GetAllItemsAsync()), m => m.MessageGuid == guid);
+                // The next check is due after the app's interval.
+                Assert.InRange(App.CountDownToMessageCheck, 800, 900);
 
-            // The version notice: none while the server's latest version is this one, shown once it is newer.
-            SetLatestVersion(App.VersionString);
-            HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
-            Assert.True(HeadlessHost.WaitFor(() => App.CountDownToVersionCheck == -1));
-            Thread.Sleep(1500);
-            Assert.IsNotType<PleaseWaitModalPage>(HeadlessHost.CurrentPage);
-            var newer = new Version(App.VersionString);
-            SetLatestVersion($"{newer.Major}.{newer.Minor + 1}.0");
-            HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
-            var notice = Banner();
-            Assert.Contains($"{newer.Major}.{newer.Minor + 1}.0", HeadlessHost.Invoke(() => notice.ExtraMessage));
-            Dismiss(notice);
+                // The version notice: none while the server's latest version is this one, shown once it is newer.
+                SetLatestVersion(App.VersionString);
+                HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
+                Assert.True(HeadlessHost.WaitFor(() => App.CountDownToVersionCheck == -1));
+                Thread.Sleep(1500);
+                Assert.IsNotType<PleaseWaitModalPage>(HeadlessHost.CurrentPage);
+                var newer = new Version(App.VersionString);
+                SetLatestVersion($"{newer.Major}.{newer.Minor + 1}.0");
+                HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
+                var notice = Banner();
+                Assert.Contains($"{newer.Major}.{newer.Minor + 1}.0", HeadlessHost.Invoke(() => notice.ExtraMessage));
+                Dismiss(notice);
+            }
+            finally
+            {
+                // Nothing left on the server for the other tests' timers to show.
+                var stored = HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)).FirstOrDefault(m => m.MessageGuid == guid);
+                if (stored != null)
+                    HeadlessHost.Run(() => DbMessages.Instance.DeleteMessageAsync(stored));
+                SetLatestVersion(App.VersionString);
+            }
 
             // An e-mail change waits for verification; once the member opens the mailed link, the timer clears the pending flag.
             var email = $"{owner.MemberId}@example.org";
