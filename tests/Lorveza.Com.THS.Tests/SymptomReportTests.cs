@@ -58,6 +58,14 @@ namespace Lorveza.Com.THS.Tests
             return Enumerable.Range(0, list.TemplatedItems.Count).Select(i => ((ViewCell)list.TemplatedItems[i]).View.Find<CheckBox>(c => true)).ToList();
         });
 
+        /// <summary>Sends the report and waits for the alert with the given title.</summary>
+        static void Submit(SymptomReportPage page, string alertTitle)
+        {
+            var mark = HeadlessHost.Invoke(() => HeadlessHost.Log.Count);
+            page.Field<Button>("SymptomReportButton").Click();
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Skip(mark).Any(l => l.StartsWith($"[alert] {alertTitle} |"))), $"no alert {alertTitle}");
+        }
+
         static ReportedSymptom LastReport(AddedMember owner) =>
             HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).OrderBy(r => r.Id).Last();
 
@@ -75,7 +83,7 @@ namespace Lorveza.Com.THS.Tests
                 var page = Open(home, "1");
                 Assert.True(TestSetup.IsShown(page, "NoCheckListFrame"));
                 Assert.False(TestSetup.IsShown(page, "CheckListViewFrame"));
-                page.Field<Button>("SymptomReportButton").Click();
+                Submit(page, AppStrings.ReportSendSucceeded);
                 TestSetup.WaitForPage<HomePage>();
                 var report = LastReport(owner);
                 Assert.Equal(1, report.SymptomRanking);
@@ -127,8 +135,7 @@ namespace Lorveza.Com.THS.Tests
 
             // Nothing ticked: refused with its message.
             var count = HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).Count;
-            page.Field<Button>("SymptomReportButton").Click();
-            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Any(l => l.StartsWith($"[alert] {AppStrings.NoSymptomSelected} |"))));
+            Submit(page, AppStrings.NoSymptomSelected);
             Assert.Equal(count, HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).Count);
 
             var boxes = CheckBoxes(page);
@@ -140,15 +147,21 @@ namespace Lorveza.Com.THS.Tests
             var client = rest.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance);
             var online = client.GetValue(rest);
             client.SetValue(rest, new HttpClient(new Offline()));
-            page.Field<Button>("SymptomReportButton").Click();
-            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Any(l => l.StartsWith($"[alert] {AppStrings.ReportSendFailed} |"))));
-            client.SetValue(rest, online);
+            try
+            {
+                Submit(page, AppStrings.ReportSendFailed);
+            }
+            finally
+            {
+                client.SetValue(rest, online);
+            }
 
-            page.Field<Button>("SymptomReportButton").Click();
+            Submit(page, AppStrings.ReportSendSucceeded);
             TestSetup.WaitForPage<HomePage>();
             var report = LastReport(owner);
             Assert.Equal(9, report.SymptomRanking);
-            Assert.Equal("0" + "1" + "0" + "1" + new string('0', shown.Count - 4), report.SymptomCheckList);
+            Assert.Equal(AppSettings.SelectedAilmentCode, report.AilmentCode);
+            Assert.Equal("0101".PadRight(shown.Count, '0'), report.SymptomCheckList);
             Assert.Equal("Cannot breathe", report.ShortMessage);
             Assert.Equal(owner.MemberId.MD5Hash(), report.AnonymizedId);
             Assert.Equal(owner.HealthCenterId, report.HealthCenterId);
