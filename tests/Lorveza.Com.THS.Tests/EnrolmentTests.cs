@@ -1,6 +1,11 @@
-using Lorveza.Com.THS.Models;
+using System.Linq;
+using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
+using Lorveza.Com.THS.Models;
 using Lorveza.Com.THS.Settings;
+using Lorveza.Com.THS.Storage;
+using Lorveza.Com.THS.Views;
+using Xamarin.Forms;
 using Xunit;
 
 namespace Lorveza.Com.THS.Tests
@@ -8,13 +13,255 @@ namespace Lorveza.Com.THS.Tests
     public class EnrolmentTests
     {
         [Fact]
-        public void NewUserEnrolsAsOwner()
+        public void FirstRunOffersTheLanguagesRefusesTabsAndLeadsToEnrolment()
+        {
+            TestSetup.FreshInstall();
+            var home = TestSetup.WaitForPage<HomePage>();
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(home, "LanguagePanel")), "no language choice");
+            Assert.All(new[] { "omLanguage", "amLanguage", "enLanguage" }, name => Assert.True(TestSetup.IsShown(home, name)));
+
+            // Until set-up is complete a tap on another tab is refused.
+            TapTab("SettingsPage");
+            Assert.Equal("//HomePage", Location());
+
+            HeadlessHost.Invoke(() => home.Field<RadioButton>("omLanguage").IsChecked = true);
+            home.Field<Button>("ChooseLanguageButton").Click();
+
+            // With no owner yet, HomePage pushes the wizard itself (AddProfilePage is the way in
+            // only once an owner exists).
+            var enrol = TestSetup.WaitForPage<EnrolPage>();
+            Assert.Equal("//HomePage/EnrolPage", Location());
+            Assert.Equal("om", App.BuildProfile.PreferredLanguage);
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "ConsentPanelPilot")), "the wizard does not start with the pilot consent");
+        }
+
+        [Fact]
+        public void NewUserEnrolsAsOwnerOnTheServerAndTheDevice()
         {
             var owner = TestSetup.EnrolOwner("Chaltu");
+
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(AppSettings.HostMemberId));
-            Assert.Equal("Chaltu", onServer.FirstName);
+            Assert.Equal(("Chaltu", "Kebede", "28/2/1980", (byte)1), (onServer.FirstName, onServer.SecondName, onServer.DateOfBirth, onServer.Gender));
+            Assert.Equal("091 123 4567", onServer.TelNumber);
+            Assert.Equal(0, onServer.HostMemberId);
+            // The centre picked (the second of the server's list) is the one stored.
+            var centre = HeadlessHost.Run(() => DbHealthCenters.Instance.GetKeyedHealthCentersAsync(string.Empty)).Item1[1];
+            Assert.Contains($"[{onServer.HealthCenterId}]", centre);
+            // The id was drawn from the generator: the next one it hands out follows it.
             Assert.Equal(owner.MemberId, onServer.MemberId);
-            Assert.InRange(onServer.MemberId, 300000001, 999999999);
+            Assert.Equal(onServer.MemberId + 1, UniqueIdGenerator.Instance.NextId("ths-members"));
+
+            var local = HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(onServer.MemberId));
+            Assert.Equal(("Chaltu", 0, onServer.HealthCenterId), (local.FirstName, local.HostMemberId, local.HealthCenterId));
+            Assert.True(AppSettings.IsProfileSetupCompleted);
+
+            var logs = HeadlessHost.Run(() => DbSystemLogs.Instance.GetSystemLogsAsync());
+            var log = Assert.Single(logs, l => l.SubjectId == onServer.MemberId);
+            Assert.Equal("MemberAccountCreation [en]", log.EntryName);
+            Assert.False(log.IsFailedAction);
+        }
+
+        [Fact]
+        public void WizardStepsRefuseBadInput()
+        {
+            TestSetup.FreshInstall();
+            var enrol = ToNameStep();
+
+            TestSetup.Proceed(enrol, "NameDetailsPanel");
+            Assert.True(TestSetup.IsShown(enrol, "ErrorLabelFirstName"));
+            Assert.False(AppSettings.IsNameCompleted);
+            TestSetup.Type(enrol, ("FirstName", "Almaz"), ("SecondName", "Bekele"));
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+
+            // Nothing typed for the day: its error label shows, and goes once the day is typed.
+            HeadlessHost.Invoke(() =>
+            {
+                enrol.Field<RadioButton>("CalJulian").IsChecked = true;
+                enrol.Field<RadioButton>("GenderFemale").IsChecked = true;
+            });
+            TestSetup.Type(enrol, ("DoBMonth", "13"), ("DoBYear", "2012"), ("Weight", "700"), ("Height", "160"));
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+            Assert.True(TestSetup.IsShown(enrol, "ErrorLabelDateOfBirth"));
+            TestSetup.Type(enrol, ("DoBDay", "6"));
+            Assert.False(TestSetup.IsShown(enrol, "ErrorLabelDateOfBirth"));
+
+            // Ethiopian 2012 has no sixth day of Pagume, and 700 kg is out of range.
+            int alerts = Alerts();
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+            Assert.True(HeadlessHost.WaitFor(() => Alerts() >= alerts + 2));
+            var shown = Log().Skip(Log().Length - 2).ToArray();
+            Assert.Contains("2012", shown[0]);
+            Assert.Contains("weight", shown[1].ToLower());
+            Assert.False(AppSettings.IsVitalStatCompleted);
+
+            TestSetup.Type(enrol, ("DoBDay", "5"), ("Weight", "60"));
+            TestSetup.Proceed(enrol, "AddressDetailsPanel");
+            Assert.Equal("5/13/2012", App.BuildProfile.DateOfBirth);
+
+            // An empty telephone number is refused with its label.
+            TestSetup.Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", ""));
+            TestSetup.Proceed(enrol, "AddressDetailsPanel");
+            Assert.True(TestSetup.IsShown(enrol, "ErrorLabelTelephone"));
+            Assert.False(AppSettings.IsContactDetailsCompleted);
+        }
+
+        [Fact]
+        public void HomeShowsTheOwnerAndARestartIsALaterRunWithThatProfile()
+        {
+            var owner = TestSetup.EnrolOwner("Lensa");
+            var home = TestSetup.WaitForPage<HomePage>();
+            AssertHomeShowsOwner(home, "Lensa");
+
+            // A new process: the app's statics start empty, the settings and local database stay.
+            HeadlessHost.Invoke(() => { App.ActiveProfile = null; App.BuildProfile = new AddedMember(); });
+            HeadlessHost.Start();
+            home = TestSetup.WaitForPage<HomePage>();
+            Assert.Equal(2, AppSettings.AppRunTimesCount);
+            Assert.False(App.IsInstallingApp);
+            AssertHomeShowsOwner(home, "Lensa");
+            Assert.Equal(owner.MemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
+            Assert.False(TestSetup.IsShown(home, "LanguagePanel"));
+        }
+
+        [Fact]
+        public void OwnerAddsAHouseholdMemberInAnotherLanguageAndTheTelephoneTipShowsOnce()
+        {
+            var owner = TestSetup.EnrolOwner();
+            var enrol = StartAddingMember("om");
+            // The change of language restarted the shell in that language, which came back to the
+            // wizard through AddProfilePage (//AddProfilePage?param=EnrolPage, then EnrolPage).
+            Assert.Equal("//AddProfilePage/EnrolPage", Location());
+            Assert.Equal("om", App.UserInterfaceLanguage);
+            TestSetup.Type(enrol, ("FirstName", "Gadise"), ("SecondName", "Abebe"), ("LastName", "Tola"));
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+            HeadlessHost.Invoke(() =>
+            {
+                enrol.Field<RadioButton>("CalJulian").IsChecked = true;
+                enrol.Field<RadioButton>("GenderFemale").IsChecked = true;
+            });
+            TestSetup.Type(enrol, ("DoBDay", "6"), ("DoBMonth", "13"), ("DoBYear", "2011"), ("Weight", "30"), ("Height", "130"));
+            TestSetup.Proceed(enrol, "AddressDetailsPanel");
+
+            // The telephone tip for an added person shows in the banner, and is remembered.
+            Assert.True(HeadlessHost.WaitFor(() => enrol.Find<Label>(l => l.Text == "Gorssa Lak. Talafoona" && l.IsVisible) != null), "no telephone tip");
+            Assert.True(IsTipRemembered("om-AddTelNum"), "tip not remembered");
+            TestSetup.Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", "251911234568"));
+            // The person being built still holds the owner's health centre, so that step is passed.
+            TestSetup.Proceed(enrol, "ToHomePagePanel", 60);
+
+            var added = HeadlessHost.Invoke(() => App.ActiveProfile);
+            Assert.NotEqual(owner.MemberId, added.MemberId);
+            var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(added.MemberId));
+            Assert.Equal(("Gadise", "Tola", "6/13/2011", owner.MemberId, "om"), (onServer.FirstName, onServer.LastName, onServer.DateOfBirth, onServer.HostMemberId, onServer.PreferredLanguage));
+            Assert.Equal(("+251 91 123 4568", owner.HealthCenterId), (onServer.TelNumber, onServer.HealthCenterId));
+            var local = HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(added.MemberId));
+            Assert.Equal(owner.MemberId, local.HostMemberId);
+            Assert.Equal(owner.MemberId, AppSettings.HostMemberId);
+            Assert.False(AppSettings.HasStartedAddingProfile);
+
+            // A second person added in the same language does not get the tip again.
+            enrol.Field<StackLayout>("ToHomePagePanel").Find<Button>(b => true).Click();
+            TestSetup.WaitForPage<HomePage>();
+            enrol = StartAddingMember("om");
+            TestSetup.Type(enrol, ("FirstName", "Boru"), ("SecondName", "Abebe"), ("LastName", "Tola"));
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+            HeadlessHost.Invoke(() => enrol.Field<RadioButton>("GenderMale").IsChecked = true);
+            TestSetup.Type(enrol, ("DoBDay", "1"), ("DoBMonth", "1"), ("DoBYear", "2010"), ("Weight", "40"), ("Height", "140"));
+            TestSetup.Proceed(enrol, "AddressDetailsPanel");
+            System.Threading.Thread.Sleep(1500);
+            Assert.Null(enrol.Find<Label>(l => l.Text == "Gorssa Lak. Talafoona" && l.IsVisible));
+        }
+
+        [Fact]
+        public void CancellingAnAddedMemberLeavesNothingBehind()
+        {
+            var owner = TestSetup.EnrolOwner();
+            int profiles = HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetProfileCount());
+            int members = HeadlessHost.Run(() => DbMembers.Instance.GetMembersAsync()).Count;
+            var enrol = StartAddingMember("en");
+            TestSetup.Type(enrol, ("FirstName", "Dawit"), ("SecondName", "Abebe"));
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+
+            enrol.Field<Button>("ButtonEnrolCancel").Click();
+            Assert.True(HeadlessHost.WaitFor(() => App.ActiveProfile.MemberId == owner.MemberId && !App.IsAddMemberCancelled), "the owner is not back");
+            AssertHomeShowsOwner(TestSetup.WaitForPage<HomePage>(), owner.FirstName);
+            Assert.True(AppSettings.IsProfileSetupCompleted);
+            Assert.False(AppSettings.HasStartedAddingProfile);
+            Assert.Equal(profiles, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetProfileCount()));
+            Assert.Equal(members, HeadlessHost.Run(() => DbMembers.Instance.GetMembersAsync()).Count);
+        }
+
+        /// <summary>The owner's wizard of a fresh install, up to its name step.</summary>
+        static EnrolPage ToNameStep()
+        {
+            var home = TestSetup.WaitForPage<HomePage>();
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(home, "LanguagePanel")));
+            HeadlessHost.Invoke(() => home.Field<RadioButton>("enLanguage").IsChecked = true);
+            home.Field<Button>("ChooseLanguageButton").Click();
+            var enrol = TestSetup.WaitForPage<EnrolPage>();
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "ConsentPanelPilot")));
+            TestSetup.Proceed(enrol, "ConsentPanelUsage");
+            TestSetup.Proceed(enrol, "NameDetailsPanel");
+            return enrol;
+        }
+
+        /// <summary>From AddProfilePage through the language and consent steps to the name step.</summary>
+        static EnrolPage StartAddingMember(string language)
+        {
+            OpenAddProfilePage().Field<Button>("ButtonEnrolProceed").Click();
+            var enrol = TestSetup.WaitForPage<EnrolPage>();
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "LanguagePanel")), "no language step");
+            HeadlessHost.Invoke(() => enrol.Field<RadioButton>(language + "Language").IsChecked = true);
+            enrol.Field<Button>("ButtonEnrolProceed").Click();
+            // Another language than the owner's restarts the shell and with it the wizard.
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.CurrentPage is EnrolPage e && TestSetup.IsShown(e, "ConsentPanelUsage")), "no consent step");
+            enrol = (EnrolPage)HeadlessHost.CurrentPage;
+            // The privacy box must be ticked for an added person.
+            TestSetup.Proceed(enrol, "ConsentPanelUsage");
+            Assert.True(TestSetup.IsShown(enrol, "DataPrivacyConfirmErrorLabel"));
+            HeadlessHost.Invoke(() => enrol.Field<StackLayout>("ConsentPanelUsage").Find<CheckBox>(c => true).IsChecked = true);
+            TestSetup.Proceed(enrol, "NameDetailsPanel");
+            return enrol;
+        }
+
+        /// <summary>
+        /// The AddProfile tab, tapped as the tab bar does. The page may first switch back to the
+        /// owner (restarting the shell when that changes the language), so the page that ends up
+        /// showing its buttons is returned.
+        /// </summary>
+        static AddProfilePage OpenAddProfilePage()
+        {
+            TapTab("AddProfilePage");
+            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.CurrentPage is AddProfilePage a && a.Field<Button>("ButtonEnrolProceed").IsVisible), "AddProfilePage stays blank");
+            return (AddProfilePage)HeadlessHost.CurrentPage;
+        }
+
+        static void TapTab(string route) => HeadlessHost.Invoke(() =>
+        {
+            var item = Shell.Current.CurrentItem;
+            ((IShellItemController)item).ProposeSection(item.Items.First(s => s.CurrentItem.Route == route));
+        });
+
+        static bool IsTipRemembered(string key)
+        {
+            for (int i = 0; i < 100; i++, System.Threading.Thread.Sleep(100))
+                if (HeadlessHost.Run(() => DbLocalSettings.Instance.IsItemKeyExists(key))) return true;
+            return false;
+        }
+
+        static string Location() => HeadlessHost.Invoke(() => Shell.Current.CurrentState.Location.OriginalString);
+
+        static string[] Log() { lock (HeadlessHost.Log) return HeadlessHost.Log.Where(l => l.StartsWith("[alert]")).ToArray(); }
+
+        static int Alerts() => Log().Length;
+
+        static void AssertHomeShowsOwner(HomePage home, string firstName)
+        {
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(home, "DailyReportPanel")), "no daily-report panel");
+            Assert.True(TestSetup.IsShown(home, "SinceLastDailyReportPanel"));
+            Assert.Contains(firstName, HeadlessHost.Invoke(() => home.Title));
+            // The owner shows as the person icon in the header.
+            Assert.Equal("person", HeadlessHost.Invoke(() => home.Field<ToolbarItem>("ProfileToolBarItem").IconImageSource?.ToString()?.Replace("File: ", "")));
         }
     }
 }
