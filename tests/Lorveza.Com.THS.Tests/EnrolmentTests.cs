@@ -66,6 +66,9 @@ namespace Lorveza.Com.THS.Tests
         {
             TestSetup.FreshInstall();
             var enrol = ToNameStep();
+            // The owner's first tip shows in the banner and is remembered.
+            Assert.True(HeadlessHost.WaitFor(() => IsTipShown(enrol, "I Will Help You With Tips!")), "no initial tip");
+            Assert.True(IsTipRemembered("en-InitialTip"), "tip not remembered");
 
             TestSetup.Proceed(enrol, "NameDetailsPanel");
             Assert.True(TestSetup.IsShown(enrol, "ErrorLabelFirstName"));
@@ -143,7 +146,7 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Proceed(enrol, "AddressDetailsPanel");
 
             // The telephone tip for an added person shows in the banner, and is remembered.
-            Assert.True(HeadlessHost.WaitFor(() => enrol.Find<Label>(l => l.Text == "Gorssa Lak. Talafoona" && l.IsVisible) != null), "no telephone tip");
+            Assert.True(HeadlessHost.WaitFor(() => IsTipShown(enrol, "Gorssa Lak. Talafoona")), "no telephone tip");
             Assert.True(IsTipRemembered("om-AddTelNum"), "tip not remembered");
             TestSetup.Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", "251911234568"));
             // The person being built still holds the owner's health centre, so that step is passed.
@@ -169,7 +172,7 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Type(enrol, ("DoBDay", "1"), ("DoBMonth", "1"), ("DoBYear", "2010"), ("Weight", "40"), ("Height", "140"));
             TestSetup.Proceed(enrol, "AddressDetailsPanel");
             System.Threading.Thread.Sleep(1500);
-            Assert.Null(enrol.Find<Label>(l => l.Text == "Gorssa Lak. Talafoona" && l.IsVisible));
+            Assert.False(IsTipShown(enrol, "Gorssa Lak. Talafoona"));
         }
 
         [Fact]
@@ -241,6 +244,10 @@ namespace Lorveza.Com.THS.Tests
             var item = Shell.Current.CurrentItem;
             ((IShellItemController)item).ProposeSection(item.Items.First(s => s.CurrentItem.Route == route));
         });
+
+        /// <summary>The banner (AppShell's message frame, put on the page when shown) with that title.</summary>
+        static bool IsTipShown(Page page, string title) =>
+            HeadlessHost.Invoke(() => page.Find<Label>(l => l.Text == title)?.Parent?.Parent is VisualElement banner && banner.IsVisible);
 
         static bool IsTipRemembered(string key)
         {
