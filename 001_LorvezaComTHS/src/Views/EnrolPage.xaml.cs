@@ -1478,7 +1478,9 @@ namespace Lorveza.Com.THS.Views
 			if (App.IsLogEnabled)
 				AppFile.SaveLogText("EnrolUser", $"Start of RegisterUser() method. If this is repeated the method is looping!", "I");
 
-			string clientIpAddress = Network.Current.GetIPv4AddressAsync();
+			string clientIpAddress = string.Empty;
+			// The ping throws when the server cannot be reached; that counts as no network.
+			try { clientIpAddress = Network.Current.GetIPv4AddressAsync(); } catch (Exception) { }
 			// An empty IPv4 address is taken to mean there is no network. This only affects the
 			// log text.
 			var networkAvailable = string.IsNullOrEmpty(clientIpAddress) ? "no" : "yes";
@@ -1570,10 +1572,11 @@ namespace Lorveza.Com.THS.Views
 				Member member = null;
 				bool saveAsNew = true;
 				if (App.IsLogEnabled)
-					AppFile.SaveLogText("EnrolUser", $"CheckIfDuplicateExists: isSuccess = {response.IsSuccess}, probability = {response.ReturnInteger}.", "I");
+					AppFile.SaveLogText("EnrolUser", $"CheckIfDuplicateExists: isSuccess = {response?.IsSuccess}, probability = {response?.ReturnInteger}.", "I");
 				// A score of 90 or more from the duplicate check switches to search mode. Any
 				// lower score always enrols a new member, even when a similar account exists.
-				if (response.ReturnInteger >= 90)
+				// No answer (no network) counts as no duplicate; the save below then fails.
+				if (response?.ReturnInteger >= 90)
 				{
 					// Get possible match
 					App.BuildProfile.Id = -1; // Simple indication that this is search mode
