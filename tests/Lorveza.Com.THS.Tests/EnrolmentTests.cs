@@ -115,8 +115,14 @@ namespace Lorveza.Com.THS.Tests
             var home = TestSetup.WaitForPage<HomePage>();
             AssertHomeShowsOwner(home, "Lensa");
 
-            // A new process: the app's statics start empty, the settings and local database stay.
-            HeadlessHost.Invoke(() => { App.ActiveProfile = null; App.BuildProfile = new AddedMember(); });
+            // The app closes (its pages disappear), then a new process starts: the app's statics
+            // start empty, the settings and local database stay.
+            HeadlessHost.Invoke(() =>
+            {
+                ((IPageController)Application.Current.MainPage).SendDisappearing();
+                App.ActiveProfile = null;
+                App.BuildProfile = new AddedMember();
+            });
             HeadlessHost.Start();
             home = TestSetup.WaitForPage<HomePage>();
             Assert.Equal(2, AppSettings.AppRunTimesCount);
