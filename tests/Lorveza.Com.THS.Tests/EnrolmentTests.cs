@@ -62,7 +62,7 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
-        public void WizardStepsRefuseBadInput()
+        public void OwnersWizardShowsItsFirstTipAndRefusesBadInput()
         {
             TestSetup.FreshInstall();
             var enrol = ToNameStep();
@@ -101,10 +101,14 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Proceed(enrol, "AddressDetailsPanel");
             Assert.Equal("5/13/2012", App.BuildProfile.DateOfBirth);
 
-            // An empty telephone number is refused with its label.
-            TestSetup.Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", ""));
+            // No locality or town and an empty telephone number are refused with their labels;
+            // the town's label goes once a town is typed.
+            TestSetup.Type(enrol, ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", ""));
             TestSetup.Proceed(enrol, "AddressDetailsPanel");
             Assert.True(TestSetup.IsShown(enrol, "ErrorLabelTelephone"));
+            Assert.True(TestSetup.IsShown(enrol, "ErrorLabelTown"));
+            TestSetup.Type(enrol, ("ContactCityOrTown", "Adama"));
+            Assert.False(TestSetup.IsShown(enrol, "ErrorLabelTown"));
             Assert.False(AppSettings.IsContactDetailsCompleted);
         }
 
