@@ -64,6 +64,18 @@ namespace Lorveza.Com.THS.Host
             lock (queue)
             {
                 if (mainThread != null) return;
+                // The platform's set-up is queued first, so whatever any thread queues later runs after it.
+                queue.Add(() =>
+                {
+                    Device.PlatformServices = new PlatformServices();
+                    Device.SetIdiom(TargetIdiom.Phone);
+                    DependencyService.Register<SystemResourcesProvider>();
+                    DeviceServices.Register();
+                    MessagingCenter.Subscribe<Page, AlertArguments>(typeof(HeadlessHost), Page.AlertSignalName, OnAlert);
+                    MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(HeadlessHost), Page.ActionSheetSignalName, OnActionSheet);
+                    MessagingCenter.Subscribe<Page, PromptArguments>(typeof(HeadlessHost), Page.PromptSignalName, OnPrompt);
+                    AppShell.EmulateBackPressed = () => Print("[back] the platform's back press");
+                });
                 mainThread = new Thread(() =>
                 {
                     SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
@@ -75,17 +87,6 @@ namespace Lorveza.Com.THS.Host
                 }) { IsBackground = true, Name = "main" };
                 mainThread.Start();
             }
-            Invoke(() =>
-            {
-                Device.PlatformServices = new PlatformServices();
-                Device.SetIdiom(TargetIdiom.Phone);
-                DependencyService.Register<SystemResourcesProvider>();
-                DeviceServices.Register();
-                MessagingCenter.Subscribe<Page, AlertArguments>(typeof(HeadlessHost), Page.AlertSignalName, OnAlert);
-                MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(HeadlessHost), Page.ActionSheetSignalName, OnActionSheet);
-                MessagingCenter.Subscribe<Page, PromptArguments>(typeof(HeadlessHost), Page.PromptSignalName, OnPrompt);
-                AppShell.EmulateBackPressed = () => Print("[back] the platform's back press");
-            });
         }
 
         /// <summary>Runs a function on the main thread and waits for its result.</summary>

@@ -18,7 +18,7 @@ namespace Xamarin.Essentials
     {
         public static List<string> Opened { get; } = new List<string>();
         public static Queue<string> FilesToPick { get; } = new Queue<string>();
-        public static Location Position { get; set; } = new Location(8.5400, 39.2700, 1712) { Accuracy = 10 };
+        public static Location Position { get; set; } = new Location(8.5479387, 39.2752768, 1712) { Accuracy = 10 };
     }
 
     internal class FileStore

@@ -21,6 +21,7 @@ namespace Lorveza.Com.THS.Tests
         static MoreMenuPage OpenMenu()
         {
             HeadlessHost.Invoke(() => App.Instance.RestartHomeNavigation());
+            TestSetup.WaitForPage<HomePage>();
             HeadlessHost.Invoke(() => Shell.Current.GoToAsync("//MoreMenuPage"));
             return TestSetup.WaitForPage<MoreMenuPage>();
         }

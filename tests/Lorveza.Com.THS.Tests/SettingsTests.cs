@@ -253,7 +253,6 @@ namespace Lorveza.Com.THS.Tests
         static SettingsPage OpenSettings()
         {
             var owner = TestSetup.Owner;
-            HeadlessHost.Invoke(() => App.Instance.RestartHomeNavigation());
             HeadlessHost.Run(() => Shell.Current.GoToAsync("//SettingsPage"));
             var page = TestSetup.WaitForPage<SettingsPage>();
             Assert.True(HeadlessHost.WaitFor(() => !page.Field<SettingsPageViewModel>("ViewModel").IsBusy), "settings still busy");

@@ -45,13 +45,30 @@ namespace Lorveza.Com.THS.Tests
                 }
                 App.ActiveProfile = null;
                 App.BuildProfile = new AddedMember();
+                // A new process: nothing listens to the app's tick yet.
+                typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             });
             return HeadlessHost.Start();
         }
 
-        /// <summary>The owner of this install, enrolled once through HomePage and EnrolPage as a new user does.</summary>
-        internal static AddedMember Owner =>
-            AppSettings.HostMemberId > 0 ? HeadlessHost.Invoke(() => App.ActiveProfile) : EnrolOwner();
+        /// <summary>
+        /// The owner of this install, enrolled once through HomePage and EnrolPage as a new user does,
+        /// and the active profile on a fresh HomePage (restored as the app does after another profile).
+        /// </summary>
+        internal static AddedMember Owner
+        {
+            get
+            {
+                if (AppSettings.HostMemberId == 0) return EnrolOwner();
+                HeadlessHost.Answers.Clear();
+                if (HeadlessHost.Invoke(() => App.ActiveProfile?.MemberId) != AppSettings.HostMemberId)
+                    HeadlessHost.Run(() => Profile.RestoreOwnerProfile());
+                else
+                    HeadlessHost.Invoke(() => App.Instance.RestartHomeNavigation());
+                WaitForPage<HomePage>();
+                return HeadlessHost.Invoke(() => App.ActiveProfile);
+            }
+        }
 
         internal static AddedMember EnrolOwner(string firstName = "Abebe")
         {
@@ -119,7 +136,13 @@ namespace Lorveza.Com.THS.Tests
         internal static T WaitForPage<T>() where T : Page
         {
             Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.CurrentPage is T), $"{typeof(T).Name} not shown; shown: {HeadlessHost.CurrentPage}");
-            return (T)HeadlessHost.CurrentPage;
+            var page = (T)HeadlessHost.CurrentPage;
+            // HomePage has appeared once its OnAppearing, after its awaits, has joined the app's
+            // one-second tick; a navigation restart before that would leave the old page ticking.
+            if (page is HomePage)
+                Assert.True(HeadlessHost.WaitFor(() => typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static)
+                    .GetValue(null) is Delegate tick && tick.GetInvocationList().Any(d => d.Target == page)), "HomePage has not appeared");
+            return page;
         }
     }
 }

@@ -535,7 +535,8 @@ namespace Lorveza.Com.THS.Views
             else
             {
                 NextDailyReportLabel.IsVisible = true;
-                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.LocalDateTime.Ticks, App.ActiveProfile.LastSymptomReportCode);
+                // A profile that has never reported (a clinician's temporary profile) has no time yet.
+                UpdateTimeValues((App.ActiveProfile.LastSymptomReportAt ?? DateTime.MinValue.AddDays(1)).LocalDateTime.Ticks, App.ActiveProfile.LastSymptomReportCode);
             }
 
             difference = DateTime.Now.Subtract(lastReportedAt);
@@ -683,7 +684,8 @@ namespace Lorveza.Com.THS.Views
         {
             if (AppSettings.HostMemberId > 0 && !App.IsGlobalTimerStarted)
             {
-                UpdateTimeValues(App.ActiveProfile.LastSymptomReportAt.Value.LocalDateTime.Ticks, App.ActiveProfile.LastSymptomReportCode);
+                // A profile that has never reported (a clinician's temporary profile) has no time yet.
+                UpdateTimeValues((App.ActiveProfile.LastSymptomReportAt ?? DateTime.MinValue.AddDays(1)).LocalDateTime.Ticks, App.ActiveProfile.LastSymptomReportCode);
             }
             if (App.CountDownForDemo > -1)
             {
