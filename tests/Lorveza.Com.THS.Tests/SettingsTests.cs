@@ -29,12 +29,14 @@ namespace Lorveza.Com.THS.Tests
             m.Locality = locality;
             Save(m);
 
+            // The card shows the cached profile; the refresh from the server comes after.
+            var (title, email) = HeadlessHost.Invoke(() => (owner.Title, owner.Email));
             var page = OpenSettings();
             Assert.Equal("+251 91 123 4567", Text(page, "TelNumber"));
             Assert.Equal(owner.MemberId.ToString(), Text(page, "RegNumber"));
             Assert.Equal(owner.SecondName, page.Field<Entry>("SecondName").Text);
-            Assert.Equal(owner.Title ?? "", page.Field<Entry>("TitleEntry").Text ?? "");
-            Assert.Equal(owner.Email ?? "", page.Field<Entry>("EmailEntry").Text ?? "");
+            Assert.Equal(title ?? "", page.Field<Entry>("TitleEntry").Text ?? "");
+            Assert.Equal(email ?? "", page.Field<Entry>("EmailEntry").Text ?? "");
             Assert.Contains("Locality Bole", Text(page, "Address"));
             Assert.Contains("Adama", Text(page, "Address"));
             var local = Local(owner.MemberId);
