@@ -691,9 +691,9 @@ namespace Lorveza.Com.THS.Views {
             // This flag belongs to the Member object itself, not a copy, so the member is shown as
             // active in the list even if the edit is never saved.
             member.IsMemberActive = true;  // will make a Save button visible!
-            // Binding the page to the member lets the edit fields show and change its properties
-            // directly.
-            BindingContext = member;
+            // Binding the edit panel (not the page, whose other tabs bind to the view model) to the
+            // member lets the edit fields show and change its properties directly.
+            MembersEditScrollView.BindingContext = member;
             MembersListHeaderGrid.IsVisible = false;
             MembersEditScrollView.IsVisible = true;
         }
@@ -1692,7 +1692,7 @@ namespace Lorveza.Com.THS.Views {
 
         private void CheckBox_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
-            var isActive = (BindingContext as Member).IsMemberActive;
+            var isActive = (MembersEditScrollView.BindingContext as Member).IsMemberActive;
         }
 
 		//
