@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Enums;
 using Lorveza.Com.THS.Extensions;
@@ -45,6 +48,9 @@ namespace Lorveza.Com.THS.Tests
             Post(admin, "12345", subject + "x", "body", "MemberId 12345 is not valid.");
             Post(admin, "", subject + "x", " ", "Please type in the Message.");
             Assert.DoesNotContain(Messages(), m => m.MessageSubject == subject + "x");
+            // Other tests' timers would fetch them.
+            foreach (var m in Messages().Where(m => m.MessageSubject.StartsWith(subject)))
+                Run(() => DbMessages.Instance.DeleteMessageAsync(m));
         }
 
         [Fact]
@@ -65,8 +71,9 @@ namespace Lorveza.Com.THS.Tests
             var files = Directory.GetFiles(FileSystem.AppDataDirectory, "*_*.json").Where(f => File.GetLastWriteTime(f) >= started).ToList();
             Assert.Contains(files, f => Path.GetFileName(f).StartsWith("Member_"));
 
-            // Each file put back into its emptied table gives the same rows again (new ids).
-            foreach (var file in files)
+            // Each file put back into its emptied table gives the same rows again (new ids). The
+            // members keep theirs: their restore is the Members tab's.
+            foreach (var file in files.Where(f => !Path.GetFileName(f).StartsWith("Member_")))
             {
                 var table = Path.GetFileName(file).Split('_')[0];
                 var before = Rows(table);
@@ -148,11 +155,13 @@ namespace Lorveza.Com.THS.Tests
             var noNote = Report(owner, true, Guid.NewGuid().ToString());
             var kept = new[] { Report(owner, true, note), Report(owner, false, null) };
 
-            // Without members nothing can be told apart, so nothing is deleted.
-            var members = Rows("Member");
-            foreach (var m in members) Server.DeleteAsync($"Member/{m["id"]}").Wait();
-            Click(admin, "Tidy up stray symptom reports", "No members were returned");
-            foreach (var m in members) Server.PostAsync("Member", new System.Net.Http.StringContent(m.ToString(), System.Text.Encoding.UTF8, "application/json")).Wait();
+            // When the members cannot be fetched nothing is deleted.
+            var rest = typeof(DbMembers).GetField("_restService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DbMembers.Instance);
+            var client = rest.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance);
+            var online = client.GetValue(rest);
+            client.SetValue(rest, new HttpClient(new Offline()));
+            try { Click(admin, "Tidy up stray symptom reports", "No members were returned"); }
+            finally { client.SetValue(rest, online); }
             Assert.Contains(goneMember, ReportGuids());
 
             Click(admin, "Tidy up stray symptom reports", "stray item(s) found and deleted.");
@@ -160,6 +169,8 @@ namespace Lorveza.Com.THS.Tests
             Assert.DoesNotContain(goneMember, left);
             Assert.DoesNotContain(noNote, left);
             Assert.All(kept, k => Assert.Contains(k, left));
+            foreach (var r in Rows("ReportedSymptom").Where(r => kept.Contains((string)r["comments"])))
+                Server.DeleteAsync($"ReportedSymptom/{r["id"]}").Wait();
         }
 
         [Fact]
@@ -233,6 +244,8 @@ namespace Lorveza.Com.THS.Tests
                 }
             });
             Wait(() => header.IsChecked);
+            foreach (var id in new[] { clinician, mover })
+                Run(async () => await DbMembers.Instance.DeleteMemberAsync(await DbMembers.Instance.GetMemberByIdAsync(id)));
         }
 
         [Fact]
@@ -268,11 +281,19 @@ namespace Lorveza.Com.THS.Tests
             Run(() => DbLocalAddedMembers.Instance.SaveItemAsync(new AddedMember { MemberId = 399999997, FirstName = "Feven", PreferredLanguage = "en" }));
             Invoke(() => ((IMenuItemController)admin.Field<ToolbarItem>("ProfileToolBarItem")).Activate());
             TestSetup.WaitForPage<ProfileSwitchPage>();
+            Run(() => DbLocalAddedMembers.Instance.DeleteItemByMemberIdAsync(399999997));
         }
 
         // ---- helpers
 
-        static readonly System.Net.Http.HttpClient Server = new System.Net.Http.HttpClient
+        // A phone without network: every request fails.
+        class Offline : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken token) =>
+                throw new HttpRequestException("no network");
+        }
+
+        static readonly HttpClient Server = new HttpClient
         {
             BaseAddress = new Uri((Environment.GetEnvironmentVariable("THS_API_BASE") ?? "http://127.0.0.1:5080/api") + "/")
         };
