@@ -149,6 +149,10 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(AppSettings.IsHealthCentersUploaded && AppSettings.IsSymptomsDataUploaded);
             Assert.NotEmpty(Rows("ClinicalSymptom"));
 
+            // Reports marked assessed with no link at all (the app links every assessed report)
+            // cannot be looked up by the tidy-up: other tests' seeded ones are removed first.
+            foreach (var r in Rows("ReportedSymptom").Where(r => (bool)r["isAssessed"] && r["assessmentLinkGuid"]?.Type != Newtonsoft.Json.Linq.JTokenType.String))
+                Server.DeleteAsync($"ReportedSymptom/{r["id"]}").Wait();
             var note = Guid.NewGuid().ToString();
             Run(() => DbAssessmentNotes.Instance.SaveAssessmentNoteAsync(new AssessmentNote { AssessmentGuid = note, SubjectId = owner }, true));
             var goneMember = Report(399999998, false, null);
