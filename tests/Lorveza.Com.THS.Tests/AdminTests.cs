@@ -57,12 +57,9 @@ namespace Lorveza.Com.THS.Tests
         public void TablesTabDumpsAndRestoresEveryTable()
         {
             // Rows in the three tables the app itself never writes.
-            Run(async () =>
-            {
-                await DbMedicines.Instance.SaveMedicineAsync(new Medicine(), true);
-                await DbPrescriptions.Instance.SavePrescriptionAsync(new Prescription(), true);
-                await DbVaccinations.Instance.SaveVaccinationAsync(new Vaccination(), true);
-            });
+            Run(() => DbMedicines.Instance.SaveMedicineAsync(new Medicine(), true));
+            Run(() => DbPrescriptions.Instance.SavePrescriptionAsync(new Prescription(), true));
+            Run(() => DbVaccinations.Instance.SaveVaccinationAsync(new Vaccination(), true));
             var admin = OpenAdmin(1);
             var started = DateTime.Now.AddSeconds(-1);
             Click(admin, "dump");
@@ -77,7 +74,7 @@ namespace Lorveza.Com.THS.Tests
             {
                 var table = Path.GetFileName(file).Split('_')[0];
                 var before = Rows(table);
-                foreach (var row in before) Server.DeleteAsync($"{table}/{row["id"]}").Wait();
+                foreach (var row in before) Delete(table, row);
                 Phone.FilesToPick.Enqueue(file);
                 Click(admin, "restore", $"Successfully updated all {before.Count} items.");
                 Assert.Equal(before.Select(WithoutId).OrderBy(s => s), Rows(table).Select(WithoutId).OrderBy(s => s));
@@ -137,7 +134,7 @@ namespace Lorveza.Com.THS.Tests
             Click(admin, "restoremember", "Successfully updated all 3 items.");
             Wait(() => Items<MemberRow>(list).Count(r => extra.Contains(r.MemberId)) == 3);
             foreach (var id in extra)
-                Run(async () => await DbMembers.Instance.DeleteMemberAsync(await DbMembers.Instance.GetMemberByIdAsync(id)));
+                DeleteMember(id);
         }
 
         [Fact]
@@ -152,7 +149,7 @@ namespace Lorveza.Com.THS.Tests
             // Reports marked assessed with no link at all (the app links every assessed report)
             // cannot be looked up by the tidy-up: other tests' seeded ones are removed first.
             foreach (var r in Rows("ReportedSymptom").Where(r => (bool)r["isAssessed"] && r["assessmentLinkGuid"]?.Type != Newtonsoft.Json.Linq.JTokenType.String))
-                Server.DeleteAsync($"ReportedSymptom/{r["id"]}").Wait();
+                Delete("ReportedSymptom", r);
             var note = Guid.NewGuid().ToString();
             Run(() => DbAssessmentNotes.Instance.SaveAssessmentNoteAsync(new AssessmentNote { AssessmentGuid = note, SubjectId = owner }, true));
             var goneMember = Report(399999998, false, null);
@@ -174,7 +171,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.DoesNotContain(noNote, left);
             Assert.All(kept, k => Assert.Contains(k, left));
             foreach (var r in Rows("ReportedSymptom").Where(r => kept.Contains((string)r["comments"])))
-                Server.DeleteAsync($"ReportedSymptom/{r["id"]}").Wait();
+                Delete("ReportedSymptom", r);
         }
 
         [Fact]
@@ -236,20 +233,12 @@ namespace Lorveza.Com.THS.Tests
             Assert.All(vm.DataItems, l => Assert.True(l.IsSelected));
             Invoke(() => header.IsChecked = false);
             Assert.All(vm.DataItems, l => Assert.False(l.IsSelected));
-            Invoke(() =>
-            {
-                var collection = admin.Field<CollectionView>("LicenseItemsView");
-                foreach (var item in vm.DataItems.ToList())
-                {
-                    var rowView = (View)collection.ItemTemplate.CreateContent();
-                    rowView.Parent = collection;
-                    rowView.BindingContext = item;
-                    ((Grid)rowView).Children.OfType<CheckBox>().Single().IsChecked = true;
-                }
-            });
+            var licences = admin.Field<CollectionView>("LicenseItemsView");
+            foreach (var item in vm.DataItems.ToList())
+                Invoke(() => ((Grid)Cell(licences, licences.ItemTemplate, item)).Children.OfType<CheckBox>().Single().IsChecked = true);
             Wait(() => header.IsChecked);
             foreach (var id in new[] { clinician, mover })
-                Run(async () => await DbMembers.Instance.DeleteMemberAsync(await DbMembers.Instance.GetMemberByIdAsync(id)));
+                DeleteMember(id);
         }
 
         [Fact]
@@ -344,6 +333,10 @@ namespace Lorveza.Com.THS.Tests
 
         static List<SystemLog> Logs() => Run(() => DbSystemLogs.Instance.GetSystemLogsAsync());
 
+        static void Delete(string table, JObject row) => Server.DeleteAsync($"{table}/{row["id"]}").Wait();
+
+        static void DeleteMember(int id) => Run(async () => await DbMembers.Instance.DeleteMemberAsync(await DbMembers.Instance.GetMemberByIdAsync(id)));
+
         static List<JObject> Rows(string table) =>
             JArray.Parse(Server.GetStringAsync(table).Result).Cast<JObject>().ToList();
 
@@ -390,6 +383,15 @@ namespace Lorveza.Com.THS.Tests
 
         static List<string> ReportGuids() => Rows("ReportedSymptom").Select(r => (string)r["comments"]).ToList();
 
+        // The row the list's template makes for an item.
+        static Element Cell(Element list, DataTemplate template, object item)
+        {
+            var cell = (Element)template.CreateContent();
+            cell.Parent = list;
+            cell.BindingContext = item;
+            return cell;
+        }
+
         // A row's context menu item, on the cell the list's template makes for that row.
         static void Menu(ListView list, object row, string text, string alert = null)
         {
@@ -397,10 +399,7 @@ namespace Lorveza.Com.THS.Tests
             Invoke(() =>
             {
             var item = ((IEnumerable<object>)list.ItemsSource).First(r => r == row || r is MemberRow m && m.MemberId.Equals(row));
-            var cell = (ViewCell)list.ItemTemplate.CreateContent();
-            cell.Parent = list;
-            cell.BindingContext = item;
-            ((IMenuItemController)cell.ContextActions.First(m => m.Text == text)).Activate();
+            ((IMenuItemController)((ViewCell)Cell(list, list.ItemTemplate, item)).ContextActions.First(m => m.Text == text)).Activate();
             });
             if (alert != null) Alerted(mark, alert);
         }
