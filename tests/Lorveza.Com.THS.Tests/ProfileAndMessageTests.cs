@@ -7,6 +7,7 @@ using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Models;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
+using Lorveza.Com.THS.Utilities;
 using Lorveza.Com.THS.ViewModels;
 using Lorveza.Com.THS.Views;
 using Xamarin.Forms;
@@ -20,7 +21,7 @@ namespace Lorveza.Com.THS.Tests
         public void OwnerSwitchesToAHostedProfileAndBack()
         {
             var owner = TestSetup.Owner;
-            var hosted = AddHostedProfile(owner, "Lensa", "am", "1-2-0101");
+            var hosted = AddHostedProfile(owner, "Lensa", "am", $"{ClinicalSymptoms.AilmentCode["covid-19"]}-2-0101");
 
             var page = OpenProfileSwitch();
             Assert.DoesNotContain(HeadlessHost.Invoke(() => ((ProfileSwitchViewModel)page.BindingContext).ProfileItems), p => p.MemberId == owner.MemberId);
