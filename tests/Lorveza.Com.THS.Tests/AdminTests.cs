@@ -288,7 +288,7 @@ namespace Lorveza.Com.THS.Tests
 
         static readonly HttpClient Server = new HttpClient
         {
-            BaseAddress = new Uri((Environment.GetEnvironmentVariable("THS_API_BASE") ?? "http://127.0.0.1:5080/api") + "/")
+            BaseAddress = new Uri(string.Format(Constants.CONSTANT.RestUrl, ""))
         };
 
         static AdminPage OpenAdmin(int tab)

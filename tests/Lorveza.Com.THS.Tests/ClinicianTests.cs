@@ -309,7 +309,7 @@ namespace Lorveza.Com.THS.Tests
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
             Assert.Equal(2, onServer.PendingUpdateFlags & 2);
             Assert.True(string.IsNullOrEmpty(onServer.HashedPassword));
-            var mail = new HttpClient().GetStringAsync(string.Format(Constants.CONSTANT.RestUrl, "_mail")).Result;
+            var mail = TestSetup.Mail();
             Assert.Contains($"\"to\":\"{clinician.Email}\"", mail.Replace(" ", ""));
             // The device's owner asked for nothing.
             Assert.Equal(ownerFlags, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(AppSettings.HostMemberId)).PendingUpdateFlags);

@@ -129,7 +129,7 @@ namespace Lorveza.Com.THS.Tests
             mark = Mark();
             button.Click();
             Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains(string.Format(AppStrings.EmailAddressIsUse, mine)))));
-            Assert.DoesNotContain(mine, Mail());
+            Assert.DoesNotContain(mine, TestSetup.Mail());
             other.Email = taken;
             Save(other);
 
@@ -138,7 +138,7 @@ namespace Lorveza.Com.THS.Tests
             m = ServerMember(owner.MemberId);
             Assert.Equal(mine, m.Email);
             Assert.Equal(1L, m.PendingUpdateFlags & 1L);
-            Assert.Contains(mine, Mail());
+            Assert.Contains(mine, TestSetup.Mail());
         }
 
         [Fact]
@@ -308,11 +308,5 @@ namespace Lorveza.Com.THS.Tests
 
         static List<SystemLog> Logs(string entry, int subjectId) =>
             HeadlessHost.Run(() => DbSystemLogs.Instance.GetSystemLogsAsync()).Where(l => l.EntryName == entry && l.SubjectId == subjectId).ToList();
-
-        static string Mail()
-        {
-            using (var http = new HttpClient())
-                return http.GetStringAsync(string.Format(Constants.CONSTANT.RestUrl, "_mail")).Result;
-        }
     }
 }

@@ -45,7 +45,8 @@ namespace Lorveza.Com.THS.Tests
             else
                 home.Field<StackLayout>("DailyReportPanel").Find<Button>(b => (string)b.CommandParameter == ranking).Click();
             var page = TestSetup.WaitForPage<SymptomReportPage>();
-            Assert.True(HeadlessHost.WaitFor(() => page.Field<Button>("SymptomReportButton").IsVisible), "report button not shown");
+            // Ready once the button shows and the checklist has loaded behind it.
+            Assert.True(HeadlessHost.WaitFor(() => page.Field<Button>("SymptomReportButton").IsVisible && page.BindingContext is List<ClinicalSymptom>), "report page not ready");
             return page;
         }
 
@@ -222,7 +223,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.True((App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) > 0);
             using (var http = new HttpClient())
             {
-                var mail = System.Text.Json.Nodes.JsonNode.Parse(http.GetStringAsync(Api("_mail")).Result).AsArray().Last(m => (string)m["to"] == email);
+                var mail = System.Text.Json.Nodes.JsonNode.Parse(TestSetup.Mail()).AsArray().Last(m => (string)m["to"] == email);
                 http.GetAsync((string)mail["link"]).Result.EnsureSuccessStatusCode();
             }
             HeadlessHost.Invoke(() => App.CountDownToUpdateCheck = 0);
@@ -247,7 +248,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal(38.7402, onServer.LocationLongitude);
         }
 
-        static string Api(string path) => (Environment.GetEnvironmentVariable("THS_API_BASE") ?? "http://127.0.0.1:5080/api") + "/" + path;
+        static string Api(string path) => string.Format(Constants.CONSTANT.RestUrl, path);
 
         static void SetLatestVersion(string version)
         {

@@ -107,6 +107,13 @@ namespace Lorveza.Com.THS.Tests
             return HeadlessHost.Invoke(() => App.ActiveProfile);
         }
 
+        /// <summary>The mail the server stand-in recorded instead of sending it (JSON).</summary>
+        internal static string Mail()
+        {
+            using (var http = new System.Net.Http.HttpClient())
+                return http.GetStringAsync(string.Format(Constants.CONSTANT.RestUrl, "_mail")).Result;
+        }
+
         /// <summary>A named view of a page: x:Name fields of XAML pages and the fields of code-built ones.</summary>
         internal static T Field<T>(this object page, string name) =>
             (T)HeadlessHost.Invoke(() => page.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(page));
