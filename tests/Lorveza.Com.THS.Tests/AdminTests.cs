@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
-using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Enums;
 using Lorveza.Com.THS.Extensions;
@@ -14,15 +12,9 @@ using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Utilities;
 using Lorveza.Com.THS.ViewModels;
 using Lorveza.Com.THS.Views;
+using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
 using Xunit;
-using static Lorveza.Com.THS.Host.HeadlessHost;
-using Phone = Xamarin.Essentials.Device;
-using FileSystem = Xamarin.Essentials.FileSystem;
-using JArray = Newtonsoft.Json.Linq.JArray;
-using JObject = Newtonsoft.Json.Linq.JObject;
-using MemberRow = Lorveza.Com.THS.ViewModels.AdminPageViewModel.MembersViewModel;
-using RequestRow = Lorveza.Com.THS.ViewModels.AdminPageViewModel.SupportRequestViewModel;
 
 namespace Lorveza.Com.THS.Tests
 {
@@ -50,22 +42,22 @@ namespace Lorveza.Com.THS.Tests
             Assert.DoesNotContain(Messages(), m => m.MessageSubject == subject + "x");
             // Other tests' timers would fetch them.
             foreach (var m in Messages().Where(m => m.MessageSubject.StartsWith(subject)))
-                Run(() => DbMessages.Instance.DeleteMessageAsync(m));
+                HeadlessHost.Run(() => DbMessages.Instance.DeleteMessageAsync(m));
         }
 
         [Fact]
         public void TablesTabDumpsAndRestoresEveryTable()
         {
             // Rows in the three tables the app itself never writes.
-            Run(() => DbMedicines.Instance.SaveMedicineAsync(new Medicine(), true));
-            Run(() => DbPrescriptions.Instance.SavePrescriptionAsync(new Prescription(), true));
-            Run(() => DbVaccinations.Instance.SaveVaccinationAsync(new Vaccination(), true));
+            HeadlessHost.Run(() => DbMedicines.Instance.SaveMedicineAsync(new Medicine(), true));
+            HeadlessHost.Run(() => DbPrescriptions.Instance.SavePrescriptionAsync(new Prescription(), true));
+            HeadlessHost.Run(() => DbVaccinations.Instance.SaveVaccinationAsync(new Vaccination(), true));
             var admin = OpenAdmin(1);
             var started = DateTime.Now.AddSeconds(-1);
             Click(admin, "dump");
-            Wait(() => admin.Field<Label>("WinLicenseLabel").Text?.Length > 0, 30);
+            Assert.True(HeadlessHost.WaitFor(() => admin.Field<Label>("WinLicenseLabel").Text?.Length > 0, 30));
             Assert.Contains("successfully saved to Vaccination_", admin.Field<Label>("VaccinationLabel").Text);
-            var files = Directory.GetFiles(FileSystem.AppDataDirectory, "*_*.json").Where(f => File.GetLastWriteTime(f) >= started).ToList();
+            var files = Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "*_*.json").Where(f => File.GetLastWriteTime(f) >= started).ToList();
             Assert.Contains(files, f => Path.GetFileName(f).StartsWith("Member_"));
 
             // Each file put back into its emptied table gives the same rows again (new ids). The
@@ -75,7 +67,7 @@ namespace Lorveza.Com.THS.Tests
                 var table = Path.GetFileName(file).Split('_')[0];
                 var before = Rows(table);
                 foreach (var row in before) Delete(table, row);
-                Phone.FilesToPick.Enqueue(file);
+                Xamarin.Essentials.Device.FilesToPick.Enqueue(file);
                 Click(admin, "restore", $"Successfully updated all {before.Count} items.");
                 Assert.Equal(before.Select(WithoutId).OrderBy(s => s), Rows(table).Select(WithoutId).OrderBy(s => s));
             }
@@ -89,50 +81,50 @@ namespace Lorveza.Com.THS.Tests
             var admin = OpenAdmin(0);
             var list = admin.Field<ListView>("MembersListView");
             Refresh(admin, list);
-            var enrolled = Items<MemberRow>(list).Select(r => r.EnrolledDateTime);
+            var enrolled = Items<AdminPageViewModel.MembersViewModel>(list).Select(r => r.EnrolledDateTime);
             Assert.Equal(enrolled.OrderByDescending(d => d), enrolled);
 
             // Save all members to a file, as the later restore reads them.
             Click(admin, "savemember", "Successfully persisted to file Member-");
-            var saved = Directory.GetFiles(FileSystem.AppDataDirectory, "Member-*.json").OrderBy(File.GetLastWriteTime).Last();
+            var saved = Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "Member-*.json").OrderBy(File.GetLastWriteTime).Last();
 
             // Location and edit from a row's menu.
             Menu(list, extra[0], "location");
-            Wait(() => Phone.Opened.Any(o => o.StartsWith("map:9.01,") && o.Contains("Alemu")));
+            Assert.True(HeadlessHost.WaitFor(() => Xamarin.Essentials.Device.Opened.Any(o => o.StartsWith("map:9.01,") && o.Contains("Alemu"))));
             Menu(list, extra[0], "edit");
             Assert.True(TestSetup.IsShown(admin, "MembersEditScrollView"));
             Assert.Equal("Alemu", admin.Field<ScrollView>("MembersEditScrollView").Find<Entry>(e => e.Placeholder == "First name").Text);
             Click(admin, "editcancel");
             // The edit leaves the other tabs bound to the page's view model (the License list).
-            Assert.Same(admin.Field<AdminPageViewModel>("ViewModel").DataItems, Invoke(() => admin.Field<CollectionView>("LicenseItemsView").ItemsSource));
+            Assert.Same(admin.Field<AdminPageViewModel>("ViewModel").DataItems, HeadlessHost.Invoke(() => admin.Field<CollectionView>("LicenseItemsView").ItemsSource));
 
             // Delete one from its menu.
             Menu(list, extra[0], "delete");
-            Wait(() => !Items<MemberRow>(list).Any(r => r.MemberId == extra[0]));
-            Assert.Null(Run(() => DbMembers.Instance.GetMemberByIdAsync(extra[0])));
+            Assert.True(HeadlessHost.WaitFor(() => !Items<AdminPageViewModel.MembersViewModel>(list).Any(r => r.MemberId == extra[0])));
+            Assert.Null(HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(extra[0])));
 
             // Row taps select; the header ticks only when all rows are; "select all" selects every row.
             Tap(list, extra[1]);
             Tap(list, extra[2]);
             var image = admin.Field<Image>("MemberCheckBoxImage");
-            Assert.Equal("unselected.png", Invoke(() => ((FileImageSource)image.Source).File));
-            Invoke(() => ((TapGestureRecognizer)image.GestureRecognizers[0]).SendTapped(image));
-            Assert.All(Items<MemberRow>(list), r => Assert.True(r.IsSelected));
-            Invoke(() => ((TapGestureRecognizer)image.GestureRecognizers[0]).SendTapped(image));
+            Assert.Equal("unselected.png", HeadlessHost.Invoke(() => ((FileImageSource)image.Source).File));
+            HeadlessHost.Invoke(() => ((TapGestureRecognizer)image.GestureRecognizers[0]).SendTapped(image));
+            Assert.All(Items<AdminPageViewModel.MembersViewModel>(list), r => Assert.True(r.IsSelected));
+            HeadlessHost.Invoke(() => ((TapGestureRecognizer)image.GestureRecognizers[0]).SendTapped(image));
             Tap(list, extra[1]);
             Tap(list, extra[2]);
-            Answers.Enqueue(true);
+            HeadlessHost.Answers.Enqueue(true);
             Click(admin, "deletemember");
-            Wait(() => !Items<MemberRow>(list).Any(r => extra.Contains(r.MemberId)));
-            Assert.NotNull(Run(() => DbMembers.Instance.GetMemberByIdAsync(owner)));
+            Assert.True(HeadlessHost.WaitFor(() => !Items<AdminPageViewModel.MembersViewModel>(list).Any(r => extra.Contains(r.MemberId))));
+            Assert.NotNull(HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(owner)));
 
             // Restore the three from the saved file.
             var back = JArray.Parse(File.ReadAllText(saved)).Where(m => extra.Contains((int)m["MemberId"]));
             var file = Path.Combine(Path.GetTempPath(), $"members-{Guid.NewGuid():N}.json");
             File.WriteAllText(file, new JArray(back).ToString());
-            Phone.FilesToPick.Enqueue(file);
+            Xamarin.Essentials.Device.FilesToPick.Enqueue(file);
             Click(admin, "restoremember", "Successfully updated all 3 items.");
-            Wait(() => Items<MemberRow>(list).Count(r => extra.Contains(r.MemberId)) == 3);
+            Assert.True(HeadlessHost.WaitFor(() => Items<AdminPageViewModel.MembersViewModel>(list).Count(r => extra.Contains(r.MemberId)) == 3));
             foreach (var id in extra)
                 DeleteMember(id);
         }
@@ -151,18 +143,13 @@ namespace Lorveza.Com.THS.Tests
             foreach (var r in Rows("ReportedSymptom").Where(r => (bool)r["isAssessed"] && r["assessmentLinkGuid"]?.Type != Newtonsoft.Json.Linq.JTokenType.String))
                 Delete("ReportedSymptom", r);
             var note = Guid.NewGuid().ToString();
-            Run(() => DbAssessmentNotes.Instance.SaveAssessmentNoteAsync(new AssessmentNote { AssessmentGuid = note, SubjectId = owner }, true));
+            HeadlessHost.Run(() => DbAssessmentNotes.Instance.SaveAssessmentNoteAsync(new AssessmentNote { AssessmentGuid = note, SubjectId = owner }, true));
             var goneMember = Report(399999998, false, null);
             var noNote = Report(owner, true, Guid.NewGuid().ToString());
             var kept = new[] { Report(owner, true, note), Report(owner, false, null) };
 
             // When the members cannot be fetched nothing is deleted.
-            var rest = typeof(DbMembers).GetField("_restService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DbMembers.Instance);
-            var client = rest.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance);
-            var online = client.GetValue(rest);
-            client.SetValue(rest, new HttpClient(new Offline()));
-            try { Click(admin, "Tidy up stray symptom reports", "No members were returned"); }
-            finally { client.SetValue(rest, online); }
+            TestSetup.Offline(DbMembers.Instance, () => Click(admin, "Tidy up stray symptom reports", "No members were returned"));
             Assert.Contains(goneMember, ReportGuids());
 
             Click(admin, "Tidy up stray symptom reports", "stray item(s) found and deleted.");
@@ -181,30 +168,30 @@ namespace Lorveza.Com.THS.Tests
             var clinician = NewMember("Derartu", 0);
             var mover = NewMember("Ebisa", 0);
             var device = "REQ-" + Guid.NewGuid().ToString("N");
-            var centre = Run(() => DbHealthCenters.Instance.GetHealthCentersAsync()).First();
-            foreach (var (from, type, subject, centreId, param) in new[] { (owner, 100, "RequestWindowsLicensing", centre.CenterId, device),
+            var center = HeadlessHost.Run(() => DbHealthCenters.Instance.GetHealthCentersAsync()).First();
+            foreach (var (from, type, subject, centerId, param) in new[] { (owner, 100, "RequestWindowsLicensing", center.CenterId, device),
                 (clinician, 200, "RequestClinicalAccess", 0, "c"), (mover, 101, "RequestHealthCenterChange", 123456, "m"),
                 (mover, 104, "RequestForGeneralSupport", 0, "m"), (clinician, 104, "RequestForGeneralSupport", 0, "c") })
-                Run(() => Utils.SendTechSupportRequest(from, type, subject, "asks.", centreId, type == 100 ? centre.ShortName : "", param));
+                HeadlessHost.Run(() => Utils.SendTechSupportRequest(from, type, subject, "asks.", centerId, type == 100 ? center.ShortName : "", param));
             var admin = OpenAdmin(3);
             var list = admin.Field<ListView>("SupportRequestListView");
             Refresh(admin, list);
-            var posted = Items<RequestRow>(list).Select(r => r.DateTimeRequestPosted);
+            var posted = Items<AdminPageViewModel.SupportRequestViewModel>(list).Select(r => r.DateTimeRequestPosted);
             Assert.Equal(posted.OrderByDescending(d => d), posted);
-            RequestRow Row(int from, string subject) =>
-                Items<RequestRow>(list).First(r => r.MemberIdFrom == from && r.MessageObject.MessageSubject == subject);
+            AdminPageViewModel.SupportRequestViewModel Row(int from, string subject) =>
+                Items<AdminPageViewModel.SupportRequestViewModel>(list).First(r => r.MemberIdFrom == from && r.MessageObject.MessageSubject == subject);
 
-            // A licence for the requesting device and centre.
-            var licenceRequest = Row(owner, "RequestWindowsLicensing");
-            Menu(list, licenceRequest, "action support request");
-            Until(() => Rows("WinLicense").Any(l => (string)l["licenseDeviceId"] == device));
-            var licence = Rows("WinLicense").Single(l => (string)l["licenseDeviceId"] == device);
-            Assert.Equal((centre.CenterId, owner, licenceRequest.AppVersionString),
-                ((int)licence["licenseeId"], (int)licence["requestingMemberId"], (string)licence["licenseDeviceInfo"]));
+            // A license for the requesting device and center.
+            var licenseRequest = Row(owner, "RequestWindowsLicensing");
+            Menu(list, licenseRequest, "action support request");
+            TestSetup.Eventually(() => Rows("WinLicense").Any(l => (string)l["licenseDeviceId"] == device));
+            var license = Rows("WinLicense").Single(l => (string)l["licenseDeviceId"] == device);
+            Assert.Equal((center.CenterId, owner, licenseRequest.AppVersionString),
+                ((int)license["licenseeId"], (int)license["requestingMemberId"], (string)license["licenseDeviceInfo"]));
             // Clinical access sets the member's flag and logs it.
             Menu(list, Row(clinician, "RequestClinicalAccess"), "action support request", Strings.AppStrings.SuccessCliniciansDashboard);
-            Assert.Equal((long)PermissionFlag.IsClinician, Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician)).PermissionFlags & (long)PermissionFlag.IsClinician);
-            Until(() => Logs().Any(l => l.EntryName == "MemberPermissionSetting" && l.SubjectId == clinician));
+            Assert.Equal((long)PermissionFlag.IsClinician, HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician)).PermissionFlags & (long)PermissionFlag.IsClinician);
+            TestSetup.Eventually(() => Logs().Any(l => l.EntryName == "MemberPermissionSetting" && l.SubjectId == clinician));
             // Not handled yet: the request stays.
             Menu(list, Row(mover, "RequestHealthCenterChange"), "action support request", "Not yet implemented.");
             var requests = Requests();
@@ -214,35 +201,35 @@ namespace Lorveza.Com.THS.Tests
             // Delete one from its menu, then the selected one, then all.
             Refresh(admin, list);
             Menu(list, Row(mover, "RequestHealthCenterChange"), "delete support request");
-            Wait(() => !Items<RequestRow>(list).Any(r => r.MessageObject.MessageSubject == "RequestHealthCenterChange" && r.MemberIdFrom == mover));
-            var count = Items<RequestRow>(list).Count;
+            Assert.True(HeadlessHost.WaitFor(() => !Items<AdminPageViewModel.SupportRequestViewModel>(list).Any(r => r.MessageObject.MessageSubject == "RequestHealthCenterChange" && r.MemberIdFrom == mover)));
+            var count = Items<AdminPageViewModel.SupportRequestViewModel>(list).Count;
             Tap(list, Row(mover, "RequestForGeneralSupport"));
             admin.Field<Button>("DeleteSelectedSupportRequestsButton").Click();
-            Wait(() => Items<RequestRow>(list).Count == count - 1 && TestSetup.IsShown(admin, "DeleteAllSupportRequestsButton"));
+            Assert.True(HeadlessHost.WaitFor(() => Items<AdminPageViewModel.SupportRequestViewModel>(list).Count == count - 1 && TestSetup.IsShown(admin, "DeleteAllSupportRequestsButton")));
             Assert.Contains(Requests(), r => r.MemberIdFrom == clinician && r.MessageSubject == "RequestForGeneralSupport");
             admin.Field<Button>("DeleteAllSupportRequestsButton").Click();
-            Until(() => Requests().Count == 0);
+            TestSetup.Eventually(() => Requests().Count == 0);
 
-            // License tab: the licences listed; rows ticked one by one tick the header, the header ticks or clears all.
-            Invoke(() => admin.CurrentPage = admin.Children[4]);
+            // License tab: the licenses listed; rows ticked one by one tick the header, the header ticks or clears all.
+            HeadlessHost.Invoke(() => admin.CurrentPage = admin.Children[4]);
             admin.Find<Button>(b => b.Text == "Refresh" && b.Parent.Parent == admin.Children[4]).Click();
             var vm = admin.Field<AdminPageViewModel>("ViewModel");
-            Wait(() => vm.DataItems.Any(l => l.LicenseDeviceId == device));
+            Assert.True(HeadlessHost.WaitFor(() => vm.DataItems.Any(l => l.LicenseDeviceId == device)));
             var header = admin.Children[4].Find<CheckBox>(c => true);
-            Invoke(() => header.IsChecked = true);
+            HeadlessHost.Invoke(() => header.IsChecked = true);
             Assert.All(vm.DataItems, l => Assert.True(l.IsSelected));
-            Invoke(() => header.IsChecked = false);
+            HeadlessHost.Invoke(() => header.IsChecked = false);
             Assert.All(vm.DataItems, l => Assert.False(l.IsSelected));
-            var licences = admin.Field<CollectionView>("LicenseItemsView");
+            var licenses = admin.Field<CollectionView>("LicenseItemsView");
             foreach (var item in vm.DataItems.ToList())
-                Invoke(() => ((Grid)Cell(licences, licences.ItemTemplate, item)).Children.OfType<CheckBox>().Single().IsChecked = true);
-            Wait(() => header.IsChecked);
+                HeadlessHost.Invoke(() => ((Grid)Cell(licenses, licenses.ItemTemplate, item)).Children.OfType<CheckBox>().Single().IsChecked = true);
+            Assert.True(HeadlessHost.WaitFor(() => header.IsChecked));
             foreach (var id in new[] { clinician, mover })
                 DeleteMember(id);
         }
 
         [Fact]
-        public void LogsTabShowsAndClears_TabRemembered_ProfileButton()
+        public void LogsTabShowsAndClearsTheLastTabIsRememberedAndTheProfileButtonSwitches()
         {
             _ = TestSetup.Owner;
             AppFile.SaveLogText("AdminTest", "first", "I", true);
@@ -250,12 +237,12 @@ namespace Lorveza.Com.THS.Tests
             var admin = OpenAdmin(5);
             var logs = admin.Field<ListView>("ThsListViewAppLogs");
             var order = admin.Field<CheckBox>("LogDisplayTimeMode");
-            string[] Shown() => Invoke(() => ((IEnumerable<LocalAppLog>)logs.ItemsSource).Select(l => l.LogDescription).ToArray());
+            string[] Shown() => HeadlessHost.Invoke(() => ((IEnumerable<LocalAppLog>)logs.ItemsSource).Select(l => l.LogDescription).ToArray());
 
-            Invoke(() => order.IsChecked = false);
+            HeadlessHost.Invoke(() => order.IsChecked = false);
             Click(admin, "logsrefresh");
             Assert.Equal(new[] { "first", "second" }, Shown());
-            Invoke(() => order.IsChecked = true);
+            HeadlessHost.Invoke(() => order.IsChecked = true);
             Click(admin, "logsrefresh");
             Assert.Equal(new[] { "second", "first" }, Shown());
             Click(admin, "logsclear");
@@ -263,117 +250,91 @@ namespace Lorveza.Com.THS.Tests
             Assert.Single(AppFile.ReadLogLinesAsync());
 
             // The tab last shown is the one the page opens on next time.
-            Invoke(() => admin.CurrentPage = admin.Children[3]);
-            Assert.Equal(3, AppSettings.LastAdminPageSelectedIndex);
-            Run(() => Shell.Current.GoToAsync("//MoreMenuPage"));
-            Run(() => Shell.Current.GoToAsync("AdminPage"));
+            HeadlessHost.Invoke(() => admin.CurrentPage = admin.Children[3]);
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//MoreMenuPage"));
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("AdminPage"));
             admin = TestSetup.WaitForPage<AdminPage>();
-            Assert.Equal("Support Requests", Invoke(() => admin.CurrentPage.Title));
+            Assert.Equal("Support Requests", HeadlessHost.Invoke(() => admin.CurrentPage.Title));
 
             // With another profile on this phone the profile button opens the profile switch.
-            Run(() => DbLocalAddedMembers.Instance.SaveItemAsync(new AddedMember { MemberId = 399999997, FirstName = "Feven", PreferredLanguage = "en" }));
-            Invoke(() => ((IMenuItemController)admin.Field<ToolbarItem>("ProfileToolBarItem")).Activate());
+            HeadlessHost.Run(() => DbLocalAddedMembers.Instance.SaveItemAsync(new AddedMember { MemberId = 399999997, FirstName = "Feven", PreferredLanguage = "en" }));
+            HeadlessHost.Invoke(() => ((IMenuItemController)admin.Field<ToolbarItem>("ProfileToolBarItem")).Activate());
             TestSetup.WaitForPage<ProfileSwitchPage>();
-            Run(() => DbLocalAddedMembers.Instance.DeleteItemByMemberIdAsync(399999997));
+            HeadlessHost.Run(() => DbLocalAddedMembers.Instance.DeleteItemByMemberIdAsync(399999997));
         }
 
         // ---- helpers
 
-        // A phone without network: every request fails.
-        class Offline : HttpMessageHandler
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, System.Threading.CancellationToken token) =>
-                throw new HttpRequestException("no network");
-        }
-
-        static readonly HttpClient Server = new HttpClient
-        {
-            BaseAddress = new Uri(string.Format(Constants.CONSTANT.RestUrl, ""))
-        };
-
         static AdminPage OpenAdmin(int tab)
         {
             _ = TestSetup.Owner;
-            Invoke(() => { AppSettings.IsAdminModeEnabled = true; AppSettings.LastAdminPageSelectedIndex = tab; });
-            Run(() => Shell.Current.GoToAsync("//MoreMenuPage"));
-            Run(() => Shell.Current.GoToAsync("AdminPage"));
+            HeadlessHost.Invoke(() =>
+            {
+                AppSettings.IsAdminModeEnabled = true;
+                AppSettings.LastAdminPageSelectedIndex = tab;
+            });
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//MoreMenuPage"));
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("AdminPage"));
             return TestSetup.WaitForPage<AdminPage>();
         }
 
-        // WaitFor for conditions that ask the server, which must not block the main thread.
-        static void Until(Func<bool> condition, int seconds = 20)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); System.Threading.Thread.Sleep(100))
-                Assert.True(DateTime.UtcNow < end);
-        }
-
-        static void Wait(Func<bool> condition, int seconds = 20) => Assert.True(WaitFor(condition, seconds));
-
         static void Click(Element root, string key, string alert = null, int seconds = 30)
         {
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             root.Find<Button>(b => key.Equals(b.CommandParameter) || b.Text == key).Click();
-            if (alert != null) Alerted(mark, alert, seconds);
+            if (alert != null)
+                TestSetup.WaitForAlert(alert, mark, seconds);
         }
-
-        static int Mark() { lock (Log) return Log.Count; }
-
-        static void Alerted(int mark, string text, int seconds = 30) => Assert.True(WaitFor(() => { lock (Log) return Log.Skip(mark).Any(l => l.StartsWith("[alert]") && l.Contains(text)); }, seconds), text);
 
         static void Post(AdminPage admin, string to, string subject, string body, string answer)
         {
             TestSetup.Type(admin, ("MemberIdTo", to), ("MessageSubject", subject), ("MessageBody", body));
             Click(admin, "Post", answer);
-            WaitFor(() => !(CurrentPage is PleaseWaitModalPage), 5);
+            HeadlessHost.WaitFor(() => !(HeadlessHost.CurrentPage is PleaseWaitModalPage), 5);
         }
 
-        static List<Message> Messages() => Run(() => DbMessages.Instance.GetMessagesAsync());
+        static List<Message> Messages() => HeadlessHost.Run(() => DbMessages.Instance.GetMessagesAsync());
 
-        static List<Message> Requests() => Run(() => DbMessages.Instance.GetAllSupportRequestsAsync());
+        static List<Message> Requests() => HeadlessHost.Run(() => DbMessages.Instance.GetAllSupportRequestsAsync());
 
-        static List<SystemLog> Logs() => Run(() => DbSystemLogs.Instance.GetSystemLogsAsync());
+        static List<SystemLog> Logs() => HeadlessHost.Run(() => DbSystemLogs.Instance.GetSystemLogsAsync());
 
-        static void Delete(string table, JObject row) => Server.DeleteAsync($"{table}/{row["id"]}").Wait();
+        static void Delete(string table, JObject row) => TestSetup.Server($"{table}/{row["id"]}", HttpMethod.Delete);
 
-        static void DeleteMember(int id) => Run(async () => await DbMembers.Instance.DeleteMemberAsync(await DbMembers.Instance.GetMemberByIdAsync(id)));
+        static void DeleteMember(int id) => HeadlessHost.Run(async () => await DbMembers.Instance.DeleteMemberAsync(await DbMembers.Instance.GetMemberByIdAsync(id)));
 
         static List<JObject> Rows(string table) =>
-            JArray.Parse(Server.GetStringAsync(table).Result).Cast<JObject>().ToList();
+            JArray.Parse(TestSetup.Server(table)).Cast<JObject>().ToList();
 
         static string WithoutId(JObject row) => string.Join(",", row.Properties().Where(p => p.Name != "id"));
 
         // A member on the server only, enrolled now.
-        static int NewMember(string firstName, double latitude)
+        static int NewMember(string firstName, double latitude) => TestSetup.NewMember(new Member
         {
-            var id = 700000000 + new Random().Next(99999999);
-            Assert.True(Run(() => DbMembers.Instance.SaveMemberAsync(new Member
-            {
-                MemberId = id, FirstName = firstName, LastName = "Test", LocationLatitude = latitude, LocationLongitude = 38.75,
-                EnrolledDateTime = DateTime.Now.ToString("yy-MM-dd HH:mm:ss.fff"),
-            }, true)));
-            return id;
-        }
+            FirstName = firstName, LastName = "Test", LocationLatitude = latitude, LocationLongitude = 38.75,
+            EnrolledDateTime = DateTime.Now.ToString("yy-MM-dd HH:mm:ss.fff"),
+        }).MemberId;
 
-        static List<T> Items<T>(ListView list) => Invoke(() => (list.ItemsSource as IEnumerable<T>)?.ToList() ?? new List<T>());
+        static List<T> Items<T>(ListView list) => HeadlessHost.Invoke(() => (list.ItemsSource as IEnumerable<T>)?.ToList() ?? new List<T>());
 
         static void Refresh(AdminPage admin, ListView list)
         {
-            Invoke(() => list.ItemsSource = null);
+            HeadlessHost.Invoke(() => list.ItemsSource = null);
             admin.Find<Button>(b => "refresh".Equals(b.CommandParameter) && b.Parent.Parent == list.Parent).Click();
-            Wait(() => list.ItemsSource != null && list.IsVisible, 30);
+            Assert.True(HeadlessHost.WaitFor(() => list.ItemsSource != null && list.IsVisible, 30));
         }
 
         // A row tap as the platform reports it.
-        static void Tap(ListView list, object row) => Invoke(() =>
+        static void Tap(ListView list, object row) => HeadlessHost.Invoke(() =>
         {
             var rows = ((IEnumerable<object>)list.ItemsSource).ToList();
-            list.NotifyRowTapped(rows.FindIndex(r => r == row || r is MemberRow m && m.MemberId.Equals(row)), null);
+            list.NotifyRowTapped(rows.FindIndex(r => r == row || r is AdminPageViewModel.MembersViewModel m && m.MemberId.Equals(row)), null);
         });
 
         static string Report(int memberId, bool assessed, string noteGuid)
         {
             var guid = Guid.NewGuid().ToString();
-            Assert.True(Run(() => DbReportedSymptoms.Instance.SaveReportedSymptomAsync(new ReportedSymptom
+            Assert.True(HeadlessHost.Run(() => DbReportedSymptoms.Instance.SaveReportedSymptomAsync(new ReportedSymptom
             {
                 AnonymizedId = memberId.MD5Hash(), IsAssessed = assessed, AssessmentLinkGuid = noteGuid, Comments = guid,
                 ReportedOn = DateTime.Now.ToString("yy-MM-dd HH:mm:ss.fff"),
@@ -395,13 +356,14 @@ namespace Lorveza.Com.THS.Tests
         // A row's context menu item, on the cell the list's template makes for that row.
         static void Menu(ListView list, object row, string text, string alert = null)
         {
-            var mark = Mark();
-            Invoke(() =>
+            var mark = TestSetup.Mark();
+            HeadlessHost.Invoke(() =>
             {
-            var item = ((IEnumerable<object>)list.ItemsSource).First(r => r == row || r is MemberRow m && m.MemberId.Equals(row));
-            ((IMenuItemController)((ViewCell)Cell(list, list.ItemTemplate, item)).ContextActions.First(m => m.Text == text)).Activate();
+                var item = ((IEnumerable<object>)list.ItemsSource).First(r => r == row || r is AdminPageViewModel.MembersViewModel m && m.MemberId.Equals(row));
+                ((IMenuItemController)((ViewCell)Cell(list, list.ItemTemplate, item)).ContextActions.First(m => m.Text == text)).Activate();
             });
-            if (alert != null) Alerted(mark, alert);
+            if (alert != null)
+                TestSetup.WaitForAlert(alert, mark, 30);
         }
     }
 }

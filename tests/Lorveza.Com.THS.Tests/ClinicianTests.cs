@@ -18,21 +18,18 @@ namespace Lorveza.Com.THS.Tests
     public class ClinicianTests
     {
         const string Password = "First#Pass2024";
-        static readonly Random random = new Random();
 
         /// <summary>A member put on the server as an administrator would: clinician (0x4000) or not, with a BCrypt hash of the password.</summary>
         static Member NewMember(string firstName, long permissionFlags, int healthCenterId, double latitude = 0)
         {
-            var id = random.Next(300000001, 999999999);
-            var member = new Member
+            var id = Random.Shared.Next(300000001, 999999999);
+            return TestSetup.NewMember(new Member
             {
                 MemberId = id, Email = $"m{id}@example.org", IsEmailVerified = true, PermissionFlags = permissionFlags,
                 HashedPassword = BCrypt.Net.BCrypt.HashPassword(Password), Title = permissionFlags > 0 ? "Dr" : "",
                 FirstName = firstName, SecondName = "Bekele", LastName = "Tola", Gender = 1, DateOfBirth = "01/02/1980",
                 TelNumber = "0911000000", HealthCenterId = healthCenterId, LocationLatitude = latitude, LocationLongitude = latitude
-            };
-            Assert.True(HeadlessHost.Run(() => DbMembers.Instance.SaveMemberAsync(member, true)));
-            return member;
+            });
         }
 
         static void Report(int memberId, int healthCenterId, int ranking, DateTime reportedOn, DateTimeOffset? assessedAt = null, bool isDemo = false) =>
@@ -78,16 +75,6 @@ namespace Lorveza.Com.THS.Tests
             page.Find<Button>(b => b.Text == "Login").Click();
         }
 
-        /// <summary>Polls the server or the local database from the test's thread until the condition holds.</summary>
-        static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                System.Threading.Thread.Sleep(200);
-            return condition();
-        }
-
-        static bool Alerted(string text) => HeadlessHost.WaitFor(() => { lock (HeadlessHost.Log) return HeadlessHost.Log.Any(l => l.StartsWith("[alert]") && l.Contains(text)); }, 10);
-
         /// <summary>Signs the clinician in and waits for the dashboard's listing.</summary>
         static (CliniciansDashBoardPage page, CliniciansDashboardViewModel vm) OpenDashboard(Member clinician)
         {
@@ -123,7 +110,7 @@ namespace Lorveza.Com.THS.Tests
                 change.Click();
                 HeadlessHost.WaitFor(() => false, 1);
             }
-            Assert.True(Alerted(AppStrings.PasswordSuccessfullyChanged));
+            TestSetup.WaitForAlert(AppStrings.PasswordSuccessfullyChanged);
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
             Assert.True(BCrypt.Net.BCrypt.Verify("N3w!Secret#Pass", onServer.HashedPassword));
             // The More menu the page returns to ends the temporary clinician session.
@@ -131,7 +118,7 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
-        public void DashboardListsTheCentresReportsNewestFirst()
+        public void DashboardListsTheCentersReportsNewestFirst()
         {
             // Centre 9001 ("Z9001") sorts after the out-of-area and test centres.
             var clinician = NewMember("Sara", 0x4000, 9001);
@@ -183,14 +170,14 @@ namespace Lorveza.Com.THS.Tests
 
             // Refused: no text, then no risk factor.
             save.Click();
-            Assert.True(Alerted("There is no note text to save."));
+            TestSetup.WaitForAlert("There is no note text to save.");
             HeadlessHost.Invoke(() =>
             {
                 page.Field<Editor>("MessageNotesEditor").Text = "Call the patient tomorrow.";
                 page.Field<Picker>("RiskFactorPicker").SelectedIndex = -1;
             });
             save.Click();
-            Assert.True(Alerted("Please select the Risk-Factor Profile Index"));
+            TestSetup.WaitForAlert("Please select the Risk-Factor Profile Index");
             Assert.Empty(HeadlessHost.Run(() => DbAssessmentNotes.Instance.GetAssessmentNotesByMemberIdAsync(patient.MemberId)));
 
             HeadlessHost.Invoke(() => page.Field<Picker>("RiskFactorPicker").SelectedIndex = 2);
@@ -209,7 +196,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.HeaderTitleLabel.Contains("Demo")));
             HeadlessHost.Invoke(() => page.Field<Editor>("MessageNotesEditor").Text = "Demo note.");
             save.Click();
-            Assert.True(Alerted("Assessment Note Won't Be Saved!"));
+            TestSetup.WaitForAlert("Assessment Note Won't Be Saved!");
             Assert.Empty(HeadlessHost.Run(() => DbAssessmentNotes.Instance.GetAssessmentNotesByMemberIdAsync(demoPatient.MemberId)));
         }
 
@@ -230,11 +217,11 @@ namespace Lorveza.Com.THS.Tests
         public void ClinicianMessagesThePatientAndCreatesAFollowUp()
         {
             var owner = Owner();
-            var centre = owner.HealthCenterId;
-            var clinician = NewMember("Sara", 0x4000, centre);
-            var other = NewMember("Kebede", 0, centre, latitude: 8.54);
-            Report(owner.MemberId, centre, 4, DateTime.Now.AddHours(-1));
-            Report(other.MemberId, centre, 3, DateTime.Now.AddHours(-3), assessedAt: DateTimeOffset.Now.AddHours(-2));
+            var center = owner.HealthCenterId;
+            var clinician = NewMember("Sara", 0x4000, center);
+            var other = NewMember("Kebede", 0, center, latitude: 8.54);
+            Report(owner.MemberId, center, 4, DateTime.Now.AddHours(-1));
+            Report(other.MemberId, center, 3, DateTime.Now.AddHours(-3), assessedAt: DateTimeOffset.Now.AddHours(-2));
             var (page, vm) = OpenDashboard(clinician);
             var row = Rows(vm, owner)[0];
 
@@ -250,15 +237,16 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.WaitFor(() => !vm.IsTextEditorGridVisible));
             Assert.Equal("Your report", HeadlessHost.Run(() => DbLocalSettings.Instance.GetItemByKeyAsync($"{owner.MemberId}-{row.ReportedOn}-MessageSubject"))?.StringValue);
             HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand4.Execute(Rows(vm, owner)[0]));
-            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && page.Field<Editor>("MessageNotesEditor").Text == "Please call the health centre."));
-            Assert.Equal("Your report", HeadlessHost.Invoke(() => page.Field<Entry>("MessageSubjectEntry").Text));
+            // The body's draft is restored before the subject's.
+            Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && page.Field<Editor>("MessageNotesEditor").Text == "Please call the health centre."
+                && page.Field<Entry>("MessageSubjectEntry").Text == "Your report"));
             page.Field<Button>("SaveOrSendButton").Click();
             Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && !vm.IsTextEditorGridVisible, 30));
             var message = Assert.Single(HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)), m => m.MessageSubject == "Your report");
             Assert.Equal((int)MessageTypes.UnicastMessage, message.MessageType);
 
             HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand3.Execute(Rows(vm, other)[0]));
-            Assert.True(Alerted("This will be operational soon."));
+            TestSetup.WaitForAlert("This will be operational soon.");
             Xamarin.Essentials.Device.Opened.Clear();
             HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand5.Execute(Rows(vm, other)[0]));
             Assert.True(HeadlessHost.WaitFor(() => Xamarin.Essentials.Device.Opened.Any(o => o.StartsWith("map:8.54,8.54"))));
@@ -268,22 +256,14 @@ namespace Lorveza.Com.THS.Tests
             var followUp = page.Field<Button>("CreateFollowUpButton");
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && followUp.IsVisible));
             followUp.Click();
-            Assert.True(Eventually(() => HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedUnAssessedSymptomsByMemberIdAsync(other.MemberId)).Any(r => r.SymptomRanking == 0 && r.HealthCenterId == centre)));
+            TestSetup.Eventually(() => HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedUnAssessedSymptomsByMemberIdAsync(other.MemberId)).Any(r => r.SymptomRanking == 0 && r.HealthCenterId == center));
 
             // Back on the patient's phone, HomePage's message check stores the message.
             SignOut();
-            HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
-            Assert.True(Eventually(() => HeadlessHost.Run(() => DbLocalMessages.Instance.GetItemByGuidAsync(message.MessageGuid)) != null));
-        }
-
-        [Fact]
-        public void SigningOutRestoresTheOwner()
-        {
-            var owner = Owner();
-            OpenDashboard(NewMember("Sara", 0x4000, owner.HealthCenterId));
-            SignOut();
             Assert.False(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
             Assert.Equal(owner.MemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
+            HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+            TestSetup.Eventually(() => HeadlessHost.Run(() => DbLocalMessages.Instance.GetItemByGuidAsync(message.MessageGuid)) != null);
         }
 
         [Fact]
@@ -294,9 +274,9 @@ namespace Lorveza.Com.THS.Tests
             var login = OpenLoginPage();
 
             SignIn(login, "not-an-email", Password);
-            Assert.True(Alerted(string.Format(AppStrings.EmailAddressIsNotValid, "not-an-email")));
+            TestSetup.WaitForAlert(string.Format(AppStrings.EmailAddressIsNotValid, "not-an-email"));
             SignIn(login, "nobody" + clinician.Email, Password);
-            Assert.True(Alerted(string.Format(AppStrings.EmailAddressIsNotExist, "nobody" + clinician.Email)));
+            TestSetup.WaitForAlert(string.Format(AppStrings.EmailAddressIsNotExist, "nobody" + clinician.Email));
             SignIn(login, clinician.Email, "Wrong#Pass2024");
             var status = login.Find<Label>(l => l.Text == AppStrings.PwdUserNameIncorrect);
             Assert.True(HeadlessHost.WaitFor(() => status.IsVisible));
@@ -305,21 +285,24 @@ namespace Lorveza.Com.THS.Tests
             // The wrong password offers a reset: the clinician's hash is cleared, the pending flag set and the mail sent.
             var ownerFlags = HeadlessHost.Invoke(() => App.ActiveProfile.PendingUpdateFlags);
             login.Find<Button>(b => b.Text == "reset password").Click();
-            Assert.True(Alerted(string.Format(AppStrings.PasswordResetSent, clinician.Email)));
+            TestSetup.WaitForAlert(string.Format(AppStrings.PasswordResetSent, clinician.Email));
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
             Assert.Equal(2, onServer.PendingUpdateFlags & 2);
             Assert.True(string.IsNullOrEmpty(onServer.HashedPassword));
             var mail = TestSetup.Mail();
             Assert.Contains($"\"to\":\"{clinician.Email}\"", mail.Replace(" ", ""));
             // The device's owner asked for nothing.
-            Assert.Equal(ownerFlags, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(AppSettings.HostMemberId)).PendingUpdateFlags);
+            Assert.Equal(ownerFlags, TestSetup.Local(AppSettings.HostMemberId).PendingUpdateFlags);
 
             // A member without clinical permission is offered the support request.
             login = OpenLoginPage();
             SignIn(login, plain.Email, Password);
-            Assert.True(Alerted("no access permission for the Clinicians Dashboard"));
+            TestSetup.WaitForAlert("no access permission for the Clinicians Dashboard");
             TestSetup.WaitForPage<TechSupportPage>();
             Assert.False(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
+            // Without a signed-in clinician the dashboard sends the user to the More tab.
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("CliniciansDashBoardPage"));
+            TestSetup.WaitForPage<MoreMenuPage>();
         }
     }
 }

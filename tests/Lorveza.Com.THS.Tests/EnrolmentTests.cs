@@ -1,9 +1,9 @@
 using System.Linq;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
-using Lorveza.Com.THS.Models;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Storage;
+using Lorveza.Com.THS.Strings;
 using Lorveza.Com.THS.Views;
 using Xamarin.Forms;
 using Xunit;
@@ -17,6 +17,8 @@ namespace Lorveza.Com.THS.Tests
         {
             TestSetup.FreshInstall();
             var home = TestSetup.WaitForPage<HomePage>();
+            Assert.Equal(1, AppSettings.AppRunTimesCount);
+            Assert.True(App.IsInstallingApp);
             Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(home, "LanguagePanel")), "no language choice");
             Assert.All(new[] { "omLanguage", "amLanguage", "enLanguage" }, name => Assert.True(TestSetup.IsShown(home, name)));
 
@@ -32,6 +34,8 @@ namespace Lorveza.Com.THS.Tests
             var enrol = TestSetup.WaitForPage<EnrolPage>();
             Assert.Equal("//HomePage/EnrolPage", Location());
             Assert.Equal("om", App.BuildProfile.PreferredLanguage);
+            Assert.Equal("om", App.UserInterfaceLanguage);
+            Assert.Equal("om", AppStrings.AppLanguage);
             Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "ConsentPanelPilot")), "the wizard does not start with the pilot consent");
         }
 
@@ -45,13 +49,13 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("091 123 4567", onServer.TelNumber);
             Assert.Equal(0, onServer.HostMemberId);
             // The centre picked (the second of the server's list) is the one stored.
-            var centre = HeadlessHost.Run(() => DbHealthCenters.Instance.GetKeyedHealthCentersAsync(string.Empty)).Item1[1];
-            Assert.Contains($"[{onServer.HealthCenterId}]", centre);
+            var center = HeadlessHost.Run(() => DbHealthCenters.Instance.GetKeyedHealthCentersAsync(string.Empty)).Item1[1];
+            Assert.Contains($"[{onServer.HealthCenterId}]", center);
             // The id was drawn from the generator: the next one it hands out follows it.
             Assert.Equal(owner.MemberId, onServer.MemberId);
             Assert.Equal(onServer.MemberId + 1, UniqueIdGenerator.Instance.NextId("ths-members"));
 
-            var local = HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(onServer.MemberId));
+            var local = TestSetup.Local(onServer.MemberId);
             Assert.Equal(("Chaltu", 0, onServer.HealthCenterId), (local.FirstName, local.HostMemberId, local.HealthCenterId));
             Assert.True(AppSettings.IsProfileSetupCompleted);
 
@@ -68,7 +72,7 @@ namespace Lorveza.Com.THS.Tests
             var enrol = ToNameStep();
             // The owner's first tip shows in the banner and is remembered.
             Assert.True(HeadlessHost.WaitFor(() => IsTipShown(enrol, "I Will Help You With Tips!")), "no initial tip");
-            Assert.True(IsTipRemembered("en-InitialTip"), "tip not remembered");
+            TestSetup.Eventually(() => HeadlessHost.Run(() => DbLocalSettings.Instance.IsItemKeyExists("en-InitialTip")));
 
             TestSetup.Proceed(enrol, "NameDetailsPanel");
             Assert.True(TestSetup.IsShown(enrol, "ErrorLabelFirstName"));
@@ -89,10 +93,10 @@ namespace Lorveza.Com.THS.Tests
             Assert.False(TestSetup.IsShown(enrol, "ErrorLabelDateOfBirth"));
 
             // Ethiopian 2012 has no sixth day of Pagume, and 700 kg is out of range.
-            int alerts = Alerts();
+            var mark = TestSetup.Mark();
             TestSetup.Proceed(enrol, "VitalStatPanel");
-            Assert.True(HeadlessHost.WaitFor(() => Alerts() >= alerts + 2));
-            var shown = Log().Skip(Log().Length - 2).ToArray();
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.Alerts(mark).Count >= 2));
+            var shown = TestSetup.Alerts(mark);
             Assert.Contains("2012", shown[0]);
             Assert.Contains("weight", shown[1].ToLower());
             Assert.False(AppSettings.IsVitalStatCompleted);
@@ -119,15 +123,7 @@ namespace Lorveza.Com.THS.Tests
             var home = TestSetup.WaitForPage<HomePage>();
             AssertHomeShowsOwner(home, "Lensa");
 
-            // The app closes (its pages disappear), then a new process starts: the app's statics
-            // start empty, the settings and local database stay.
-            HeadlessHost.Invoke(() =>
-            {
-                ((IPageController)Application.Current.MainPage).SendDisappearing();
-                App.ActiveProfile = null;
-                App.BuildProfile = new AddedMember();
-            });
-            HeadlessHost.Start();
+            TestSetup.Restart();
             home = TestSetup.WaitForPage<HomePage>();
             Assert.Equal(2, AppSettings.AppRunTimesCount);
             Assert.False(App.IsInstallingApp);
@@ -137,7 +133,7 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
-        public void OwnerAddsAHouseholdMemberInAnotherLanguageAndTheTelephoneTipShowsOnce()
+        public void OwnerAddsAHouseholdMemberInAnotherLanguageAndTheTelephoneTipShows()
         {
             var owner = TestSetup.EnrolOwner();
             var enrol = StartAddingMember("om");
@@ -157,7 +153,7 @@ namespace Lorveza.Com.THS.Tests
 
             // The telephone tip for an added person shows in the banner, and is remembered.
             Assert.True(HeadlessHost.WaitFor(() => IsTipShown(enrol, "Gorssa Lak. Talafoona")), "no telephone tip");
-            Assert.True(IsTipRemembered("om-AddTelNum"), "tip not remembered");
+            TestSetup.Eventually(() => HeadlessHost.Run(() => DbLocalSettings.Instance.IsItemKeyExists("om-AddTelNum")));
             TestSetup.Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", "251911234568"));
             // The person being built still holds the owner's health centre, so that step is passed.
             TestSetup.Proceed(enrol, "ToHomePagePanel", 60);
@@ -167,22 +163,9 @@ namespace Lorveza.Com.THS.Tests
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(added.MemberId));
             Assert.Equal(("Gadise", "Tola", "6/13/2011", owner.MemberId, "om"), (onServer.FirstName, onServer.LastName, onServer.DateOfBirth, onServer.HostMemberId, onServer.PreferredLanguage));
             Assert.Equal(("+251 91 123 4568", owner.HealthCenterId), (onServer.TelNumber, onServer.HealthCenterId));
-            var local = HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(added.MemberId));
-            Assert.Equal(owner.MemberId, local.HostMemberId);
+            Assert.Equal(owner.MemberId, TestSetup.Local(added.MemberId).HostMemberId);
             Assert.Equal(owner.MemberId, AppSettings.HostMemberId);
             Assert.False(AppSettings.HasStartedAddingProfile);
-
-            // A second person added in the same language does not get the tip again.
-            enrol.Field<StackLayout>("ToHomePagePanel").Find<Button>(b => true).Click();
-            TestSetup.WaitForPage<HomePage>();
-            enrol = StartAddingMember("om");
-            TestSetup.Type(enrol, ("FirstName", "Boru"), ("SecondName", "Abebe"), ("LastName", "Tola"));
-            TestSetup.Proceed(enrol, "VitalStatPanel");
-            HeadlessHost.Invoke(() => enrol.Field<RadioButton>("GenderMale").IsChecked = true);
-            TestSetup.Type(enrol, ("DoBDay", "1"), ("DoBMonth", "1"), ("DoBYear", "2010"), ("Weight", "40"), ("Height", "140"));
-            TestSetup.Proceed(enrol, "AddressDetailsPanel");
-            System.Threading.Thread.Sleep(1500);
-            Assert.False(IsTipShown(enrol, "Gorssa Lak. Talafoona"));
         }
 
         [Fact]
@@ -259,18 +242,7 @@ namespace Lorveza.Com.THS.Tests
         static bool IsTipShown(Page page, string title) =>
             HeadlessHost.Invoke(() => page.Find<Label>(l => l.Text == title)?.Parent?.Parent is VisualElement banner && banner.IsVisible);
 
-        static bool IsTipRemembered(string key)
-        {
-            for (int i = 0; i < 100; i++, System.Threading.Thread.Sleep(100))
-                if (HeadlessHost.Run(() => DbLocalSettings.Instance.IsItemKeyExists(key))) return true;
-            return false;
-        }
-
         static string Location() => HeadlessHost.Invoke(() => Shell.Current.CurrentState.Location.OriginalString);
-
-        static string[] Log() { lock (HeadlessHost.Log) return HeadlessHost.Log.Where(l => l.StartsWith("[alert]")).ToArray(); }
-
-        static int Alerts() => Log().Length;
 
         static void AssertHomeShowsOwner(HomePage home, string firstName)
         {

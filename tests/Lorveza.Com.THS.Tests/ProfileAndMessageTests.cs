@@ -58,9 +58,9 @@ namespace Lorveza.Com.THS.Tests
             LongPress(grid);
             Assert.True(HeadlessHost.Invoke(() => vm.IsCheckBoxVisible));
 
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             Action(page, "delete");
-            Assert.True(HeadlessHost.WaitFor(() => Logged(AppStrings.NoAddedPersonSelected, mark)));
+            TestSetup.WaitForAlert(AppStrings.NoAddedPersonSelected, mark);
 
             Action(page, "select");
             Assert.True(HeadlessHost.Invoke(() => vm.ProfileItems.All(p => p.IsProfileSelected)));
@@ -71,15 +71,15 @@ namespace Lorveza.Com.THS.Tests
             var (_, removedGrid) = Row(page, Item(page, removed));
             HeadlessHost.Invoke(() => removedGrid.Children.OfType<CheckBox>().Single().IsChecked = true);
             HeadlessHost.Answers.Enqueue(false);
-            mark = Mark();
+            mark = TestSetup.Mark();
             Action(page, "delete");
-            Assert.True(HeadlessHost.WaitFor(() => Logged(AppStrings.AreYouSureToRemoveAccount, mark)));
-            Assert.NotNull(Local(removed.MemberId));
+            TestSetup.WaitForAlert(AppStrings.AreYouSureToRemoveAccount, mark);
+            Assert.NotNull(TestSetup.Local(removed.MemberId));
 
             var shell = HeadlessHost.Invoke(() => Application.Current.MainPage);
             Action(page, "delete");
-            Assert.True(HeadlessHost.WaitFor(() => Local(removed.MemberId) == null), "the profile was not removed");
-            Assert.NotNull(Local(kept.MemberId));
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.Local(removed.MemberId) == null), "the profile was not removed");
+            Assert.NotNull(TestSetup.Local(kept.MemberId));
             // The owner's profile is restored with a new navigation.
             Assert.True(HeadlessHost.WaitFor(() => Application.Current.MainPage != shell && HeadlessHost.CurrentPage is HomePage));
             Assert.Equal(AppSettings.HostMemberId, HeadlessHost.Invoke(() => App.ActiveProfile.MemberId));
@@ -129,9 +129,9 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.Invoke(() => vm.Messages.All(m => m.IsSelected)));
             page.Find<Button>(b => (string)b.CommandParameter == "select").Click();
             Assert.True(HeadlessHost.Invoke(() => vm.Messages.All(m => !m.IsSelected)));
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             page.Find<Button>(b => (string)b.CommandParameter == "delete").Click();
-            Assert.True(HeadlessHost.WaitFor(() => Logged(AppStrings.NoMessagesSelected, mark)));
+            TestSetup.WaitForAlert(AppStrings.NoMessagesSelected, mark);
 
             // The row's check box selects one message, and only that one is deleted.
             var ownRow = Row(page, HeadlessHost.Invoke(() => vm.Messages.Single(m => m.MessageGuid == own.MessageGuid))).grid;
@@ -221,18 +221,6 @@ namespace Lorveza.Com.THS.Tests
         /// <summary>A tap on the bottom bar's delete or select-all of the profile switcher.</summary>
         static void Action(Page page, string action) =>
             Tap(page.Find<StackLayout>(s => s.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => (string)t.CommandParameter == action)));
-
-        static AddedMember Local(int memberId) => HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(memberId));
-
-        static int Mark()
-        {
-            lock (HeadlessHost.Log) return HeadlessHost.Log.Count;
-        }
-
-        static bool Logged(string text, int since)
-        {
-            lock (HeadlessHost.Log) return HeadlessHost.Log.Skip(since).Any(l => l.Contains(text));
-        }
 
         static string[] Texts(Page page) => HeadlessHost.Invoke(() =>
             ((Frame)((ContentPage)page).Content).Content is Grid g ? g.Children.OfType<Label>().Select(l => l.Text).ToArray() : new string[0]);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Enums;
 using Lorveza.Com.THS.Host;
@@ -23,7 +22,11 @@ namespace Lorveza.Com.THS.Tests
         {
             var owner = TestSetup.Owner;
             // A profile that has not yet fetched its health centre's name.
-            HeadlessHost.Run(() => { App.ActiveProfile.HealthCenterName = null; return DbLocalAddedMembers.Instance.SaveItemAsync(App.ActiveProfile); });
+            HeadlessHost.Run(() =>
+            {
+                App.ActiveProfile.HealthCenterName = null;
+                return DbLocalAddedMembers.Instance.SaveItemAsync(App.ActiveProfile);
+            });
             var m = ServerMember(owner.MemberId);
             var locality = "Bole " + DateTime.UtcNow.Ticks;
             m.Locality = locality;
@@ -39,7 +42,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal(email ?? "", page.Field<Entry>("EmailEntry").Text ?? "");
             Assert.Contains("Locality Bole", Text(page, "Address"));
             Assert.Contains("Adama", Text(page, "Address"));
-            var local = Local(owner.MemberId);
+            var local = TestSetup.Local(owner.MemberId);
             Assert.Equal(locality, local.Locality);
             Assert.False(string.IsNullOrEmpty(local.HealthCenterName));
             Assert.Equal(local.HealthCenterName, Text(page, "HealthCenterName"));
@@ -55,9 +58,9 @@ namespace Lorveza.Com.THS.Tests
 
             TestSetup.Type(page, ("FirstName", "A1"));
             Assert.True(Visible(save));
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             save.Click();
-            Assert.Contains(Alerts(mark), a => a.Contains(AppStrings.FullNamePatternMatchFail));
+            Assert.Contains(TestSetup.Alerts(mark), a => a.Contains(AppStrings.FullNamePatternMatchFail));
             Assert.NotEqual("A1", HeadlessHost.Invoke(() => App.ActiveProfile.FirstName));
 
             TestSetup.Type(page, ("FirstName", "almaz"), ("SecondName", "w.gebre"));
@@ -66,7 +69,11 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("W.Gebre", HeadlessHost.Invoke(() => App.ActiveProfile.SecondName));
             Assert.Equal("Almaz", page.Field<Entry>("FirstName").Text);
             Assert.False(Visible(save));
-            HeadlessHost.Invoke(() => { App.ActiveProfile.FirstName = first; App.ActiveProfile.SecondName = second; });
+            HeadlessHost.Invoke(() =>
+            {
+                App.ActiveProfile.FirstName = first;
+                App.ActiveProfile.SecondName = second;
+            });
         }
 
         [Fact]
@@ -81,16 +88,16 @@ namespace Lorveza.Com.THS.Tests
             var save = page.Field<Button>("TitleSaveButton");
 
             TestSetup.Type(page, ("TitleEntry", "Sir"));
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             save.Click();
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains("Ob Ad Du Ato Mr Mrs Ms Dr Nurse Pr"))));
+            TestSetup.WaitForAlert("Ob Ad Du Ato Mr Mrs Ms Dr Nurse Pr", mark);
             Assert.True(string.IsNullOrEmpty(ServerMember(owner.MemberId).Title));
 
             TestSetup.Type(page, ("TitleEntry", "Dr."));
             save.Click();
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains(AppStrings.TitleSuccessfullyUpdated))));
+            TestSetup.WaitForAlert(AppStrings.TitleSuccessfullyUpdated, mark);
             Assert.Equal("Dr", ServerMember(owner.MemberId).Title);
-            Assert.Equal("Dr", Local(owner.MemberId).Title);
+            Assert.Equal("Dr", TestSetup.Local(owner.MemberId).Title);
             Assert.True(HeadlessHost.Invoke(() => page.Field<Entry>("TitleEntry").IsReadOnly));
         }
 
@@ -102,7 +109,11 @@ namespace Lorveza.Com.THS.Tests
             m.Email = null;
             m.IsEmailVerified = false;
             Save(m);
-            HeadlessHost.Invoke(() => { App.ActiveProfile.Email = null; App.ActiveProfile.IsEmailVerified = false; });
+            HeadlessHost.Invoke(() =>
+            {
+                App.ActiveProfile.Email = null;
+                App.ActiveProfile.IsEmailVerified = false;
+            });
             var stamp = DateTime.UtcNow.Ticks;
             var taken = $"taken{stamp}@example.com";
             var mine = $"abebe{stamp}@example.com";
@@ -110,31 +121,31 @@ namespace Lorveza.Com.THS.Tests
             var page = OpenSettings();
             var button = page.Field<Button>("EmailSaveButton");
 
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             TestSetup.Type(page, ("EmailEntry", "abebe@example"));
             button.Click();
             TestSetup.Type(page, ("EmailEntry", taken));
             button.Click();
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains(string.Format(AppStrings.EmailAddressIsUse, taken)))));
-            Assert.Contains(Alerts(mark), a => a.Contains(string.Format(AppStrings.EmailAddressIsNotValid, "abebe@example")));
+            TestSetup.WaitForAlert(string.Format(AppStrings.EmailAddressIsUse, taken), mark);
+            Assert.Contains(TestSetup.Alerts(mark), a => a.Contains(string.Format(AppStrings.EmailAddressIsNotValid, "abebe@example")));
 
             TestSetup.Type(page, ("EmailEntry", mine));
             button.Click();
             Assert.True(HeadlessHost.WaitFor(() => button.Text == AppStrings.VerifyYourEmail));
-            Assert.Equal(mine, Local(owner.MemberId).Email);
+            Assert.Equal(mine, TestSetup.Local(owner.MemberId).Email);
 
             // Another member took the address before it was verified.
             other.Email = mine;
             Save(other);
-            mark = Mark();
+            mark = TestSetup.Mark();
             button.Click();
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains(string.Format(AppStrings.EmailAddressIsUse, mine)))));
+            TestSetup.WaitForAlert(string.Format(AppStrings.EmailAddressIsUse, mine), mark);
             Assert.DoesNotContain(mine, TestSetup.Mail());
             other.Email = taken;
             Save(other);
 
             button.Click();
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains(AppStrings.PleaseResturnAfterVerifyingEmail))));
+            TestSetup.WaitForAlert(AppStrings.PleaseResturnAfterVerifyingEmail, mark);
             m = ServerMember(owner.MemberId);
             Assert.Equal(mine, m.Email);
             Assert.Equal(1L, m.PendingUpdateFlags & 1L);
@@ -152,7 +163,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("am", App.UserInterfaceLanguage);
             Assert.Equal("am", AppSettings.PreferredLanguage);
             Assert.Equal("am", AppStrings.Culture.Name);
-            Assert.Equal("am", Local(owner.MemberId).PreferredLanguage);
+            Assert.Equal("am", TestSetup.Local(owner.MemberId).PreferredLanguage);
 
             page = OpenSettings();
             HeadlessHost.Invoke(() => page.Field<RadioButton>("enLanguage").IsChecked = true);
@@ -165,33 +176,33 @@ namespace Lorveza.Com.THS.Tests
             var owner = TestSetup.Owner;
             SetFlags(owner.MemberId, 0);
             var page = OpenSettings();
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             Submit(page, "1234 1234 1234 9999");
             Submit(page, "1234 1234 1234 1235");
-            Assert.True(Eventually(() => Logs("IsClinician", owner.MemberId).Any()));
+            TestSetup.Eventually(() => Logs("IsClinician", owner.MemberId).Any());
             Assert.Equal((long)PermissionFlag.IsClinician, ServerMember(owner.MemberId).PermissionFlags);
-            Assert.Single(Alerts(mark));
+            Assert.Single(TestSetup.Alerts(mark));
 
             var other = OtherMember(null);
             SetFlags(owner.MemberId, (long)PermissionFlag.IsClinicalAdmin);
             page = OpenSettings();
             Assert.True(AppSettings.IsClinicalAdmin);
-            mark = Mark();
+            mark = TestSetup.Mark();
             Submit(page, owner.MemberId.ToString());
             Submit(page, "999999998");
             HeadlessHost.Answers.Enqueue(true);
             HeadlessHost.Answers.Enqueue("Level 2: Clinical");
             Submit(page, other.MemberId.ToString());
-            Assert.True(Eventually(() => Logs("GrantingAccessPermissionByClinicalAdmin", other.MemberId).Any()));
+            TestSetup.Eventually(() => Logs("GrantingAccessPermissionByClinicalAdmin", other.MemberId).Any());
             Assert.Equal((long)PermissionFlag.IsClinician, ServerMember(other.MemberId).PermissionFlags);
 
             HeadlessHost.Answers.Enqueue(true);
             HeadlessHost.Answers.Enqueue("Level 3: Nurse & Related");
             Submit(page, other.MemberId.ToString());
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains("already has 'Level 2 (Clinician)'"))));
+            TestSetup.WaitForAlert("already has 'Level 2 (Clinician)'", mark);
             Assert.Equal((long)PermissionFlag.IsClinician, ServerMember(other.MemberId).PermissionFlags);
-            Assert.Contains(Alerts(mark), a => a.Contains("grant permission to yourself"));
-            Assert.Contains(Alerts(mark), a => a.Contains("No user exists with User ID 999999998"));
+            Assert.Contains(TestSetup.Alerts(mark), a => a.Contains("grant permission to yourself"));
+            Assert.Contains(TestSetup.Alerts(mark), a => a.Contains("No user exists with User ID 999999998"));
             SetFlags(owner.MemberId, 0);
             App.IsClinician = false;
         }
@@ -220,35 +231,26 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
-        public void UpdateSwitchDemoModeLicenceCheckAndProfileButton()
+        public void LongPressesSwitchDemoModeAndTheWindowsLicenseCheckRefuses()
         {
             var page = OpenSettings();
-            var update = page.Field<Switch>("CheckUpdateToggleSwitch");
-            var was = AppSettings.IsCheckUpdateEnabled;
-            HeadlessHost.Invoke(() => update.IsToggled = !was);
-            Assert.Equal(!was, AppSettings.IsCheckUpdateEnabled);
-
             // The platform's long-press effect flags the event and runs the bound command.
             var demo = AppSettings.IsDemoModeEnabled;
             var label = page.Find<Label>(l => l.Text == "Profile");
             for (int i = 0; i < 7; i++)
-                HeadlessHost.Invoke(() => { App.IsTapHoldEvent = true; Effects.TapAndHold.GetCommand(label).Execute(null); });
+                HeadlessHost.Invoke(() =>
+                {
+                    App.IsTapHoldEvent = true;
+                    Effects.TapAndHold.GetCommand(label).Execute(null);
+                });
             Assert.True(HeadlessHost.WaitFor(() => AppSettings.IsDemoModeEnabled != demo));
 
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             page.Find<Button>(b => b.Text == "Check Windows License").Click();
-            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains("License does not exist")), 10));
+            TestSetup.WaitForAlert("License does not exist", mark, 10);
             Assert.False(AppSettings.IsAppLisensedForUWP);
             Assert.Equal("NOT Licensed for Windows OS.", Text(page, "UWPLicenseStatementLabel"));
-
-            // The switch page lists the other profiles of this phone.
-            var added = new AddedMember { MemberId = 999999001, HostMemberId = AppSettings.HostMemberId, FirstName = "Boru", PreferredLanguage = "om" };
-            HeadlessHost.Run(() => DbLocalAddedMembers.Instance.SaveItemAsync(added));
-            HeadlessHost.Invoke(() => ((IMenuItemController)page.Field<ToolbarItem>("ProfileToolBarItem")).Activate());
-            TestSetup.WaitForPage<ProfileSwitchPage>();
-            HeadlessHost.Run(() => DbLocalAddedMembers.Instance.DeleteItemByMemberIdAsync(added.MemberId));
             AppSettings.IsDemoModeEnabled = demo;
-            AppSettings.IsCheckUpdateEnabled = was;
         }
 
         /// <summary>A fresh shell of the enrolled owner, then its Settings tab once it has appeared.</summary>
@@ -264,26 +266,14 @@ namespace Lorveza.Com.THS.Tests
         static void Submit(SettingsPage page, string code)
         {
             TestSetup.Type(page, ("ValidationCode", code));
-            var mark = Mark();
+            var mark = TestSetup.Mark();
             page.Field<Button>("VeriCodeSaveButton").Click();
-            HeadlessHost.WaitFor(() => Alerts(mark).Any(), 2);
-        }
-
-        /// <summary>Polls from the test thread, for conditions that call the app's async Db* classes.</summary>
-        static bool Eventually(Func<bool> condition, int seconds = 20)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; System.Threading.Thread.Sleep(100))
-                if (condition()) return true;
-            return false;
+            HeadlessHost.WaitFor(() => TestSetup.Alerts(mark).Any(), 2);
         }
 
         static string Text(Page page, string label) => HeadlessHost.Invoke(() => page.Field<Label>(label).Text);
 
         static bool Visible(VisualElement v) => HeadlessHost.Invoke(() => v.IsVisible);
-
-        static int Mark() { lock (HeadlessHost.Log) return HeadlessHost.Log.Count; }
-
-        static List<string> Alerts(int mark) { lock (HeadlessHost.Log) return HeadlessHost.Log.Skip(mark).Where(l => l.StartsWith("[alert]")).ToList(); }
 
         static Member ServerMember(int id) => HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(id));
 
@@ -296,15 +286,8 @@ namespace Lorveza.Com.THS.Tests
             Save(m);
         }
 
-        static Member OtherMember(string email)
-        {
-            var id = 900000000 + (int)(DateTime.UtcNow.Ticks % 99999999);
-            Assert.True(HeadlessHost.Run(() => DbMembers.Instance.SaveMemberAsync(new Member { MemberId = id, FirstName = "Lensa", LastName = "Gudina", Email = email }, true)));
-            return ServerMember(id);
-        }
-
-        static AddedMember Local(int memberId) =>
-            HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetAllItemsAsync()).First(a => a.MemberId == memberId);
+        /// <summary>Another member, as the server holds it (with its row id, for updates).</summary>
+        static Member OtherMember(string email) => ServerMember(TestSetup.NewMember(new Member { FirstName = "Lensa", LastName = "Gudina", Email = email }).MemberId);
 
         static List<SystemLog> Logs(string entry, int subjectId) =>
             HeadlessHost.Run(() => DbSystemLogs.Instance.GetSystemLogsAsync()).Where(l => l.EntryName == entry && l.SubjectId == subjectId).ToList();

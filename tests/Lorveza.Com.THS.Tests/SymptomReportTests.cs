@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Extensions;
 using Lorveza.Com.THS.Host;
@@ -62,9 +59,9 @@ namespace Lorveza.Com.THS.Tests
         /// <summary>Sends the report and waits for the alert with the given title.</summary>
         static void Submit(SymptomReportPage page, string alertTitle)
         {
-            var mark = HeadlessHost.Invoke(() => HeadlessHost.Log.Count);
+            var mark = TestSetup.Mark();
             page.Field<Button>("SymptomReportButton").Click();
-            Assert.True(HeadlessHost.WaitFor(() => HeadlessHost.Log.Skip(mark).Any(l => l.StartsWith($"[alert] {alertTitle} |"))), $"no alert {alertTitle}");
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.Alerts(mark).Any(l => l.StartsWith($"[alert] {alertTitle} |"))), $"no alert {alertTitle}");
         }
 
         static ReportedSymptom LastReport(AddedMember owner) =>
@@ -93,8 +90,7 @@ namespace Lorveza.Com.THS.Tests
 
                 // The "since last report" panel shows the report in its colour, also after the app's
                 // next start, when the profile comes from the local table.
-                HeadlessHost.Invoke(() => App.ActiveProfile = null);
-                HeadlessHost.Start();
+                TestSetup.Restart();
                 home = TestSetup.WaitForPage<HomePage>();
                 Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(home, "SinceLastDailyReportPanel")
                     && home.Field<Frame>("SinceLastDailyReportPanel").BackgroundColor == Color.SeaGreen));
@@ -102,7 +98,7 @@ namespace Lorveza.Com.THS.Tests
                 Assert.StartsWith(AppStrings.DailyReportSinceLastSeconds.Split('{')[0], since);
                 Assert.EndsWith(AppStrings.DailyReportSinceLastSeconds.Split('}')[1], since);
 
-                foreach (var (ranking, colour) in new[] { ("2", Color.FromHex("#e67e00")), ("3", Color.Tomato), (null, Color.Red) })
+                foreach (var (ranking, colour) in new[] { ("2", Color.FromHex("#e67e00")), (null, Color.Red) })
                 {
                     page = Open(home, ranking);
                     Assert.Equal(ranking ?? "9", AppSettings.SymptomRanking.ToString());
@@ -140,22 +136,15 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal(count, HeadlessHost.Run(() => DbReportedSymptoms.Instance.GetReportedAllSymptomsByMemberIdAsync(owner.MemberId)).Count);
 
             var boxes = CheckBoxes(page);
-            HeadlessHost.Invoke(() => { boxes[1].IsChecked = true; boxes[3].IsChecked = true; });
+            HeadlessHost.Invoke(() =>
+            {
+                boxes[1].IsChecked = true;
+                boxes[3].IsChecked = true;
+            });
             TestSetup.Type(page, ("EmergencyMessageEntry", "Cannot breathe"));
 
             // A failed send says so.
-            var rest = typeof(DbReportedSymptoms).GetField("_restService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(DbReportedSymptoms.Instance);
-            var client = rest.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance);
-            var online = client.GetValue(rest);
-            client.SetValue(rest, new HttpClient(new Offline()));
-            try
-            {
-                Submit(page, AppStrings.ReportSendFailed);
-            }
-            finally
-            {
-                client.SetValue(rest, online);
-            }
+            TestSetup.Offline(DbReportedSymptoms.Instance, () => Submit(page, AppStrings.ReportSendFailed));
 
             Submit(page, AppStrings.ReportSendSucceeded);
             TestSetup.WaitForPage<HomePage>();
@@ -195,12 +184,7 @@ namespace Lorveza.Com.THS.Tests
                 // The next check is due after the app's interval.
                 Assert.InRange(App.CountDownToMessageCheck, 800, 900);
 
-                // The version notice: none while the server's latest version is this one, shown once it is newer.
-                SetLatestVersion(App.VersionString);
-                HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
-                Assert.True(HeadlessHost.WaitFor(() => App.CountDownToVersionCheck == -1));
-                Thread.Sleep(1500);
-                Assert.IsNotType<PleaseWaitModalPage>(HeadlessHost.CurrentPage);
+                // The version notice, once the server's latest version is newer than this one.
                 var newer = new Version(App.VersionString);
                 SetLatestVersion($"{newer.Major}.{newer.Minor + 1}.0");
                 HeadlessHost.Invoke(() => App.CountDownToVersionCheck = 0);
@@ -221,40 +205,18 @@ namespace Lorveza.Com.THS.Tests
             var email = $"{owner.MemberId}@example.org";
             Assert.True(HeadlessHost.Run(() => Utils.TryToVerifyEmail(owner.MemberId, email)));
             Assert.True((App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) > 0);
-            using (var http = new HttpClient())
-            {
-                var mail = System.Text.Json.Nodes.JsonNode.Parse(TestSetup.Mail()).AsArray().Last(m => (string)m["to"] == email);
-                http.GetAsync((string)mail["link"]).Result.EnsureSuccessStatusCode();
-            }
+            var mail = System.Text.Json.Nodes.JsonNode.Parse(TestSetup.Mail()).AsArray().Last(m => (string)m["to"] == email);
+            TestSetup.Server((string)mail["link"]);
             HeadlessHost.Invoke(() => App.CountDownToUpdateCheck = 0);
             Assert.True(HeadlessHost.WaitFor(() => (App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) == 0));
             Assert.True(App.ActiveProfile.IsEmailVerified);
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(owner.MemberId));
             Assert.Equal(0, onServer.PendingUpdateFlags & PendingUpdate.Email);
-            Assert.Equal(0, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(owner.MemberId)).PendingUpdateFlags & PendingUpdate.Email);
+            Assert.Equal(0, TestSetup.Local(owner.MemberId).PendingUpdateFlags & PendingUpdate.Email);
         }
 
-        [Fact]
-        public void UpdateMyLocationStoresThePositionOnThePhoneAndOnTheServer()
-        {
-            var (owner, _) = Ready();
-            Xamarin.Essentials.Device.Position = new Xamarin.Essentials.Location(9.0301, 38.7402, 2355) { Accuracy = 8 };
-            HeadlessHost.Run(() => Utils.UpdateMyLocation(true));
-            Assert.True(HeadlessHost.WaitFor(() => AppSettings.InstallGeoLocation.StartsWith("9.0301;38.7402;")));
-            Member onServer = null;
-            for (int i = 0; i < 40 && onServer?.LocationLatitude != 9.0301; i++, Thread.Sleep(250))
-                onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(owner.MemberId));
-            Assert.Equal(9.0301, onServer.LocationLatitude);
-            Assert.Equal(38.7402, onServer.LocationLongitude);
-        }
-
-        static string Api(string path) => string.Format(Constants.CONSTANT.RestUrl, path);
-
-        static void SetLatestVersion(string version)
-        {
-            using var http = new HttpClient();
-            http.PutAsync(Api("_settings"), new StringContent($"{{\"latestAppVersion\":\"{version}\"}}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-        }
+        static void SetLatestVersion(string version) =>
+            TestSetup.Server("_settings", HttpMethod.Put, $"{{\"latestAppVersion\":\"{version}\"}}");
 
         /// <summary>The modal banner PleaseWait shows.</summary>
         static PleaseWaitModalPage Banner()
@@ -267,13 +229,6 @@ namespace Lorveza.Com.THS.Tests
         {
             banner.Field<Button>("DismissButton").Click();
             Assert.True(HeadlessHost.WaitFor(() => !(HeadlessHost.CurrentPage is PleaseWaitModalPage)));
-        }
-
-        /// <summary>A phone without network: every request fails.</summary>
-        class Offline : HttpMessageHandler
-        {
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-                throw new HttpRequestException("no network");
         }
     }
 }

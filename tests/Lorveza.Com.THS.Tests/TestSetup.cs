@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Models;
@@ -43,6 +47,18 @@ namespace Lorveza.Com.THS.Tests
                     type.BaseType.GetField("_conn", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                     type.GetProperty("Instance").SetValue(null, Activator.CreateInstance(type, true));
                 }
+            });
+            return Restart();
+        }
+
+        /// <summary>
+        /// The app closes and a new process starts it: the app's statics start empty, the settings
+        /// and the local database stay.
+        /// </summary>
+        internal static App Restart()
+        {
+            HeadlessHost.Invoke(() =>
+            {
                 App.ActiveProfile = null;
                 App.BuildProfile = new AddedMember();
                 // A new process: nothing listens to the app's tick yet.
@@ -97,9 +113,9 @@ namespace Lorveza.Com.THS.Tests
             Proceed(enrol, "AddressDetailsPanel");
             Type(enrol, ("ContactLocality", "Bole"), ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", "0911234567"));
             Proceed(enrol, "HealthCenterSelectionPanel");
-            var centres = enrol.Field<Picker>("HealthCenter");
-            Assert.True(HeadlessHost.WaitFor(() => centres.ItemsSource?.Count > 1), "no health centres to pick");
-            HeadlessHost.Invoke(() => centres.SelectedIndex = 1);
+            var centers = enrol.Field<Picker>("HealthCenter");
+            Assert.True(HeadlessHost.WaitFor(() => centers.ItemsSource?.Count > 1), "no health centres to pick");
+            HeadlessHost.Invoke(() => centers.SelectedIndex = 1);
             Proceed(enrol, "ToHomePagePanel", 60);
             Assert.True(AppSettings.HostMemberId > 0, "registration failed");
             enrol.Field<StackLayout>("ToHomePagePanel").Find<Button>(b => true).Click();
@@ -107,11 +123,91 @@ namespace Lorveza.Com.THS.Tests
             return HeadlessHost.Invoke(() => App.ActiveProfile);
         }
 
-        /// <summary>The mail the server stand-in recorded instead of sending it (JSON).</summary>
-        internal static string Mail()
+        /// <summary>A member put on the server only (a new id unless it has one), as an administrator would.</summary>
+        internal static T NewMember<T>(T member) where T : Member
         {
-            using (var http = new System.Net.Http.HttpClient())
-                return http.GetStringAsync(string.Format(Constants.CONSTANT.RestUrl, "_mail")).Result;
+            if (member.MemberId == 0)
+                member.MemberId = Random.Shared.Next(300000001, 999999999);
+            Assert.True(HeadlessHost.Run(() => DbMembers.Instance.SaveMemberAsync(member, true)));
+            return member;
+        }
+
+        /// <summary>The profile as this phone's local table holds it, or null.</summary>
+        internal static AddedMember Local(int memberId) => HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(memberId));
+
+        /// <summary>
+        /// A call to the server stand-in that is not the app's (a path below its REST address, or a
+        /// whole address such as a mailed link); the answer's text.
+        /// </summary>
+        internal static string Server(string path, HttpMethod method = null, string json = null)
+        {
+            using (var http = new HttpClient { BaseAddress = new Uri(string.Format(Constants.CONSTANT.RestUrl, "")) })
+            {
+                var request = new HttpRequestMessage(method ?? HttpMethod.Get, path);
+                if (json != null)
+                    request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                var answer = http.SendAsync(request).Result;
+                answer.EnsureSuccessStatusCode();
+                return answer.Content.ReadAsStringAsync().Result;
+            }
+        }
+
+        /// <summary>The mail the server stand-in recorded instead of sending it (JSON).</summary>
+        internal static string Mail() => Server("_mail");
+
+        /// <summary>
+        /// Runs the action on a phone without network for one of the app's Db* stores: every
+        /// request of its REST client fails.
+        /// </summary>
+        internal static void Offline(object store, Action action)
+        {
+            var rest = store.GetType().GetField("_restService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(store);
+            var client = rest.GetType().GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance);
+            var online = client.GetValue(rest);
+            client.SetValue(rest, new HttpClient(new NoNetwork()));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                client.SetValue(rest, online);
+            }
+        }
+
+        class NoNetwork : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                throw new HttpRequestException("no network");
+        }
+
+        /// <summary>Where the host's log stands now, to read what comes after.</summary>
+        internal static int Mark()
+        {
+            lock (HeadlessHost.Log) return HeadlessHost.Log.Count;
+        }
+
+        /// <summary>The lines the host printed since the mark (dialogs, pages shown, exit).</summary>
+        internal static List<string> Log(int mark = 0)
+        {
+            lock (HeadlessHost.Log) return HeadlessHost.Log.Skip(mark).ToList();
+        }
+
+        /// <summary>The alerts shown since the mark, as the host printed them.</summary>
+        internal static List<string> Alerts(int mark = 0) => Log(mark).Where(l => l.StartsWith("[alert]")).ToList();
+
+        /// <summary>Waits for an alert since the mark that contains the text.</summary>
+        internal static void WaitForAlert(string text, int mark = 0, int seconds = 20) =>
+            Assert.True(HeadlessHost.WaitFor(() => Alerts(mark).Any(a => a.Contains(text)), seconds), $"no alert \"{text}\"");
+
+        /// <summary>
+        /// Polls from the test's thread until the condition holds, for conditions that call the
+        /// app's async Db* classes, which must not block the main thread.
+        /// </summary>
+        internal static void Eventually(Func<bool> condition, int seconds = 20)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); Thread.Sleep(100))
+                Assert.True(DateTime.UtcNow < end, "the condition did not come true");
         }
 
         /// <summary>A named view of a page: x:Name fields of XAML pages and the fields of code-built ones.</summary>
@@ -120,8 +216,11 @@ namespace Lorveza.Com.THS.Tests
 
         internal static bool IsShown(Page page, string name) => HeadlessHost.Invoke(() => page.Field<VisualElement>(name).IsVisible);
 
-        internal static void Type(Page page, params (string entry, string text)[] texts) =>
-            HeadlessHost.Invoke(() => { foreach (var (entry, text) in texts) page.Field<InputView>(entry).Text = text; });
+        internal static void Type(Page page, params (string entry, string text)[] texts) => HeadlessHost.Invoke(() =>
+        {
+            foreach (var (entry, text) in texts)
+                page.Field<InputView>(entry).Text = text;
+        });
 
         /// <summary>EnrolPage's proceed button, then waits for the named panel of the next step.</summary>
         internal static void Proceed(Page enrol, string nextPanel, int seconds = 20)
