@@ -58,8 +58,6 @@ namespace Xamarin.Essentials
                 return dir;
             }
         }
-
-        public static string CacheDirectory => AppDataDirectory;
     }
 
     public static class Preferences
@@ -82,24 +80,14 @@ namespace Xamarin.Essentials
 
         private static T Get<T>(string key, T defaultValue, Func<string, T> parse) { var v = Store.Get(key); return v == null ? defaultValue : parse(v); }
 
-        public static bool ContainsKey(string key) => Store.Get(key) != null;
-        public static void Remove(string key) => Store.Set(key, null);
-        public static void Clear() => Store.Clear();
-
         public static string Get(string key, string defaultValue) => Get(key, defaultValue, v => v);
         public static bool Get(string key, bool defaultValue) => Get(key, defaultValue, bool.Parse);
         public static int Get(string key, int defaultValue) => Get(key, defaultValue, v => int.Parse(v, CultureInfo.InvariantCulture));
-        public static long Get(string key, long defaultValue) => Get(key, defaultValue, v => long.Parse(v, CultureInfo.InvariantCulture));
-        public static double Get(string key, double defaultValue) => Get(key, defaultValue, v => double.Parse(v, CultureInfo.InvariantCulture));
-        public static float Get(string key, float defaultValue) => Get(key, defaultValue, v => float.Parse(v, CultureInfo.InvariantCulture));
         public static DateTime Get(string key, DateTime defaultValue) => Get(key, defaultValue, v => DateTime.FromBinary(long.Parse(v, CultureInfo.InvariantCulture)));
 
         public static void Set(string key, string value) => Store.Set(key, value);
         public static void Set(string key, bool value) => Store.Set(key, value.ToString());
         public static void Set(string key, int value) => Store.Set(key, value.ToString(CultureInfo.InvariantCulture));
-        public static void Set(string key, long value) => Store.Set(key, value.ToString(CultureInfo.InvariantCulture));
-        public static void Set(string key, double value) => Store.Set(key, value.ToString("R", CultureInfo.InvariantCulture));
-        public static void Set(string key, float value) => Store.Set(key, value.ToString("R", CultureInfo.InvariantCulture));
         public static void Set(string key, DateTime value) => Store.Set(key, value.ToBinary().ToString(CultureInfo.InvariantCulture));
     }
 
@@ -109,7 +97,6 @@ namespace Xamarin.Essentials
 
         public static Task<string> GetAsync(string key) => Task.FromResult(Store.Get(key));
         public static Task SetAsync(string key, string value) { Store.Set(key, value); return Task.CompletedTask; }
-        public static bool Remove(string key) { var s = Store; var had = s.Get(key) != null; s.Set(key, null); return had; }
         public static void RemoveAll() => Store.Clear();
     }
 
@@ -126,8 +113,6 @@ namespace Xamarin.Essentials
         private DevicePlatform(string name) => this.name = name;
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
         public static DevicePlatform UWP { get; } = new DevicePlatform("UWP");
-        public static DevicePlatform iOS { get; } = new DevicePlatform("iOS");
-        public static DevicePlatform Unknown { get; } = new DevicePlatform("Unknown");
         public bool Equals(DevicePlatform other) => name == other.name;
         public override bool Equals(object obj) => obj is DevicePlatform p && Equals(p);
         public override int GetHashCode() => name?.GetHashCode() ?? 0;
@@ -203,7 +188,6 @@ namespace Xamarin.Essentials
 
     public class GeolocationRequest
     {
-        public GeolocationRequest() { }
         public GeolocationRequest(GeolocationAccuracy accuracy) => DesiredAccuracy = accuracy;
         public GeolocationAccuracy DesiredAccuracy { get; set; }
     }
@@ -211,14 +195,13 @@ namespace Xamarin.Essentials
     public class Location
     {
         public Location() { }
-        public Location(double latitude, double longitude) { Latitude = latitude; Longitude = longitude; Timestamp = DateTimeOffset.UtcNow; }
+        public Location(double latitude, double longitude) { Latitude = latitude; Longitude = longitude; }
         public Location(double latitude, double longitude, double altitude) : this(latitude, longitude) => Altitude = altitude;
 
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         public double? Altitude { get; set; }
         public double? Accuracy { get; set; }
-        public DateTimeOffset Timestamp { get; set; }
 
         public static double CalculateDistance(double latitudeStart, double longitudeStart, Location locationEnd, DistanceUnits units)
         {
@@ -228,9 +211,6 @@ namespace Xamarin.Essentials
             var km = 6371 * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
             return units == DistanceUnits.Kilometers ? km : km / 1.609344;
         }
-
-        public override string ToString() =>
-            $"Latitude: {Latitude}, Longitude: {Longitude}, Altitude: {Altitude}, Accuracy: {Accuracy}";
     }
 
     public static class Geolocation
@@ -291,12 +271,7 @@ namespace Xamarin.Essentials
         public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
     }
 
-    public class ReadOnlyFile : FileBase
-    {
-        public ReadOnlyFile(string fullPath) : base(fullPath) { }
-    }
-
-    public class FileResult : ReadOnlyFile
+    public class FileResult : FileBase
     {
         public FileResult(string fullPath) : base(fullPath) { }
     }

@@ -10,8 +10,6 @@ namespace Xamarin.Forms.Maps
 
         public double Meters { get; }
 
-        public double Kilometers => Meters / 1000;
-
         public static Distance FromKilometers(double kilometers) => new Distance(kilometers * 1000);
     }
 }

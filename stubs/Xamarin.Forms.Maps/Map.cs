@@ -36,11 +36,8 @@ namespace Xamarin.Forms.Maps
             set => SetValue(IsShowingUserProperty, value);
         }
 
-        public MapSpan VisibleRegion { get; private set; }
-
         public void MoveToRegion(MapSpan mapSpan)
         {
-            VisibleRegion = mapSpan ?? throw new ArgumentNullException(nameof(mapSpan));
         }
 
         public void SendMapClicked(Position position)
