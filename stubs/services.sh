@@ -5,7 +5,7 @@
 # Usage: stubs/services.sh start|stop
 # THS_SERVER_PORT, THS_BLOB_PORT: other ports (the app then needs THS_API_BASE and THS_BLOB_CONNECTION).
 # THS_SERVICES_DIR: folder for pids, logs and Azurite's data (default: $TMPDIR or /tmp, /ths-services).
-# THS_DATA_FILE, THS_LATEST_APP_VERSION: passed on to the server stand-in (see stubs/Server/Program.cs).
+# THS_LATEST_APP_VERSION: passed on to the server stand-in (see stubs/Server/Program.cs).
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 run="${THS_SERVICES_DIR:-${TMPDIR:-/tmp}/ths-services}"

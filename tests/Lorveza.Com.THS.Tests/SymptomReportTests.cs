@@ -184,13 +184,10 @@ namespace Lorveza.Com.THS.Tests
                     MessageBody = "Come to the health centre on Friday.", ExpiresAt = DateTimeOffset.Now.AddDays(2)
                 }, true)));
                 var first = HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)).First(m => m.MessageType == EventType.BroadCastMessage);
-                for (int i = 0; i < 2; i++)
-                {
-                    HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
-                    var banner = Banner();
-                    Assert.Equal(first.MessageSubject, HeadlessHost.Invoke(() => banner.MessageTitle));
-                    Dismiss(banner);
-                }
+                HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+                var banner = Banner();
+                Assert.Equal(first.MessageSubject, HeadlessHost.Invoke(() => banner.MessageTitle));
+                Dismiss(banner);
                 Assert.Single(HeadlessHost.Run(() => DbLocalMessages.Instance.GetAllItemsAsync()), m => m.MessageGuid == guid);
                 // The next check is due after the app's interval.
                 Assert.InRange(App.CountDownToMessageCheck, 800, 900);
@@ -211,7 +208,7 @@ namespace Lorveza.Com.THS.Tests
             finally
             {
                 // Nothing left on the server for the other tests' timers to show.
-                var stored = HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)).FirstOrDefault(m => m.MessageGuid == guid);
+                var stored = HeadlessHost.Run(() => DbMessages.Instance.GetMessagesAsync()).FirstOrDefault(m => m.MessageGuid == guid);
                 if (stored != null)
                     HeadlessHost.Run(() => DbMessages.Instance.DeleteMessageAsync(stored));
                 SetLatestVersion(App.VersionString);
@@ -232,6 +229,41 @@ namespace Lorveza.Com.THS.Tests
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(owner.MemberId));
             Assert.Equal(0, onServer.PendingUpdateFlags & PendingUpdate.Email);
             Assert.Equal(0, HeadlessHost.Run(() => DbLocalAddedMembers.Instance.GetItemByIdAsync(owner.MemberId)).PendingUpdateFlags & PendingUpdate.Email);
+        }
+
+        [Fact]
+        public void TwoBroadcastsPostedInTurnEachReachTheBannerOnce()
+        {
+            var (owner, _) = Ready();
+            var guids = new[] { Guid.NewGuid().ToString(), Guid.NewGuid().ToString() };
+            try
+            {
+                foreach (var guid in guids)
+                {
+                    Assert.True(HeadlessHost.Run(() => DbMessages.Instance.SaveMessageAsync(new Message
+                    {
+                        MessageGuid = guid, MessageType = EventType.BroadCastMessage, MessageSubject = "Notice " + guid,
+                        MessageBody = "Clinics open on Saturday.", ExpiresAt = DateTimeOffset.Now.AddDays(2)
+                    }, true)));
+                    HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+                    var banner = Banner();
+                    Assert.Equal("Notice " + guid, HeadlessHost.Invoke(() => banner.MessageTitle));
+                    Dismiss(banner);
+                    // Shown, it is logged as seen by this member.
+                    for (int i = 0; i < 40 && !HeadlessHost.Run(() => DbEventLogs.Instance.GetEventLogsAsync()).Any(l => l.EventId == $"{guid}:{owner.MemberId}"); i++)
+                        Thread.Sleep(250);
+                }
+                // Both seen: the next check shows neither.
+                HeadlessHost.Invoke(() => App.CountDownToMessageCheck = 0);
+                Assert.True(HeadlessHost.WaitFor(() => App.CountDownToMessageCheck > 0));
+                Thread.Sleep(1500);
+                Assert.IsNotType<PleaseWaitModalPage>(HeadlessHost.CurrentPage);
+            }
+            finally
+            {
+                foreach (var message in HeadlessHost.Run(() => DbMessages.Instance.GetMessagesAsync()).Where(m => guids.Contains(m.MessageGuid)))
+                    HeadlessHost.Run(() => DbMessages.Instance.DeleteMessageAsync(message));
+            }
         }
 
         [Fact]
