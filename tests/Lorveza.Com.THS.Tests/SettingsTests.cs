@@ -49,31 +49,44 @@ namespace Lorveza.Com.THS.Tests
         }
 
         [Fact]
-        public void EditedNamesAreCheckedAndTitleCased()
+        public void EditedNamesAreCheckedTitleCasedAndKept()
         {
-            var (first, second) = (TestSetup.Owner.FirstName, TestSetup.Owner.SecondName);
+            var owner = TestSetup.Owner;
+            var (first, second) = HeadlessHost.Invoke(() => (owner.FirstName, owner.SecondName));
             var page = OpenSettings();
             var save = page.Field<Button>("SaveButton");
             Assert.False(Visible(save));
 
+            // A refused name changes nothing, on the phone or on the server.
             TestSetup.Type(page, ("FirstName", "A1"));
             Assert.True(Visible(save));
             var mark = TestSetup.Mark();
             save.Click();
-            Assert.Contains(TestSetup.Alerts(mark), a => a.Contains(AppStrings.FullNamePatternMatchFail));
-            Assert.NotEqual("A1", HeadlessHost.Invoke(() => App.ActiveProfile.FirstName));
+            TestSetup.WaitForAlert(AppStrings.FullNamePatternMatchFail, mark);
+            Assert.Equal(first, HeadlessHost.Invoke(() => App.ActiveProfile.FirstName));
+            Assert.Equal(first, ServerMember(owner.MemberId).FirstName);
+            Assert.Equal(first, TestSetup.Local(owner.MemberId).FirstName);
 
-            TestSetup.Type(page, ("FirstName", "almaz"), ("SecondName", "w.gebre"));
-            save.Click();
-            Assert.Equal("Almaz", HeadlessHost.Invoke(() => App.ActiveProfile.FirstName));
-            Assert.Equal("W.Gebre", HeadlessHost.Invoke(() => App.ActiveProfile.SecondName));
-            Assert.Equal("Almaz", page.Field<Entry>("FirstName").Text);
-            Assert.False(Visible(save));
-            HeadlessHost.Invoke(() =>
+            try
             {
-                App.ActiveProfile.FirstName = first;
-                App.ActiveProfile.SecondName = second;
-            });
+                TestSetup.Type(page, ("FirstName", "meronit"), ("SecondName", "w.alemu"));
+                save.Click();
+                Assert.True(HeadlessHost.WaitFor(() => !Visible(save)), "names not saved");
+                var server = ServerMember(owner.MemberId);
+                Assert.Equal(("Meronit", "W.Alemu"), (server.FirstName, server.SecondName));
+                var local = TestSetup.Local(owner.MemberId);
+                Assert.Equal(("Meronit", "W.Alemu"), (local.FirstName, local.SecondName));
+                // The page appears again and refreshes its card from the server.
+                page = OpenSettings();
+                Assert.Equal("Meronit", page.Field<Entry>("FirstName").Text);
+                Assert.Equal("W.Alemu", page.Field<Entry>("SecondName").Text);
+            }
+            finally
+            {
+                TestSetup.Type(page, ("FirstName", first), ("SecondName", second));
+                page.Field<Button>("SaveButton").Click();
+                TestSetup.Eventually(() => ServerMember(owner.MemberId).FirstName == first);
+            }
         }
 
         [Fact]

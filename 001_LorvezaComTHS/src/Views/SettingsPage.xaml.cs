@@ -280,6 +280,20 @@ namespace Lorveza.Com.THS.Views
 				App.ActiveProfile.LastName = ln;
 			}
 
+			Member memberRecord = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);
+			if (memberRecord != null)
+			{
+				memberRecord.FirstName = App.ActiveProfile.FirstName;
+				memberRecord.SecondName = App.ActiveProfile.SecondName;
+				memberRecord.LastName = App.ActiveProfile.LastName;
+			}
+			if (memberRecord == null || !await DbMembers.Instance.SaveMemberAsync(memberRecord))
+			{
+				await DisplayAlert(AppStrings.AppName, AppStrings.GeneralUnexpectedError, AppStrings.OK);
+				return;
+			}
+			await DbLocalAddedMembers.Instance.SaveItemAsync(App.ActiveProfile);
+
 			SaveButton.IsVisible = SaveButtonLine.IsVisible = false;
 		}
 
