@@ -20,12 +20,12 @@ namespace Lorveza.Com.THS.Tests
         const string Password = "First#Pass2024";
 
         /// <summary>A member put on the server as an administrator would: clinician (0x4000) or not, with a BCrypt hash of the password.</summary>
-        static Member NewMember(string firstName, long permissionFlags, int healthCenterId, double latitude = 0)
+        static Member NewMember(string firstName, long permissionFlags, int healthCenterId, double latitude = 0, string email = null)
         {
             var id = Random.Shared.Next(300000001, 999999999);
             return TestSetup.NewMember(new Member
             {
-                MemberId = id, Email = $"m{id}@example.org", IsEmailVerified = true, PermissionFlags = permissionFlags,
+                MemberId = id, Email = email ?? $"m{id}@example.org", IsEmailVerified = true, PermissionFlags = permissionFlags,
                 HashedPassword = BCrypt.Net.BCrypt.HashPassword(Password), Title = permissionFlags > 0 ? "Dr" : "",
                 FirstName = firstName, SecondName = "Bekele", LastName = "Tola", Gender = 1, DateOfBirth = "01/02/1980",
                 TelNumber = "0911000000", HealthCenterId = healthCenterId, LocationLatitude = latitude, LocationLongitude = latitude
@@ -91,7 +91,8 @@ namespace Lorveza.Com.THS.Tests
         [Fact]
         public void ClinicianSignsInAndChangesPassword()
         {
-            var clinician = NewMember("Sara", 0x4000, 1001);
+            // An address held with capitals, as SettingsPage keeps a typed one.
+            var clinician = NewMember("Sara", 0x4000, 1001, email: $"Sara.Tola.{Guid.NewGuid():N}@Clinic.example");
             var login = OpenLoginPage();
             SignIn(login, clinician.Email, Password);
             TestSetup.WaitForPage<CliniciansDashBoardPage>();
@@ -115,6 +116,14 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(BCrypt.Net.BCrypt.Verify("N3w!Secret#Pass", onServer.HashedPassword));
             // The More menu the page returns to ends the temporary clinician session.
             Assert.True(HeadlessHost.WaitFor(() => !App.ActiveProfile.IsTemporaryProfile && HeadlessHost.CurrentPage is HomePage));
+
+            // The old password is refused, the new one signs in.
+            login = OpenLoginPage();
+            SignIn(login, clinician.Email, Password);
+            var status = login.Find<Label>(l => l.Text == AppStrings.PwdUserNameIncorrect);
+            Assert.True(HeadlessHost.WaitFor(() => status.IsVisible));
+            SignIn(login, clinician.Email, "N3w!Secret#Pass");
+            TestSetup.WaitForPage<CliniciansDashBoardPage>();
         }
 
         [Fact]

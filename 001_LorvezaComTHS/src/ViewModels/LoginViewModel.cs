@@ -293,7 +293,7 @@ namespace Lorveza.Com.THS.ViewModels
                 {
                     try
                     {
-                        var pwdForCompare = await SecureStorage.GetAsync(App.ActiveProfile.Email);
+                        var pwdForCompare = await SecureStorage.GetAsync(App.ActiveProfile.Email.Trim().ToLower());
                         if (pwdForCompare != null && pwdForCompare == LoginPassWordText)
                         {
                             LoginPassWordText = "";
@@ -373,7 +373,7 @@ namespace Lorveza.Com.THS.ViewModels
 
                         if (errCount == 0)
                         {
-                            await SecureStorage.SetAsync(App.ActiveProfile.Email, pwdToCompareWith);
+                            await SecureStorage.SetAsync(App.ActiveProfile.Email.Trim().ToLower(), pwdToCompareWith);
                             await Application.Current.MainPage.DisplayAlert(AppName, PasswordSuccessfullyChanged, OK);
                         }
                         else
