@@ -93,8 +93,24 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.WaitFor(() => Xamarin.Essentials.Device.Opened.Any(o => o.StartsWith("map:9.01,") && o.Contains("Alemu"))));
             Menu(list, extra[0], "edit");
             Assert.True(TestSetup.IsShown(admin, "MembersEditScrollView"));
-            Assert.Equal("Alemu", admin.Field<ScrollView>("MembersEditScrollView").Find<Entry>(e => e.Placeholder == "First name").Text);
+            var panel = admin.Field<ScrollView>("MembersEditScrollView");
+            Entry Field(string placeholder) => panel.Find<Entry>(e => e.Placeholder == placeholder);
+            Assert.Equal("Alemu", Field("First name").Text);
+            // Cancel leaves the server's row as it was; Save sends the edited fields.
+            HeadlessHost.Invoke(() => Field("First name").Text = "Aster");
             Click(admin, "editcancel");
+            Assert.Equal("Alemu", HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(extra[0])).FirstName);
+            Menu(list, extra[0], "edit");
+            Assert.True(HeadlessHost.Invoke(() => panel.Find<Button>(b => "editsave".Equals(b.CommandParameter)).IsVisible));
+            HeadlessHost.Invoke(() =>
+            {
+                Field("First name").Text = "Alemayehu";
+                Field("Telephone").Text = "0922334455";
+            });
+            Click(admin, "editsave", "Member details have been saved.");
+            var edited = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(extra[0]));
+            Assert.Equal(("Alemayehu", "0922334455"), (edited.FirstName, edited.TelNumber));
+            Assert.False(TestSetup.IsShown(admin, "MembersEditScrollView"));
             // The edit leaves the other tabs bound to the page's view model (the License list).
             Assert.Same(admin.Field<AdminPageViewModel>("ViewModel").DataItems, HeadlessHost.Invoke(() => admin.Field<CollectionView>("LicenseItemsView").ItemsSource));
 
@@ -183,10 +199,10 @@ namespace Lorveza.Com.THS.Tests
 
             // A license for the requesting device and center.
             var licenseRequest = Row(owner, "RequestWindowsLicensing");
-            Menu(list, licenseRequest, "action support request");
+            Menu(list, licenseRequest, "action support request", "Unable to register Windows for");
             TestSetup.Eventually(() => Rows("WinLicense").Any(l => (string)l["licenseDeviceId"] == device));
             var license = Rows("WinLicense").Single(l => (string)l["licenseDeviceId"] == device);
-            Assert.Equal((center.CenterId, owner, licenseRequest.AppVersionString),
+            Assert.Equal((center.CenterId, owner, $"{App.DeviceOsAndVer}; {App.DisplaySize}\" {App.DisplayRes}; {App.DeviceModel}; {App.VersionString}"),
                 ((int)license["licenseeId"], (int)license["requestingMemberId"], (string)license["licenseDeviceInfo"]));
             // Clinical access sets the member's flag and logs it.
             Menu(list, Row(clinician, "RequestClinicalAccess"), "action support request", Strings.AppStrings.SuccessCliniciansDashboard);

@@ -872,8 +872,8 @@ namespace Lorveza.Com.THS.Views {
                 LicenseeId = supportRequestMessage.MessageCmdParamInt,
                 LicenseeName = supportRequestMessage.MessageCmdExtraStr,
                 LicenseDeviceId = supportRequestMessage.MessageCmdParamStr,
-                // The request carries the requesting app's version (MessageTag), not this admin device's details
-                LicenseDeviceInfo = supportRequestMessage.MessageTag,
+                // OS  ;  Display measurement (inch)  ;  Display resolution (eg 360x640)  ;  Device model  ;  Product version
+                LicenseDeviceInfo = $"{App.DeviceOsAndVer}; {App.DisplaySize}\" {App.DisplayRes}; {App.DeviceModel}; {App.VersionString}",
                 ProductId = App.ProductId,
                 ProductName = App.ProductName,
                 ExpiresAt = DateTime.Now.AddMonths(12),
@@ -884,14 +884,14 @@ namespace Lorveza.Com.THS.Views {
 
             bool isOk = await DbWinLicenses.Instance.SaveWinLicenseAsync(lic, true);
 
-            // The alert below reflects this re-check of the requesting device's licence, not the
-            // save result, so the alert can report failure while the method still returns true and
-            // the request is deleted.
-            bool isLicensed = await DbWinLicenses.Instance.GetWinLicenseByDeviceIdAsync(lic.LicenseeId, lic.LicenseDeviceId) != null;
+            // The alert below reflects this re-check of the licence, not the save result, so the
+            // alert can report failure while the method still returns true and the request is
+            // deleted.
+            AppSettings.IsAppLisensedForUWP = (await CustomCommands.Instance.CheckForWinLicense())?.IsSuccess ?? false;
 
             await PleaseWait.Finish();
 
-            if (isLicensed)
+            if (AppSettings.IsAppLisensedForUWP)
             {
                 await this.DisplayAlert(AppStrings.AppName, $"Windows license successfully registered for {lic.LicenseeName}.", AppStrings.OK);
             }
@@ -1668,17 +1668,22 @@ namespace Lorveza.Com.THS.Views {
 		//
 		// Member Access Methods
 		//
-		private void MembersEditButton_Clicked(object sender, EventArgs e)
+		private async void MembersEditButton_Clicked(object sender, EventArgs e)
         {
 			var btnObj = sender as Button;
 			if (btnObj == null)
 			{
 				return;
 			}
-			// Button parameters are matched by suffix, so any parameter ending in "cancel" closes
-			// the edit view.
+			// Button parameters are matched by suffix: one ending in "save" saves the member first,
+			// and one ending in "save" or "cancel" closes the edit view.
 			string action = btnObj.CommandParameter.ToString();
-			if (action.EndsWith("cancel"))
+			if (action.EndsWith("save"))
+			{
+				bool isSaved = await DbMembers.Instance.SaveMemberAsync(MembersEditScrollView.BindingContext as Member);
+				await DisplayAlert(AppStrings.AppName, isSaved ? "Member details have been saved." : "Saving the member details has failed. Please try in a while.", AppStrings.OK);
+			}
+			if (action.EndsWith("cancel") || action.EndsWith("save"))
 			{
 				MembersListHeaderGrid.IsVisible = true;
 				MembersEditScrollView.IsVisible = false;
