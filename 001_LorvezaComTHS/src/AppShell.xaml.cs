@@ -56,7 +56,8 @@ namespace Lorveza.Com.THS
             BindingContext = this;
             RegisterRoutes();
             InitMessageFrame();
-            // The callback returns true, so the one-second timer repeats for the app's lifetime.
+            // Started by the first shell only; the callback returns true, so the one-second timer
+            // repeats for the app's lifetime.
             TimerStart();
         }
 
@@ -305,8 +306,13 @@ namespace Lorveza.Com.THS
 
         public static event EventHandler OnSecondTick;
 
+        static bool isTimerStarted;
+
         public static void TimerStart()
         {
+            if (isTimerStarted)
+                return;
+            isTimerStarted = true;
             Device.StartTimer(new TimeSpan(0, 0, 1), () =>
             {
                 OnTimerTick();
