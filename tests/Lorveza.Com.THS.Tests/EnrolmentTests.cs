@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
@@ -37,6 +38,10 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("om", App.UserInterfaceLanguage);
             Assert.Equal("om", AppStrings.AppLanguage);
             Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "ConsentPanelPilot")), "the wizard does not start with the pilot consent");
+            // The wizard shows the Afaan Oromoo resource's texts.
+            var title = AppStrings.ResourceManager.GetString("PilotStudyTermsTitle", new CultureInfo("om"));
+            Assert.NotEqual(AppStrings.ResourceManager.GetString("PilotStudyTermsTitle", CultureInfo.InvariantCulture), title);
+            Assert.NotNull(enrol.Find<Label>(l => l.Text == title));
         }
 
         [Fact]

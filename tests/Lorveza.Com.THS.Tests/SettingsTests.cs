@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Enums;
@@ -178,7 +179,11 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal("am", AppStrings.Culture.Name);
             Assert.Equal("am", TestSetup.Local(owner.MemberId).PreferredLanguage);
 
+            // The page shows the Amharic resource's texts.
+            var save = AppStrings.ResourceManager.GetString("SettingsSave", new CultureInfo("am"));
+            Assert.NotEqual(AppStrings.ResourceManager.GetString("SettingsSave", CultureInfo.InvariantCulture), save);
             page = OpenSettings();
+            Assert.Equal(save, page.Field<Button>("SaveButton").Text);
             HeadlessHost.Invoke(() => page.Field<RadioButton>("enLanguage").IsChecked = true);
             Assert.True(HeadlessHost.WaitFor(() => AppSettings.PreferredLanguage == "en" && AppStrings.Culture.Name == "en"));
         }
