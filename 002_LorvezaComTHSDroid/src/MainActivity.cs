@@ -98,8 +98,13 @@ namespace Lorveza.Com.THS.Droid
             AppShell.EmulateBackPressed = base.OnBackPressed;
             // The display, read by App: its size in device-independent units, the scale, the raw pixels and dpi.
             var metrics = Resources.DisplayMetrics;
-            App.ScreenWidth = (int)(metrics.WidthPixels / metrics.Density); App.ScreenHeight = (int)(metrics.HeightPixels / metrics.Density); App.ScaleFactor = metrics.Density;
-            App.ScreenWidthInRawPixels = metrics.WidthPixels; App.ScreenHeightInRawPixels = metrics.HeightPixels; App.RawDpiX = metrics.Xdpi; App.RawDpiY = metrics.Ydpi;
+            App.ScreenWidth = (int)(metrics.WidthPixels / metrics.Density);
+            App.ScreenHeight = (int)(metrics.HeightPixels / metrics.Density);
+            App.ScaleFactor = metrics.Density;
+            App.ScreenWidthInRawPixels = metrics.WidthPixels;
+            App.ScreenHeightInRawPixels = metrics.HeightPixels;
+            App.RawDpiX = metrics.Xdpi;
+            App.RawDpiY = metrics.Ydpi;
             LoadApplication(new App(this));
 
             Utils.BannerPushMessage = "Welcome to THS!";

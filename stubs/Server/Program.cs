@@ -19,7 +19,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"]))
     builder.WebHost.UseUrls("http://127.0.0.1:5080");
