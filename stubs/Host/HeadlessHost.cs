@@ -138,15 +138,23 @@ namespace Lorveza.Com.THS.Host
             Show(shell);
             shell.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Shell.CurrentState)) ShowCurrent(shell); };
             shell.DescendantAdded += (s, e) => { if (e.Element is Page p) Show(p); };
+            // As on a phone, a navigation asked for while a page is being put on screen (from its
+            // OnAppearing, say) is carried out once that is done, so the page appears only once.
+            shell.Navigating += (s, e) => { if (showingContent && e.GetDeferral() is ShellNavigatingDeferral deferral) queue.Add(deferral.Complete); };
             ShowCurrent(shell);
             ((IPageController)shell).SendAppearing();
         }
+
+        static bool showingContent;
 
         static void ShowCurrent(Shell shell)
         {
             var content = shell.CurrentItem?.CurrentItem?.CurrentItem;
             if (content == null) return;
-            var page = ((IShellContentController)content).GetOrCreateContent();
+            showingContent = true;
+            Page page;
+            try { page = ((IShellContentController)content).GetOrCreateContent(); }
+            finally { showingContent = false; }
             Show(page);
             Print($"[shown] {shell.CurrentState?.Location} {shell.CurrentPage?.GetType().Name ?? page.GetType().Name}");
         }

@@ -1,5 +1,7 @@
+using System;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Settings;
@@ -48,6 +50,9 @@ namespace Lorveza.Com.THS.Tests
         public void NewUserEnrolsAsOwnerOnTheServerAndTheDevice()
         {
             var owner = TestSetup.EnrolOwner("Chaltu");
+            // The HomePage shown after the enrolment is the only one on the app's one-second tick.
+            var tick = (Delegate)typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(new object[] { HeadlessHost.CurrentPage }, tick.GetInvocationList().Select(d => d.Target));
 
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(AppSettings.HostMemberId));
             Assert.Equal(("Chaltu", "Kebede", "28/2/1980", (byte)1), (onServer.FirstName, onServer.SecondName, onServer.DateOfBirth, onServer.Gender));
