@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Settings;
@@ -51,7 +50,7 @@ namespace Lorveza.Com.THS.Tests
         {
             var owner = TestSetup.EnrolOwner("Chaltu");
             // The HomePage shown after the enrolment is the only one on the app's one-second tick.
-            var tick = (Delegate)typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var tick = (Delegate)TestSetup.SecondTick.GetValue(null);
             Assert.Equal(new object[] { HeadlessHost.CurrentPage }, tick.GetInvocationList().Select(d => d.Target));
 
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(AppSettings.HostMemberId));

@@ -28,6 +28,9 @@ namespace Lorveza.Com.THS.Tests
         internal static void FreshAppData() =>
             Environment.SetEnvironmentVariable("THS_APP_DATA", Directory.CreateTempSubdirectory("ths-tests-").FullName);
 
+        /// <summary>AppShell's one-second tick event, whose handlers the tests read and clear.</summary>
+        internal static readonly FieldInfo SecondTick = typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static);
+
         /// <summary>The app as the host starts it.</summary>
         internal static App App => HeadlessHost.App ?? HeadlessHost.Start();
 
@@ -62,7 +65,7 @@ namespace Lorveza.Com.THS.Tests
                 App.ActiveProfile = null;
                 App.BuildProfile = new AddedMember();
                 // A new process: nothing listens to the app's tick yet.
-                typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                SecondTick.SetValue(null, null);
             });
             return HeadlessHost.Start();
         }
@@ -246,8 +249,8 @@ namespace Lorveza.Com.THS.Tests
             // HomePage has appeared once its OnAppearing, after its awaits, has joined the app's
             // one-second tick; a navigation restart before that would leave the old page ticking.
             if (page is HomePage)
-                Assert.True(HeadlessHost.WaitFor(() => typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static)
-                    .GetValue(null) is Delegate tick && tick.GetInvocationList().Any(d => d.Target == page)), "HomePage has not appeared");
+                Assert.True(HeadlessHost.WaitFor(() => SecondTick.GetValue(null) is Delegate tick && tick.GetInvocationList().Any(d => d.Target == page)),
+                    "HomePage has not appeared");
             return page;
         }
     }
