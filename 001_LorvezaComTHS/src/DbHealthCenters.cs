@@ -115,10 +115,8 @@ namespace Lorveza.Com.THS
 
                 if (!string.IsNullOrEmpty(AdminHC))
                 {
+                    // Adding to the end does not move earlier entries, so the index stays.
                     centerNames.Add(AdminHC);
-                    // Adding to the end does not move earlier entries, yet the index is still
-                    // raised by one here, for example from 2 to 3.
-                    licensedHealthCenterIndex += 1;
 
                 }
 

@@ -174,8 +174,8 @@ namespace Lorveza.Com.THS
             }
         }
         /// <summary>
-        /// Returns false only for a reply other than 200. Failures are counted toward the alert
-        /// below, yet the method still returns true after any exception.
+        /// Returns true only for a reply of 200. Failures are counted toward the alert below, and
+        /// the method returns false after any exception.
         /// </summary>
         private async Task<bool> CheckConnection(string url = "https://www.google.com")
         {
@@ -223,7 +223,7 @@ namespace Lorveza.Com.THS
                 }
             }
 
-            return true;
+            return false;
         }
 
 

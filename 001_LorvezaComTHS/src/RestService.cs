@@ -297,13 +297,8 @@ namespace Lorveza.Com.THS
                 queryString.Add("ZUMO-API-VERSION", "2.0.0");
                 queryString.Add("AppVer", App.VersionString);
 
-                // BaseAddress can only be set before the first request on this HttpClient. Once it
-                // is set, later calls leave it unchanged.
-                if (_client.BaseAddress == null)
-                {
-                    _client.BaseAddress = new Uri(uri.Scheme + "://" + uri.Host);
-                } 
-
+                // The request's address is absolute, so the client's BaseAddress is not set: it
+                // cannot change once this client has sent any request.
 
                 HttpResponseMessage response = null;
                 string uriNotification = QueryHelpers.AddQueryString(uri.AbsoluteUri, queryString);
@@ -406,13 +401,6 @@ namespace Lorveza.Com.THS
                     var queryString = new Dictionary<string, string>();
                     queryString.Add("ZUMO-API-VERSION", "2.0.0");
                     queryString.Add("AppVer", App.VersionString);
-
-
-
-                    if (_client.BaseAddress == null)
-                    {
-                        _client.BaseAddress = new Uri(uri.Scheme + "://" + uri.Host);                        
-                    }
 
                     string uriNotification = QueryHelpers.AddQueryString(uri.AbsoluteUri, queryString);
                     var request = new HttpRequestMessage(HttpMethod.Post, uriNotification);

@@ -84,7 +84,9 @@ namespace Lorveza.Com.THS.Tests
             var enrolled = Items<AdminPageViewModel.MembersViewModel>(list).Select(r => r.EnrolledDateTime);
             Assert.Equal(enrolled.OrderByDescending(d => d), enrolled);
 
-            // Save all members to a file, as the later restore reads them.
+            // Save all members to a file, as the later restore reads them; with no members returned the list comes back.
+            TestSetup.Offline(DbMembers.Instance, () => Click(admin, "savemember", "No items were returned from the database."));
+            Assert.True(HeadlessHost.Invoke(() => list.IsVisible && !admin.Field<StackLayout>("BusyIndicatorMemberPanel").IsVisible));
             Click(admin, "savemember", "Successfully persisted to file Member-");
             var saved = Directory.GetFiles(Xamarin.Essentials.FileSystem.AppDataDirectory, "Member-*.json").OrderBy(File.GetLastWriteTime).Last();
 

@@ -174,6 +174,8 @@ namespace Lorveza.Com.THS.Tests
             HeadlessHost.Invoke(() => vm.ListItemTapped.Execute(Rows(vm, patient)[0]));
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.SymptomsFlags.Count == 9));
             Assert.True(HeadlessHost.WaitFor(() => page.Field<Label>("PatientHistorySummary").Text?.Contains("There are 2 symptom reports") == true));
+            // The patient is not in wide contact with the public.
+            Assert.DoesNotContain("general public", HeadlessHost.Invoke(() => page.Field<Label>("PatientHistorySummary").Text));
             var save = page.Field<Button>("SaveOrSendButton");
             Assert.Equal("Save Note", HeadlessHost.Invoke(() => save.Text));
 
@@ -249,8 +251,20 @@ namespace Lorveza.Com.THS.Tests
             // The body's draft is restored before the subject's.
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && page.Field<Editor>("MessageNotesEditor").Text == "Please call the health centre."
                 && page.Field<Entry>("MessageSubjectEntry").Text == "Your report"));
-            page.Field<Button>("SaveOrSendButton").Click();
-            Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && !vm.IsTextEditorGridVisible, 30));
+            // Sent from a phone whose clock is behind UTC.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Sao_Paulo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                page.Field<Button>("SaveOrSendButton").Click();
+                Assert.True(HeadlessHost.WaitFor(() => !vm.IsBusy && !vm.IsTextEditorGridVisible, 30));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             var message = Assert.Single(HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)), m => m.MessageSubject == "Your report");
             Assert.Equal((int)MessageTypes.UnicastMessage, message.MessageType);
 
@@ -291,13 +305,13 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.WaitFor(() => status.IsVisible));
             Assert.False(HeadlessHost.Invoke(() => AppShell.Instance.IsClinicianLoggedIn));
 
-            // The wrong password offers a reset: the clinician's hash is cleared, the pending flag set and the mail sent.
+            // The wrong password offers a reset: the pending flag is set and the mail sent; the password still signs in until the mailed link sets a new one.
             var ownerFlags = HeadlessHost.Invoke(() => App.ActiveProfile.PendingUpdateFlags);
             login.Find<Button>(b => b.Text == "reset password").Click();
             TestSetup.WaitForAlert(string.Format(AppStrings.PasswordResetSent, clinician.Email));
             var onServer = HeadlessHost.Run(() => DbMembers.Instance.GetMemberByIdAsync(clinician.MemberId));
             Assert.Equal(2, onServer.PendingUpdateFlags & 2);
-            Assert.True(string.IsNullOrEmpty(onServer.HashedPassword));
+            Assert.True(BCrypt.Net.BCrypt.Verify(Password, onServer.HashedPassword));
             var mail = TestSetup.Mail();
             Assert.Contains($"\"to\":\"{clinician.Email}\"", mail.Replace(" ", ""));
             // The device's owner asked for nothing.

@@ -89,6 +89,14 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Type(enrol, ("FirstName", "Almaz"), ("SecondName", "Bekele"));
             TestSetup.Proceed(enrol, "VitalStatPanel");
 
+            // Everything but the gender: the step is refused.
+            HeadlessHost.Invoke(() => enrol.Field<RadioButton>("CalJulian").IsChecked = true);
+            TestSetup.Type(enrol, ("DoBDay", "5"), ("DoBMonth", "13"), ("DoBYear", "2012"), ("Weight", "60"), ("Height", "160"));
+            TestSetup.Proceed(enrol, "VitalStatPanel");
+            Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "VitalStatEntryIsIncomplete"), 5));
+            Assert.True(TestSetup.IsShown(enrol, "ErrorLabelGender"));
+            TestSetup.Type(enrol, ("DoBDay", ""));
+
             // Nothing typed for the day: its error label shows, and goes once the day is typed.
             HeadlessHost.Invoke(() =>
             {
@@ -117,7 +125,11 @@ namespace Lorveza.Com.THS.Tests
             // No locality or town and an empty telephone number are refused with their labels;
             // the town's label goes once a town is typed.
             TestSetup.Type(enrol, ("ContactDistrict", "Adama"), ("ContactZone", "East Shewa"), ("TelephoneNumber", ""));
+            HeadlessHost.Invoke(() => enrol.Field<Picker>("ContactRegion").SelectedIndex = 2);
             TestSetup.Proceed(enrol, "AddressDetailsPanel");
+            // The step shown again keeps the region chosen.
+            Assert.True(HeadlessHost.WaitFor(() => enrol.Field<Button>("ButtonEnrolProceed").IsVisible));
+            Assert.Equal((2, 2), (HeadlessHost.Invoke(() => enrol.Field<Picker>("ContactRegion").SelectedIndex), AppSettings.RegionIndex));
             Assert.True(TestSetup.IsShown(enrol, "ErrorLabelTelephone"));
             Assert.True(TestSetup.IsShown(enrol, "ErrorLabelTown"));
             TestSetup.Type(enrol, ("ContactCityOrTown", "Adama"));

@@ -50,10 +50,12 @@ namespace Lorveza.Com.THS.Tests
         {
             var owner = TestSetup.Owner;
             var removed = AddHostedProfile(owner, "Gemechu", "om", null);
-            var kept = AddHostedProfile(owner, "Hawi", "en", null);
+            // A last report code with no ranking part leaves the ranking unknown.
+            var kept = AddHostedProfile(owner, "Hawi", "en", "0101");
 
             var page = OpenProfileSwitch();
             var vm = (ProfileSwitchViewModel)HeadlessHost.Invoke(() => page.BindingContext);
+            Assert.Equal(-1, Item(page, kept).LastSymptomRanking);
             var (_, grid) = Row(page, Item(page, removed));
             LongPress(grid);
             Assert.True(HeadlessHost.Invoke(() => vm.IsCheckBoxVisible));

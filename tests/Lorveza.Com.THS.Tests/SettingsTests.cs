@@ -195,8 +195,11 @@ namespace Lorveza.Com.THS.Tests
             SetFlags(owner.MemberId, 0);
             var page = OpenSettings();
             var mark = TestSetup.Mark();
-            Submit(page, "1234 1234 1234 9999");
+            // No code is built into the app; the deployment's code grants clinician access.
+            Submit(page, "1234 1234 1234 1234");
             Submit(page, "1234 1234 1234 1235");
+            Assert.Equal(0, ServerMember(owner.MemberId).PermissionFlags);
+            Submit(page, Constants.CONSTANT.ClinicianActivationCode);
             TestSetup.Eventually(() => Logs("IsClinician", owner.MemberId).Any());
             Assert.Equal((long)PermissionFlag.IsClinician, ServerMember(owner.MemberId).PermissionFlags);
             Assert.Single(TestSetup.Alerts(mark));

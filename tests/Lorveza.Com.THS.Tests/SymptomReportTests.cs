@@ -203,6 +203,10 @@ namespace Lorveza.Com.THS.Tests
             Assert.True(HeadlessHost.Run(() => Utils.TryToVerifyEmail(owner.MemberId, email)));
             Assert.True((App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) > 0);
             var mail = System.Text.Json.Nodes.JsonNode.Parse(TestSetup.Mail()).AsArray().Last(m => (string)m["to"] == email);
+            // A check before the link is opened finds the change still pending and is due again later.
+            HeadlessHost.Invoke(() => App.CountDownToUpdateCheck = 0);
+            Assert.True(HeadlessHost.WaitFor(() => App.CountDownToUpdateCheck > 200));
+            Assert.True((App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) > 0);
             TestSetup.Server((string)mail["link"]);
             HeadlessHost.Invoke(() => App.CountDownToUpdateCheck = 0);
             Assert.True(HeadlessHost.WaitFor(() => (App.ActiveProfile.PendingUpdateFlags & PendingUpdate.Email) == 0));

@@ -28,6 +28,11 @@ namespace Lorveza.Com.THS.Tests
         internal static void FreshAppData() =>
             Environment.SetEnvironmentVariable("THS_APP_DATA", Directory.CreateTempSubdirectory("ths-tests-").FullName);
 
+        /// <summary>The clinician activation code a deployment sets.</summary>
+        [ModuleInitializer]
+        internal static void DeploymentSettings() =>
+            Environment.SetEnvironmentVariable("THS_CLINICIAN_CODE", "5151 2626 3737 4848");
+
         /// <summary>AppShell's one-second tick event, whose handlers the tests read and clear.</summary>
         internal static readonly FieldInfo SecondTick = typeof(AppShell).GetField(nameof(AppShell.OnSecondTick), BindingFlags.NonPublic | BindingFlags.Static);
 

@@ -20,6 +20,12 @@ namespace Lorveza.Com.THS.Constants
 
         public static readonly string BlobStorageConnString = Environment.GetEnvironmentVariable("THS_BLOB_CONNECTION") ?? "UseDevelopmentStorage=true";
 
+        // The activation codes that grant clinician access on SettingsPage come from the
+        // deployment's settings, THS_CLINICIAN_PLUS_CODE and THS_CLINICIAN_CODE; without them no
+        // code grants it, and a clinical administrator grants access by user ID.
+        public static readonly string ClinicianPlusActivationCode = Environment.GetEnvironmentVariable("THS_CLINICIAN_PLUS_CODE");
+        public static readonly string ClinicianActivationCode = Environment.GetEnvironmentVariable("THS_CLINICIAN_CODE");
+
         public const string APP_MORE_INFO_URL = "https://www.example.org";
         public const string MessagingCenterKey = "PushNotificationMessage";
 

@@ -136,10 +136,9 @@ namespace Lorveza.Com.THS.Data
                 int symptom_ranking = -1;
                 if (!string.IsNullOrEmpty(member.LastSymptomReportCode))
                 {
-                    // Expects a code like "X-3", whose second dash-separated part is the ranking;
-                    // a code with no dash throws here.
+                    // Expects a code like "X-3", whose second dash-separated part is the ranking.
                     var report_codes = member.LastSymptomReportCode.Split('-');
-                    int.TryParse(report_codes[1], out symptom_ranking);
+                    if (report_codes.Length < 2 || !int.TryParse(report_codes[1], out symptom_ranking)) symptom_ranking = -1;
                 }
 
                 profiles.Add(new ProfileItem()

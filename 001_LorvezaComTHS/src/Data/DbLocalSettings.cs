@@ -44,8 +44,8 @@ namespace Lorveza.Com.THS.Data
 
             try
             {
-                // If the item had an Id, its row may have just been deleted above, so UpdateAsync
-                // can then change nothing while still returning that Id.
+                // If the item had an Id, its row may have just been deleted above, so it is put
+                // back under that Id.
                 if (item.Id == 0)
                 {
                     int resultCode = await Conn.InsertAsync(item);
@@ -58,7 +58,7 @@ namespace Lorveza.Com.THS.Data
                 }
                 else
                 {
-                    await Conn.UpdateAsync(item);
+                    await Conn.InsertOrReplaceAsync(item);
                     return item.Id;
                 }
             }

@@ -53,9 +53,9 @@ namespace Lorveza.Com.THS.Storage
 				{
 					try
 					{
-						// Container access lets anyone read and list the blobs without
-						// credentials.
-						var container = await AzureBlobServiceClient.CreateBlobContainerAsync(DmaContainerName, PublicAccessType.BlobContainer);
+						// No public access: the blobs are read and listed with the account's
+						// credentials only.
+						var container = await AzureBlobServiceClient.CreateBlobContainerAsync(DmaContainerName, PublicAccessType.None);
 						BlobContainerClient containerClient = container;
 						var containerExists = await containerClient.ExistsAsync();
 						if (containerExists)

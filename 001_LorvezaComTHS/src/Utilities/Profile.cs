@@ -98,12 +98,12 @@ namespace Lorveza.Com.THS.Utilities
             }
             var isLanguageChanged = false;
 
-            // The interface language changes only for the owner, whose MemberId equals
-            // HostMemberId; the return value tells callers whether to restart.
+            // The interface language changes only for the owner, whose MemberId equals the
+            // install's HostMemberId; the return value tells callers whether to restart.
             if (langBefore != user.PreferredLanguage)
             {
                 isLanguageChanged = true;
-                if (user.MemberId == user.HostMemberId)
+                if (user.MemberId == AppSettings.HostMemberId)
                 {
                     App.UserInterfaceLanguage = user.PreferredLanguage;
                 }

@@ -457,7 +457,7 @@ namespace Lorveza.Com.THS.Utilities
                 MessageTag = App.VersionString,
                 CreatedAt = dt,
                 UpdatedAt = dt,
-                ExpiresAt = DateTime.MaxValue,
+                ExpiresAt = DateTimeOffset.MaxValue,
                 MessageSubject = msgSubject,
                 MessageGuid = Guid.NewGuid().ToString(),
                 MessageBody = $"{profileName} (member ID: {memberId}) {msgAction}",

@@ -1237,7 +1237,7 @@ namespace Lorveza.Com.THS.ViewModels
                     MessageFrom = App.ActiveProfile.Title + " " + App.ActiveProfile.FirstName + " " + App.ActiveProfile.SecondName,
                     MemberIdTo = selectedSymptomReport.MemberId,
                     CreatedAt = (DateTimeOffset)dateTimeNow,
-                    ExpiresAt = (DateTimeOffset)DateTime.MaxValue,
+                    ExpiresAt = DateTimeOffset.MaxValue,
                     MessageLang = "en",
                     MessageGuid = Guid.NewGuid().ToString(),
                     MessageType = (Int32)MessageTypes.UnicastMessage,
@@ -1398,7 +1398,7 @@ namespace Lorveza.Com.THS.ViewModels
             // Placeholders {0} to {9} map to patientHistory keys 0 to 9. Every key has to be set
             // before string.Format, or the lookup throws.
             string historyText = @"The patient, {0}, is {1}, {2} year-old; {3} presented the first symptom {4}{5}.{6} "
-                + "The patient has indicated that due to work setting, {3} is in wide contact with the general public and this needs to be taken into account for Risk Assessment. "
+                + (symptomInfo.IsInPublicContact == "Yes" ? "The patient has indicated that due to work setting, {3} is in wide contact with the general public and this needs to be taken into account for Risk Assessment. " : string.Empty)
                 + "{7}{8}{9}";
 
             int sortedCount = symptomsSorted.Count;

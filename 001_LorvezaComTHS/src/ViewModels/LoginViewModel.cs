@@ -447,14 +447,14 @@ namespace Lorveza.Com.THS.ViewModels
 
                 if ((dbMember.PendingUpdateFlags & 2) == 0)
                 {
+                    // The stored hash stays until the owner of the address sets a new password
+                    // through the mailed link; HomePage then takes the new hash.
                     dbMember.PendingUpdateFlags = dbMember.PendingUpdateFlags | 2;
-                    dbMember.HashedPassword = string.Empty;
                     await DbMembers.Instance.SaveMemberAsync(dbMember);
 
                     if (!App.ActiveProfile.IsTemporaryProfile && App.ActiveProfile.MemberId == dbMember.MemberId)
                     {
                         App.ActiveProfile.PendingUpdateFlags = dbMember.PendingUpdateFlags;
-                        App.ActiveProfile.HashedPassword = string.Empty;
                         await DbLocalAddedMembers.Instance.SaveItemAsync(App.ActiveProfile);
                     }
                 }

@@ -748,7 +748,11 @@ namespace Lorveza.Com.THS.Views {
                     try {
                         List<Member> listDbTable = await DbMembers.Instance.GetMembersAsync ();
                         // Early returns leave through the using scope, so the activity indicator
-                        // is still disposed.
+                        // is still disposed; the list is shown again first.
+                        if (listDbTable == null || listDbTable.Count == 0) {
+                            BusyIndicatorMemberPanel.IsVisible = false;
+                            MembersListView.IsVisible = true;
+                        }
                         if (listDbTable == null) {
                             await DisplayAlert (AppStrings.AppName, "There seems to be no network connection.", AppStrings.OK);
                             return;
@@ -1097,6 +1101,11 @@ namespace Lorveza.Com.THS.Views {
         async Task<string> TestDatabaseTable(string tableName)
         {
             var now = DateTime.Now;
+
+            // Only the assessment note table has a test, so any other table is reported untested
+            // rather than with that table's result.
+            if (tableName != "AssessmentNote")
+                return "not tested";
 
             // The assessment notes are fetched first to check that reading the table works before
             // a row is written.

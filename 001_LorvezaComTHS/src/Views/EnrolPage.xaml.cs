@@ -267,7 +267,8 @@ namespace Lorveza.Com.THS.Views
                 ContactCityOrTown.Text = _isDemoMode ? string.Empty : App.BuildProfile.CityOrTown;
                 ContactDistrict.Text = _isDemoMode ? string.Empty : App.BuildProfile.District;
                 ContactZone.Text = _isDemoMode ? string.Empty : App.BuildProfile.Zone;
-                ContactRegion.SelectedIndex = 5;
+                // The region chosen before is kept; the first time, the sixth region is offered.
+                ContactRegion.SelectedIndex = string.IsNullOrEmpty(App.BuildProfile.Region) ? 5 : AppSettings.RegionIndex;
                 // The owner's number comes from settings. An added member's number comes from the
                 // profile being built.
                 TelephoneNumber.Text = AppSettings.HostMemberId == 0 ? AppSettings.OwnerTelNumber : App.BuildProfile.TelNumber;
@@ -1035,9 +1036,9 @@ namespace Lorveza.Com.THS.Views
             this.ErrorLabelCalSelect.IsVisible = !AppSettings.IsCalendarTypeSelected;
             this.ErrorLabelGender.IsVisible = !AppSettings.IsGenderSelected;
             int moreErrorCount = 0;
-            // In demo mode weight and height may be left empty, while date of birth and calendar
-            // type are always required.
-            if (!areAllDoBMonthDayYearSet || !AppSettings.IsCalendarTypeSelected
+            // In demo mode weight and height may be left empty, while date of birth, calendar
+            // type and gender are always required.
+            if (!areAllDoBMonthDayYearSet || !AppSettings.IsCalendarTypeSelected || !AppSettings.IsGenderSelected
                 || (!_isDemoMode && (string.IsNullOrEmpty(weight) || string.IsNullOrEmpty(height))))
             {
                 this.ErrorLabelDateOfBirth.IsVisible = !areAllDoBMonthDayYearSet;

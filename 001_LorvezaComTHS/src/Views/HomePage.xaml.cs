@@ -802,12 +802,16 @@ namespace Lorveza.Com.THS.Views
                                 await DbMembers.Instance.SaveMemberAsync(member);
                                 await DbLocalAddedMembers.Instance.SaveItemAsync(App.ActiveProfile);
                             }
+                            // A change still pending is checked again after 300 ticks.
+                            if ((App.ActiveProfile.PendingUpdateFlags & (PendingUpdate.Email | PendingUpdate.Password)) > 0)
+                            {
+                                App.CountDownToUpdateCheck = 300;
+                            }
                         }
                         else
                         {
-                            // The countdown is re-armed (300 ticks) only when the member could not
-                            // be read. In every other case the check has run once and the
-                            // countdown stays switched off.
+                            // The countdown is re-armed (300 ticks) when the member could not be
+                            // read.
                             App.CountDownToUpdateCheck = 300;
                         }
                     }

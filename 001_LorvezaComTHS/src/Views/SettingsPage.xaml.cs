@@ -11,6 +11,7 @@ using Xamarin.Forms.Xaml;
 using Lorveza.Com.THS.Strings;
 using Lorveza.Com.THS.Interface;
 using Lorveza.Com.THS.Data;
+using Lorveza.Com.THS.Constants;
 
 using Lorveza.Com.THS.Extensions;
 using System.Text;
@@ -593,7 +594,7 @@ namespace Lorveza.Com.THS.Views
 
             isOk = false;
             ValidationCode.Text = string.Empty;
-            if (veriCode == "1234 1234 1234 1234")//Clinician+ Authentication code
+            if (veriCode == CONSTANT.ClinicianPlusActivationCode)//Clinician+ Authentication code
             {
                 m = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);
                 if (m != null) m.PermissionFlags = m.PermissionFlags | (long)PermissionFlag.IsClinicianPlus;
@@ -619,7 +620,7 @@ namespace Lorveza.Com.THS.Views
                     await DisplayAlert(AppStrings.AppName, AppStrings.GeneralUnexpectedError, AppStrings.OK);
                 }
             }
-            else if (veriCode == "1234 1234 1234 1235")
+            else if (veriCode == CONSTANT.ClinicianActivationCode)
             {
                 m = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);
                 if (m != null) m.PermissionFlags = m.PermissionFlags | (long)PermissionFlag.IsClinician;
