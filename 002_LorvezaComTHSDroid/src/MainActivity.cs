@@ -227,6 +227,14 @@ namespace Lorveza.Com.THS.Droid
                 .Show();
         }
 
+        protected override void OnDestroy()
+        {
+            // The receiver registered in OnCreate is released with this activity, so a new one
+            // registers its own.
+            DeregisterNetworkStatusMonitor();
+            base.OnDestroy();
+        }
+
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {
             Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
