@@ -184,7 +184,7 @@ namespace Lorveza.Com.THS
                 var myRequest = (HttpWebRequest)WebRequest.Create(url);
 
                 myRequest.Timeout = 5000;
-                var response = (HttpWebResponse)await myRequest.GetResponseAsync();
+                using var response = (HttpWebResponse)await myRequest.GetResponseAsync();
 
                 var statusCode = (int)response.StatusCode;
                 if (statusCode == 200)

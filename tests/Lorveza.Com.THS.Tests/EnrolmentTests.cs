@@ -1,11 +1,14 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
 using Lorveza.Com.THS.Host;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Storage;
+using Lorveza.Com.THS.Storage.Interfaces;
 using Lorveza.Com.THS.Strings;
+using Lorveza.Com.THS.Utilities;
 using Lorveza.Com.THS.Views;
 using Xamarin.Forms;
 using Xunit;
@@ -48,7 +51,11 @@ namespace Lorveza.Com.THS.Tests
         [Fact]
         public void NewUserEnrolsAsOwnerOnTheServerAndTheDevice()
         {
+            // A phone south and west of the equator and the meridian.
+            var position = Xamarin.Essentials.Device.Position;
+            Xamarin.Essentials.Device.Position = new Xamarin.Essentials.Location(-8.5479387, -39.2752768) { Accuracy = 10 };
             var owner = TestSetup.EnrolOwner("Chaltu");
+            Xamarin.Essentials.Device.Position = position;
             // The HomePage shown after the enrolment is the only one on the app's one-second tick.
             var tick = (Delegate)TestSetup.SecondTick.GetValue(null);
             Assert.Equal(new object[] { HeadlessHost.CurrentPage }, tick.GetInvocationList().Select(d => d.Target));
@@ -57,6 +64,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal(("Chaltu", "Kebede", "28/2/1980", (byte)1), (onServer.FirstName, onServer.SecondName, onServer.DateOfBirth, onServer.Gender));
             Assert.Equal("091 123 4567", onServer.TelNumber);
             Assert.Equal(0, onServer.HostMemberId);
+            Assert.Equal((-8.5479387, -39.2752768), (onServer.LocationLatitude, onServer.LocationLongitude));
             // The centre picked (the second of the server's list) is the one stored.
             var center = HeadlessHost.Run(() => DbHealthCenters.Instance.GetKeyedHealthCentersAsync(string.Empty)).Item1[1];
             Assert.Contains($"[{onServer.HealthCenterId}]", center);
@@ -95,6 +103,9 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Proceed(enrol, "VitalStatPanel");
             Assert.True(HeadlessHost.WaitFor(() => TestSetup.IsShown(enrol, "VitalStatEntryIsIncomplete"), 5));
             Assert.True(TestSetup.IsShown(enrol, "ErrorLabelGender"));
+            // The weight typed last completes the entries, and the banner goes.
+            TestSetup.Type(enrol, ("Weight", "61"));
+            Assert.False(TestSetup.IsShown(enrol, "VitalStatEntryIsIncomplete"));
             TestSetup.Type(enrol, ("DoBDay", ""));
 
             // Nothing typed for the day: its error label shows, and goes once the day is typed.
@@ -135,6 +146,39 @@ namespace Lorveza.Com.THS.Tests
             TestSetup.Type(enrol, ("ContactCityOrTown", "Adama"));
             Assert.False(TestSetup.IsShown(enrol, "ErrorLabelTown"));
             Assert.False(AppSettings.IsContactDetailsCompleted);
+            // Every entry filled, the banner goes.
+            TestSetup.Type(enrol, ("ContactHouseNo", "12"), ("TelephoneNumber", "0911234567"));
+            Assert.False(TestSetup.IsShown(enrol, "ContactEntryIsIncomplete"));
+
+            // A registration whose member id cannot be drawn is told as failed.
+            Assert.True(HeadlessHost.Run(() => Utils.UploadHealthCenters()));
+            TestSetup.Proceed(enrol, "HealthCenterSelectionPanel");
+            var centers = enrol.Field<Picker>("HealthCenter");
+            Assert.True(HeadlessHost.WaitFor(() => centers.ItemsSource?.Count > 1));
+            HeadlessHost.Invoke(() => centers.SelectedIndex = 1);
+            var generator = typeof(UniqueIdGenerator).GetProperty(nameof(UniqueIdGenerator.Instance));
+            var ids = UniqueIdGenerator.Instance;
+            generator.SetValue(null, new UniqueIdGenerator(new NoIdStore()));
+            try
+            {
+                TestSetup.Proceed(enrol, "ToHomePagePanel", 60);
+            }
+            finally
+            {
+                generator.SetValue(null, ids);
+            }
+            Assert.Equal(AppStrings.RegistrationUnSuccessful, HeadlessHost.Invoke(() => enrol.Field<Label>("RegistrationStatusLabel").Text));
+            Assert.Equal(0, AppSettings.HostMemberId);
+        }
+
+        /// <summary>An id store that cannot be reached.</summary>
+        class NoIdStore : IOptimisticDataStore
+        {
+            public bool Init() => false;
+            public string GetData(string blockName) => throw new NotSupportedException();
+            public Task<string> GetDataAsync(string blockName) => throw new NotSupportedException();
+            public bool TryOptimisticWrite(string blockName, string data) => throw new NotSupportedException();
+            public Task<bool> TryOptimisticWriteAsync(string blockName, string data) => throw new NotSupportedException();
         }
 
         [Fact]

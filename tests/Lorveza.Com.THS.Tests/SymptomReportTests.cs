@@ -246,6 +246,30 @@ namespace Lorveza.Com.THS.Tests
             }
         }
 
+        [Fact]
+        public void APushedMessageIsShownOnceAndOneWithoutATypeIsIgnored()
+        {
+            var (_, home) = Ready();
+            // HomePage appears a second time after another tab.
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//SettingsPage"));
+            TestSetup.WaitForPage<SettingsPage>();
+            HeadlessHost.Run(() => Shell.Current.GoToAsync("//HomePage"));
+            Assert.Same(home, TestSetup.WaitForPage<HomePage>());
+
+            var mark = TestSetup.Mark();
+            var payloads = new[]
+            {
+                new Dictionary<string, string> { ["MessageBody0"] = "No type" },
+                new Dictionary<string, string> { ["MessageType"] = "OTPMessage", ["MessageBody0"] = "Your code is 4711" },
+                new Dictionary<string, string> { ["MessageType"] = "OTPMessage", ["MessageBody0"] = "Last" },
+            };
+            foreach (var payload in payloads)
+                HeadlessHost.Invoke(() => MessagingCenter.Send<object, Dictionary<string, string>>(this, Constants.CONSTANT.MessagingCenterKey, payload));
+            TestSetup.WaitForAlert("Last", mark);
+            Assert.Single(TestSetup.Alerts(mark), a => a.Contains("Your code is 4711"));
+            Assert.DoesNotContain(TestSetup.Log(mark), l => l.StartsWith("[unhandled]"));
+        }
+
         static void SetLatestVersion(string version) =>
             TestSetup.Server("_settings", HttpMethod.Put, $"{{\"latestAppVersion\":\"{version}\"}}");
 

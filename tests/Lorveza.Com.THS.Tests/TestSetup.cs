@@ -67,6 +67,8 @@ namespace Lorveza.Com.THS.Tests
         {
             HeadlessHost.Invoke(() =>
             {
+                // The closing app's page leaves the screen.
+                (Application.Current?.MainPage as IPageController)?.SendDisappearing();
                 App.ActiveProfile = null;
                 App.BuildProfile = new AddedMember();
                 // A new process: nothing listens to the app's tick yet.

@@ -51,11 +51,11 @@ namespace Lorveza.Com.THS.Data
                 if (item.DbId == 0)
                 {
                     int resultCode = await Conn.InsertAsync(item);
-                    // InsertAsync returns the count of rows added, so 1 means success and the real
-                    // id is read back.
+                    // InsertAsync returns the count of rows added, so 1 means success; it sets the
+                    // new row's id on the item.
                     if (resultCode == 1)
                     {
-                        resultCode = (int)await Conn.ExecuteScalarAsync<long>("SELECT last_insert_rowid()");
+                        resultCode = item.DbId;
                     }
                     return resultCode;
                 }

@@ -49,9 +49,10 @@ namespace Lorveza.Com.THS.Data
                 if (item.Id == 0)
                 {
                     int resultCode = await Conn.InsertAsync(item);
+                    // InsertAsync sets the new row's id on the item.
                     if(resultCode == 1)
                     {
-                        resultCode = (int)await Conn.ExecuteScalarAsync<long>("SELECT last_insert_rowid()");
+                        resultCode = item.Id;
                     }
                     // On success this is the new row id; otherwise the raw insert count.
                     return resultCode;

@@ -164,10 +164,11 @@ namespace Lorveza.Com.THS.Storage
 
 				var containerClient = AzureBlobServiceClient.GetBlobContainerClient(containerName);
 				var blob = containerClient.GetBlobClient(blobFileName);
-				var response = await blob.DownloadAsync();
+				// The download and its content stream are disposed when the method ends.
+				using var download = (await blob.DownloadAsync()).Value;
 				// File.Create truncates any existing file of the same name.
 				using var fsDownloadedFile = File.Create(downloadFullName);
-				await response.Value.Content.CopyToAsync(fsDownloadedFile);
+				await download.Content.CopyToAsync(fsDownloadedFile);
 				fsDownloadedFile.Close();
 
 				return downloadFullName;

@@ -51,12 +51,12 @@ namespace Lorveza.Com.THS.Tips
         // Restore marks tips as not-viewed, so that they will show again. Deletes all tip-viewed records
         public static async Task Restore(bool showPrompt = true)
         {
-            // Returns before clearing the reminder flag or prompting when nothing is stored, so
-            // with no records no message is shown.
+            // With no records the reminder flag is still cleared, and the prompt tells there was
+            // nothing to restore.
             List<LocalDbSetting> tipKeys = await DbLocalSettings.Instance.GetAllTipKeysAsync(); // Get record for each displayed tip. Keys are language-coded. Eg: 'en-InitialTip'
-            if (tipKeys == null || tipKeys.Count == 0)
+            if (tipKeys == null)
             {
-                return; // Nothing to restore
+                return;
             }
             foreach (LocalDbSetting key in tipKeys) // Delete all tip records
             {

@@ -267,6 +267,11 @@ namespace Lorveza.Com.THS.Utilities
                 jDay = Convert.ToInt32(match.Groups[2].Value);
                 jMonth = Convert.ToInt32(amMonthVsMonthNumber[monthText].Split('=')[1]);
                 jYear = Convert.ToInt32(parts[1]);
+                // The same day ranges as a numeric date.
+                if (jDay < 1 || jDay > (jMonth <= 12 ? 30 : 6))
+                    return string.Empty;
+                if (jMonth == 13 && jDay > 5 && jYear % 4 != 3)
+                    return null;
             }
             else if (parts.Length == 3)
             {

@@ -611,9 +611,9 @@ namespace Lorveza.Com.THS.Utilities
                     if (location != null)
                     {
                         // Stored as "latitude;longitude;altitude;accuracy". A missing altitude or
-                        // accuracy leaves its field empty, for example "8.54;39.27;;12". Number
-                        // formatting follows the current culture.
-                        AppSettings.InstallGeoLocation = $"{location.Latitude};{location.Longitude};{location.Altitude};{location.Accuracy}";
+                        // accuracy leaves its field empty, for example "8.54;39.27;;12". Numbers
+                        // are written with the invariant culture, as EnrolPage reads them.
+                        AppSettings.InstallGeoLocation = FormattableString.Invariant($"{location.Latitude};{location.Longitude};{location.Altitude};{location.Accuracy}");
                         if (isToUpdateDatabase)
                         {
                             var dbMember = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);

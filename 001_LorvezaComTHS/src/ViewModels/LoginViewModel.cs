@@ -313,7 +313,7 @@ namespace Lorveza.Com.THS.ViewModels
                 }
                 else if (changePasswordStep == "TypeNewPassword")
                 {
-                    if (pwdStrengthScore < StrengthScore.Strong)
+                    if (pwdStrengthScore < StrengthScore.Medium)
                     {
                         await Application.Current.MainPage.DisplayAlert(AppName, PasswordIsTooWeak, OK);
                         return;

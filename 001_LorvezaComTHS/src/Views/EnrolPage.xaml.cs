@@ -444,7 +444,7 @@ namespace Lorveza.Com.THS.Views
 
             string? stringWeight;
             string? stringHeight;
-            bool isValidDOB = false;
+            bool isValidDOB = !string.IsNullOrEmpty(DoBDay.Text?.Trim()) && !string.IsNullOrEmpty(DoBMonth.Text?.Trim()) && !string.IsNullOrEmpty(DoBYear.Text?.Trim());
 
             switch (entry.Tag)
             {
@@ -496,8 +496,6 @@ namespace Lorveza.Com.THS.Views
 
             if (VitalStatEntryIsIncomplete.IsVisible)
             {
-                // isValidDOB is true only when this call came from a date field. Any other field
-                // leaves the incomplete-entry banner visible.
                 VitalStatEntryIsIncomplete.IsVisible = !isValidDOB || string.IsNullOrEmpty(Weight.Text) || string.IsNullOrEmpty(Height.Text) || !AppSettings.IsCalendarTypeSelected;
             }
         }
@@ -563,15 +561,15 @@ namespace Lorveza.Com.THS.Views
                 return;
             }
 
-            // Only the field that raised the event is read below. The other locals stay empty, so
-            // the cross-field checks see the other fields as blank.
-            string? stringHouseNo = string.Empty;
-            string? stringLocality = string.Empty;
-            string? stringTown = string.Empty;
-            string? stringDistrict = string.Empty;
-            string? stringZone = string.Empty;
-            string? stringRegion = string.Empty;
-            string? stringTelNumber = string.Empty;
+            // Every field is read for the cross-field checks; the one that raised the event is
+            // read again below, after any demo value is filled in.
+            string? stringHouseNo = ContactHouseNo.Text?.Trim();
+            string? stringLocality = ContactLocality.Text?.Trim();
+            string? stringTown = ContactCityOrTown.Text?.Trim();
+            string? stringDistrict = ContactDistrict.Text?.Trim();
+            string? stringZone = ContactZone.Text?.Trim();
+            string? stringRegion = ContactRegion.SelectedItem?.ToString();
+            string? stringTelNumber = TelephoneNumber.Text?.Trim();
 
             switch (entry.Tag)
             {
@@ -698,8 +696,6 @@ namespace Lorveza.Com.THS.Views
 
             if (ContactEntryIsIncomplete.IsVisible)
             {
-                // stringRegion is never assigned, so this condition is always true and the banner
-                // is never hidden from here.
                 ContactEntryIsIncomplete.IsVisible = (string.IsNullOrEmpty(stringHouseNo) && !string.IsNullOrEmpty(stringTown)) ||
                     (string.IsNullOrEmpty(stringLocality) && string.IsNullOrEmpty(stringTown))
                     || string.IsNullOrEmpty(stringDistrict) || string.IsNullOrEmpty(stringZone) || string.IsNullOrEmpty(stringRegion) || string.IsNullOrEmpty(stringTelNumber);
@@ -1113,7 +1109,8 @@ namespace Lorveza.Com.THS.Views
                         {
                             // Age is a difference of calendar years only, so someone born late in
                             // December counts a year older from the first of January; it is used
-                            // for the 122 limit and for the year wording in the confirmation.
+                            // for the 122 limit and for the year wording in the confirmation from
+                            // 36 months on.
                             age = DateTime.Today.Year - dateObj.Year;
                             if (age > 122)
                             {
@@ -1178,8 +1175,8 @@ namespace Lorveza.Com.THS.Views
                 int ageInWeeks = ageInDays / 7;
                 int ageInMonths = ageInDays / 30;
                 // Under 21 days the age shows in days, under 8 weeks in weeks, under 12 months in
-                // months; from 12 to 35 months years are shown with leftover months, then whole
-                // years only.
+                // months; from 12 to 35 months whole years of those months are shown with leftover
+                // months, then whole years only.
                 if (ageInDays < 21)
                 {
                     ageStr = string.Format(AppStrings.AgeDays, ageInDays);
@@ -1194,22 +1191,22 @@ namespace Lorveza.Com.THS.Views
                 }
                 else if (ageInMonths == 12)
                 {
-                    ageStr = string.Format(AppStrings.AgeYear, age);
+                    ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12);
                 }
                 else if (ageInMonths < 24)
                 {
                     int ageInMonthsInRemainder = ageInMonths % 12;
                     if (ageInMonthsInRemainder == 0)
                     {
-                        ageStr = string.Format(AppStrings.AgeYear, age);
+                        ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12);
                     }
                     else if (ageInMonthsInRemainder == 1)
                     {
-                        ageStr = string.Format(AppStrings.AgeYear, age) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
                     }
                     else
                     {
-                        ageStr = string.Format(AppStrings.AgeYear, age) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
                     }
                 }
                 else if (ageInMonths < 36)
@@ -1217,15 +1214,15 @@ namespace Lorveza.Com.THS.Views
                     int ageInMonthsInRemainder = ageInMonths % 12;
                     if (ageInMonthsInRemainder == 0)
                     {
-                        ageStr = string.Format(AppStrings.AgeYears, age);
+                        ageStr = string.Format(AppStrings.AgeYears, ageInMonths / 12);
                     }
                     else if (ageInMonthsInRemainder == 1)
                     {
-                        ageStr = string.Format(AppStrings.AgeYears, age) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYears, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
                     }
                     else
                     {
-                        ageStr = string.Format(AppStrings.AgeYears, age) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYears, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
                     }
                 }
                 else
@@ -1545,17 +1542,18 @@ namespace Lorveza.Com.THS.Views
 				double installAccuracy = 0;
 				if (App.IsLogEnabled)
 					AppFile.SaveLogText("EnrolUser", "To check of InstallGeoLocation has value.", "I");
-				// The stored location must have the form "lat;lon;alt;accuracy". Latitude and
-				// longitude need at least four decimals, and none of the values may have a sign.
-				// Anything else leaves every value at 0. For example, "12.3456;7.8901;15;5" gives
-				// latitude 12.3456 and longitude 7.8901.
-				if (Regex.IsMatch(AppSettings.InstallGeoLocation, @"^\d+\.\d{4,};\d+\.\d{4,};\d+(?:\.\d+)?;\d+(?:\.\d+)?$"))
+				// The stored location must have the form "lat;lon;alt;accuracy", written with the
+				// invariant culture. Latitude and longitude need at least four decimals and may be
+				// negative; altitude and accuracy may be missing. Anything else leaves every value
+				// at 0. For example, "-12.3456;7.8901;;5" gives latitude -12.3456 and longitude
+				// 7.8901.
+				if (Regex.IsMatch(AppSettings.InstallGeoLocation, @"^-?\d+\.\d{4,};-?\d+\.\d{4,};(?:-?\d+(?:\.\d+)?)?;(?:\d+(?:\.\d+)?)?$"))
 				{
 					string[] coords = AppSettings.InstallGeoLocation.Split(';');
-					double.TryParse(coords[0], out installLatitude);
-					double.TryParse(coords[1], out installLongitude);
-					double.TryParse(coords[2], out installAltitude);
-					double.TryParse(coords[3], out installAccuracy);
+					double.TryParse(coords[0], NumberStyles.Float, CultureInfo.InvariantCulture, out installLatitude);
+					double.TryParse(coords[1], NumberStyles.Float, CultureInfo.InvariantCulture, out installLongitude);
+					double.TryParse(coords[2], NumberStyles.Float, CultureInfo.InvariantCulture, out installAltitude);
+					double.TryParse(coords[3], NumberStyles.Float, CultureInfo.InvariantCulture, out installAccuracy);
 				}
 				else
 				{
@@ -1839,6 +1837,13 @@ namespace Lorveza.Com.THS.Views
 				{
 					if (App.IsLogEnabled)
 						AppFile.SaveLogText("EnrolUser", $"SystemLog failed: Exception message = {ex.Message}.", "I");
+					// A registration that threw before it was complete is shown as failed.
+					if (!AppSettings.IsProfileSetupCompleted)
+					{
+						RegistrationStatusLabel.Text = AppStrings.RegistrationUnSuccessful;
+						RegistrationStatusLabel.TextColor = Color.Red;
+						RegistrationStatusMoreLabel.Text = AppStrings.RegistrationUnSuccessfulMore;
+					}
 				}
 				if (App.IsLogEnabled)
 					AppFile.SaveLogText("EnrolUser", $"End of RegisterUser() method. If this is repeated the method is looping!", "I");

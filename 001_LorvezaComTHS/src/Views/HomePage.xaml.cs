@@ -319,6 +319,8 @@ namespace Lorveza.Com.THS.Views
             base.OnDisappearing();
 
             AppShell.OnSecondTick -= OnAppTimerSecondTick;
+            // Subscribed again when the page appears, so each message is handled once.
+            MessagingCenter.Unsubscribe<object, System.Collections.Generic.Dictionary<string, string>>(this, CONSTANT.MessagingCenterKey);
         }
 
         private async Task CheckStartup()
@@ -559,13 +561,13 @@ namespace Lorveza.Com.THS.Views
             {
                 // Only the day of the month is compared. Because the difference is at most 24
                 // hours here, a matching day means the last report was earlier today.
-                if (DateTime.Now.Day == lastReportedAt.Day)
+                if (DateTime.Now.Day == lastReportedAt.Day && hoursSincelastReport < 20)
                 {
-                    // On the same day the countdown runs to 20 hours. For example, a report 5
-                    // hours ago shows 15 hours remaining.
+                    // On the same day the countdown runs to 20 hours, and the report is then due.
+                    // For example, a report 5 hours ago shows 15 hours remaining.
                     NextDailyReportLabel.Text = string.Format(AppStrings.DailyReportDueInHours, 20 - hoursSincelastReport);    // (18 + 2) 2 is the added offset
                 }
-                else if (DateTime.Now.Day != lastReportedAt.Day)
+                else if (DateTime.Now.Day != lastReportedAt.Day || hoursSincelastReport >= 20)
                 {
                     if (hoursSincelastReport >= 18)   // (10 + 8)
                     {
@@ -601,8 +603,12 @@ namespace Lorveza.Com.THS.Views
 
         public async void OnMessageReceived(object sender, System.Collections.Generic.Dictionary<string, string> payload)
         {
-            // The "MessageType" key is read before it is checked for. A payload without it throws
-            // here, before the check further down.
+            // A payload without a "MessageType" key is ignored.
+            if (!payload.ContainsKey("MessageType"))
+            {
+                return;
+            }
+
             if (payload["MessageType"] == "SyncMessageDebug")
             {
                 _ = payload["params"];

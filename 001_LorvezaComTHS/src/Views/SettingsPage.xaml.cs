@@ -143,7 +143,10 @@ namespace Lorveza.Com.THS.Views
 			SetLanguageRadioButton(langBefore);
 
 			if (AppSettings.HostMemberId == 0)
+			{
+				ViewModel.IsBusy = false;
 				return;
+			}
 
 			Profile.ShowInHeader(ProfileToolBarItem, false);
 
@@ -805,10 +808,11 @@ namespace Lorveza.Com.THS.Views
                 }
 
                 // Padding both the list and the title with spaces makes only whole entries match,
-                // so "M" or "Nurs" is refused even though the list contains them as fragments. An
-                // empty title becomes two spaces, which never occurs in the list. The match is
+                // so "M" or "Nurs" is refused even though the list contains them as fragments, and
+                // a title with a space, such as "Mr Mrs", is refused as a run of entries. An empty
+                // title becomes two spaces, which never occurs in the list. The match is
                 // case-sensitive, so "mr" is refused.
-                if(" Ob Ad Du Ato Mr Mrs Ms Dr Nurse Pr ኦቦ ኣዴ ዱ/ሬ አቶ ወ/ሮ ወ/ት ዶ/ር ነርስ ፕ/ር ".Contains(" "+Title+" "))
+                if(!Title.Contains(" ") && " Ob Ad Du Ato Mr Mrs Ms Dr Nurse Pr ኦቦ ኣዴ ዱ/ሬ አቶ ወ/ሮ ወ/ት ዶ/ር ነርስ ፕ/ር ".Contains(" "+Title+" "))
                 {
                     await PleaseWait.Start(AppStrings.UpdatingTitle, AppStrings.UpdatingTitleMore);
 
