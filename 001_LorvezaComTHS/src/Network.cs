@@ -287,7 +287,7 @@ namespace Lorveza.Com.THS
         /// </summary>
         public async Task<string> GetIPv6Address()
         {
-            HttpClient hc = new HttpClient();
+            using HttpClient hc = new HttpClient();
             string result;
             try
             {
@@ -329,7 +329,7 @@ namespace Lorveza.Com.THS
 
         public async Task<string> GetIPv4AddressAsync2()
         {
-            HttpClient hc = new HttpClient();
+            using HttpClient hc = new HttpClient();
             string result;
             try
             {

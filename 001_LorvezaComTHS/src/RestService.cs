@@ -290,12 +290,10 @@ namespace Lorveza.Com.THS
             try
             {
 
-                if (queryString == null)
-                {
-                    queryString = new Dictionary<string, string>();
-                }
-                queryString.Add("ZUMO-API-VERSION", "2.0.0");
-                queryString.Add("AppVer", App.VersionString);
+                // A copy, so the caller's dictionary is left as it was and can be sent again.
+                queryString = queryString == null ? new Dictionary<string, string>() : new Dictionary<string, string>(queryString);
+                queryString["ZUMO-API-VERSION"] = "2.0.0";
+                queryString["AppVer"] = App.VersionString;
 
                 // The request's address is absolute, so the client's BaseAddress is not set: it
                 // cannot change once this client has sent any request.

@@ -113,9 +113,8 @@ namespace Lorveza.Com.THS.Data
                     int resultCode = await Conn.InsertAsync(item);
                     if (resultCode == 1)
                     {
-                        // Reads the rowid of the row just inserted on this connection, since
-                        // InsertAsync only returns a row count.
-                        resultCode = (int)await Conn.ExecuteScalarAsync<long>("SELECT last_insert_rowid()");
+                        // InsertAsync returns a row count and sets the new row's id on the item.
+                        resultCode = item.Id;
                     }
                     return resultCode;
                 }

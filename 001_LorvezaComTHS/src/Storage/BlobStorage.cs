@@ -154,9 +154,9 @@ namespace Lorveza.Com.THS.Storage
 				else
 				{
 					downloadFolder = Directory.CreateDirectory($"{FileSystem.AppDataDirectory}/downloads").FullName;
-					// The extension starts at the first dot, so "a.b.jpg" gives ".b.jpg". A name
-					// with no dot makes Substring throw, and the method returns null.
-					var fileExt = blobFileName.Substring(blobFileName.IndexOf("."));
+					// The extension starts at the last dot, so "a.b.jpg" gives ".jpg"; a name with
+					// no dot gives none.
+					var fileExt = Path.GetExtension(blobFileName);
 					// The name is the UTC time down to ten-thousandths of a second, so calls at
 					// least that far apart get distinct files.
 					downloadFullName = Path.Combine(downloadFolder, $"dirree-{DateTime.UtcNow:yyMMdd-HHmmss-ffff}{fileExt}");

@@ -603,7 +603,7 @@ namespace Lorveza.Com.THS.Utilities
                 }
 
                 // Any failure from the location lookup or the save falls into the empty catch.
-                // isSuccess then stays false.
+                // isSuccess then stays false, unless the location was already stored.
                 try
                 {
                     var location = await Geolocation.GetLocationAsync();
@@ -614,6 +614,7 @@ namespace Lorveza.Com.THS.Utilities
                         // accuracy leaves its field empty, for example "8.54;39.27;;12". Numbers
                         // are written with the invariant culture, as EnrolPage reads them.
                         AppSettings.InstallGeoLocation = FormattableString.Invariant($"{location.Latitude};{location.Longitude};{location.Altitude};{location.Accuracy}");
+                        isSuccess = !isToUpdateDatabase;
                         if (isToUpdateDatabase)
                         {
                             var dbMember = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);
@@ -632,8 +633,8 @@ namespace Lorveza.Com.THS.Utilities
                 {
                 }
 
-                // isSuccess is set only by the database save. Without isToUpdateDatabase the
-                // prompt shows the failure text.
+                // isSuccess is set by the stored location, or with isToUpdateDatabase by the
+                // database save.
                 if (isToShowPrompt)
                 {
                     await PleaseWait.Finish();

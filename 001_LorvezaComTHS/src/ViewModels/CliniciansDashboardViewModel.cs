@@ -1538,7 +1538,10 @@ namespace Lorveza.Com.THS.ViewModels
             // SelectedIndexHealthCenter is being set below.
             isOnPageAppearing = true;
             if (!AppShell.Instance.IsClinicianLoggedIn)
+            {
                 await Shell.Current.GoToAsync($"//{nameof(MoreMenuPage)}");
+                return;
+            }
 
             // Admin mode is turned off on every appearance, which also hides the orphan switch
             // below.

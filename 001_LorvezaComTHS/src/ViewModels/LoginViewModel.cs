@@ -344,12 +344,15 @@ namespace Lorveza.Com.THS.ViewModels
                             try
                             {
                                 var ctime = DateTime.Now;
+                                var hashBefore = App.ActiveProfile.HashedPassword;
                                 ldbMember.HashedPassword = App.ActiveProfile.HashedPassword = BCrypt.Net.BCrypt.HashPassword(pwdToCompareWith);
                                 App.ActiveProfile.PasswordUpdatedAt = ctime;
                                 ldbMember.PasswordUpdatedAt = ctime;
                                 if (!await DbMembers.Instance.SaveMemberAsync(ldbMember))
                                 {
                                     errCount++;
+                                    // The profile keeps the password the server still holds.
+                                    App.ActiveProfile.HashedPassword = hashBefore;
                                 }
                                 if (!App.ActiveProfile.IsTemporaryProfile)
                                 {

@@ -1871,7 +1871,8 @@ namespace Lorveza.Com.THS.Views {
 					}
 				}
 
-				if (item.IsAssessed)
+				// A report already deleted above is not deleted again.
+				else if (item.IsAssessed)
 				{
 					// check if AssessmentLinkGuid is in Assessment table.
 					if (!assessedItems.ContainsKey(item.AssessmentLinkGuid))

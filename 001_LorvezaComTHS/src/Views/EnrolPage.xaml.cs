@@ -1598,10 +1598,6 @@ namespace Lorveza.Com.THS.Views
 						if (member.MemberId.ToString().StartsWith("9"))
 						{
 							saveAsNew = false;
-							// The local copy of the restored member is deleted first. The row
-							// saved after a successful cloud save then replaces it instead of
-							// sitting beside it.
-							await DbLocalAddedMembers.Instance.DeleteItemByMemberIdAsync(member.MemberId);
 							if (App.IsLogEnabled)
 								AppFile.SaveLogText("EnrolUser", $"Restoring existing member {member.MemberId}.", "I");
 
@@ -1756,6 +1752,10 @@ namespace Lorveza.Com.THS.Views
 						}
 
 
+						// The local copy of a restored member is deleted once the cloud save has
+						// worked, so the row saved next replaces it instead of sitting beside it.
+						if (!saveAsNew)
+							await DbLocalAddedMembers.Instance.DeleteItemByMemberIdAsync(member.MemberId);
 						var rowsUpdated = await DbLocalAddedMembers.Instance.SaveItemAsync(App.ActiveProfile);
 						RegistrationStatusMoreLabel.Text = string.Format(AppStrings.RegistrationSuccessfulMore, App.BuildProfile.MemberId);
 						if (rowsUpdated < 1 && System.Diagnostics.Debugger.IsAttached)

@@ -201,12 +201,14 @@ namespace Lorveza.Com.THS.Views
 				{
 					App.ActiveProfile.IsEmailVerified = true;
 					EmailSaveButton.IsVisible = false;
+					updateCount++;
 				}
 				else if (prop.Name == "Email" && (String.IsNullOrEmpty(valToUpdate?.ToString()) && !String.IsNullOrEmpty(currentVal?.ToString())))
 				{
 					EmailEntry.Text = string.Empty;
 					App.ActiveProfile.Email = string.Empty;
 					EmailSaveButton.IsVisible = false;
+					updateCount++;
 				}
 				else if (!Equals(valToUpdate, currentVal))
 				{
