@@ -1174,9 +1174,13 @@ namespace Lorveza.Com.THS.Views
                 int ageInDays = (int)(DateTime.Today - dateObj).TotalDays;
                 int ageInWeeks = ageInDays / 7;
                 int ageInMonths = ageInDays / 30;
+                // Below 36 months the years shown are the whole years of those months, so they
+                // agree with the leftover months beside them.
+                if (ageInMonths < 36)
+                    age = ageInMonths / 12;
                 // Under 21 days the age shows in days, under 8 weeks in weeks, under 12 months in
-                // months; from 12 to 35 months whole years of those months are shown with leftover
-                // months, then whole years only.
+                // months; from 12 to 35 months years are shown with leftover months, then whole
+                // years only.
                 if (ageInDays < 21)
                 {
                     ageStr = string.Format(AppStrings.AgeDays, ageInDays);
@@ -1191,22 +1195,22 @@ namespace Lorveza.Com.THS.Views
                 }
                 else if (ageInMonths == 12)
                 {
-                    ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12);
+                    ageStr = string.Format(AppStrings.AgeYear, age);
                 }
                 else if (ageInMonths < 24)
                 {
                     int ageInMonthsInRemainder = ageInMonths % 12;
                     if (ageInMonthsInRemainder == 0)
                     {
-                        ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12);
+                        ageStr = string.Format(AppStrings.AgeYear, age);
                     }
                     else if (ageInMonthsInRemainder == 1)
                     {
-                        ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYear, age) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
                     }
                     else
                     {
-                        ageStr = string.Format(AppStrings.AgeYear, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYear, age) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
                     }
                 }
                 else if (ageInMonths < 36)
@@ -1214,15 +1218,15 @@ namespace Lorveza.Com.THS.Views
                     int ageInMonthsInRemainder = ageInMonths % 12;
                     if (ageInMonthsInRemainder == 0)
                     {
-                        ageStr = string.Format(AppStrings.AgeYears, ageInMonths / 12);
+                        ageStr = string.Format(AppStrings.AgeYears, age);
                     }
                     else if (ageInMonthsInRemainder == 1)
                     {
-                        ageStr = string.Format(AppStrings.AgeYears, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYears, age) + ", " + string.Format(AppStrings.AgeMonth, ageInMonthsInRemainder);
                     }
                     else
                     {
-                        ageStr = string.Format(AppStrings.AgeYears, ageInMonths / 12) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
+                        ageStr = string.Format(AppStrings.AgeYears, age) + ", " + string.Format(AppStrings.AgeMonths, ageInMonthsInRemainder);
                     }
                 }
                 else
