@@ -229,8 +229,8 @@ namespace Lorveza.Com.THS
 
 
         /// <summary>
-        /// Blocking call that makes two synchronous requests of up to 5 s each. GetIPv4AddressAsync
-        /// runs synchronously despite its name.
+        /// Blocking call that makes two synchronous requests of up to 5 s each, the second through
+        /// GetIPv4Address.
         /// </summary>
         public bool CanPingInternet
         {
@@ -243,7 +243,7 @@ namespace Lorveza.Com.THS
                     myRequest.Timeout = 5000;
                     using (var response = (HttpWebResponse)myRequest.GetResponse())
                     {
-                        return !string.IsNullOrEmpty(GetIPv4AddressAsync());
+                        return !string.IsNullOrEmpty(GetIPv4Address());
                     }
                 }
                 catch (Exception)
@@ -308,7 +308,7 @@ namespace Lorveza.Com.THS
         /// Returns the raw response body of the ping endpoint. Exceptions are not caught here, so
         /// callers must handle them.
         /// </summary>
-        public string GetIPv4AddressAsync()
+        public string GetIPv4Address()
         {
             HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(CONSTANT.PingUrl);
             myRequest.KeepAlive = false;
@@ -327,7 +327,7 @@ namespace Lorveza.Com.THS
             return responseFromServer;
         }
 
-        public async Task<string> GetIPv4AddressAsync2()
+        public async Task<string> GetIPv4AddressAsync()
         {
             using HttpClient hc = new HttpClient();
             string result;

@@ -464,7 +464,7 @@ namespace Lorveza.Com.THS.Utilities
                 MessageCmdParamInt = healthCenterId,
                 MessageCmdParamStr = cmdParamStr,
                 MessageCmdExtraStr = extraInfo,
-                MessageIpAddress = Network.Current.GetIPv4AddressAsync()
+                MessageIpAddress = Network.Current.GetIPv4Address()
             };
 
             var isOk = await DbMessages.Instance.SaveMessageAsync(msgRequest, true);

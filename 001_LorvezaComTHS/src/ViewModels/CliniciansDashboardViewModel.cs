@@ -1241,7 +1241,7 @@ namespace Lorveza.Com.THS.ViewModels
                     MessageLang = "en",
                     MessageGuid = Guid.NewGuid().ToString(),
                     MessageType = (Int32)MessageTypes.UnicastMessage,
-                    MessageIpAddress = Network.Current.GetIPv4AddressAsync()
+                    MessageIpAddress = Network.Current.GetIPv4Address()
                 };
 
                 BusyMessage = "Posting Message to\n" + patientName;

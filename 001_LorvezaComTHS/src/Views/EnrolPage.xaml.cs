@@ -1482,7 +1482,7 @@ namespace Lorveza.Com.THS.Views
 
 			string clientIpAddress = string.Empty;
 			// The ping throws when the server cannot be reached; that counts as no network.
-			try { clientIpAddress = Network.Current.GetIPv4AddressAsync(); } catch (Exception) { }
+			try { clientIpAddress = Network.Current.GetIPv4Address(); } catch (Exception) { }
 			// An empty IPv4 address is taken to mean there is no network. This only affects the
 			// log text.
 			var networkAvailable = string.IsNullOrEmpty(clientIpAddress) ? "no" : "yes";

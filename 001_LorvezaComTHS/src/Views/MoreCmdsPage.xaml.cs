@@ -147,7 +147,7 @@ namespace Lorveza.Com.THS.Views {
                 NetworkTypeData.Text = dictDet["NetworkTypeData"];
                 NetworkTypeVoice.Text = dictDet["NetworkTypeVoice"];
                 MobileServiceProvider.Text = dictDet["SimOperatorName"];
-                IpAddress.Text = Network.Current.GetIPv4AddressAsync();
+                IpAddress.Text = Network.Current.GetIPv4Address();
 
             } else if (NavigationParameter == "update") {
                 FooterPanel.IsVisible = true;
