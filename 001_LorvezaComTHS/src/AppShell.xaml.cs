@@ -116,7 +116,7 @@ namespace Lorveza.Com.THS
                 IsToHideTipOnNavigated = true;
                 // Gives the navigation a moment to start before the banner slides out.
                 await Task.Delay(100);
-                HidePromptAsync();
+                HidePrompt();
             }
 
             var target = targetPage.Contains("AddProfilePage");
@@ -147,7 +147,7 @@ namespace Lorveza.Com.THS
         {
             if (IsToHideTipOnNavigated)
             {
-                HidePromptAsync();
+                HidePrompt();
                 IsToHideTipOnNavigated = false;
             }
 
@@ -338,7 +338,7 @@ namespace Lorveza.Com.THS
             _alertPanelHideDownCounter--;
 
             if(_alertPanelHideDownCounter <= 0)
-                HidePromptAsync();
+                HidePrompt();
 
         }
 
@@ -427,7 +427,7 @@ namespace Lorveza.Com.THS
             _alertPanelHideDownCounter = downCounter;
         }
 
-        public static void HidePromptAsync()
+        public static void HidePrompt()
         {
             // An already hidden banner is left alone, so repeated calls from the timer and
             // navigation do not replay the animation.

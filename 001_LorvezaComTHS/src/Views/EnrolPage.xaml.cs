@@ -852,7 +852,7 @@ namespace Lorveza.Com.THS.Views
                 case "NameDetailsPanel":
                     if (this.isTipShown)
                     {
-                        AppShell.HidePromptAsync();
+                        AppShell.HidePrompt();
                     }
                     this.isTipShown = false;
 
@@ -871,7 +871,7 @@ namespace Lorveza.Com.THS.Views
                 case "AddressDetailsPanel":
                     if (this.isTipShown)
                     {
-                        AppShell.HidePromptAsync();
+                        AppShell.HidePrompt();
                     }
                     this.isTipShown = false;
 

@@ -371,7 +371,7 @@ namespace Lorveza.Com.THS.Views
                 {
                     await AppShell.DisplayPromptAsync("Uploading Health Centers & Initialising Clinical Symptoms Data", "Clinical database initialisation by uploading registered Health Centers and uploading Clinical Symptoms data will be carried out.\n\n Please wait...", 180, AlertMessageType.TipOfUsage);
                     AppSettings.IsHealthCentersUploaded = await Utils.UploadHealthCenters();
-                    AppShell.HidePromptAsync();
+                    AppShell.HidePrompt();
                 }
 
                 // Upload Clinical Symptoms once
@@ -383,7 +383,7 @@ namespace Lorveza.Com.THS.Views
 
                     await AppShell.DisplayPromptAsync("Uploading Clinical Symptoms", "Initializing database with clinical symptoms for patients checklist.\n\n Please wait...", 180, AlertMessageType.TipOfUsage);
                     AppSettings.IsSymptomsDataUploaded = await ClinicalSymptoms.Init();
-                    AppShell.HidePromptAsync();
+                    AppShell.HidePrompt();
                 }
 
                 await Shell.Current.GoToAsync("EnrolPage");

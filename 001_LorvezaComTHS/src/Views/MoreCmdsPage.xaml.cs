@@ -189,7 +189,7 @@ namespace Lorveza.Com.THS.Views {
             // This restores the tab bar that OnAppearing hid. Any prompt still open from this page
             // is also hidden on leaving.
             Shell.SetTabBarIsVisible(this, true);
-            AppShell.HidePromptAsync();
+            AppShell.HidePrompt();
         }
 
         /// <summary>
