@@ -265,7 +265,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.Equal(new[] { "second", "first" }, Shown());
             Click(admin, "logsclear");
             Assert.Equal(new[] { "App logs cleared by deleting." }, Shown());
-            Assert.Single(AppFile.ReadLogLinesAsync());
+            Assert.Single(AppFile.ReadLogLines());
 
             // The tab last shown is the one the page opens on next time.
             HeadlessHost.Invoke(() => admin.CurrentPage = admin.Children[3]);

@@ -47,7 +47,7 @@ namespace Lorveza.Com.THS.Utilities
         /// <summary>
         /// The app log's lines in the order written; none when there is no log yet.
         /// </summary>
-        public static IEnumerable<string> ReadLogLinesAsync()
+        public static IEnumerable<string> ReadLogLines()
         {
             lock (logLock)
             {

@@ -1935,7 +1935,7 @@ namespace Lorveza.Com.THS.Views {
 		{
 			// Each log line is expected to hold four '|'-separated fields: date-time, tag,
 			// description and severity.
-			var logLines = AppFile.ReadLogLinesAsync();
+			var logLines = AppFile.ReadLogLines();
 			List <LocalAppLog> lstLocalAppLogs = new List<LocalAppLog>();
 
 			if (AppSettings.IsLogDisplayDescending)
