@@ -74,7 +74,7 @@ namespace Lorveza.Com.THS
         /// </summary>
         public async Task<T> GetItemByIdAsync(int id)
         {
-            var uri = new Uri(string.Format(CONSTANT.RestUrl1, _dataModelType, id));
+            var uri = new Uri(string.Format(CONSTANT.RestUrlWithId, _dataModelType, id));
             T item = default(T);
             try
             {
@@ -124,7 +124,7 @@ namespace Lorveza.Com.THS
         /// </summary>
         public async Task<List<T>> GetItemByCatAndIdAsync(int cat, int id)
         {
-            var uri = new Uri(string.Format(CONSTANT.RestUrl2, _dataModelType, cat, id));
+            var uri = new Uri(string.Format(CONSTANT.RestUrlWithCategoryAndId, _dataModelType, cat, id));
             List<T> items = null;
             try
             {
@@ -148,7 +148,7 @@ namespace Lorveza.Com.THS
 
         public async Task<List<T>> GetItemsAsync(string cat, string id)
         {
-            var uri = new Uri(string.Format(CONSTANT.RestUrl2, _dataModelType, cat, id));
+            var uri = new Uri(string.Format(CONSTANT.RestUrlWithCategoryAndId, _dataModelType, cat, id));
             List<T> items = null;
             try
             {
@@ -172,7 +172,7 @@ namespace Lorveza.Com.THS
 
         public async Task<List<T>> GetItemByCatAndIdAsync(int cat, string id)
         {
-            var uri = new Uri(string.Format(CONSTANT.RestUrl2, _dataModelType, cat, id));
+            var uri = new Uri(string.Format(CONSTANT.RestUrlWithCategoryAndId, _dataModelType, cat, id));
             List<T> items = null;
             try
             {
@@ -264,7 +264,7 @@ namespace Lorveza.Com.THS
 
         public async Task<bool> DeleteItemAsync(int id)
         {
-            var uri = new Uri(string.Format(CONSTANT.RestUrl1, _dataModelType, id));
+            var uri = new Uri(string.Format(CONSTANT.RestUrlWithId, _dataModelType, id));
 
             try
             {
@@ -358,7 +358,7 @@ namespace Lorveza.Com.THS
         public async Task<List<T>> GetDataItemsAsync(string cat, int id)
         {
             
-            var uri = new Uri(string.Format(CONSTANT.RestUrl2, _dataModelType, cat, id));
+            var uri = new Uri(string.Format(CONSTANT.RestUrlWithCategoryAndId, _dataModelType, cat, id));
             List<T> items = null;
             try
             {

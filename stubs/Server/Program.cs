@@ -105,7 +105,7 @@ app.Map("/api/{**rest}", async (HttpContext context) =>
 
 app.Run();
 
-// Category queries as the Db* classes call them ({1}/{2} of CONSTANT.RestUrl2); no match gives [].
+// Category queries as the Db* classes call them ({1}/{2} of CONSTANT.RestUrlWithCategoryAndId); no match gives [].
 static IEnumerable<JsonObject> Query(Store store, string resource, string category, string id)
 {
     var rows = store.Rows(resource);

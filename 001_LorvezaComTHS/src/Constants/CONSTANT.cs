@@ -13,9 +13,9 @@ namespace Lorveza.Com.THS.Constants
         // {0} = resource name
         public static readonly string RestUrl = ApiBaseUrl + "/{0}";
         // {0} = resource name, {1} = id
-        public static readonly string RestUrl1 = ApiBaseUrl + "/{0}/{1}";
+        public static readonly string RestUrlWithId = ApiBaseUrl + "/{0}/{1}";
         // {0} = resource name, {1} = category, {2} = id
-        public static readonly string RestUrl2 = ApiBaseUrl + "/{0}/{1}/{2}";
+        public static readonly string RestUrlWithCategoryAndId = ApiBaseUrl + "/{0}/{1}/{2}";
         public static readonly string PingUrl = ApiBaseUrl + "/ping";
 
         public static readonly string BlobStorageConnString = Environment.GetEnvironmentVariable("THS_BLOB_CONNECTION") ?? "UseDevelopmentStorage=true";
