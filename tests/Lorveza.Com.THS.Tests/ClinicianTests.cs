@@ -203,7 +203,7 @@ namespace Lorveza.Com.THS.Tests
             Assert.All(Rows(vm, patient), r => Assert.Equal("Yes", r.IsAssessedYesNo));
 
             // A demo report, opened from its context menu, is not saved.
-            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand1.Execute(Rows(vm, demoPatient)[0]));
+            HeadlessHost.Invoke(() => vm.ContextMenuAssessReportedCommand.Execute(Rows(vm, demoPatient)[0]));
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.HeaderTitleLabel.Contains("Demo")));
             HeadlessHost.Invoke(() => page.Field<Editor>("MessageNotesEditor").Text = "Demo note.");
             save.Click();
@@ -237,7 +237,7 @@ namespace Lorveza.Com.THS.Tests
             var row = Rows(vm, owner)[0];
 
             // A draft of subject and body survives leaving the editor.
-            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand4.Execute(row));
+            HeadlessHost.Invoke(() => vm.ContextMenuSendMessageCommand.Execute(row));
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && vm.SaveOrSendButtonLabel == "Send Message"));
             HeadlessHost.Invoke(() =>
             {
@@ -247,7 +247,7 @@ namespace Lorveza.Com.THS.Tests
             page.Field<Button>("ShowListingButton").Click();
             Assert.True(HeadlessHost.WaitFor(() => !vm.IsTextEditorGridVisible));
             Assert.Equal("Your report", HeadlessHost.Run(() => DbLocalSettings.Instance.GetItemByKeyAsync($"{owner.MemberId}-{row.ReportedOn}-MessageSubject"))?.StringValue);
-            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand4.Execute(Rows(vm, owner)[0]));
+            HeadlessHost.Invoke(() => vm.ContextMenuSendMessageCommand.Execute(Rows(vm, owner)[0]));
             // The body's draft is restored before the subject's.
             Assert.True(HeadlessHost.WaitFor(() => vm.IsTextEditorGridVisible && page.Field<Editor>("MessageNotesEditor").Text == "Please call the health centre."
                 && page.Field<Entry>("MessageSubjectEntry").Text == "Your report"));
@@ -268,10 +268,10 @@ namespace Lorveza.Com.THS.Tests
             var message = Assert.Single(HeadlessHost.Run(() => DbMessages.Instance.GetBroadUniCastMessagesAsync(owner.MemberId)), m => m.MessageSubject == "Your report");
             Assert.Equal((int)MessageTypes.UnicastMessage, message.MessageType);
 
-            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand3.Execute(Rows(vm, other)[0]));
+            HeadlessHost.Invoke(() => vm.ContextMenuGenerateReportCommand.Execute(Rows(vm, other)[0]));
             TestSetup.WaitForAlert("This will be operational soon.");
             Xamarin.Essentials.Device.Opened.Clear();
-            HeadlessHost.Invoke(() => vm.ContextMenuClickedCommand5.Execute(Rows(vm, other)[0]));
+            HeadlessHost.Invoke(() => vm.ContextMenuViewLocationCommand.Execute(Rows(vm, other)[0]));
             Assert.True(HeadlessHost.WaitFor(() => Xamarin.Essentials.Device.Opened.Any(o => o.StartsWith("map:8.54,8.54"))));
 
             // An assessed report offers a follow-up: a new, unassessed report of the same member.

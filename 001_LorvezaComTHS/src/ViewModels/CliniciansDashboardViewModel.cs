@@ -46,11 +46,11 @@ namespace Lorveza.Com.THS.ViewModels
         public CliniciansDashboardViewModel()
         {
             ListItemTapped = new Command<SymptomDataItem>(OnListItemSelected);
-            ContextMenuClickedCommand1 = new Command<SymptomDataItem>(OnContextMenuAssessReportedClicked);
-            ContextMenuClickedCommand2 = new Command<SymptomDataItem>(OnContextMenuViewAssessedClicked);
-            ContextMenuClickedCommand3 = new Command<SymptomDataItem>(OnContextMenuGenerateReportClicked);
-            ContextMenuClickedCommand4 = new Command<SymptomDataItem>(OnContextMenuSendMessageClicked);
-            ContextMenuClickedCommand5 = new Command<SymptomDataItem>(OnContextMenuViewLocationClicked);
+            ContextMenuAssessReportedCommand = new Command<SymptomDataItem>(OnContextMenuAssessReportedClicked);
+            ContextMenuViewAssessedCommand = new Command<SymptomDataItem>(OnContextMenuViewAssessedClicked);
+            ContextMenuGenerateReportCommand = new Command<SymptomDataItem>(OnContextMenuGenerateReportClicked);
+            ContextMenuSendMessageCommand = new Command<SymptomDataItem>(OnContextMenuSendMessageClicked);
+            ContextMenuViewLocationCommand = new Command<SymptomDataItem>(OnContextMenuViewLocationClicked);
             SymptomsItems = new ObservableCollection<SymptomDataItem>();
             SymptomsFlags = new ObservableCollection<SymptomsFlagsObject>();
             ListCheckedChangedCommand = new Command<SymptomDataItem>(OnListCheckedChanged);
@@ -69,11 +69,11 @@ namespace Lorveza.Com.THS.ViewModels
         }
 
         public Command<SymptomDataItem> ListItemTapped { get; }
-        public Command ContextMenuClickedCommand1 { get; }
-        public Command ContextMenuClickedCommand2 { get; }
-        public Command ContextMenuClickedCommand3 { get; }
-        public Command ContextMenuClickedCommand4 { get; }
-        public Command ContextMenuClickedCommand5 { get; }
+        public Command ContextMenuAssessReportedCommand { get; }
+        public Command ContextMenuViewAssessedCommand { get; }
+        public Command ContextMenuGenerateReportCommand { get; }
+        public Command ContextMenuSendMessageCommand { get; }
+        public Command ContextMenuViewLocationCommand { get; }
         public Command ListCheckedChangedCommand { get; }
         public Command RefreshItemsCommand { get; }
         public Command TabbedPageAppearingCommand { get; }

@@ -91,11 +91,11 @@ namespace Lorveza.Com.THS.Views
                 cell.ContextActions.Add(menuItem);
             }
 
-            AddContextAction("assess reported symptoms", "ContextMenuClickedCommand1");
-            AddContextAction("view reported symptoms", "ContextMenuClickedCommand2");
-            AddContextAction("generate summary report", "ContextMenuClickedCommand3");
-            AddContextAction("send message to patient", "ContextMenuClickedCommand4");
-            AddContextAction("view patient's location", "ContextMenuClickedCommand5");
+            AddContextAction("assess reported symptoms", "ContextMenuAssessReportedCommand");
+            AddContextAction("view reported symptoms", "ContextMenuViewAssessedCommand");
+            AddContextAction("generate summary report", "ContextMenuGenerateReportCommand");
+            AddContextAction("send message to patient", "ContextMenuSendMessageCommand");
+            AddContextAction("view patient's location", "ContextMenuViewLocationCommand");
 
             var stackLayout = new StackLayout { BackgroundColor = Color.Gray };
 
