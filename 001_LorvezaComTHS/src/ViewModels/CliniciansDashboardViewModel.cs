@@ -427,13 +427,13 @@ namespace Lorveza.Com.THS.ViewModels
 
             if (isChecked)
             {
-                foreach (SymptomDataItem item1 in SymptomsItems)
-                    item1.IsSelected = true;
+                foreach (SymptomDataItem item in SymptomsItems)
+                    item.IsSelected = true;
             }
             else
             {
-                foreach (SymptomDataItem item2 in SymptomsItems)
-                    item2.IsSelected = false;
+                foreach (SymptomDataItem item in SymptomsItems)
+                    item.IsSelected = false;
             }
         }
 
@@ -485,12 +485,12 @@ namespace Lorveza.Com.THS.ViewModels
 
             try
             {
-                var didShowListing = await ShowReportedSymptoms(false);
+                var symptomsCount = await ShowReportedSymptoms(false);
 
                 isListingInitialized = true;
 
                 // Listing mode is entered only when at least one report was loaded.
-                if (didShowListing > 0)
+                if (symptomsCount > 0)
                 {
                     await SetToListingMode();
                 }
@@ -1502,9 +1502,9 @@ namespace Lorveza.Com.THS.ViewModels
             if (HealthCenters == null || idx < 0 || HealthCenters.Count <= idx) return -1;
             // The health centre id is read from the "[digits]" part of the picker text. For
             // example, "Central [17]" gives 17. No match, or an index out of range, gives -1.
-            var regex = Regex.Match(HealthCenters[idx], @"\[(\d+)\]");
-            if (!regex.Success) return -1;
-            if (!int.TryParse(regex.Groups[1].Value, out var healthCenterId)) return -1;
+            var match = Regex.Match(HealthCenters[idx], @"\[(\d+)\]");
+            if (!match.Success) return -1;
+            if (!int.TryParse(match.Groups[1].Value, out var healthCenterId)) return -1;
 
             return healthCenterId;
         }

@@ -72,13 +72,13 @@ namespace Lorveza.Com.THS.ViewModels
 
         private string _userNameText;
         private string _passWordText;
-        private string _passwordErrorText = PwdUserNameIncorrect;
+        private string _loginStatusInfoText = PwdUserNameIncorrect;
         private string _resetPwdButtonLabel = "reset password";
 
         private Color _resetPwdButtonColor = Color.Pink;
         private Color _loginStatusLabelColor = Color.Red;
 
-        public string LoginStatusInfoLabel { get => _passwordErrorText; set => SetProperty(ref _passwordErrorText, value); }
+        public string LoginStatusInfoLabel { get => _loginStatusInfoText; set => SetProperty(ref _loginStatusInfoText, value); }
 
         public string LoginName { get => _userNameText; set => SetProperty(ref _userNameText, value?.Trim()?.ToLower()); }
 
@@ -338,17 +338,17 @@ namespace Lorveza.Com.THS.ViewModels
                         IsBusy = true;
                         BusyMessage = PasswordUpdatePleaseWait;
                         int errCount = 0;
-                        var ldbMember = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);
-                        if (ldbMember != null)
+                        var cdbMember = await DbMembers.Instance.GetMemberByIdAsync(App.ActiveProfile.MemberId);
+                        if (cdbMember != null)
                         {
                             try
                             {
                                 var ctime = DateTime.Now;
                                 var hashBefore = App.ActiveProfile.HashedPassword;
-                                ldbMember.HashedPassword = App.ActiveProfile.HashedPassword = BCrypt.Net.BCrypt.HashPassword(pwdToCompareWith);
+                                cdbMember.HashedPassword = App.ActiveProfile.HashedPassword = BCrypt.Net.BCrypt.HashPassword(pwdToCompareWith);
                                 App.ActiveProfile.PasswordUpdatedAt = ctime;
-                                ldbMember.PasswordUpdatedAt = ctime;
-                                if (!await DbMembers.Instance.SaveMemberAsync(ldbMember))
+                                cdbMember.PasswordUpdatedAt = ctime;
+                                if (!await DbMembers.Instance.SaveMemberAsync(cdbMember))
                                 {
                                     errCount++;
                                     // The profile keeps the password the server still holds.

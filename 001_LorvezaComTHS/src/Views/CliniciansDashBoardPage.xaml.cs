@@ -247,12 +247,12 @@ namespace Lorveza.Com.THS.Views
             // back to the entry.
             checkBox.IsEnabled = false;
             checkBox.SetBinding(CheckBox.IsVisibleProperty, "IsVisible");
-            Label name = new Label();
+            Label nameLabel = new Label();
             // Top margin of 6 nudges the text down to line up with the checkbox.
-            name.Margin = new Thickness(0, 6, 0, 0);
-            name.SetBinding(Label.TextProperty, "Name");
+            nameLabel.Margin = new Thickness(0, 6, 0, 0);
+            nameLabel.SetBinding(Label.TextProperty, "Name");
             stackLayout.Children.Add(checkBox);
-            stackLayout.Children.Add(name);
+            stackLayout.Children.Add(nameLabel);
             return stackLayout;
         }
     }
