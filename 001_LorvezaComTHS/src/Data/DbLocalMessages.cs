@@ -50,7 +50,7 @@ namespace Lorveza.Com.THS.Data
             // Returns the member's own messages plus every message of type 11 or 31, whoever it is
             // addressed to, deleted ones included.
             items = await Conn.Table<LocalMessage>().Where(i => i.MemberIdTo == memberId 
-                   || i.MessageType == 11 || i.MessageType == 31).ToListAsync();
+                   || i.MessageType == EventType.BroadCastMessage || i.MessageType == 31).ToListAsync();
 
             // ToListAsync yields a list, so the empty fallback only guards against null.
             if(items != null)

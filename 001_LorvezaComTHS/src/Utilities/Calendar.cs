@@ -187,7 +187,7 @@ namespace Lorveza.Com.THS.Utilities
 
                 // Subtracting 7 and one more when yearAdjustment is 1 gives the Ethiopian year,
                 // e.g. 15 Mar 2021 gives 2021 - 7 - 1 = 2013.
-                var julYear = year - 0007 - yearAdjustment;
+                var julYear = year - 7 - yearAdjustment;
                 // Integer division of the day offset from the new year gives a zero-based month
                 // index; days past 360 give 12, the thirteenth month.
                 var julMonth = (int) (daysDiff / 30); //270 / 30 = 9 then month is 9 + 1

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Lorveza.Com.THS.Data;
+using Lorveza.Com.THS.Enums;
 using Lorveza.Com.THS.Models;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
@@ -180,7 +181,7 @@ namespace Lorveza.Com.THS.Utilities
                     ShortName = "Adama",
                     FullName = "Kolleejii Fayyaa Hospitaala Adaamaa |አዳማ ሆስፒታል ጤና ኮሌጅ|Adama Hospital Medical College",
                     CenterId = 1001,
-                    CenterCategory = 1000,
+                    CenterCategory = (int)HealthCenterCategory.Covid19PublicTreatmentCenter,
                     GroupId = 100,
                     LocationLatitude = 8.5479387,
                     LocationLongitude = 39.2752768,
@@ -203,7 +204,7 @@ namespace Lorveza.Com.THS.Utilities
                     ShortName = "Mojo",
                     FullName = "Hospitaala Jalqabaa Mojo|ሞጆ መጀመርያ ደረጃ ሆስፒታል|Mojo Primary Hospital",
                     CenterId = 1002,
-                    CenterCategory = 1000,
+                    CenterCategory = (int)HealthCenterCategory.Covid19PublicTreatmentCenter,
                     GroupId = 100,
                     LocationLatitude = 8.5876788,
                     LocationLongitude = 39.1194696,
@@ -226,7 +227,7 @@ namespace Lorveza.Com.THS.Utilities
                     ShortName = "Z9001",
                     FullName = "Wiirtuu Toohannaa Hojjetoota Lakk. 9001|የሠራተኞች ክትትል ማዕከል ቁጥር 9001|Personnel Monitoring Center No. 9001",
                     CenterId = 9001,
-                    CenterCategory = 1001,
+                    CenterCategory = (int)HealthCenterCategory.Covid19PersonnelMonitoringCenter,
                     GroupId = 900,
                     LocationLatitude = 8.5479387,
                     LocationLongitude = 39.2752768,
@@ -249,7 +250,7 @@ namespace Lorveza.Com.THS.Utilities
                     ShortName = "Z9701",
                     FullName = "Wiirtuu Toohannaa Hawaasaa Lakk. 9701|የማህበረሰብ ክትትል ጣቢያ ቁጥር 9701|Community Monitoring Station No. 9701",
                     CenterId = 9701,
-                    CenterCategory = 1002,
+                    CenterCategory = (int)HealthCenterCategory.Covid19CommunityMonitoringStation,
                     GroupId = 970,
                     LocationLatitude = 8.624872,
                     LocationLongitude = 39.075309,
@@ -272,7 +273,7 @@ namespace Lorveza.Com.THS.Utilities
                     ShortName = "Test",
                     FullName = "Dev Test Health Center|Dev Test Health Center|Dev Test Health Center",
                     CenterId = 9998,
-                    CenterCategory = 0,
+                    CenterCategory = (int)HealthCenterCategory.None,
                     GroupId = 999,
                     LocationLatitude = 8.5479387,
                     LocationLongitude = 39.2752768,
@@ -295,7 +296,7 @@ namespace Lorveza.Com.THS.Utilities
                     ShortName = "Outside",
                     FullName = "Bakka Qorannoo Ala|ከጥናት አካባቢ ዉጪ|Outside of Pilot Study Area",
                     CenterId = 9999,
-                    CenterCategory = 0,
+                    CenterCategory = (int)HealthCenterCategory.None,
                     GroupId = 999,
                     LocationLatitude = 8.5479387,
                     LocationLongitude = 39.2752768,
@@ -550,9 +551,9 @@ namespace Lorveza.Com.THS.Utilities
 
             // Bit 1 of PendingUpdateFlags marks a pending e-mail change. OR-ing it keeps any other
             // pending bits.
-            if ((dbMember.PendingUpdateFlags & 1L) == 0L)
+            if ((dbMember.PendingUpdateFlags & PendingUpdate.Email) == 0L)
             {
-                dbMember.PendingUpdateFlags |= 1L;
+                dbMember.PendingUpdateFlags |= PendingUpdate.Email;
             }
 
             dbMember.UpdatedAt = DateTime.Now;

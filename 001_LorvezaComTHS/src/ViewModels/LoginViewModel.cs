@@ -158,8 +158,8 @@ namespace Lorveza.Com.THS.ViewModels
                 return;
             }
             emailExists = true;
-            isClinicianPlus = (dbMember.PermissionFlags & 0x8000) == 0x8000;
-            isClinician = isClinicianPlus || (dbMember.PermissionFlags & 0x4000) == 0x4000;
+            isClinicianPlus = (dbMember.PermissionFlags & (long)MemberGroups.IsClinicianPlus) == (long)MemberGroups.IsClinicianPlus;
+            isClinician = isClinicianPlus || (dbMember.PermissionFlags & (long)MemberGroups.IsClinician) == (long)MemberGroups.IsClinician;
             if (!await IsLoginValid(dbMember.HashedPassword))
             {
                 IsBusy = false;
@@ -448,11 +448,11 @@ namespace Lorveza.Com.THS.ViewModels
 
                 senderName = (dbMember.Title + " " + dbMember.FirstName + " " + dbMember.SecondName).Trim();
 
-                if ((dbMember.PendingUpdateFlags & 2) == 0)
+                if ((dbMember.PendingUpdateFlags & PendingUpdate.Password) == 0)
                 {
                     // The stored hash stays until the owner of the address sets a new password
                     // through the mailed link; HomePage then takes the new hash.
-                    dbMember.PendingUpdateFlags = dbMember.PendingUpdateFlags | 2;
+                    dbMember.PendingUpdateFlags = dbMember.PendingUpdateFlags | PendingUpdate.Password;
                     await DbMembers.Instance.SaveMemberAsync(dbMember);
 
                     if (!App.ActiveProfile.IsTemporaryProfile && App.ActiveProfile.MemberId == dbMember.MemberId)

@@ -91,7 +91,7 @@ namespace Lorveza.Com.THS.Views {
             // message, so the two ranges stay apart: real ids are at least 300,000,000.
             Message message = new Message {
                 MessageFrom = "System Admin",
-                MessageType = memberIdTo == 0 ? 11 : memberIdTo,
+                MessageType = memberIdTo == 0 ? EventType.BroadCastMessage : memberIdTo,
                 MessageGuid = Guid.NewGuid ().ToString (),
                 MessageTag = App.VersionString,
                 CreatedAt = dateTimeNow,

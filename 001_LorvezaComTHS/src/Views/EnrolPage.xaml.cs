@@ -1737,7 +1737,7 @@ namespace Lorveza.Com.THS.Views
 							PostCode = member.PostCode,
 							LocationLatitude = member.LocationLatitude,
 							LocationLongitude = member.LocationLongitude,
-							PermissionFlags = AppSettings.IsOrganizationEntity ? 1024L : 0L,
+							PermissionFlags = AppSettings.IsOrganizationEntity ? (long)PermissionFlag.IsOrganizationEntity : 0L,
 							IsMemberActive = member.IsMemberActive,
 							AppVersion = App.VersionString,
 							DeviceInfo = member.DeviceInfo,

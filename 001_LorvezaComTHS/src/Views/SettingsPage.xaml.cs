@@ -125,7 +125,7 @@ namespace Lorveza.Com.THS.Views
 
 			if (m != null)
 			{
-				AppSettings.IsClinicalAdmin = (m.PermissionFlags & 536870912L) == 536870912L;
+				AppSettings.IsClinicalAdmin = (m.PermissionFlags & (long)PermissionFlag.IsClinicalAdmin) == (long)PermissionFlag.IsClinicalAdmin;
 				if (AppSettings.IsClinicalAdmin)
 				{
 					VeriCodeSaveButton.Text = AppStrings.GrantPermission;

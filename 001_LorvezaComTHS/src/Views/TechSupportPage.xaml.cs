@@ -1,4 +1,5 @@
 using Lorveza.Com.THS.Custom;
+using Lorveza.Com.THS.Enums;
 using Lorveza.Com.THS.Interface;
 using Lorveza.Com.THS.Settings;
 using Lorveza.Com.THS.Strings;
@@ -143,7 +144,7 @@ namespace Lorveza.Com.THS.Views
                     break;
 
                 case "ClinicalAccess":
-                    requestCategory = 200;
+                    requestCategory = (int)MessageType.RequestClinicalAccess;
                     requestStatus = "RequestClinicalAccess";
                     requestRemark = "requested for CLINICAL access permission.";
                     // The summary is the member id and category joined by a dash. For example,
@@ -152,14 +153,14 @@ namespace Lorveza.Com.THS.Views
                     break;
 
                 case "ClinicalPlusAccess":
-                    requestCategory = 201;
+                    requestCategory = (int)MessageType.RequestClinicalPlusAccess;
                     requestStatus = "RequestClinicalPlusAccess";
                     requestRemark = "requested for CLINICAL PLUS access permission.";
                     requestSummary = $"{NavigatedMemberId}-{requestCategory}";
                     break;
 
                 case "HealthCenterChange":
-                    requestCategory = 101;
+                    requestCategory = (int)MessageType.RequestHealthCenterChange;
                     requestStatus = "RequestHealthCenterChange";
                     requestRemark = "requested for changing Health Center.";
                     // The six-digit regex also guarantees Convert.ToInt32 can't overflow or throw
@@ -196,21 +197,21 @@ namespace Lorveza.Com.THS.Views
                         await DisplayAlert(AppStrings.AppName, "Amendment info is too short.", AppStrings.OK_en);
                         return;
                     }
-                    requestCategory = 103;
+                    requestCategory = (int)MessageType.RequestPersonalDetailAmend;
                     requestStatus = "RequestPersonalDetailAmend";
                     requestRemark = "requested for personal details amendment.";
                     requestSummary = $"{NavigatedMemberId}-{requestCategory}";
                     break;
 
                 case "AccountUpgrade":
-                    requestCategory = 996;
+                    requestCategory = (int)MessageType.RequestToUpgradeAccount;
                     requestStatus = "RequestToUpgradeAccount";
                     requestRemark = "requested for account account upgrade.";
                     requestSummary = $"{NavigatedMemberId}-{requestCategory}";
                     break;
 
                 case "AccountClosure":
-                    requestCategory = 998;
+                    requestCategory = (int)MessageType.RequestToCloseAccount;
                     requestStatus = "RequestToCloseAccount";
                     requestRemark = "requested for account to be closed.";
                     requestSummary = $"{NavigatedMemberId}-{requestCategory}";
@@ -220,7 +221,7 @@ namespace Lorveza.Com.THS.Views
                     // General support has no length check, so an empty description is sent as an
                     // empty or null login.
                     requestLogin = (GeneralSupportSummary.Text)?.Trim();
-                    requestCategory = 104;
+                    requestCategory = (int)MessageType.RequestForGeneralSupport;
                     requestStatus = "RequestForGeneralSupport";
                     requestRemark = "requested for general support.";
                     requestSummary = $"{NavigatedMemberId}-{requestCategory}";
