@@ -65,7 +65,7 @@ namespace Lorveza.Com.THS.Views
                 return;
             }
 
-            var d = false;
+            var isLanguageChanged = false;
 
             // Without a host member there is no owner to switch back to.
             if (AppSettings.HostMemberId == 0)
@@ -79,9 +79,9 @@ namespace Lorveza.Com.THS.Views
                 return;
             }
             else if (string.IsNullOrEmpty(App.IsToNavigateToAddProfilePage) && AppSettings.HostMemberId != App.BuildProfile.MemberId)
-                d = await Profile.ChangeToOwner(true).ConfigureAwait(true);
+                isLanguageChanged = await Profile.ChangeToOwner(true).ConfigureAwait(true);
 
-            if (d == true)
+            if (isLanguageChanged == true)
             {
                 App.IsToNavigateToAddProfilePage = "LanguageChangeOnOwnerSwitch";
                 App.Instance.RestartHomeNavigation(true, true);

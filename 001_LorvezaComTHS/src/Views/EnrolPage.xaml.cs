@@ -702,7 +702,7 @@ namespace Lorveza.Com.THS.Views
             }
         }
 
-        private async void Button5ToHomePage_Clicked(object sender, EventArgs e)
+        private async void ToHomePageButton_Clicked(object sender, EventArgs e)
         {
             App.Instance.RestartHomeNavigation();
         }

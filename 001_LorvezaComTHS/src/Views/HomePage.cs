@@ -19,7 +19,7 @@ namespace Lorveza.Com.THS.Views
         Label SinceLastDailyReportLabel, NextDailyReportLabel;
         StackLayout DemoCountDownPanel;
         Label DemoCountDownLabel;
-        Label LocalDateTime1, LocalDateTime2;
+        Label JulianDateLabel, GregorianDateLabel;
 
         /// <summary>
         /// Every panel starts hidden, and the body scroll view and the demo countdown panel share
@@ -305,7 +305,7 @@ namespace Lorveza.Com.THS.Views
             };
             Grid.SetRow(footerLayout, 4);
 
-            LocalDateTime1 = new Label
+            JulianDateLabel = new Label
             {
                 Margin = new Thickness(0, 5, 0, 0),
                 FontAttributes = FontAttributes.Bold,
@@ -314,9 +314,9 @@ namespace Lorveza.Com.THS.Views
                 HorizontalTextAlignment = TextAlignment.Start,
                 TextColor = Color.Purple
             };
-            footerLayout.Children.Add(LocalDateTime1);
+            footerLayout.Children.Add(JulianDateLabel);
 
-            LocalDateTime2 = new Label
+            GregorianDateLabel = new Label
             {
                 Margin = new Thickness(0, 3, 0, 0),
                 FontAttributes = FontAttributes.Bold,
@@ -325,7 +325,7 @@ namespace Lorveza.Com.THS.Views
                 HorizontalTextAlignment = TextAlignment.End,
                 TextColor = Color.Purple
             };
-            footerLayout.Children.Add(LocalDateTime2);
+            footerLayout.Children.Add(GregorianDateLabel);
             mainGrid.Children.Add(footerLayout);
 
             rootLayout.Children.Add(mainGrid);
@@ -379,7 +379,7 @@ namespace Lorveza.Com.THS.Views
 
         private static string Localized(string resourceKey)
         {
-            return (string)((IMarkupExtension)new StringExtension { ResourceKey = resourceKey }).ProvideValue(null);
+            return (string)new StringExtension { ResourceKey = resourceKey }.ProvideValue(null);
         }
     }
 }

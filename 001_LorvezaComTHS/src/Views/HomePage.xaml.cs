@@ -510,9 +510,7 @@ namespace Lorveza.Com.THS.Views
             DateTime lastReportedAt;
 
             // This throws if AppSettings.TimeZoneName is not a time zone id known on the device.
-            TimeSpan offsetHours = System.TimeZoneInfo.FindSystemTimeZoneById(AppSettings.TimeZoneName).GetUtcOffset(DateTime.Now);
-
-            _ = offsetHours.TotalMinutes;
+            _ = System.TimeZoneInfo.FindSystemTimeZoneById(AppSettings.TimeZoneName).GetUtcOffset(DateTime.Now).TotalMinutes;
 
             if (App.ActiveProfile.LastSymptomReportAt == null)
             {
@@ -834,8 +832,8 @@ namespace Lorveza.Com.THS.Views
             DateTime lastReportDateTime = new DateTime(longTicks);
             Device.BeginInvokeOnMainThread(() =>
             {
-                homePage.LocalDateTime1.Text = Utilities.Calendar.ToJulian(DateTime.Now, "compact", true);
-                homePage.LocalDateTime2.Text = App.ActiveProfile.PreferredLanguage == "om" ? DateTime.Now.ToString("dddd MMMM d  yyyy", CultureInfo.CreateSpecificCulture("om-ET")) : DateTime.Now.ToString("ddd d MMM yyyy", CultureInfo.CreateSpecificCulture("en"));
+                homePage.JulianDateLabel.Text = Utilities.Calendar.ToJulian(DateTime.Now, "compact", true);
+                homePage.GregorianDateLabel.Text = App.ActiveProfile.PreferredLanguage == "om" ? DateTime.Now.ToString("dddd MMMM d  yyyy", CultureInfo.CreateSpecificCulture("om-ET")) : DateTime.Now.ToString("ddd d MMM yyyy", CultureInfo.CreateSpecificCulture("en"));
                 if (homePage.NextDailyReportLabel.IsVisible)
                 {
                     string signal = "";

@@ -39,11 +39,11 @@ namespace Lorveza.Com.THS.Views
 			AppShell.Instance.OnSettingsPageNavigatingEventHandler += OnSettingsPageNavigating;
 
 
-			var langMob = DependencyService.Get<ITelephoneInfo>()?.GetNumber();
-			var telNumberStr = !string.IsNullOrEmpty(langMob) ? "+" + langMob : string.Empty;
-			if (!string.IsNullOrEmpty(langMob) && langMob.StartsWith("251"))
+			var mobileNumber = DependencyService.Get<ITelephoneInfo>()?.GetNumber();
+			var telNumberStr = !string.IsNullOrEmpty(mobileNumber) ? "+" + mobileNumber : string.Empty;
+			if (!string.IsNullOrEmpty(mobileNumber) && mobileNumber.StartsWith("251"))
 			{
-				var m = Regex.Match(langMob, @"(251)(\d{2})(\d{3})(\d{4})$");
+				var m = Regex.Match(mobileNumber, @"(251)(\d{2})(\d{3})(\d{4})$");
 				if (m.Success)
 				{
 					telNumberStr = "+" + m.Groups[1].Value + " " + m.Groups[2].Value + " " + m.Groups[3].Value + " " + m.Groups[4].Value;
@@ -249,12 +249,12 @@ namespace Lorveza.Com.THS.Views
 			string fn = FirstName.Text?.Trim();
 			string sn = SecondName.Text?.Trim();
 			string ln = LastName.Text?.Trim();
-			string namePattern1 = "^[a-zA-Z]{2,}$";  //First name and Last name (Both must be composed of at least 2 english letters only)
-			string namePattern2 = @"^[a-zA-Z][a-zA-Z\.]*$";
+			string firstAndLastNamePattern = "^[a-zA-Z]{2,}$";  //First name and Last name (Both must be composed of at least 2 english letters only)
+			string secondNamePattern = @"^[a-zA-Z][a-zA-Z\.]*$";
 
 			if (!string.IsNullOrEmpty(fn) && fn.ToLower() != App.ActiveProfile.FirstName.ToLower())
 			{
-				if (!(new Regex(namePattern1)).IsMatch(fn))
+				if (!(new Regex(firstAndLastNamePattern)).IsMatch(fn))
 				{
 					await DisplayAlert(AppStrings.AppName, AppStrings.FullNamePatternMatchFail, AppStrings.OK);
 					return;
@@ -265,7 +265,7 @@ namespace Lorveza.Com.THS.Views
 			}
 			if (!string.IsNullOrEmpty(sn) && sn.ToLower() != App.ActiveProfile.SecondName.ToLower())
 			{
-				if (!(new Regex(namePattern2)).IsMatch(sn))
+				if (!(new Regex(secondNamePattern)).IsMatch(sn))
 				{
 					await DisplayAlert(AppStrings.AppName, AppStrings.UserNamePatternMatchFail, AppStrings.OK);
 					return;
@@ -276,7 +276,7 @@ namespace Lorveza.Com.THS.Views
 			}
 			if (!string.IsNullOrEmpty(ln) && ln.ToLower() != App.ActiveProfile.LastName.ToLower())
 			{
-				if (!(new Regex(namePattern1)).IsMatch(ln))
+				if (!(new Regex(firstAndLastNamePattern)).IsMatch(ln))
 				{
 					await DisplayAlert(AppStrings.AppName, AppStrings.FullNamePatternMatchFail, AppStrings.OK);
 					return;
