@@ -56,17 +56,17 @@ namespace Lorveza.Com.THS.ViewModels
         {
             try
             {
-                var sm = await DbLocalMessages.Instance.GetItemByGuidAsync(messageGuid);
+                var message = await DbLocalMessages.Instance.GetItemByGuidAsync(messageGuid);
 
-                MessageGuid = sm.MessageGuid;
-                MessageFrom = sm.MessageFrom;
-                MemberIdTo = sm.MemberIdTo;
-                MessageSubject = sm.MessageSubject;
-                MessageBody = sm.MessageBody;
-                if (sm != null && !sm.IsMessageViewed)
+                MessageGuid = message.MessageGuid;
+                MessageFrom = message.MessageFrom;
+                MemberIdTo = message.MemberIdTo;
+                MessageSubject = message.MessageSubject;
+                MessageBody = message.MessageBody;
+                if (message != null && !message.IsMessageViewed)
                 {
-                    sm.IsMessageViewed = true;
-                    await DbLocalMessages.Instance.SaveItemAsync(sm);
+                    message.IsMessageViewed = true;
+                    await DbLocalMessages.Instance.SaveItemAsync(message);
                 }
             }
             catch (Exception)

@@ -23,7 +23,7 @@ namespace Lorveza.Com.THS.ViewModels
         // Observable Properties
         private LocalMessage _selectedItem;
 
-        private bool _isMessageNotExit;
+        private bool _isMessageNotExist;
         private bool _isCheckBoxVisible;
 
         // Observable Collections
@@ -90,8 +90,8 @@ namespace Lorveza.Com.THS.ViewModels
 
         public bool IsMessageNotExist
         {
-            get { return _isMessageNotExit; }
-            set { SetProperty(ref _isMessageNotExit, value); }
+            get { return _isMessageNotExist; }
+            set { SetProperty(ref _isMessageNotExist, value); }
         }
 
         public bool IsCheckBoxVisible

@@ -30,7 +30,7 @@ namespace Lorveza.Com.THS.ViewModels
         public ObservableCollection<ProfileItem> ProfileItems { get; set; }
 
         private bool isSignOutButtonVisible=false;
-        private bool isMessageNotExit=false;
+        private bool isMessageNotExist=false;
         private bool isCheckBoxVisible=false;
 
         private bool NoNavigationInSelectionMode = true;
@@ -59,8 +59,8 @@ namespace Lorveza.Com.THS.ViewModels
 
         public bool IsMessageNotExist
         {
-            get { return isMessageNotExit; }
-            set { SetProperty<bool>(ref isMessageNotExit, value); }
+            get { return isMessageNotExist; }
+            set { SetProperty<bool>(ref isMessageNotExist, value); }
         }
 
         public bool IsCheckBoxVisible

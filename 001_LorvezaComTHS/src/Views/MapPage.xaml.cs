@@ -39,8 +39,8 @@ namespace Lorveza.Com.THS.Views
             Pin mojo = new Pin { Label = "Mojo", Type = PinType.Generic, Position = new Position(8.5871, 39.1246) };
             // This is awaited before any pin is added, so no pins show until the location read
             // finishes or falls back.
-            Position cloc = await GetCurrentLocation();
-            Pin currentpin = new Pin {Label="current", Type=PinType.Generic, Position=cloc };
+            Position currentPosition = await GetCurrentLocation();
+            Pin currentpin = new Pin {Label="current", Type=PinType.Generic, Position=currentPosition };
 
             MyMap.GestureRecognizers.Add(new TapGestureRecognizer()
             {
@@ -54,7 +54,7 @@ namespace Lorveza.Com.THS.Views
             MyMap.Pins.Add(mojo);
             MyMap.Pins.Add(currentpin);
             // The map is centred on the current or fallback position, with a 5 km radius.
-            MyMap.MoveToRegion(MapSpan.FromCenterAndRadius(cloc, Distance.FromKilometers(5)));
+            MyMap.MoveToRegion(MapSpan.FromCenterAndRadius(currentPosition, Distance.FromKilometers(5)));
             double dist1 = Location.CalculateDistance(8.5368,39.2487,new Location(8.9829, 38.7596), DistanceUnits.Kilometers);
         }
 

@@ -183,19 +183,18 @@ namespace Lorveza.Com.THS.Views {
                 return;
             }
 
-            if (!(e.Item is MoreMenu mn)) {
+            if (!(e.Item is MoreMenu menuItem)) {
                 return;
             }
 
-            switch (mn.MenuName) {
+            switch (menuItem.MenuName) {
                 case "share":
                     await ShareThisApp ();
                     break;
 
                 case "exit":
                     // If no platform implementation is registered, tapping exit does nothing.
-                    IExitApplication app   = DependencyService.Get<IExitApplication>();
-                    app?.ExitApp ();
+                    DependencyService.Get<IExitApplication>()?.ExitApp ();
                     break;
 
                 case "location":
@@ -250,7 +249,7 @@ namespace Lorveza.Com.THS.Views {
                 // MenuName as the command.
                 default:
                     Shell.SetTabBarIsVisible (this, false);
-                    await Shell.Current.GoToAsync ($"MoreCmdsPage?cmd={mn.MenuName}");
+                    await Shell.Current.GoToAsync ($"MoreCmdsPage?cmd={menuItem.MenuName}");
                     break;
             }
         }

@@ -19,7 +19,7 @@ namespace Lorveza.Com.THS.Views
     public partial class SymptomReportPage
     {
         private int[] selectedSymptoms;
-        private string clinicalClinicalSysVersion;
+        private string clinicalSysVersion;
 
         public SymptomReportPage()
         {
@@ -95,26 +95,26 @@ namespace Lorveza.Com.THS.Views
             // Reads the checklist cached under "<ailment code>-<preferred language>" and sorts it
             // by SequenceNumber, so list position matches the 1-based number each checkbox tags
             // itself with.
-            var selectedSypmptoms = JsonConvert.DeserializeObject<List<ClinicalSymptom>>(
+            var symptoms = JsonConvert.DeserializeObject<List<ClinicalSymptom>>(
                  (await DbLocalSettings.Instance.GetItemByKeyAsync(
                      $"{AppSettings.SelectedAilmentCode}-{App.ActiveProfile.PreferredLanguage}"))
                  .StringValue).OrderBy(x => x.SequenceNumber).ToList();
 
             // One slot per symptom, all 0 until a checkbox sets its slot to 1. The page is rebuilt
             // on every appearance, so earlier ticks are dropped.
-            selectedSymptoms = new int[selectedSypmptoms.Count];
+            selectedSymptoms = new int[symptoms.Count];
             // The version is taken from the first symptom only. An empty list throws here, so the
             // cached checklist must hold at least one entry.
-            clinicalClinicalSysVersion = selectedSypmptoms[0].ClinicalSysVersion;
-            foreach (var clinicalSymptom in selectedSypmptoms)
+            clinicalSysVersion = symptoms[0].ClinicalSysVersion;
+            foreach (var clinicalSymptom in symptoms)
             {
                 // The flag drives the visibility of the extra-info label in each row.
                 clinicalSymptom.SupplInfoExists = !string.IsNullOrWhiteSpace(clinicalSymptom.SupplInfo);
             }
 
-            BindingContext = selectedSypmptoms;
+            BindingContext = symptoms;
             MayNeedScrollUpLabel.Text = String.Format(AppStrings.PleaseChooseSymptomsMore,
-                selectedSypmptoms.Count);
+                symptoms.Count);
         }
 
         private async void SymptomReportButton_Clicked(object sender, EventArgs e)
@@ -123,11 +123,11 @@ namespace Lorveza.Com.THS.Views
            
             // Joins the slots with no separator, giving one digit per symptom in sequence order.
             // For example, 5 symptoms with the 2nd and 4th ticked give "01010".
-            var checkListArray = String.Join<int>("", selectedSymptoms);
+            var symptomCheckList = String.Join<int>("", selectedSymptoms);
             // Ranking 1 has no checklist, so an all-zero string passes there. Any higher ranking
             // needs at least one ticked symptom.
             if (AppSettings.SymptomRanking > 1 &&
-                !checkListArray.Contains("1"))
+                !symptomCheckList.Contains("1"))
             {
                 await DisplayAlert(AppStrings.NoSymptomSelected,
                     AppStrings.NoSymptomSelectedMore, AppStrings.OK);
@@ -144,7 +144,7 @@ namespace Lorveza.Com.THS.Views
                 // The code has the form ailment-ranking-checklist. Ailment 12 with ranking 2 and
                 // "01010" gives "12-2-01010".
                 App.ActiveProfile.LastSymptomReportCode =
-                    $"{AppSettings.SelectedAilmentCode}-{AppSettings.SymptomRanking}-{checkListArray}";
+                    $"{AppSettings.SelectedAilmentCode}-{AppSettings.SymptomRanking}-{symptomCheckList}";
 
                 // The same timestamp goes on the profile and on the report, so the two can be
                 // matched up later.
@@ -163,9 +163,9 @@ namespace Lorveza.Com.THS.Views
                     SymptomRanking = AppSettings.SymptomRanking,
                     AnonymizedId = App.ActiveProfile.MemberId.MD5Hash(),
                     ShortMessage = App.ActiveProfile.LastSymptomShortMessage,
-                    SymptomCheckList = checkListArray,
+                    SymptomCheckList = symptomCheckList,
                     ReportedOn = reportTime.ToString("yy-MM-dd HH:mm:ss.fff"),
-                    ClinicalSystemVersion = clinicalClinicalSysVersion,
+                    ClinicalSystemVersion = clinicalSysVersion,
                     HealthCenterId = AppSettings.IsOrganizationEntity
                         ? AppSettings.CurrentHealthCenterId //Org user, can select a case-report Help center
                         : App.ActiveProfile.HealthCenterId,
@@ -240,7 +240,7 @@ namespace Lorveza.Com.THS.Views
 
         }
 
-        private void SymptomSelect_CheckedChanged2(object sender, CheckedChangedEventArgs e)
+        private void SymptomSelectByAutomationId_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             if (!(sender is CheckBox checkbox))
             {
