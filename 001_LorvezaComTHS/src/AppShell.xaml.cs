@@ -119,7 +119,7 @@ namespace Lorveza.Com.THS
                 HidePrompt();
             }
 
-            var target = targetPage.Contains("AddProfilePage");
+            var isTargetAddProfilePage = targetPage.Contains("AddProfilePage");
             // Cancels a push of EnrolPage while EnrolPage is already showing, so a repeated
             // request does not stack a second copy. Only the exact relative route "EnrolPage" is
             // caught; absolute or query forms pass through.
@@ -136,7 +136,7 @@ namespace Lorveza.Com.THS
             if (((targetPage.Contains("MoreMenuPage") || targetPage.Contains("AdminPage")) &&
                 (App.IsClinicianPlus || Device.RuntimePlatform == "UWP")) == false)
                 if (App.IsInstallingApp || App.IsFixingFailedInstallation || AppSettings.IsProfileSetupCompleted == false)
-                    if(target == false && e.Source == ShellNavigationSource.ShellSectionChanged)
+                    if(isTargetAddProfilePage == false && e.Source == ShellNavigationSource.ShellSectionChanged)
                     {
                         e.Cancel();
                         return;
@@ -217,8 +217,7 @@ namespace Lorveza.Com.THS
 
             AppShell.myTabBar.Items.Add(tabSection);
 
-            var tabItems = AppShell.myTabBar.Items;
-            foreach (ShellSection section in tabItems)
+            foreach (ShellSection section in AppShell.myTabBar.Items)
             {
                 // Stack index 0 is the root, so a count above 1 means pages were pushed on this
                 // section.
@@ -350,9 +349,8 @@ namespace Lorveza.Com.THS
         /// </summary>
         public static async Task DisplayPromptAsync(string msgTitle, string alertMessage, int downCounter = 60, AlertMessageType alertType = AlertMessageType.Default)
         {
-            var page = Instance.CurrentPage.GetType().Name;
             ContentPage basePage = null;
-            switch(page)//cast our pages here
+            switch(Instance.CurrentPage.GetType().Name)//cast our pages here
             {
                 case "AdminPage":
                     // AdminPage holds the visible page one level in, so the banner goes on its
@@ -391,7 +389,7 @@ namespace Lorveza.Com.THS
             }
 
             if (basePage == null ||
-                (basePage as ContentPage).FirstChild<StackLayout>() is not StackLayout stackLayout)
+                basePage.FirstChild<StackLayout>() is not StackLayout stackLayout)
                 return;
 
             stackLayout.Children.Add(_messageFrame);

@@ -193,8 +193,7 @@ namespace Lorveza.Com.THS
                 AppVersionNumber = App.VersionNumber,
                 CommandLang = AppSettings.PreferredLanguage
             };
-            var cmdObject = await _restService.RunCustomCommandAsync(appCommand);
-            return cmdObject;
+            return await _restService.RunCustomCommandAsync(appCommand);
         }
         /// <summary>
         /// A log entry is written only when the call did not succeed, so sendResult is always

@@ -60,25 +60,25 @@ namespace Lorveza.Com.THS
                     // index selects one; a center with fewer parts throws, and the catch below
                     // returns the partial list.
                     string[] names = centers[i].FullName.Splits("|");
-                    int mylang = App.LocalizationIndex[lang];
+                    int langIndex = App.LocalizationIndex[lang];
                     // Center 9999 is never added during the loop; it is inserted at the front
                     // afterwards, unless the caller asks to ignore it.
                     if (centers[i].CenterId==9999)
                     {
                         if(!ignoreOutsideOfPilotArea)
-                             outOfPIlotHC =  string.Format("{0} [{1}]", names[mylang], centers[i].CenterId);
+                             outOfPIlotHC =  string.Format("{0} [{1}]", names[langIndex], centers[i].CenterId);
                     }
                     else if(centers[i].CenterId==9998)
                     {
                        // Center 9998 appears only while admin mode is on.
                        if (AppSettings.IsAdminModeEnabled)
-                            AdminHC = string.Format("{0} [{1}]", names[mylang], centers[i].CenterId);
+                            AdminHC = string.Format("{0} [{1}]", names[langIndex], centers[i].CenterId);
 
 
                     }
                     else
                     {
-                        centerNames.Add(string.Format("{0} [{1}]", names[mylang], centers[i].CenterId));
+                        centerNames.Add(string.Format("{0} [{1}]", names[langIndex], centers[i].CenterId));
 
 
 

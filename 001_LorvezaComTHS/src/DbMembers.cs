@@ -43,7 +43,7 @@ namespace Lorveza.Com.THS
             return _restService.GetDuplicateMemberAsync(m);
         }
 
-        public Task<(Member member,bool nonMemberRadio)> GetMemberByEmailAsync(string email)
+        public Task<(Member member,bool isSuccess)> GetMemberByEmailAsync(string email)
         {
 
             // Category 12 looks up a member by email; the flag is returned together with the

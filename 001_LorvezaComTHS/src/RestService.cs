@@ -102,8 +102,7 @@ namespace Lorveza.Com.THS
         public async Task<T> GetItemByIdAsync(string cat, string id)
         {
             var list = await GetItemsAsync(cat, id);
-            var item = list == null ? default(T) : list.FirstOrDefault();
-            return item;
+            return list == null ? default(T) : list.FirstOrDefault();
         }
 
         public async Task<T> GetItemByIdAsync(int cat, int id)
@@ -415,12 +414,12 @@ namespace Lorveza.Com.THS
                 }
 
                 var jo = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(response.Content.ReadAsStringAsync().Result);
-                var ll = jo.ToObject<ApiCommand>();
+                var apiCommand = jo.ToObject<ApiCommand>();
 
-                ll.ResponseVersion = response.Version;
-                ll.StatusCode = response.StatusCode;
+                apiCommand.ResponseVersion = response.Version;
+                apiCommand.StatusCode = response.StatusCode;
 
-                return ll;
+                return apiCommand;
             }
             catch (Exception ex)
             {

@@ -122,9 +122,7 @@ namespace Lorveza.Com.THS.Data
         public async Task<List<LocalDbSetting>> GetAllTipKeysAsync()
         {
             // Matches on StringValue, not Key: rows whose value is "TipMessage" mark tip entries.
-            var item = await Conn.Table<LocalDbSetting>().Where(i => i.StringValue == "TipMessage").ToListAsync();
-
-            return item;
+            return await Conn.Table<LocalDbSetting>().Where(i => i.StringValue == "TipMessage").ToListAsync();
         }
 
         /// <summary>

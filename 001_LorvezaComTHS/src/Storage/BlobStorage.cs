@@ -55,8 +55,7 @@ namespace Lorveza.Com.THS.Storage
 					{
 						// No public access: the blobs are read and listed with the account's
 						// credentials only.
-						var container = await AzureBlobServiceClient.CreateBlobContainerAsync(DmaContainerName, PublicAccessType.None);
-						BlobContainerClient containerClient = container;
+						BlobContainerClient containerClient = await AzureBlobServiceClient.CreateBlobContainerAsync(DmaContainerName, PublicAccessType.None);
 						var containerExists = await containerClient.ExistsAsync();
 						if (containerExists)
 						{
@@ -420,13 +419,13 @@ namespace Lorveza.Com.THS.Storage
 			{
 				var uri = containerClient.Uri;
 
-				var blobClient2 = containerClient.GetBlobClient(sourceImageFileName);
-				var properties2 = await blobClient2.GetPropertiesAsync();
-				var length = properties2.Value.ContentLength;
-				var typ = properties2.Value.ContentType;
-				var bType = properties2.Value.BlobType;
-				var kv = properties2.Value.Metadata;
-				foreach (var item in properties2.Value.Metadata)
+				var blobClient = containerClient.GetBlobClient(sourceImageFileName);
+				var blobProperties = await blobClient.GetPropertiesAsync();
+				var length = blobProperties.Value.ContentLength;
+				var typ = blobProperties.Value.ContentType;
+				var bType = blobProperties.Value.BlobType;
+				var kv = blobProperties.Value.Metadata;
+				foreach (var item in blobProperties.Value.Metadata)
 				{
 					var key = $"\tKey: {item.Key}";
 					var value = $"\tValue: {item.Value}";
@@ -435,10 +434,9 @@ namespace Lorveza.Com.THS.Storage
 			}
 			else
 			{
-				var containerClient2 = await AzureBlobServiceClient.CreateBlobContainerAsync(containerName, PublicAccessType.BlobContainer);
-				containerClient = containerClient2;
-				var containerExists3 = await containerClient.ExistsAsync();
-				if (containerExists3)
+				containerClient = await AzureBlobServiceClient.CreateBlobContainerAsync(containerName, PublicAccessType.BlobContainer);
+				var createdContainerExists = await containerClient.ExistsAsync();
+				if (createdContainerExists)
 				{
 					var containerItems = await ListContainers(containerName);
 				}
@@ -451,19 +449,19 @@ namespace Lorveza.Com.THS.Storage
 				}
 				else
 				{
-					var blobClient4 = containerClient.GetBlobClient(sourceImageFileName);
+					var blobClient = containerClient.GetBlobClient(sourceImageFileName);
 
 					using var uploadFileStream = File.OpenRead(fileName);
-					await blobClient4.UploadAsync(uploadFileStream, true);
+					await blobClient.UploadAsync(uploadFileStream, true);
 					uploadFileStream.Close();
 
-					var blobExists4 = await blobClient4.ExistsAsync();
-					if ((bool)blobExists4)
+					var blobExists = await blobClient.ExistsAsync();
+					if ((bool)blobExists)
 					{
-						IDictionary<string, string> metadata2 = new Dictionary<string, string>();
-						metadata2.Add("docType", "jpg");
-						metadata2["category"] = "dmp";
-						await blobClient4.SetMetadataAsync(metadata2);
+						IDictionary<string, string> metadata = new Dictionary<string, string>();
+						metadata.Add("docType", "jpg");
+						metadata["category"] = "dmp";
+						await blobClient.SetMetadataAsync(metadata);
 					}
 				}
 
