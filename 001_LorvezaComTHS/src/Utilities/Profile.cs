@@ -134,9 +134,7 @@ namespace Lorveza.Com.THS.Utilities
         {
             var appInstance = App.Instance;
 
-            var addedMembers = await DbLocalAddedMembers.Instance.GetProfileItems();
-
-            appInstance.AddedProfileList = addedMembers;
+            appInstance.AddedProfileList = await DbLocalAddedMembers.Instance.GetProfileItems();
 
             // A clinician still reaches the switch page even when no added profiles are stored.
             if (!AppShell.Instance.IsClinicianLoggedIn && (appInstance.AddedProfileList is null || appInstance.AddedProfileList.Count == 0))

@@ -151,12 +151,12 @@ namespace Lorveza.Com.THS.Views {
             // anything created here is per row, not shared.
             SupportRequestListView.ItemTemplate = new DataTemplate(() =>
             {
-                var MenuItem = new MenuItem();
-                MenuItem.Clicked += ContextMenu_Clicked;
+                var menuItem = new MenuItem();
+                menuItem.Clicked += ContextMenu_Clicked;
                 // Binding to "." sets the parameter to the whole row item rather than one of its
                 // properties, which is what ContextMenu_Clicked expects.
-                MenuItem.SetBinding(MenuItem.CommandParameterProperty, ".");
-                MenuItem.Text = "action support request";
+                menuItem.SetBinding(MenuItem.CommandParameterProperty, ".");
+                menuItem.Text = "action support request";
 
                 var dmenuItem = new MenuItem();
                 dmenuItem.Clicked += ContextMenu_Clicked;
@@ -164,7 +164,7 @@ namespace Lorveza.Com.THS.Views {
                 dmenuItem.Text = "delete support request";
 
                 var viewCell = new ViewCell();
-                viewCell.ContextActions.Add(MenuItem);
+                viewCell.ContextActions.Add(menuItem);
                 viewCell.ContextActions.Add(dmenuItem);
 
                 viewCell.View = new StackLayout()
@@ -319,7 +319,7 @@ namespace Lorveza.Com.THS.Views {
             // row templates built in code
             ThsListViewAppLogs.ItemTemplate = CreateLogItemTemplate ();
             LicenseItemsView.ItemTemplate = new DataTemplate (() => new LicenseItemTemplate { parentValues = new object[] { this } }.LoadDataTemplate ());
-            TestItemContainer.ItemTemplate = new DataTemplate (() => new ef { parentValues = new object[] { this } }.LoadDataTemplate ());
+            TestItemContainer.ItemTemplate = new DataTemplate (() => new TestItemTemplate { parentValues = new object[] { this } }.LoadDataTemplate ());
         }
 
         /// <summary>
@@ -655,8 +655,7 @@ namespace Lorveza.Com.THS.Views {
         }
 
         async void ContextCommadMemberItems (MenuItem menuObj) {
-            var contextCommadObject = menuObj.CommandParameter;
-            if (!(contextCommadObject is AdminPageViewModel.MembersViewModel memberItem)) return;
+            if (!(menuObj.CommandParameter is AdminPageViewModel.MembersViewModel memberItem)) return;
 
             // Dispatch depends on the menu item's visible Text prefix, so renaming a menu item in
             // XAML changes which action runs.
@@ -1730,8 +1729,7 @@ namespace Lorveza.Com.THS.Views {
 			var app = App.Instance;
 			// The fetched list replaces the app-wide AddedProfileList before it is checked. A null
 			// or empty list leaves the user on this page.
-			var itemsProfile = await DbLocalAddedMembers.Instance.GetProfileItems();
-			app.AddedProfileList = itemsProfile;
+			app.AddedProfileList = await DbLocalAddedMembers.Instance.GetProfileItems();
 			if (App.Instance.AddedProfileList == null || App.Instance.AddedProfileList.Count == 0)
 			{
 				return;
@@ -1818,8 +1816,8 @@ namespace Lorveza.Com.THS.Views {
 
 		private async void ContextCommadSupportRequestItems(MenuItem menuObj)
 		{
-			var obj = menuObj.CommandParameter as AdminPageViewModel.SupportRequestViewModel;
-			if (obj == null)
+			var supportRequestItem = menuObj.CommandParameter as AdminPageViewModel.SupportRequestViewModel;
+			if (supportRequestItem == null)
 			{
 				return;
 			}
@@ -1827,11 +1825,11 @@ namespace Lorveza.Com.THS.Views {
 			// "action" or "delete".
 			if (menuObj.Text.StartsWith("action"))
 			{
-				await ActionSupportRequest(obj.MessageObject);
+				await ActionSupportRequest(supportRequestItem.MessageObject);
 			}
 			else if (menuObj.Text.StartsWith("delete"))
 			{
-				await DbMessages.Instance.DeleteMessageAsync(obj.MessageObject);
+				await DbMessages.Instance.DeleteMessageAsync(supportRequestItem.MessageObject);
 				await ShowSupportRequests();
 			}
 		}
@@ -2274,7 +2272,7 @@ namespace Lorveza.Com.THS.Views {
             return null;
         }
 
-        private sealed partial class ef
+        private sealed partial class TestItemTemplate
         {
             internal object[] parentValues;
 
