@@ -182,9 +182,8 @@ namespace Lorveza.Com.THS.ViewModels
             // True when no row is unselected, which also holds for an empty list, so an empty list
             // with the header off turns the header on.
             var list_all_checked = DataItems.Where(x => !x.IsSelected).Any() == false;
-            // True when no row is selected; despite the name this means "none checked", and it is
-            // also true for an empty list.
-            var list_another_checked = DataItems.Where(x => x.IsSelected).Any() == false;
+            // True when no row is selected, which also holds for an empty list.
+            var list_none_checked = DataItems.Where(x => x.IsSelected).Any() == false;
 
             // Order matters: the all-checked test comes first, so an empty list always takes this
             // branch rather than the none-checked one.
@@ -192,11 +191,11 @@ namespace Lorveza.Com.THS.ViewModels
             {
                 IsHeaderCheckBoxSelected = true;
             }
-            else if (list_another_checked == true && IsHeaderCheckBoxSelected == true)
+            else if (list_none_checked == true && IsHeaderCheckBoxSelected == true)
             {
                 IsHeaderCheckBoxSelected = false;
             }
-            else if (IsHeaderCheckBoxSelected == true && list_another_checked == false)
+            else if (IsHeaderCheckBoxSelected == true && list_none_checked == false)
             {
                 // Set before the header is cleared so that SetResetCheckBox, invoked from the
                 // setter, sees the flag while count is still zero.
