@@ -267,11 +267,6 @@ namespace Lorveza.Com.THS.Utilities
                 jDay = Convert.ToInt32(match.Groups[2].Value);
                 jMonth = Convert.ToInt32(amMonthVsMonthNumber[monthText].Split('=')[1]);
                 jYear = Convert.ToInt32(parts[1]);
-                // The same day ranges as a numeric date.
-                if (jDay < 1 || jDay > (jMonth <= 12 ? 30 : 6))
-                    return string.Empty;
-                if (jMonth == 13 && jDay > 5 && jYear % 4 != 3)
-                    return null;
             }
             else if (parts.Length == 3)
             {
@@ -297,39 +292,41 @@ namespace Lorveza.Com.THS.Utilities
                 jYear = Convert.ToInt32(parts[2]);
                 jMonth = Convert.ToInt32(parts[1]);
                 jDay = Convert.ToInt32(parts[0]);
-                // Treats jYear % 4 == 3 as the year whose thirteenth month has 6 days.
-                var isLeapYear = jYear % 4 == 3;
-
-                if (jMonth < 1 || jMonth > 13)
-                {
-                    return string.Empty;
-                }
-
-                if (jDay < 1)
-                {
-                    return string.Empty;
-                }
-
-                if (jMonth <= 12 && jDay > 30)
-                {
-                    return string.Empty;
-                }
-
-                if (jMonth == 13 && jDay > 6)
-                {
-                    return string.Empty;
-                }
-
-                // This case returns null, not empty; IsValidDate relies on that to tell it apart
-                // from other failures.
-                if (jMonth == 13 && jDay > 5 && !isLeapYear)
-                {
-                    return null;
-                }
             }
             else
             {
                 return string.Empty;
+            }
+
+            // A named date and a numeric one take the same month and day ranges.
+            // Treats jYear % 4 == 3 as the year whose thirteenth month has 6 days.
+            var isLeapYear = jYear % 4 == 3;
+
+            if (jMonth < 1 || jMonth > 13)
+            {
+                return string.Empty;
+            }
+
+            if (jDay < 1)
+            {
+                return string.Empty;
+            }
+
+            if (jMonth <= 12 && jDay > 30)
+            {
+                return string.Empty;
+            }
+
+            if (jMonth == 13 && jDay > 6)
+            {
+                return string.Empty;
+            }
+
+            // This case returns null, not empty; IsValidDate relies on that to tell it apart
+            // from other failures.
+            if (jMonth == 13 && jDay > 5 && !isLeapYear)
+            {
+                return null;
             }
 
             // The anchor is the Gregorian new-year day of the Ethiopian year, 7 years on: 12
