@@ -746,21 +746,17 @@ namespace Lorveza.Com.THS.Views {
                 using (new ActivityIndicatorScope (BusyIndicatorMember, show: true, delayTime: 1000)) {
                     try {
                         List<Member> listDbTable = await DbMembers.Instance.GetMembersAsync ();
-                        // Early returns leave through the using scope, so the activity indicator
-                        // is still disposed; the list is shown again first.
-                        if (listDbTable == null || listDbTable.Count == 0) {
-                            BusyIndicatorMemberPanel.IsVisible = false;
-                            MembersListView.IsVisible = true;
-                        }
+                        // Without members nothing is saved; the alert below tells why, after the
+                        // list is shown again.
                         if (listDbTable == null) {
-                            await DisplayAlert (AppStrings.AppName, "There seems to be no network connection.", AppStrings.OK);
-                            return;
+                            msg = "There seems to be no network connection.";
                         }
-                        if (listDbTable.Count == 0) {
-                            await DisplayAlert (AppStrings.AppName, "No items were returned from the database.", AppStrings.OK);
-                            return;
+                        else if (listDbTable.Count == 0) {
+                            msg = "No items were returned from the database.";
                         }
-                        await AppFile.SaveTextAsync (JsonConvert.SerializeObject (listDbTable), fileName);
+                        else {
+                            await AppFile.SaveTextAsync (JsonConvert.SerializeObject (listDbTable), fileName);
+                        }
                     }
                     catch (Exception exc) {
                         msg = "Failed to save: " + exc.Message;
